@@ -141,7 +141,7 @@ public class ArenaVSPopup : Popup, EventListener
 					player2.SetPlayerInfo(eData.name, FbIdString);
 					player2.SetShipInfo(eData.ship);
 					// Rooms come from the enemy ship's room list, not the whole ship.
-					player2.LoadRooms(eData.ship.rooms);
+					player2.LoadRooms(eData.ship.rooms, false);
 				}
 
 				player2.StopRandom();

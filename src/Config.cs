@@ -86,6 +86,7 @@ public abstract class Config
   protected const string PARAM_METRICS_USE_FLURRY = "useFlurry";
   protected const string PARAM_METRICS_USE_OMNIATA = "useOmniata";
   protected const string PARAM_METRICS_USE_RAZOLYTICS = "useRazolytics";
+  protected const string PARAM_METRICS_USE_CYLARIO = "useCylario";
   protected const string PARAM_METRICS_USE_MOBILE_APP_TRACKER = "useMobileAppTracker";
   protected const string PARAM_METRICS_USE_FACEBOOK_TRACKING = "useFacebookTracking";
 
@@ -281,6 +282,7 @@ public abstract class Config
     AddParameter(PARAM_METRICS_USE_FLURRY);
     AddParameter(PARAM_METRICS_USE_OMNIATA);
     AddParameter(PARAM_METRICS_USE_RAZOLYTICS);
+    AddParameter(PARAM_METRICS_USE_CYLARIO);
     AddParameter(PARAM_METRICS_USE_MOBILE_APP_TRACKER);
     AddParameter(PARAM_METRICS_USE_FACEBOOK_TRACKING);
     AddParameter(PARAM_ADS_ENABLED);
@@ -373,6 +375,15 @@ public abstract class Config
   public bool Metrics_UseRazolytics()
   {
     return GetParamAsBool(PARAM_METRICS_USE_RAZOLYTICS);
+  }
+
+  /// <summary>
+  /// Determines if Use Cylario is enabled.
+  /// </summary>
+  /// <returns><c>true</c> if use cylario is enabled; otherwise, <c>false</c>.</returns>
+  public bool Metrics_UseCylario()
+  {
+    return GetParamAsBool(PARAM_METRICS_USE_CYLARIO);
   }
 
   /// <summary>

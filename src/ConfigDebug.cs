@@ -159,6 +159,7 @@ public class ConfigDebug : Config
         SetParamAsBool(PARAM_METRICS_USE_FLURRY, true);
         SetParamAsBool(PARAM_METRICS_USE_OMNIATA, true);
         SetParamAsBool(PARAM_METRICS_USE_RAZOLYTICS, true);
+        SetParamAsBool(PARAM_METRICS_USE_CYLARIO, true);
         SetParamAsBool(PARAM_METRICS_USE_MOBILE_APP_TRACKER, true);
         SetParamAsBool(PARAM_METRICS_USE_FACEBOOK_TRACKING, true);
 

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using SimpleJSON;
+using UnityEngine;
 
 public class DailyMission
 {

@@ -384,7 +384,7 @@ public class DemoFlowManager : FlowManager
 		{
 			// mission is dereferenced without a null check on the jump steps, so a main mission is
 			// required there.
-			_wmEvent.Setup(_nodeFromSku, _nodeToSku, wmEventType, missionData);
+			_wmEvent.Setup(_nodeFromSku, _nodeToSku, wmEventType, missionData, null);
 		}
 	}
 	

@@ -1671,7 +1671,7 @@ public class ExternalViewUI : MonoBehaviour,EventListener
 		fadeReason=_fadeReason;
 		
 		UIFadeEvent _fe=UISceneController.GetUIFadeEvent();
-		_fe.SetupStartOut(this);		
+		_fe.SetupStartOut(this, true);		
 		EventManager.Instance.DispatchEvent(_fe);
 	}
 

@@ -64,7 +64,9 @@ public class MetricsManager
         tavern,
         navigation,
         PvE_Battle,
-        PvP_Battle
+        PvP_Battle,
+        PvE_Menu,
+        PvP_Menu
     }
 
     public enum EGainCurrency
@@ -258,7 +260,7 @@ public class MetricsManager
                         // Release builds get no SDK logging, and every other build mode gets TEST
                         // logging.
                         OmniataSDK.Omniata.Instance.appDidLaunch (apiKey, userID, appName, 
-							( BuildSettings.BUILD_MODE==BuildMode.RELEASE ? OmniataSDK.Omniata.LogLevel.NONE : OmniataSDK.Omniata.LogLevel.TEST ) );
+							( BuildSettings.BUILD_MODE==BuildSettings.EBuildMode.RELEASE ? OmniataSDK.Omniata.LogLevel.NONE : OmniataSDK.Omniata.LogLevel.TEST ) );
                         string deviceToken = NotificationsManager.Instance.getRemoteNotificationsToken();
                         if (deviceToken != null && deviceToken.Length > 0)
                         {

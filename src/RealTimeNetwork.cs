@@ -301,7 +301,7 @@ public class RealTimeNetwork : MonoBehaviour
 
                 MemoryStream ms = new MemoryStream(incomingData.ToArray(), 0, sizeBytes);
                 GameMessage.Message message = new GameMessage.Message();
-                ((TypeModel)mySerializer).Deserialize(ms, message, typeof(GameMessage.Message));
+                ((TypeModel)mySerializer).Deserialize(ms, (object)message, typeof(GameMessage.Message));
 
                 // Clear the proto size since we read these bytes already
                 protoSize.Clear();

@@ -264,7 +264,7 @@ public class ShopManager
 			bool isAttackRoom = DefinitionsManager.Instance.GetDefinitionFromCategory("rooms", itemReferenceObject).Get("category").Equals("attack");
 			// Room purchases are counted as attack slots or defense slots depending on the room's
 			// category.
-			currentTransaction.Metrics_NotifySpentCurrency(isAttackRoom ? MetricsManager.ESpentCurrency.attack_slot : MetricsManager.ESpentCurrency.defense_slot, itemReferenceObject);
+			currentTransaction.Metrics_NotifySpentCurrency(isAttackRoom ? MetricsManager.ESpentCurrency.attack_rooms : MetricsManager.ESpentCurrency.support_rooms, itemReferenceObject);
 
 			// Add amount
 			InstanceManager.MyUserData.inventoryData.AddAmount(InventoryData.EItemType.ROOM, itemReferenceObject, 1, true);
@@ -752,7 +752,7 @@ public class ShopManager
 			{
 				// The metric type depends on the room's category: "attack" is counted as an attack
 				// slot, and every other category as a defense slot.
-				MetricsManager.ESpentCurrency spentType = "attack".Equals(DefinitionsManager.Instance.GetDefinitionFromCategory("rooms", room_sku).Get("category")) ? MetricsManager.ESpentCurrency.attack_slot : MetricsManager.ESpentCurrency.defense_slot;
+				MetricsManager.ESpentCurrency spentType = "attack".Equals(DefinitionsManager.Instance.GetDefinitionFromCategory("rooms", room_sku).Get("category")) ? MetricsManager.ESpentCurrency.attack_rooms : MetricsManager.ESpentCurrency.support_rooms;
 				InstanceManager.LackOfResourcesController.ProcessTransaction(rawLackResourceTransaction, OnBuyProcessTransaction, spentType, room_sku);
 			}
 		}

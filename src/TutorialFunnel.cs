@@ -1,7 +1,7 @@
 using UnityEngine;
 using System;
 using System.Collections.Generic;
-using Metrics.Parameters;
+using static Metrics.Parameters;
 
 /*
 	01

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using SimpleJSON;
 using P31RestKit;
+using UnityEngine;
 
 [Serializable]
 public class UserData {

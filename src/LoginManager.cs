@@ -1,0 +1,208 @@
+using UnityEngine;
+using System;
+
+/// <summary>
+/// The player's accounts: the anonymous account of this device, which RequestNetwork logs in with,
+/// and the external platform account (Google Play), signed in only when the player asks for it.
+/// </summary>
+public class LoginManager
+{
+	public const string PLATFORM_KEY_GAMECENTER		= "gamecenter";
+	public const string PLATFORM_KEY_GOOGLEPLAY		= "googleplay";
+	public const string PLATFORM_KEY_FACEBOOK		= "facebook";
+
+	private const string PLATFORM_ANONYMOUS			= "anonymous";
+	private const string PREFS_DEVICE_ID			= "LoginManager.DeviceId";
+	private const string EXTERNAL_LOCAL_USER_ID		= "local_player";
+
+	private static LoginManager instance;
+
+	private string deviceId = string.Empty;
+	private bool authenticated = false;
+	private bool newDevice = false;
+
+	private bool externalInitialized = false;
+	private bool externalAuthenticated = false;
+	private bool mergedWithExternal = false;
+
+	private string gcPublicKeyURL = string.Empty;
+	private string gcSignature = string.Empty;
+	private string gcSalt = string.Empty;
+	private string gcTimestamp = string.Empty;
+
+	public static LoginManager Instance
+	{
+		get
+		{
+			if(instance == null)
+			{
+				instance = new LoginManager();
+			}
+			return instance;
+		}
+	}
+
+	// Game Center sign-in data, handed over by the native side through InstanceManager.
+	public string GCPublicKeyURL	{ get { return gcPublicKeyURL; }	set { gcPublicKeyURL = value; } }
+	public string GCSignature		{ get { return gcSignature; }		set { gcSignature = value; } }
+	public string GCSalt			{ get { return gcSalt; }			set { gcSalt = value; } }
+	public string GCTimestamp		{ get { return gcTimestamp; }		set { gcTimestamp = value; } }
+
+	/// <summary>
+	/// The platform name of an account merged with the external platform.
+	/// </summary>
+	public string SocialPlatform
+	{
+		get
+		{
+			return PLATFORM_KEY_GOOGLEPLAY;
+		}
+	}
+
+	/// <summary>
+	/// The platform name of the device's own anonymous account.
+	/// </summary>
+	public string AnonymousPlatform
+	{
+		get
+		{
+			return PLATFORM_ANONYMOUS;
+		}
+	}
+
+	public string DeviceId
+	{
+		get
+		{
+			return deviceId;
+		}
+	}
+
+	/// <summary>
+	/// Readies the anonymous account: the device id kept in PlayerPrefs, made on the first run.
+	/// </summary>
+	public void Authenticate()
+	{
+		if(authenticated)
+		{
+			return;
+		}
+
+		deviceId = PlayerPrefs.GetString(PREFS_DEVICE_ID, string.Empty);
+		newDevice = string.IsNullOrEmpty(deviceId);
+		if(newDevice)
+		{
+			deviceId = Guid.NewGuid().ToString("N");
+			PlayerPrefs.SetString(PREFS_DEVICE_ID, deviceId);
+			PlayerPrefs.Save();
+		}
+
+		authenticated = true;
+	}
+
+	public bool isAuthenticated()
+	{
+		return authenticated;
+	}
+
+	/// <summary>
+	/// True when this run made the device id, so no earlier game account exists on this device.
+	/// </summary>
+	public bool IsNewDevice()
+	{
+		return newDevice;
+	}
+
+	public void InitializeExternalPlatform()
+	{
+		externalInitialized = true;
+	}
+
+	public void DeinitializeExternalPlatform()
+	{
+		externalInitialized = false;
+		externalAuthenticated = false;
+		mergedWithExternal = false;
+
+		NotifySocialStatus();
+	}
+
+	/// <summary>
+	/// Signs the local player in on the external platform (it must be initialized first) and asks
+	/// the game server to merge that account with this one; RequestNetwork reports the answer
+	/// through OnExternalMerged.
+	/// </summary>
+	public void AuthenticateExternal()
+	{
+		if(!externalInitialized || externalAuthenticated)
+		{
+			return;
+		}
+
+		externalAuthenticated = true;
+
+		RequestNetwork rn = InstanceManager.RequestNetwork;
+		if(rn != null)
+		{
+			rn.AddSocialApi(SocialPlatform, EXTERNAL_LOCAL_USER_ID, gcSignature);
+		}
+
+		NotifySocialStatus();
+	}
+
+	public bool isExternalAuthenticated()
+	{
+		return externalAuthenticated;
+	}
+
+	public bool hasMergedWithExternal()
+	{
+		return mergedWithExternal;
+	}
+
+	/// <summary>
+	/// The game server's answer to the merge that AuthenticateExternal asked for.
+	/// </summary>
+	public void OnExternalMerged(bool _merged)
+	{
+		mergedWithExternal = _merged && externalAuthenticated;
+
+		NotifySocialStatus();
+	}
+
+	/// <summary>
+	/// The native side reports whether the Game Center signature data (GC* above) is valid; an
+	/// invalid signature is not sent with the merge.
+	/// </summary>
+	public void OnGCTokens(bool _signOK)
+	{
+		if(!_signOK)
+		{
+			gcSignature = string.Empty;
+		}
+	}
+
+	/// <summary>
+	/// The key that the social mapping replies use for a login platform: "ios" gives "gamecenter",
+	/// "android" gives "googleplay"; any other platform is its own key.
+	/// </summary>
+	public static string GetSocialPlatformKeyFromPlatform(string _platform)
+	{
+		string platform = string.IsNullOrEmpty(_platform) ? string.Empty : _platform.ToLowerInvariant();
+
+		switch(platform)
+		{
+			case "ios":
+				return PLATFORM_KEY_GAMECENTER;
+			case "android":
+				return PLATFORM_KEY_GOOGLEPLAY;
+			default:
+				return platform;
+		}
+	}
+
+	private void NotifySocialStatus()
+	{
+		EventManager.Instance.DispatchEvent(EventManager.EventName.SocialStatusUpdated);
+	}
+}

@@ -1,0 +1,182 @@
+using UnityEngine;
+using System.Collections;
+
+/// <summary>
+/// Drives the player's ship between world-map nodes and into encounters. Each step (sailing,
+/// preparing an encounter or a wreck) takes the given seconds and then calls onStepDone.
+/// PrepareToEncounter loads both ships and configures the offline battle in the scene's
+/// PvPFightManager; StartBattle starts it.
+/// </summary>
+public class NavigationController : MonoBehaviour
+{
+	public delegate void StepDone();
+	public StepDone onStepDone;
+
+	/// <summary>
+	/// The scene's fight manager; found in the scene when unset.
+	/// </summary>
+	[HideInInspector]
+	public PvPFightManager fightManager;
+	/// <summary>
+	/// Where the ships stand: the player's, and the enemy's when it comes from the front or
+	/// from behind.
+	/// </summary>
+	public Transform playerAnchor;
+	public Transform enemyFrontAnchor;
+	public Transform enemyBackAnchor;
+
+	private GameObject playerShip = null;
+	private GameObject enemyShip = null;
+	private bool navigating = false;
+	private float traveled = 0;
+
+	/// <summary>
+	/// Sails for the given seconds (announcing the first trip of a map with FirstNavigate), then
+	/// reports the step done.
+	/// </summary>
+	public void Navigate(float time, bool firstNavigate)
+	{
+		if (firstNavigate)
+		{
+			EventManager.Instance.DispatchEvent(EventManager.EventName.FirstNavigate);
+		}
+		navigating = true;
+		traveled = 0;
+		StartCoroutine(StepAfter(time));
+	}
+
+	public bool IsNavigating()
+	{
+		return navigating;
+	}
+
+	/// <summary>
+	/// Sets up a fight against the enemy ship (an "enemyShips" sku) played by the AI profile:
+	/// both ships are loaded (the player's current ship and the enemy as an offline owner), the
+	/// battle is configured with the hazard and the AI, and the step is done after time seconds.
+	/// </summary>
+	public void PrepareToEncounter(bool front, string enemySku, string aiSku, float time, bool useCountdown = true, string hazardSku = "")
+	{
+		PvPFightManager manager = GetFightManager();
+		ClearShips();
+
+		long playerId = InstanceManager.RequestNetwork.i_uid;
+		long enemyId = playerId + 1;
+
+		playerShip = InstanceManager.MyUserData.currentShip.CreatePrefab(playerId);
+		Place(playerShip, playerAnchor);
+
+		ShipData enemyData = ShipData.GetShipDataBySku(enemySku);
+		enemyShip = enemyData.CreatePrefab(enemyId);
+		Place(enemyShip, front ? enemyFrontAnchor : enemyBackAnchor);
+
+		playerShip.GetComponentInChildren<ShipView>().StartEvent();
+		enemyShip.GetComponentInChildren<ShipView>().StartEvent();
+
+		PrepareEncounterEvent ev = new PrepareEncounterEvent();
+		ev.front = front;
+		EventManager.Instance.DispatchEvent(ev);
+
+		manager.ConfigOfflineBattle(playerShip, enemyShip, useCountdown, hazardSku);
+		manager.SetupEnemyAI(aiSku, enemyId);
+		StartCoroutine(StepAfter(time));
+	}
+
+	/// <summary>
+	/// Starts the prepared fight.
+	/// </summary>
+	public void StartBattle(bool specialRoomUnlocked, bool showExtraPlunder, bool showExtraPlunderTutorial, bool showRetreatBtn)
+	{
+		GetFightManager().StartOfflineFight(specialRoomUnlocked, showExtraPlunder, showExtraPlunderTutorial, showRetreatBtn);
+	}
+
+	public void PrepareToWreck(float time)
+	{
+		EventManager.Instance.DispatchEvent(EventManager.EventName.PrepareWreck);
+		StartCoroutine(StepAfter(time));
+	}
+
+	public void DismissWreck()
+	{
+		EventManager.Instance.DispatchEvent(EventManager.EventName.DismissWreck);
+	}
+
+	void Update()
+	{
+		if (navigating)
+		{
+			traveled += Time.deltaTime;
+		}
+	}
+
+	void OnDestroy()
+	{
+		onStepDone = null;
+	}
+
+	private IEnumerator StepAfter(float time)
+	{
+		if (time > 0)
+		{
+			yield return new WaitForSeconds(time);
+		}
+		else
+		{
+			yield return null;
+		}
+		navigating = false;
+		if (onStepDone != null)
+		{
+			onStepDone();
+		}
+	}
+
+	private PvPFightManager GetFightManager()
+	{
+		if (fightManager == null)
+		{
+			fightManager = InstanceManager.CurrentSceneManager as PvPFightManager;
+		}
+		if (fightManager == null)
+		{
+			fightManager = FindObjectOfType(typeof(PvPFightManager)) as PvPFightManager;
+		}
+		return fightManager;
+	}
+
+	private void Place(GameObject ship, Transform anchor)
+	{
+		if (anchor != null)
+		{
+			ship.transform.parent = anchor;
+			ship.transform.localPosition = Vector3.zero;
+			ship.transform.localRotation = Quaternion.identity;
+		}
+	}
+
+	/// <summary>
+	/// Removes the ships of the last encounter.
+	/// </summary>
+	private void ClearShips()
+	{
+		if (playerShip != null)
+		{
+			DestroyShip(playerShip);
+			playerShip = null;
+		}
+		if (enemyShip != null)
+		{
+			DestroyShip(enemyShip);
+			enemyShip = null;
+		}
+	}
+
+	private void DestroyShip(GameObject ship)
+	{
+		ShipView view = ship.GetComponentInChildren<ShipView>();
+		GameObjectDestroyed ev = new GameObjectDestroyed();
+		ev.go = view != null ? view.gameObject : ship;
+		EventManager.Instance.DispatchEvent(ev);
+		Destroy(ship);
+	}
+}

@@ -1,0 +1,171 @@
+// Stand-in for UnityEngine's Rect, Bounds, Ray, RaycastHit, Plane and Physics (Unity engine): the
+// plain geometry types; Physics has no colliders to hit, so every raycast misses.
+
+namespace UnityEngine
+{
+	using System;
+	using System.Globalization;
+
+	public struct Rect
+	{
+		public float x;
+		public float y;
+		public float width;
+		public float height;
+
+		public Rect(float x, float y, float width, float height)
+		{
+			this.x = x;
+			this.y = y;
+			this.width = width;
+			this.height = height;
+		}
+
+		public Rect(Vector2 position, Vector2 size)
+		{
+			x = position.x;
+			y = position.y;
+			width = size.x;
+			height = size.y;
+		}
+
+		public float xMin { get { return x; } set { float oldMax = xMax; x = value; width = oldMax - x; } }
+		public float yMin { get { return y; } set { float oldMax = yMax; y = value; height = oldMax - y; } }
+		public float xMax { get { return x + width; } set { width = value - x; } }
+		public float yMax { get { return y + height; } set { height = value - y; } }
+		public Vector2 position { get { return new Vector2(x, y); } set { x = value.x; y = value.y; } }
+		public Vector2 size { get { return new Vector2(width, height); } set { width = value.x; height = value.y; } }
+		public Vector2 center { get { return new Vector2(x + width / 2f, y + height / 2f); } set { x = value.x - width / 2f; y = value.y - height / 2f; } }
+		public Vector2 min { get { return new Vector2(xMin, yMin); } }
+		public Vector2 max { get { return new Vector2(xMax, yMax); } }
+
+		public bool Contains(Vector2 point)
+		{
+			return point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
+		}
+
+		public bool Contains(Vector3 point)
+		{
+			return Contains(new Vector2(point.x, point.y));
+		}
+
+		public static bool operator ==(Rect a, Rect b) { return a.x == b.x && a.y == b.y && a.width == b.width && a.height == b.height; }
+		public static bool operator !=(Rect a, Rect b) { return !(a == b); }
+		public override bool Equals(object other) { return other is Rect && this == (Rect)other; }
+		public override int GetHashCode() { return x.GetHashCode() ^ (width.GetHashCode() << 2) ^ (y.GetHashCode() >> 2) ^ (height.GetHashCode() >> 1); }
+
+		public override string ToString()
+		{
+			return string.Format(CultureInfo.InvariantCulture, "(x:{0:F2}, y:{1:F2}, width:{2:F2}, height:{3:F2})", x, y, width, height);
+		}
+	}
+
+	public struct Bounds
+	{
+		Vector3 boundsCenter;
+		Vector3 boundsExtents;
+
+		public Bounds(Vector3 center, Vector3 size)
+		{
+			boundsCenter = center;
+			boundsExtents = size * 0.5f;
+		}
+
+		public Vector3 center { get { return boundsCenter; } set { boundsCenter = value; } }
+		public Vector3 size { get { return boundsExtents * 2f; } set { boundsExtents = value * 0.5f; } }
+		public Vector3 extents { get { return boundsExtents; } set { boundsExtents = value; } }
+		public Vector3 min { get { return boundsCenter - boundsExtents; } set { SetMinMax(value, max); } }
+		public Vector3 max { get { return boundsCenter + boundsExtents; } set { SetMinMax(min, value); } }
+
+		public void SetMinMax(Vector3 min, Vector3 max)
+		{
+			boundsExtents = (max - min) * 0.5f;
+			boundsCenter = min + boundsExtents;
+		}
+
+		public void Encapsulate(Vector3 point)
+		{
+			SetMinMax(Vector3.Min(min, point), Vector3.Max(max, point));
+		}
+
+		public void Encapsulate(Bounds bounds)
+		{
+			Encapsulate(bounds.min);
+			Encapsulate(bounds.max);
+		}
+
+		public bool Contains(Vector3 point)
+		{
+			Vector3 lo = min;
+			Vector3 hi = max;
+			return point.x >= lo.x && point.y >= lo.y && point.z >= lo.z && point.x <= hi.x && point.y <= hi.y && point.z <= hi.z;
+		}
+
+		public bool Intersects(Bounds other)
+		{
+			return min.x <= other.max.x && max.x >= other.min.x && min.y <= other.max.y && max.y >= other.min.y && min.z <= other.max.z && max.z >= other.min.z;
+		}
+
+		public override string ToString()
+		{
+			return "Center: " + boundsCenter + ", Extents: " + boundsExtents;
+		}
+	}
+
+	public struct Ray
+	{
+		Vector3 rayOrigin;
+		Vector3 rayDirection;
+
+		public Ray(Vector3 origin, Vector3 direction)
+		{
+			rayOrigin = origin;
+			rayDirection = direction.normalized;
+		}
+
+		public Vector3 origin { get { return rayOrigin; } set { rayOrigin = value; } }
+		public Vector3 direction { get { return rayDirection; } set { rayDirection = value.normalized; } }
+
+		public Vector3 GetPoint(float distance)
+		{
+			return rayOrigin + rayDirection * distance;
+		}
+
+		public override string ToString()
+		{
+			return "Origin: " + rayOrigin + ", Dir: " + rayDirection;
+		}
+	}
+
+	public struct RaycastHit
+	{
+		public Vector3 point { get; set; }
+		public Vector3 normal { get; set; }
+		public float distance { get; set; }
+		public Collider collider { get; set; }
+		public Transform transform { get { return collider != null ? collider.transform : null; } }
+	}
+
+	/// <summary>No physics world: nothing is ever hit.</summary>
+	public static class Physics
+	{
+
+		public static bool Raycast(Ray ray, out RaycastHit hitInfo)
+		{
+			hitInfo = new RaycastHit();
+			return false;
+		}
+
+		public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
+		{
+			hitInfo = new RaycastHit();
+			return false;
+		}
+
+		public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask)
+		{
+			hitInfo = new RaycastHit();
+			return false;
+		}
+	}
+}

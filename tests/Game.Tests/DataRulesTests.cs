@@ -1,0 +1,49 @@
+using SimpleJSON;
+using Xunit;
+
+/// <summary>
+/// Rules held by the plain data classes: scene names by index and the feat log's summing tree.
+/// </summary>
+public class DataRulesTests
+{
+	[Fact]
+	public void SceneByIndexGivesTheNameOnlyInsideTheList()
+	{
+		Assert.Equal("LoadingScene", BuildSettings.GetSceneByIndex(0));
+		Assert.Equal("Empty", BuildSettings.GetSceneByIndex(15));
+		Assert.Null(BuildSettings.GetSceneByIndex(-1));
+		Assert.Null(BuildSettings.GetSceneByIndex(BuildSettings.scenes.Length));
+		Assert.Null(BuildSettings.GetSceneByIndex(0, false));
+		Assert.Equal("a", BuildSettings.GetSceneNameFromFullPath("x/y/a.b.unity"));
+	}
+
+	[Fact]
+	public void FeatLogSumsEveryNodeBelowTheQuery()
+	{
+		FeatLogData log = new FeatLogData();
+		log.LoadData(JSON.Parse("{\"kills\":{\"pvp\":3,\"pve\":{\"legacy\":2,\"boss\":5}},\"rooms\":{\"laser\":4}}"));
+
+		Assert.Equal(10, log.GetAmount(new string[] { "kills" }));
+		Assert.Equal(7, log.GetAmount(new string[] { "kills", "pve" }));
+		Assert.Equal(5, log.GetAmount(new string[] { "kills", "pve", "boss" }));
+		Assert.Equal(14, log.GetAmount(new string[] { "any" }));
+		Assert.Equal(5, log.GetAmount(new string[] { "any", "pve", "boss" }));
+		Assert.Equal(0, log.GetAmount(new string[] { "kills", "missing" }));
+
+		log.SetAmount(new string[] { "kills", "pvp" }, 10);
+		log.SetAmount(new string[] { "rooms", "shield", "blue" }, 1);
+		FeatLogData reloaded = new FeatLogData();
+		reloaded.LoadData(JSON.Parse(log.ToJSON().ToString()));
+		Assert.Equal(17, reloaded.GetAmount(new string[] { "kills" }));
+		Assert.Equal(5, reloaded.GetAmount(new string[] { "rooms" }));
+	}
+
+	[Fact]
+	public void FeatLogIgnoresSettingBeforeLoading()
+	{
+		FeatLogData log = new FeatLogData();
+		log.SetAmount(new string[] { "kills" }, 3);
+		Assert.Equal(0, log.GetAmount(new string[] { "kills" }));
+		Assert.Null(log.ToJSON());
+	}
+}
