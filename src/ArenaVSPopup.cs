@@ -232,7 +232,7 @@ public class ArenaVSPopup : Popup, EventListener
 		// randomly.
 		vsRoot.SetActive(true);
 		timerRoot.SetActive(true);
-		player1.StartShowing();
+		player1.StartShowing(true);
 		player2.StartRandom();
 
 		TweenPosition.Begin(topLight, 0.5f, new Vector3(75f, 0, 0f));

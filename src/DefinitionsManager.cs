@@ -248,15 +248,19 @@ public class DefinitionsManager
 	}
 
 	/// <summary>
-	/// The highest levelId among the category's definitions of this type; 0 when there are none.
+	/// The definition with the highest levelId among the category's definitions of this type; null
+	/// when there are none.
 	/// </summary>
-	public int GetMaxLevelByType(string _category, string _type)
+	public DefinitionNode GetMaxLevelByType(string _category, string _type)
 	{
-		int max = 0;
+		DefinitionNode max = null;
 		List<DefinitionNode> nodes = GetDefinitionsWithType(_category, _type);
 		for(int i = 0; i < nodes.Count; i++)
 		{
-			max = Mathf.Max(max, nodes[i].GetAsInt(ATT_LEVEL, 0));
+			if(max == null || nodes[i].GetAsInt(ATT_LEVEL, 0) > max.GetAsInt(ATT_LEVEL, 0))
+			{
+				max = nodes[i];
+			}
 		}
 		return max;
 	}

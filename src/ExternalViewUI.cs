@@ -494,7 +494,7 @@ public class ExternalViewUI : MonoBehaviour,EventListener
 			PvPFightManager pvpFigtManager = FindObjectOfType<PvPFightManager>();
 			// Both checks are needed: the share popup is only offered when an epic battle state
 			// exists and holds a result other than NONE.
-			return pvpFigtManager.GetEpicBattleConditionState()!=null && pvpFigtManager.GetEpicBattleConditionState().GetResult()!= EpicBattleState.EResult.NONE;
+			return pvpFigtManager.GetEpicBattleConditionState()!=null && pvpFigtManager.GetEpicBattleConditionState().GetResult()!= PvPFightManager.RESULT_EPIC_BATTLE_NOT_EPIC;
 		}
 		return false;
 	}

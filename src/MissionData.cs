@@ -728,7 +728,8 @@ public class MissionData
 
 	/// <summary>
 	/// The mission made one more jump towards its destination; reaching it ends the mission (a
-	/// Deliver mission only with its baton).
+	/// Deliver mission only with its baton). Other running missions that end at the same node end
+	/// with it, since only one event is played per jump.
 	/// </summary>
 	public void CompleteJumpStepMission(long _missionId, string _nodeFromSku, string _nodeToSku)
 	{
@@ -738,12 +739,24 @@ public class MissionData
 			return;
 		}
 
-		mission.StepsDone++;
-		if(_nodeToSku == mission.NodeDestinationSku)
+		List<Mission> arriving = new List<Mission>();
+		arriving.Add(mission);
+		List<Mission> missions = GetUnlockedMissions();
+		for(int i = 0; i < missions.Count; i++)
 		{
-			if(mission.Goal.Type != MissionGoal.EType.Deliver || mission.Goal.HasBaton)
+			if(missions[i] != mission && missions[i].NodeDestinationSku == _nodeToSku && missions[i].IsEdgeTowardsDestination(_nodeFromSku, _nodeToSku))
 			{
-				CompleteMission(mission);
+				arriving.Add(missions[i]);
+			}
+		}
+
+		mission.StepsDone++;
+		for(int i = 0; i < arriving.Count; i++)
+		{
+			Mission arrived = arriving[i];
+			if(_nodeToSku == arrived.NodeDestinationSku && (arrived.Goal.Type != MissionGoal.EType.Deliver || arrived.Goal.HasBaton))
+			{
+				CompleteMission(arrived);
 			}
 		}
 	}

@@ -143,7 +143,7 @@ public static class MyUtils
 	/// <summary>
 	/// The colour with its red, green and blue multiplied by the factor (0.8 keeps 80%); alpha stays.
 	/// </summary>
-	public static Color Darken(Color _color, float _factor)
+	public static Color Darken(this Color _color, float _factor)
 	{
 		return new Color(_color.r * _factor, _color.g * _factor, _color.b * _factor, _color.a);
 	}
@@ -151,7 +151,7 @@ public static class MyUtils
 	/// <summary>
 	/// The inverse of Darken with the same factor, clamped to 1.
 	/// </summary>
-	public static Color UnDarken(Color _color, float _factor)
+	public static Color UnDarken(this Color _color, float _factor)
 	{
 		if(_factor <= 0f)
 		{
@@ -251,7 +251,7 @@ public static class MyUtils
 	/// The rect around every active widget under the object, in the object's own space, or in its
 	/// parent's space (so it includes its local position) with _useLocalPosition.
 	/// </summary>
-	public static Rect GetContainerRect(GameObject _go, bool _useLocalPosition = false)
+	public static Rect GetContainerRect(this GameObject _go, bool _useLocalPosition = false)
 	{
 		if(_go == null)
 		{

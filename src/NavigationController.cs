@@ -51,9 +51,10 @@ public class NavigationController : MonoBehaviour
 	}
 
 	/// <summary>
-	/// Sets up a fight against the enemy ship (an "enemyShips" sku) played by the AI profile:
-	/// both ships are loaded (the player's current ship and the enemy as an offline owner), the
-	/// battle is configured with the hazard and the AI, and the step is done after time seconds.
+	/// Sets up a fight against the enemy ship (an "enemyShips" or "ships" sku) played by the AI
+	/// profile (the enemy's own aiSku when empty): both ships are loaded (the player's current ship,
+	/// and the enemy owned by the player's id + 1), the battle is configured with the hazard and
+	/// the AI, and the step is done after time seconds.
 	/// </summary>
 	public void PrepareToEncounter(bool front, string enemySku, string aiSku, float time, bool useCountdown = true, string hazardSku = "")
 	{
@@ -66,7 +67,11 @@ public class NavigationController : MonoBehaviour
 		playerShip = InstanceManager.MyUserData.currentShip.CreatePrefab(playerId);
 		Place(playerShip, playerAnchor);
 
-		ShipData enemyData = ShipData.GetShipDataBySku(enemySku);
+		ShipData enemyData = GetEnemyShipData(enemySku);
+		if (string.IsNullOrEmpty(aiSku))
+		{
+			aiSku = RulesManager.Instance.GetEnemyShipAISku(enemySku);
+		}
 		enemyShip = enemyData.CreatePrefab(enemyId);
 		Place(enemyShip, front ? enemyFrontAnchor : enemyBackAnchor);
 
@@ -129,6 +134,25 @@ public class NavigationController : MonoBehaviour
 		{
 			onStepDone();
 		}
+	}
+
+	/// <summary>
+	/// The enemy's ship: an "enemyShips" sku flies its shipSku, with its own rooms when the
+	/// definition lists them (rooms, comma separated); any other sku is a "ships" sku.
+	/// </summary>
+	private ShipData GetEnemyShipData(string enemySku)
+	{
+		DefinitionNode enemyDef = DefinitionsManager.Instance.GetDefinitionFromCategory("enemyShips", enemySku);
+		if (enemyDef == null)
+		{
+			return ShipData.GetShipDataBySku(enemySku);
+		}
+		ShipData data = ShipData.GetShipDataBySku(RulesManager.Instance.GetEnemyShipShipSku(enemyDef));
+		if (data != null && enemyDef.Has("rooms") && !data.LoadDistribution(enemyDef.Get("rooms")))
+		{
+			Debug.LogError("NavigationController: wrong rooms in enemy " + enemySku);
+		}
+		return data;
 	}
 
 	private PvPFightManager GetFightManager()

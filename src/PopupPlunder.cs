@@ -26,7 +26,7 @@ public class PopupPlunder : Popup {
 	float corutineTimer = 0.2f;
 
 	ExternalViewUI externalViewUI = null;
-	PlunderManager.RewardData rewardData = null;
+	PlunderManager.RewardData rewardData;
 	bool showExtraPlunder = false;
 	bool showExtraPlunderTutorial = false;
 	bool showShare = false;

@@ -133,9 +133,14 @@ public abstract class RequestNetwork : MonoBehaviour
 	public string	token = string.Empty;
 	public string	serverUrl = string.Empty;
 
+	/// <summary>
+	/// Set once another network object has taken this one's place; requests still reaching this
+	/// one go on to the current one.
+	/// </summary>
+	protected bool replaced = false;
+
 	private bool logged = false;
 	private bool newUser = false;
-	private bool loginStarted = false;
 	private string country = GetDeviceCountry();
 	private double serverTimeOffset = 0;
 	private System.Random worldMapRandom = new System.Random(0);
@@ -183,11 +188,12 @@ public abstract class RequestNetwork : MonoBehaviour
 
 	void Start()
 	{
-		if(!loginStarted)
-		{
-			loginStarted = true;
-			Login();
-		}
+		Login();
+	}
+
+	void OnDestroy()
+	{
+		replaced = true;
 	}
 
 	public bool IsLogged()
@@ -789,6 +795,16 @@ public abstract class RequestNetwork : MonoBehaviour
 	/// </summary>
 	protected void Send(Request _request)
 	{
+		if(replaced)
+		{
+			RequestNetwork current = InstanceManager.RequestNetwork;
+			if(current != null && current != this && _request.channel != EChannel.Auth)
+			{
+				current.Send(_request);
+			}
+			return;
+		}
+
 		if(!logged && _request.channel != EChannel.Auth)
 		{
 			waitingForLogin.Add(_request);
@@ -806,26 +822,6 @@ public abstract class RequestNetwork : MonoBehaviour
 		}
 
 		SendToServer(_request);
-	}
-
-	/// <summary>
-	/// Hands requests to another network object (the one replacing this one), which sends them when
-	/// it is logged in.
-	/// </summary>
-	protected static void HandOver(RequestNetwork _to, List<Request> _requests)
-	{
-		if(_to == null)
-		{
-			return;
-		}
-
-		foreach(Request request in _requests)
-		{
-			if(request.channel != EChannel.Auth)
-			{
-				_to.Send(request);
-			}
-		}
 	}
 
 	/// <summary>

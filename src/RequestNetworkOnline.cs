@@ -19,11 +19,19 @@ public class RequestNetworkOnline : RequestNetwork
 	/// Requests sent and not answered yet.
 	/// </summary>
 	private List<Request> sent = new List<Request>();
-	private bool switchedToOffline = false;
 
 	public override bool IsOnline()
 	{
 		return true;
+	}
+
+	/// <summary>
+	/// The url is known from the start, because analytics (RTAnalyticsAgent) read it before the
+	/// login.
+	/// </summary>
+	void Awake()
+	{
+		serverUrl = ReadServerUrl();
 	}
 
 	/// <summary>
@@ -33,7 +41,6 @@ public class RequestNetworkOnline : RequestNetwork
 	{
 		LoginManager.Instance.Authenticate();
 
-		serverUrl = ReadServerUrl();
 		if(string.IsNullOrEmpty(serverUrl))
 		{
 			Debug.Log("[RequestNetwork] No server url set, playing offline");
@@ -55,12 +62,7 @@ public class RequestNetworkOnline : RequestNetwork
 
 	protected override void SendToServer(Request _request)
 	{
-		if(switchedToOffline)
-		{
-			return;
-		}
-
-		JSONClass body = _request.data;
+		JSONClass body = JSON.Parse(_request.data.ToString()) as JSONClass;
 		body["uid"] = uid;
 		body["token"] = token;
 
@@ -73,11 +75,6 @@ public class RequestNetworkOnline : RequestNetwork
 		InstanceManager.Instance.RequestWWW(url, Encoding.UTF8.GetBytes(body.ToString()), headers, OnServerResponse, _request);
 	}
 
-	void OnDestroy()
-	{
-		switchedToOffline = true;
-	}
-
 	/// <summary>
 	/// A 2xx status with a JSON object (or an empty body) is the answer; any other status is an
 	/// error, whose body is {errorCode, errorDesc}. No status at all means that no server answered.
@@ -85,7 +82,7 @@ public class RequestNetworkOnline : RequestNetwork
 	private void OnServerResponse(InstanceManager.WWWResponse _response)
 	{
 		Request request = _response.objectX as Request;
-		if(switchedToOffline || request == null || !sent.Remove(request))
+		if(replaced || request == null || !sent.Remove(request))
 		{
 			return;
 		}
@@ -153,7 +150,7 @@ public class RequestNetworkOnline : RequestNetwork
 	/// </summary>
 	private void SwitchToOffline(Request _failedRequest)
 	{
-		switchedToOffline = true;
+		replaced = true;
 
 		List<Request> requests = new List<Request>();
 		if(_failedRequest != null)
@@ -165,7 +162,10 @@ public class RequestNetworkOnline : RequestNetwork
 		requests.AddRange(TakeRequestsWaitingForLogin());
 
 		InstanceManager.SetRequestNetwork(false);
-		HandOver(InstanceManager.RequestNetwork, requests);
+		foreach(Request request in requests)
+		{
+			Send(request);
+		}
 	}
 
 	/// <summary>

@@ -61,6 +61,7 @@ public class ShipController : MonoBehaviour, EventListener
 	public void SetShipInfo(ShipView _view)
 	{
 		view = _view;
+		view.EnsureBuilt();
 		model = view.model;
 		loadManaPlayer = true;
 		fighting = false;

@@ -791,9 +791,18 @@ public class ShipData
 		return item != null && InstanceManager.MyUserData.IsItemUnlocked(item.Get("sku"));
 	}
 
+	/// <summary>
+	/// The highest levelId of this ship's type.
+	/// </summary>
 	public int GetMaxLevel()
 	{
-		return DefinitionsManager.Instance.GetMaxLevelByType(CATEGORY_SHIPS, type);
+		int max = level;
+		List<DefinitionNode> defs = DefinitionsManager.Instance.GetDefinitionsWithType(CATEGORY_SHIPS, type);
+		for(int i = 0; i < defs.Count; i++)
+		{
+			max = Mathf.Max(max, defs[i].GetAsInt("levelId", 0));
+		}
+		return max;
 	}
 
 	/// <summary>

@@ -55,13 +55,7 @@ public class ShipView : MonoBehaviour
 
 	void Update()
 	{
-		// A model set from outside without SetAs gets its slots and rooms here.
-		if (model != null && builtModel != model && model.shipData != null)
-		{
-			long owner = model.owner;
-			SetAs(model.shipData);
-			SetOwner(owner);
-		}
+		EnsureBuilt();
 
 		if (!baseCaptured)
 		{
@@ -127,12 +121,29 @@ public class ShipView : MonoBehaviour
 	/// </summary>
 	public void SetAs(ShipData data)
 	{
-		long owner = model != null ? model.owner : 0;
-		ClearRooms();
+		ShipModel ship = new ShipModel(data);
+		ship.owner = model != null ? model.owner : 0;
+		Build(ship);
+	}
 
-		model = new ShipModel(data);
-		model.owner = owner;
-		if (data.rooms != null)
+	/// <summary>
+	/// A model given from outside (with its ship data) gets its rooms, slots and room objects.
+	/// </summary>
+	public void EnsureBuilt()
+	{
+		if (model != null && builtModel != model && model.shipData != null)
+		{
+			Build(model);
+		}
+	}
+
+	private void Build(ShipModel ship)
+	{
+		ClearRooms();
+		model = ship;
+		long owner = model.owner;
+		ShipData data = model.shipData;
+		if (model.rooms.Count == 0 && data.rooms != null)
 		{
 			for (int i = 0; i < data.rooms.Count; i++)
 			{
@@ -279,6 +290,7 @@ public class ShipView : MonoBehaviour
 	/// </summary>
 	public void StartEvent()
 	{
+		EnsureBuilt();
 		ShipStart shipStart = new ShipStart();
 		shipStart.ship = this;
 		EventManager.Instance.DispatchEvent(shipStart);
@@ -295,6 +307,7 @@ public class ShipView : MonoBehaviour
 	/// </summary>
 	public SlotView GetSlotFromRoomId(int roomId)
 	{
+		EnsureBuilt();
 		for (int i = 0; i < slots.Count; i++)
 		{
 			if (slots[i] != null && slots[i].roomView != null && slots[i].roomView.model != null && slots[i].roomView.model.roomId == roomId)

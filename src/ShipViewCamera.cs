@@ -1,8 +1,8 @@
 using UnityEngine;
 
 /// <summary>
-/// The orbit camera of the ship view: it circles target at targetDistance, raised by upDisplacement,
-/// and eases to the angles set by SetPosition or by dragging while entered.
+/// The orbit camera of the ship view: it circles target, offset by upDisplacement, at
+/// targetDistance, easing to the angles set by SetPosition or by dragging while entered.
 /// </summary>
 public class ShipViewCamera : MonoBehaviour
 {
@@ -12,7 +12,7 @@ public class ShipViewCamera : MonoBehaviour
 	[HideInInspector]
 	public Transform target;
 	public float targetDistance = 10f;
-	public float upDisplacement = 0f;
+	public Vector3 upDisplacement = Vector3.zero;
 	public float movementSpeed = 10f;
 	/// <summary>
 	/// Degrees turned per pixel dragged.
@@ -24,7 +24,7 @@ public class ShipViewCamera : MonoBehaviour
 	public float defaultPitch = 15f;
 
 	private float defaultDistance;
-	private float defaultUpDisplacement;
+	private Vector3 defaultUpDisplacement;
 	private float yaw;
 	private float pitch;
 	private float targetYaw;
@@ -96,7 +96,7 @@ public class ShipViewCamera : MonoBehaviour
 		{
 			return;
 		}
-		Vector3 center = target.position + Vector3.up * upDisplacement;
+		Vector3 center = target.position + upDisplacement;
 		Quaternion rotation = Quaternion.Euler(pitch, yaw, 0f);
 		transform.position = center + rotation * new Vector3(0f, 0f, -targetDistance);
 		transform.LookAt(center);

@@ -232,15 +232,6 @@ public class WorldMapRules
 		return (def == null) ? null : def.Get("tavernScene");
 	}
 
-	/// <summary>
-	/// Where the node is drawn on the map, in map units.
-	/// </summary>
-	public Vector2 GetNodePosition(string _nodeSku)
-	{
-		DefinitionNode def = GetNode(_nodeSku);
-		return (def == null) ? Vector2.zero : new Vector2(def.GetAsFloat("posX", 0f), def.GetAsFloat("posY", 0f));
-	}
-
 	public bool HasHangar(string _nodeSku)
 	{
 		DefinitionNode def = GetNode(_nodeSku);
