@@ -6,7 +6,8 @@ using UnityEngine;
 
 /// <summary>
 /// The start: installs the scene table, loads the first scene of BuildSettings.scenes and runs frames
-/// in real time until the game quits or the given number of seconds (default 30) has passed.
+/// in real time until the game quits or the given number of seconds (default 30) has passed; then the
+/// game hears OnApplicationQuit and the process ends.
 /// </summary>
 public static class Program
 {
@@ -32,7 +33,14 @@ public static class Program
 			}
 		}
 
-		Console.WriteLine("Host: " + frames + " frames, " + (Engine.QuitRequested ? "quit by the game" : "time is up") + ", last scene " + Application.loadedLevelName);
+		string end = Engine.QuitRequested ? "quit by the game" : "time is up";
+		if(!Engine.QuitRequested)
+		{
+			Application.Quit();
+		}
+		Console.WriteLine("Host: " + frames + " frames, " + end + ", last scene " + Application.loadedLevelName);
+		// As the player does on quit, the process ends with the game's threads in it.
+		Environment.Exit(0);
 		return 0;
 	}
 }

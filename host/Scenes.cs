@@ -13,7 +13,9 @@ public static class Scenes
 		": UIRoot\n" +
 		"Camera: Camera, UICamera\n" +
 		"Camera/UISceneController: UISceneController\n" +
-		"UISceneController.topUI = null\n";
+		"Camera/UISceneController/PopupsCurtainTop: UISprite\n" +
+		"UISceneController.topUI = null\n" +
+		"UISceneController.popupsCurtainTop = Camera/UISceneController/PopupsCurtainTop\n";
 
 	const string CityCamera =
 		": Camera, CityCamera\n" +
@@ -31,15 +33,147 @@ public static class Scenes
 		"CityUI.arenaButton = arenaButton\n" +
 		"CityUI.mainButtons = mapButton, tavernButton, hangarButton, arenaButton\n";
 
+	const string MainCamera =
+		": Camera\n" +
+		"GameObject.tag = MainCamera\n";
+
+	// The tavern's camera: its position tween zooms in on the table picked (TavernUI.OnTableBtn).
+	const string TavernCamera =
+		": Camera, TweenPosition\n" +
+		"GameObject.tag = MainCamera\n" +
+		"TweenPosition.enabled = false\n";
+
+	// The tavern's UI root: TavernUI adds the UISceneController and TopUI prefabs under its camera.
+	const string Tavern =
+		": UIRoot\n" +
+		"Camera: Camera, UICamera\n" +
+		"Camera/TavernUI: TavernUI\n" +
+		"Camera/TavernUI/Tables\n" +
+		"Camera/TavernUI/Tables/Table0/TimerPanelAnchor\n" +
+		"Camera/TavernUI/Tables/Table1/TimerPanelAnchor\n" +
+		"Camera/TavernUI/Tables/Table2/TimerPanelAnchor\n" +
+		"TavernUI.uiRoot = .\n" +
+		"TavernUI.uiCamera = Camera\n" +
+		"TavernUI.uiSceneControllerPrefab = Prefabs/UI/UISceneController\n" +
+		"TavernUI.hudTopPrefab = Prefabs/UI/TopUI\n" +
+		"TavernUI.mapAndNavigationPrefab = Prefabs/UI/WorldMap/WorldMapAndNavigation\n" +
+		"TavernUI.tableButtonPrefab = Prefabs/UI/Tavern/TableButton\n" +
+		"TavernUI.tableButtonsRoot = Camera/TavernUI/Tables\n" +
+		"TavernUI.tablePositions = Camera/TavernUI/Tables/Table0, Camera/TavernUI/Tables/Table1, Camera/TavernUI/Tables/Table2\n";
+
+	// The navigation scene of a sector: the world map, the sailing between nodes and the battles
+	// (against the computer, and the arena fight).
+	const string Navigation =
+		": NavigationController\n" +
+		"Fight: PvPFightManager\n" +
+		"HUD: Camera, UICamera\n" +
+		"HUD/ExternalViewUI: ExternalViewUI\n" +
+		"NavigationController.fightManager = Fight\n" +
+		"PvPFightManager.hud = HUD/ExternalViewUI\n";
+
+	// The arena's loading scene: the VS popup in loading mode, then the fight's scene.
+	const string PvPLoading =
+		": PvPLoadingScene\n" +
+		"ArenaVSPopup: ArenaVSPopup\n" +
+		"ArenaVSPopup/Player1: PlayerInfoView\n" +
+		"ArenaVSPopup/Player2: PlayerInfoView\n" +
+		"PvPLoadingScene.arenaPopup = ArenaVSPopup\n" +
+		"ArenaVSPopup.player1 = ArenaVSPopup/Player1\n" +
+		"ArenaVSPopup.player2 = ArenaVSPopup/Player2\n" +
+		"ArenaVSPopup/Player1: PlayerInfoView.roomButtonPrefab = Prefabs/UI/Battle/RoomButton\n" +
+		"ArenaVSPopup/Player2: PlayerInfoView.roomButtonPrefab = Prefabs/UI/Battle/RoomButton\n" +
+		"ArenaVSPopup/Player1: PlayerInfoView.rooms = 0\n" +
+		"ArenaVSPopup/Player2: PlayerInfoView.rooms = 0\n";
+
+	// Debug scenes of the project (not in BuildSettings.scenes): each runs one script with the
+	// services of a game already started.
+	const string RoomsTest =
+		": RoomsTest\n" +
+		"room: RoomView\n" +
+		"target\n" +
+		"RoomsTest.room = room\n" +
+		"RoomsTest.target = target\n" +
+		"RoomsTest.sku = laser_001\n";
+
+	const string PopupSceneTest =
+		": PopupSceneTest\n" +
+		"Popup: PopupMessage\n" +
+		"Popup/Title: UILabel\n" +
+		"Popup/Text: UILabel\n" +
+		"Popup/Yes: UIButton\n" +
+		"Popup/No: UIButton\n" +
+		"Popup/Close: UIButton\n" +
+		"PopupSceneTest.popup = Popup\n" +
+		"PopupMessage.title = Popup/Title\n" +
+		"PopupMessage.text = Popup/Text\n" +
+		"PopupMessage.yesButton = Popup/Yes\n" +
+		"PopupMessage.noButton = Popup/No\n" +
+		"PopupMessage.closeButton = Popup/Close\n";
+
+	const string SpeechMissionSceneTest =
+		": SpeechMissionSceneTest\n";
+
+	const string SpeechBattleFeedbackSceneTest =
+		": SpeechBattleFeedbackSceneTest\n" +
+		"SpeechPlayer: SpeechViewAnchors, SpeechPlayerBattleFeedback\n" +
+		"SpeechPlayer/TopLeft\n" +
+		"SpeechPlayer/BottomLeft\n" +
+		"SpeechViewAnchors.anchorTopLeft = SpeechPlayer/TopLeft\n" +
+		"SpeechViewAnchors.anchorBottomLeft = SpeechPlayer/BottomLeft\n" +
+		"SpeechBattleFeedbackSceneTest.speechPlayer = SpeechPlayer\n";
+
+	// Sails, then meets a wreck and leaves it (the wreck script).
+	const string NavigationControllerTest =
+		": NavigationControllerTest\n" +
+		"Navigation: NavigationController\n" +
+		"NavigationControllerTest.controller = Navigation\n" +
+		"NavigationController.fightManager = null\n" +
+		"NavigationControllerTest.eventTest = WRECK\n";
+
+	const string MapCamera =
+		": Camera\n" +
+		"GameObject.tag = MainCamera\n" +
+		"Transform.position = 0, 20, 0\n" +
+		"Transform.eulerAngles = 90, 0, 0\n";
+
+	const string MapControl =
+		": MapControl, SceneTouchController\n" +
+		"Ship\n" +
+		"MapControl.touchController = .\n" +
+		"MapControl.ship = Ship\n";
+
+	const string HUD =
+		": HUD\n" +
+		"HudCamera: Camera\n" +
+		"HUD.hudCamera = HudCamera\n" +
+		"HUD.shipControl = null\n" +
+		"HUD.panels = 1\n";
+
 	static readonly Dictionary<string, string[]> table = new Dictionary<string, string[]>();
 
 	static Scenes()
 	{
-		string[] city = { "Main Camera", CityCamera, "UI Root", UIRoot, "Prefabs/UI/TopUI", null, "CityUI", City };
+		string[] city = { "Main Camera", CityCamera, "UI Root", UIRoot, "Prefabs/UI/TopUI", null, "CityUI", City, "Prefabs/UI/Hangar/HangarUI", null };
 		table["LoadingScene"] = new string[] { "UI Root", UIRoot };
 		table["Butchers_01"] = city;
 		table["Scavengers_01"] = city;
+		string[] tavern = { "Main Camera", TavernCamera, "UI Root", Tavern };
+		table["Tavern_butcher"] = tavern;
+		table["Tavern_scavenger"] = tavern;
+		string[] navigation = { "Main Camera", MainCamera, "UI Root", UIRoot, "Prefabs/UI/TopUI", null, "Prefabs/UI/WorldMap/WorldMapAndNavigation", null, "Navigation", Navigation };
+		table["Suburbs_01"] = navigation;
+		table["Dunes_01"] = navigation;
+		table["Tyrants_01"] = navigation;
+		table["PvPLoading"] = new string[] { "Main Camera", MainCamera, "UI Root", UIRoot, "PvPLoading", PvPLoading };
 		table["Empty"] = new string[0];
+
+		table["RoomsTest"] = new string[] { "RoomsTest", RoomsTest };
+		table["PopupSceneTest"] = new string[] { "UI Root", UIRoot, "PopupSceneTest", PopupSceneTest };
+		table["SpeechMissionSceneTest"] = new string[] { "UI Root", UIRoot, "SpeechMissionSceneTest", SpeechMissionSceneTest };
+		table["SpeechBattleFeedbackSceneTest"] = new string[] { "UI Root", UIRoot, "SpeechBattleFeedbackSceneTest", SpeechBattleFeedbackSceneTest };
+		table["NavigationControllerTest"] = new string[] { "NavigationControllerTest", NavigationControllerTest };
+		table["MapControl"] = new string[] { "Main Camera", MapCamera, "MapControl", MapControl };
+		table["HUD"] = new string[] { "HUD", HUD };
 	}
 
 	/// <summary>Makes Application.LoadLevel build the scenes of this table.</summary>

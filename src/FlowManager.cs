@@ -115,6 +115,8 @@ public class FlowManager : EventListener
 	private const string SCENE_NAVIGATION_DEFAULT = "Suburbs_01";
 
 	private const string TUTORIALS_CATEGORY = "tutorials";
+	// The profile's plunder cursors: [{context, seqSku, cursor}], one per sequence context.
+	private const string PROFILE_JUNKYARD = "junkyard";
 	private const string TUTORIAL_SKU_PREFIX = "tutorial_";
 
 	private static readonly EFlowTask[] CITY_FLOW_TASKS =
@@ -197,8 +199,9 @@ public class FlowManager : EventListener
 	//------------------------------------------------------------------------------------
 
 	/// <summary>
-	/// In the loading scene, the universe is asked for once the network has logged in; it lands
-	/// the player when it arrives. The empty scene reloads the game.
+	/// In the loading scene, once the network has logged in, the data files newer on the server
+	/// are downloaded (ResourceLoader; the definitions read them from the next start) and the
+	/// universe is asked for; it lands the player when it arrives. The empty scene reloads the game.
 	/// </summary>
 	public void Update()
 	{
@@ -217,6 +220,7 @@ public class FlowManager : EventListener
 				if(requestNetwork != null && requestNetwork.IsLogged())
 				{
 					state = EState.WaitingForUniverse;
+					ResourceLoader.UpdateData();
 					requestNetwork.RequestUniverse();
 				}
 				break;
@@ -258,9 +262,17 @@ public class FlowManager : EventListener
 		UserData userData = InstanceManager.MyUserData;
 		userData.LoadData(_response);
 		InstanceManager.ShopManager.LoadData(_response);
+		InstanceManager.PlunderManager.Init(_response[PROFILE_JUNKYARD]);
+		InstanceManager.StoreManager.RequestProducData();
 		InstanceManager.WorldMapManager.Build(userData.worldMapData, userData.missionData);
+		// The platform's score and achievements follow the profile (they wait there until the
+		// player is signed in to the platform).
+		userData.ReportScoresAndAchievements();
+		// Metrics and ads start once the player is known and the server's config has come.
 		InstanceManager.MetricsManager.Init();
+		InstanceManager.MetricsManager.Start();
 		InstanceManager.MetricsManager.tutorialFunnel.Init();
+		InstanceManager.AdsManager.Init();
 		InstanceManager.DailyMissionsController.OnLogin();
 
 		tutorialSteps.Clear();
@@ -268,6 +280,10 @@ public class FlowManager : EventListener
 
 		if(!_isTestScene)
 		{
+			// The loading ends here: its funnel's last step, and from now on a pause closes the
+			// metrics session.
+			InstanceManager.MetricsManager.LoadingFunnel(MetricsManager.ELoadingFunnelStep.END);
+			InstanceManager.firstLoadingbarCompleted = true;
 			LandUser();
 		}
 	}
@@ -498,11 +514,23 @@ public class FlowManager : EventListener
 	}
 
 	/// <summary>
-	/// Restarts the player on a main mission. Nothing in MissionData can do it yet.
+	/// Restarts the player on a main mission: it becomes the main mission, offered, or running
+	/// when _accepted. The side missions and the missions completed stay as they are.
 	/// </summary>
 	protected void StartAtMission(string _missionSku, bool _accepted)
 	{
-		throw new NotImplementedException();
+		MissionData missionData = InstanceManager.MyUserData.missionData;
+		JSONNode pveData = missionData.ToJSON();
+		JSONClass mainMission = new JSONClass();
+		mainMission["sku"] = _missionSku;
+		pveData["mainMission"] = mainMission;
+		missionData.LoadData(pveData);
+
+		Mission mission = missionData.GetMainMission();
+		if(_accepted && mission != null)
+		{
+			missionData.AcceptMainMission(mission.Id, false);
+		}
 	}
 
 	//------------------------------------------------------------------------------------

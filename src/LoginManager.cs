@@ -1,9 +1,13 @@
 using UnityEngine;
 using System;
+using System.Collections.Generic;
+using Metrics;
+using SimpleJSON;
 
 /// <summary>
 /// The player's accounts: the anonymous account of this device, which RequestNetwork logs in with,
 /// and the external platform account (Google Play), signed in only when the player asks for it.
+/// When that account already holds another game, the player picks the game that stays.
 /// </summary>
 public class LoginManager
 {
@@ -113,9 +117,19 @@ public class LoginManager
 		return newDevice;
 	}
 
+	/// <summary>
+	/// Readies the external platform; the game server's refusals to link it come here from now on.
+	/// </summary>
 	public void InitializeExternalPlatform()
 	{
 		externalInitialized = true;
+
+		RequestNetwork rn = InstanceManager.RequestNetwork;
+		if(rn != null)
+		{
+			rn.onMergeResponseError -= OnMergeResponseError;
+			rn.onMergeResponseError += OnMergeResponseError;
+		}
 	}
 
 	public void DeinitializeExternalPlatform()
@@ -123,6 +137,12 @@ public class LoginManager
 		externalInitialized = false;
 		externalAuthenticated = false;
 		mergedWithExternal = false;
+
+		RequestNetwork rn = InstanceManager.RequestNetwork;
+		if(rn != null)
+		{
+			rn.onMergeResponseError -= OnMergeResponseError;
+		}
 
 		NotifySocialStatus();
 	}
@@ -167,6 +187,85 @@ public class LoginManager
 	{
 		mergedWithExternal = _merged && externalAuthenticated;
 
+		NotifySocialStatus();
+	}
+
+	/// <summary>
+	/// The server refused the link because the external account already holds another game, the
+	/// "cloud" one: {deviceId, playtime (seconds), ship (sku of its best ship)}. The player keeps
+	/// one of the two games.
+	/// </summary>
+	private void OnMergeResponseError(JSONNode _response)
+	{
+		JSONNode cloud = _response != null ? _response["cloud"] : null;
+		if(cloud == null || string.IsNullOrEmpty((string)cloud["deviceId"]))
+		{
+			return;
+		}
+
+		PopupMergingAccounts popup = InstanceManager.PopupFactory.GetPopupMergingAccounts();
+
+		Dictionary<Parameters.Param, string> playtime = new Dictionary<Parameters.Param, string>();
+		playtime.Add(Parameters.Param.Global_Playtime, null);
+		string localPlaytime = InstanceManager.MetricsManager.parameters.populateEmptyParameters(playtime)[Parameters.Param.Global_Playtime.ToString()];
+		popup.localGameplayTime.text = MyUtils.formatTime(int.Parse(localPlaytime), 2, false);
+		popup.cloudGameplayTime.text = MyUtils.formatTime(cloud["playtime"].AsFloat, 2, false);
+
+		ShipData localShip = null;
+		foreach(ShipData ship in InstanceManager.MyUserData.availableShips)
+		{
+			if(localShip == null || ship.level > localShip.level)
+			{
+				localShip = ship;
+			}
+		}
+		if(localShip != null)
+		{
+			SetShipLabels(localShip.sku, popup.localHighestTierShipName, popup.localHighestTierShipValue);
+		}
+		SetShipLabels((string)cloud["ship"], popup.cloudHighestTierShipName, popup.cloudHighestTierShipValue);
+
+		string cloudDeviceId = (string)cloud["deviceId"];
+		popup.onKeepLocalButton = KeepLocalGame;
+		popup.onKeepCloudButton = delegate() { KeepCloudGame(cloudDeviceId); };
+		InstanceManager.PopupManager.EnqueuePopup(popup);
+	}
+
+	private static void SetShipLabels(string _shipSku, UILabel _name, UILabel _value)
+	{
+		DefinitionNode def = string.IsNullOrEmpty(_shipSku) ? null : DefinitionsManager.Instance.GetDefinitionFromCategory("ships", _shipSku);
+		if(def != null)
+		{
+			_name.Tid = def.Get("tidName");
+			_value.text = def.Get("levelId");
+		}
+	}
+
+	/// <summary>
+	/// This device's game stays, and the external account is linked to it in place of the other.
+	/// </summary>
+	private void KeepLocalGame()
+	{
+		RequestNetwork rn = InstanceManager.RequestNetwork;
+		if(rn != null)
+		{
+			rn.AddSocialApi(SocialPlatform, EXTERNAL_LOCAL_USER_ID, gcSignature, true);
+		}
+	}
+
+	/// <summary>
+	/// The external account's game takes this device's place: its account becomes the device's and
+	/// the game loads again, logged in as it.
+	/// </summary>
+	private void KeepCloudGame(string _cloudDeviceId)
+	{
+		deviceId = _cloudDeviceId;
+		PlayerPrefs.SetString(PREFS_DEVICE_ID, deviceId);
+		PlayerPrefs.Save();
+		mergedWithExternal = externalAuthenticated;
+
+		InstanceManager.RequestNetwork.Relogin();
+		InstanceManager.FlowManager.GoToLoading();
 		NotifySocialStatus();
 	}
 

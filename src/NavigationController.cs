@@ -27,8 +27,6 @@ public class NavigationController : MonoBehaviour
 
 	private GameObject playerShip = null;
 	private GameObject enemyShip = null;
-	private bool navigating = false;
-	private float traveled = 0;
 
 	/// <summary>
 	/// Sails for the given seconds (announcing the first trip of a map with FirstNavigate), then
@@ -40,14 +38,7 @@ public class NavigationController : MonoBehaviour
 		{
 			EventManager.Instance.DispatchEvent(EventManager.EventName.FirstNavigate);
 		}
-		navigating = true;
-		traveled = 0;
 		StartCoroutine(StepAfter(time));
-	}
-
-	public bool IsNavigating()
-	{
-		return navigating;
 	}
 
 	/// <summary>
@@ -106,14 +97,6 @@ public class NavigationController : MonoBehaviour
 		EventManager.Instance.DispatchEvent(EventManager.EventName.DismissWreck);
 	}
 
-	void Update()
-	{
-		if (navigating)
-		{
-			traveled += Time.deltaTime;
-		}
-	}
-
 	void OnDestroy()
 	{
 		onStepDone = null;
@@ -129,7 +112,6 @@ public class NavigationController : MonoBehaviour
 		{
 			yield return null;
 		}
-		navigating = false;
 		if (onStepDone != null)
 		{
 			onStepDone();

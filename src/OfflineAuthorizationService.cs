@@ -310,6 +310,7 @@ public class OfflineAuthorizationService : AuthorizationService, EventListener
 		{
 			RoomModel clientSpecial = client.model.rooms[0];
 			clientSpecial.SetNewRoomData(ship.rooms[0].roomData);
+			clientSpecial.Deactivate();
 			clientSpecial.loadingEnergy = 0;
 			SpecialReplaced ev = new SpecialReplaced();
 			ev.room = clientSpecial;

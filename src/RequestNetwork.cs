@@ -191,6 +191,16 @@ public abstract class RequestNetwork : MonoBehaviour
 		Login();
 	}
 
+	/// <summary>
+	/// Logs in again, as the account LoginManager holds now (after a merge that keeps the external
+	/// platform's game); requests wait meanwhile.
+	/// </summary>
+	public void Relogin()
+	{
+		logged = false;
+		Login();
+	}
+
 	void OnDestroy()
 	{
 		replaced = true;
@@ -730,13 +740,19 @@ public abstract class RequestNetwork : MonoBehaviour
 
 	/// <summary>
 	/// Links a social account (Facebook, or the external platform of LoginManager) to the player.
+	/// The server refuses (409, with the other game as "cloud") an account that already holds
+	/// another game, unless told to overwrite that link.
 	/// </summary>
-	public void AddSocialApi(string _platformKey, string _userId, string _token)
+	public void AddSocialApi(string _platformKey, string _userId, string _token, bool _overwrite = false)
 	{
 		Request request = NewRequest(ACTION_SOCIAL_ADD, EChannel.Social);
 		request.data["platform"] = _platformKey;
 		request.data["userId"] = _userId ?? string.Empty;
 		request.data["token"] = _token ?? string.Empty;
+		if(_overwrite)
+		{
+			request.data["overwrite"] = "true";
+		}
 		Send(request);
 	}
 

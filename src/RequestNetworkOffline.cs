@@ -15,6 +15,7 @@ public class RequestNetworkOffline : RequestNetwork
 	private const string PROFILE_DAILY_MISSIONS		= "dailyMissions";
 	private const string PROFILE_LAST_FREE_PACK		= "lastFreeRoomPack";
 	private const string PACK_ELEMENTS_CATEGORY		= "roomPackElementDefinitions";
+	private const string STARTER_PACKS_CATEGORY		= "starterPacks";
 	private const int DAILY_MISSIONS_AMOUNT			= 3;
 
 	private JSONNode universe;
@@ -50,7 +51,8 @@ public class RequestNetworkOffline : RequestNetwork
 		reply["isNewUser"] = LoginManager.Instance.IsNewDevice() ? "true" : "false";
 		reply["randomSeed"] = (userId % int.MaxValue).ToString(CultureInfo.InvariantCulture);
 		reply["country"] = string.IsNullOrEmpty((string)profile["country"]) ? GetDeviceCountry() : (string)profile["country"];
-		reply["config"] = new JSONClass();
+		// The profile's "config" holds the Config parameters a server would send for this player.
+		reply["config"] = (profile["config"] as JSONClass) ?? new JSONClass();
 		OnLogged(reply);
 	}
 
@@ -180,21 +182,30 @@ public class RequestNetworkOffline : RequestNetwork
 	}
 
 	/// <summary>
-	/// A store purchase of premium currency is paid: its amount waits as a pending transaction,
-	/// which the game asks for next (PendingTransactions).
+	/// A store purchase is paid: what it buys waits as a pending transaction, which the game asks
+	/// for next (PendingTransactions). A premium currency pack gives its amount; a starter pack its
+	/// rewards, and it is not offered again.
 	/// </summary>
 	private void AnswerVerifyPurchase(Request _request)
 	{
 		JSONNode purchase = JSON.Parse((string)_request.data["purchase"]);
 		string productId = purchase != null ? (string)purchase["productId"] : string.Empty;
 		DefinitionNode credits = DefinitionsManager.Instance.GetDefinitionByVariable("credits", StoreManager.GetStoreDefinitionsID(), productId);
-		if(credits == null)
+		DefinitionNode starterPack = DefinitionsManager.Instance.GetDefinitionByVariable(STARTER_PACKS_CATEGORY, StoreManager.GetStoreDefinitionsID(), productId);
+		if(credits != null)
+		{
+			pendingTransactions.Add(Transaction.GetPremiumCurrencyRawTransaction(credits.GetAsInt("useAction", 0)));
+		}
+		else if(starterPack != null)
+		{
+			pendingTransactions.Add(starterPack.Get("rewards"));
+			GetProfile()[UserData.DATA_ATT_STARTER_PACK_BOUGHT] = "true";
+		}
+		else
 		{
 			AnswerError(_request, 404, NewError(404, "Unknown product " + productId));
 			return;
 		}
-
-		pendingTransactions.Add(Transaction.GetPremiumCurrencyRawTransaction(credits.GetAsInt("useAction", 0)));
 
 		JSONClass reply = new JSONClass();
 		reply["status"] = "PAID";

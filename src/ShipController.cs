@@ -276,7 +276,7 @@ public class ShipController : MonoBehaviour, EventListener
 	/// Adds a drone launched by the room: its model on this ship and a drone object next to the
 	/// room, announced with DroneCommand "start".
 	/// </summary>
-	public DroneView SpawnDrone(RoomModel launcher, int droneId, int hp)
+	private DroneView SpawnDrone(RoomModel launcher, int droneId, int hp)
 	{
 		DroneModel droneModel = new DroneModel(launcher, droneId);
 		droneModel.currentHP = hp;

@@ -788,7 +788,8 @@ public class ShipData
 			return true;
 		}
 		DefinitionNode item = ItemDefiniton;
-		return item != null && InstanceManager.MyUserData.IsItemUnlocked(item.Get("sku"));
+		UserData userData = InstanceManager.MyUserData;
+		return item != null && userData != null && userData.IsItemUnlocked(item.Get("sku"));
 	}
 
 	/// <summary>

@@ -1,6 +1,7 @@
 /// <summary>
-/// A ship was chosen in the hangar (or re-sent so listeners refresh); setShipToUserData also makes it
-/// the user's current ship, forceReload makes listeners rebuild even for the same ship.
+/// A ship was chosen in the hangar (or re-sent so listeners refresh). Unless a sender turns them
+/// off, setShipToUserData also makes it the user's current ship and forceReload makes listeners
+/// rebuild even for the same ship.
 /// </summary>
 public class ShipSlotSelected : CustomEvent
 {
@@ -12,7 +13,7 @@ public class ShipSlotSelected : CustomEvent
 	{
 		type = EventManager.EventName.ShipSlotSelected;
 		ship = null;
-		setShipToUserData = false;
-		forceReload = false;
+		setShipToUserData = true;
+		forceReload = true;
 	}
 }

@@ -147,7 +147,9 @@ public class ShipView : MonoBehaviour
 		{
 			for (int i = 0; i < data.rooms.Count; i++)
 			{
-				RoomModel room = new RoomModel(data.rooms[i]);
+				// A ship without a special room has nothing at rooms[0]; an empty room stands in.
+				RoomData roomData = data.rooms[i] != null ? data.rooms[i] : RoomData.CreateRoomData(RoomData.EmptyRoomSKUAttack);
+				RoomModel room = new RoomModel(roomData);
 				room.parentShip = model;
 				room.roomId = i;
 				model.rooms.Add(room);
@@ -206,7 +208,8 @@ public class ShipView : MonoBehaviour
 	}
 
 	/// <summary>
-	/// A new slot for room i: attack slots on the left, defense slots on the right.
+	/// A new slot for room i: attack slots on the left, defense slots on the right, one above the
+	/// other, so each shows at its own place on screen.
 	/// </summary>
 	private SlotView CreateSlot(int index)
 	{
@@ -218,7 +221,7 @@ public class ShipView : MonoBehaviour
 		slot.roomAnchor = go.transform;
 		RoomData.ERoomCategory category = model.rooms[index].roomData.category;
 		float side = index == 0 ? 0 : (category == RoomData.ERoomCategory.DEFENSE ? 1 : -1);
-		go.transform.localPosition = new Vector3(side * 2.0f, 0, index * 1.5f);
+		go.transform.localPosition = new Vector3(side * 2.0f, index * 1.5f, 0);
 		slots.Add(slot);
 		return slot;
 	}
@@ -427,11 +430,6 @@ public class ShipView : MonoBehaviour
 	public void SetUnlocked(bool _unlocked)
 	{
 		unlocked = _unlocked;
-	}
-
-	public bool IsBuyable()
-	{
-		return buyable && unlocked;
 	}
 
 	/// <summary>

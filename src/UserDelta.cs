@@ -25,18 +25,4 @@ public class UserDelta
 		dronesHP.TryGetValue(droneId, out current);
 		dronesHP[droneId] = current + amount;
 	}
-
-	public bool IsEmpty()
-	{
-		return shipHP == 0 && shield == 0 && flare == 0 && roomsHP.Count == 0 && dronesHP.Count == 0;
-	}
-
-	public void Reset()
-	{
-		shipHP = 0;
-		shield = 0;
-		flare = 0;
-		roomsHP.Clear();
-		dronesHP.Clear();
-	}
 }

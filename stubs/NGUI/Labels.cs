@@ -28,6 +28,7 @@ public class UILabel : UIWidget
 	private string[] mUParams;
 	[SerializeField]
 	private bool[] mUParamIsTid;
+	[SerializeField]
 	private Font mFont;
 
 	public Font trueTypeFont

@@ -174,8 +174,9 @@ public abstract class UITweener : MonoBehaviour
 		EventDelegate.Add(onFinished, del);
 	}
 
-	/// Gets or adds the tween on the object and starts it forward from 0 as a Once tween. A
-	/// duration of 0 or less is applied at once, without running onFinished.
+	/// Gets or adds the tween on the object and starts it forward from 0 as a Once tween, with no
+	/// finish callbacks (callers add theirs after Begin). A duration of 0 or less is applied at
+	/// once, without running onFinished.
 	public static T Begin<T>(GameObject go, float duration) where T : UITweener
 	{
 		T comp = go.GetComponent<T>();
@@ -184,6 +185,7 @@ public abstract class UITweener : MonoBehaviour
 			comp = go.AddComponent<T>();
 		}
 		UITweener tween = comp;
+		tween.onFinished.Clear();
 		tween.style = Style.Once;
 		tween.duration = duration;
 		tween.mFactor = 0f;

@@ -33,6 +33,13 @@ namespace Prime31
 			nextPurchasePaid = true;
 		}
 
+		/// <summary>Forgets the owned purchases and a pending paid mark (the plugin's object ended).</summary>
+		internal static void ResetState()
+		{
+			nextPurchasePaid = false;
+			owned.Clear();
+		}
+
 		public static void init(string publicKey)
 		{
 			Debug.Log(LOG_TAG + "init");

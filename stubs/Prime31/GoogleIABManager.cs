@@ -41,6 +41,29 @@ namespace Prime31
 			instance.pending.Add(action);
 		}
 
+		/// <summary>
+		/// The plugin's object lives as long as the game (it is kept across scenes, so only a new
+		/// start of the engine ends it); its listeners and the billing state end with it.
+		/// </summary>
+		void OnDestroy()
+		{
+			if (instance != this)
+			{
+				return;
+			}
+			instance = null;
+			billingSupportedEvent = null;
+			billingNotSupportedEvent = null;
+			queryInventoryFailedEvent = null;
+			queryInventorySucceededEvent = null;
+			purchaseCompleteAwaitingVerificationEvent = null;
+			purchaseSucceededEvent = null;
+			purchaseFailedEvent = null;
+			consumePurchaseSucceededEvent = null;
+			consumePurchaseFailedEvent = null;
+			GoogleIAB.ResetState();
+		}
+
 		void Update()
 		{
 			if (pending.Count == 0)

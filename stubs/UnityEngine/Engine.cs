@@ -107,13 +107,18 @@ namespace UnityEngine
 		/// <summary>Destroys every object (kept ones too) and clears caches, input, time and the quit flag.</summary>
 		public static void Reset()
 		{
-			foreach (GameObject go in objects.ToArray())
+			// OnDestroy handlers may build new objects (a singleton asked for while it is being torn
+			// down); they are destroyed in the next pass, so nothing outlives the reset.
+			for (int pass = 0; pass < 10 && objects.Exists(go => !go.engineDestroyed); pass++)
 			{
-				if (!go.engineDestroyed && go.transform.engineParent == null)
+				foreach (GameObject go in objects.ToArray())
+				{
+					if (!go.engineDestroyed && go.transform.engineParent == null)
+						DestroyGameObjectNow(go);
+				}
+				foreach (GameObject go in objects.ToArray())
 					DestroyGameObjectNow(go);
 			}
-			foreach (GameObject go in objects.ToArray())
-				DestroyGameObjectNow(go);
 			objects.Clear();
 			behaviours.Clear();
 			destroyQueue.Clear();

@@ -10,8 +10,9 @@
 //   path: Comp.field = value    the same on the object at path
 // A value is read by the member's type: a number gives an array's or list's length (or is the
 // number), "a, b" gives array items, true/false, an enum name, "x, y[, z[, w]]" for vectors and
-// colours, text for strings (quotes optional), "null" leaves a reference unset. For a Unity object
-// reference it is the path of an object of this prefab ("." = the root) or a Resources path.
+// colours, text for strings (quotes optional), "null" leaves a reference unset (the filling skips
+// it). For a Unity object reference it is the path of an object of this prefab ("." = the root) or
+// a Resources path.
 // "GameObject.active = false", "GameObject.tag = T" and "GameObject.layer = 8" set the object itself.
 // Then the filling: every saved field (public or [SerializeField]; not [HideInInspector],
 // [NonSerialized], static, const or readonly) that is still unset gets what a saved prefab holds: a
@@ -33,6 +34,10 @@ namespace UnityEngine
 		const BindingFlags AnyInstance = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
 
 		static Dictionary<string, Type> typesByName;
+		// References a field line set to "null" while building (prefabs named by a field line are
+		// built within): the filling leaves them unset.
+		static HashSet<KeyValuePair<object, FieldInfo>> keptNull = new HashSet<KeyValuePair<object, FieldInfo>>();
+		static int buildDepth;
 
 		/// <summary>Builds the tree as asset objects (no lifecycle); onCreated sees the root before fields are set.</summary>
 		internal static GameObject Build(string name, string text, Action<GameObject> onCreated)
@@ -94,9 +99,13 @@ namespace UnityEngine
 					MakePath(root, line.Trim('/'), order);
 				}
 			}
+			buildDepth++;
 			foreach (string[] f in fieldLines)
 				ApplyField(name, root, order, f[0], f[1], f[2], f[3], f[4]);
+			buildDepth--;
 			Fill(root);
+			if (buildDepth == 0)
+				keptNull.Clear();
 			return root;
 		}
 
@@ -224,7 +233,11 @@ namespace UnityEngine
 				return;
 			}
 			if (field != null)
+			{
 				field.SetValue(target, parsed);
+				if (parsed == null)
+					keptNull.Add(new KeyValuePair<object, FieldInfo>(target, field));
+			}
 			else
 				property.SetValue(target, parsed);
 		}
@@ -408,7 +421,7 @@ namespace UnityEngine
 				return;
 			foreach (FieldInfo f in Cloning.SerializedFields(target.GetType()))
 			{
-				if (!IsFilledField(f))
+				if (!IsFilledField(f) || keptNull.Contains(new KeyValuePair<object, FieldInfo>(target, f)))
 					continue;
 				Type t = f.FieldType;
 				object value = f.GetValue(target);

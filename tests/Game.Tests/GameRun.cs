@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Reflection;
+using System.Threading;
 using UnityEngine;
 
 /// <summary>
@@ -10,11 +12,16 @@ public static class GameRun
 {
 	public const string City = "Butchers_01";
 
+	/// <summary>
+	/// Real milliseconds each frame of Until waits (0: none). Tests that talk to the stand-in server
+	/// set it, so the answers, which come on other threads, arrive between frames as in the host.
+	/// </summary>
+	public static int FrameSleepMs = 0;
+
 	/// <summary>Starts the game and runs it until the city scene is up; fails after a minute of game time.</summary>
 	public static void StartInCity()
 	{
-		InstanceManager.testSceneIsAllowed = true;
-		Engine.Reset();
+		EndPreviousRun();
 		Engine.DataPath = Path.Combine(Path.GetTempPath(), "GameTests", Guid.NewGuid().ToString("N"));
 		Scenes.Install();
 		Application.LoadLevel(BuildSettings.GetSceneByIndex(0));
@@ -23,6 +30,36 @@ public static class GameRun
 			throw new Exception("The game did not reach the city; it is in " + Application.loadedLevelName);
 		}
 		Frames(1);
+	}
+
+	/// <summary>
+	/// Ends the last test's game as the app would quit (OnApplicationQuit tears the services down),
+	/// clears the engine, and then, as a new process would, drops the singletons and the shutdown
+	/// flags that statics keep.
+	/// </summary>
+	static void EndPreviousRun()
+	{
+		Application.Quit();
+		Engine.Reset();
+		foreach(Type type in typeof(InstanceManager).Assembly.GetTypes())
+		{
+			foreach(FieldInfo field in type.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
+			{
+				if(field.IsLiteral || field.IsInitOnly || type.ContainsGenericParameters)
+				{
+					continue;
+				}
+				if(field.FieldType == type)
+				{
+					field.SetValue(null, null);
+				}
+				else if(field.Name == "isShuttingDown")
+				{
+					field.SetValue(null, false);
+				}
+			}
+		}
+		InstanceManager.testSceneIsAllowed = true;
 	}
 
 	/// <summary>Runs frames of 1/30 s until the condition holds; false when the seconds run out first.</summary>
@@ -35,6 +72,10 @@ public static class GameRun
 				return true;
 			}
 			Engine.RunFrame(Program.FrameTime);
+			if(FrameSleepMs > 0)
+			{
+				Thread.Sleep(FrameSleepMs);
+			}
 		}
 		return done();
 	}

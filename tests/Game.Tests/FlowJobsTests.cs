@@ -1,0 +1,421 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
+using SimpleJSON;
+using UnityEngine;
+using Xunit;
+using Object = UnityEngine.Object;
+
+/// <summary>
+/// Jobs A2-A8: scene changes, the back button, the top HUD, server-driven settings, data updates,
+/// the demo flow and the debug scenes, answered offline.
+/// </summary>
+public class FlowJobsTests
+{
+	[Fact]
+	public void A2SceneChangesLoadTheirScenesFromTheSceneTable()
+	{
+		StartInCity();
+		FlowManager flow = InstanceManager.FlowManager;
+
+		Assert.True(UICamera.Notify(Object.FindObjectOfType<CityUI>().tavernButton.gameObject, "OnClick", null));
+		Assert.Equal(GameRun.City, Application.loadedLevelName);
+		Assert.True(GameRun.Until(() => Application.loadedLevelName == "Tavern_butcher", 3));
+		GameRun.Frames(0.5f);
+		Assert.Equal(FlowManager.EScene.Tavern, flow.GetCurrentScene());
+		Assert.NotNull(UISceneController.Instance);
+		Assert.NotNull(Object.FindObjectOfType<TopUI>());
+
+		Assert.True(UICamera.Notify(Object.FindObjectOfType<TavernUI>().exitBtn.gameObject, "OnClick", null));
+		Assert.True(GameRun.Until(() => Application.loadedLevelName == GameRun.City && Object.FindObjectOfType<CityUI>() != null, 3));
+		Assert.Equal(FlowManager.EScene.Tavern, flow.GetPreviousScene());
+
+		GameRun.Frames(1);
+
+		UISceneController.Instance.FlowStartGoingToScene(FlowManager.EScene.WorldMapAndNavigation);
+		Assert.True(GameRun.Until(() => Application.loadedLevelName == "Suburbs_01" && Object.FindObjectOfType<WorldMapAndNavigationController>() != null, 3));
+		GameRun.Frames(1);
+		UISceneController.Instance.FlowStartGoingToCity(false);
+		Assert.True(GameRun.Until(() => Application.loadedLevelName == GameRun.City && Object.FindObjectOfType<CityUI>() != null, 3));
+		GameRun.Frames(1);
+
+		InstanceManager.PvPFlowManager.StartFakeMatch();
+		Assert.True(GameRun.Until(() => Application.loadedLevelName == "PvPLoading", 10));
+		GameRun.Frames(0.2f);
+		Assert.Equal(ArenaVSPopup.EMode.LOADING, Object.FindObjectOfType<PvPLoadingScene>().arenaPopup.mode);
+		Assert.True(GameRun.Until(() => Application.loadedLevelName == "Suburbs_01" && Object.FindObjectOfType<PvPFightManager>() != null, 5));
+		Assert.Equal(FlowManager.EScene.PvPBattle, flow.GetCurrentScene());
+	}
+
+	[Fact]
+	public void A3EscapeAsksToQuitAndYesQuits()
+	{
+		StartInCity();
+
+		Input.SetKeyDown(KeyCode.Escape);
+		GameRun.Frames(0.5f);
+		PopupMessage exit = InstanceManager.PopupManager.GetLastPopup() as PopupMessage;
+		Assert.Equal("Exit", exit.title.text);
+		Assert.Equal(0f, Time.timeScale);
+
+		Click(exit.yesButton, exit, "OnYes");
+		Assert.True(Engine.QuitRequested);
+	}
+
+	[Fact]
+	public void A3BackClosesTheOpenPopupFirstAndNoResumesTheGame()
+	{
+		StartInCity();
+		TopUI top = Object.FindObjectOfType<TopUI>();
+
+		// An open popup takes the back button: it closes, and no exit confirmation comes.
+		top.OnSettingsButton();
+		GameRun.Frames(0.5f);
+		Input.SetKeyDown(KeyCode.Escape);
+		GameRun.Frames(0.5f);
+		Assert.Equal(0, InstanceManager.PopupManager.GetPopupsCount());
+
+		Input.SetKeyDown(KeyCode.Escape);
+		GameRun.Frames(0.5f);
+		PopupMessage exit = InstanceManager.PopupManager.GetLastPopup() as PopupMessage;
+		Assert.Equal(0f, Time.timeScale);
+		// A second back while the confirmation shows closes it, as "no" does.
+		Input.SetKeyDown(KeyCode.Escape);
+		GameRun.Frames(0.5f);
+		Assert.True(exit.IsClosed());
+		Assert.Equal(1f, Time.timeScale);
+		Assert.False(Engine.QuitRequested);
+	}
+
+	[Fact]
+	public void A4TopHudFollowsTransactionsAndPausesTheGame()
+	{
+		StartInCity();
+		TopUI top = Object.FindObjectOfType<TopUI>();
+		Assert.Equal("1000", top.softCurrencyLabel.text);
+
+		Transaction.GetSoftCurrencyTransaction(250).Perform();
+		Transaction.GetPremiumCurrencyTransaction(-5).Perform();
+		Assert.Equal("1250", top.softCurrencyLabel.text);
+		Assert.Equal("45", top.premiumCurrencyLabel.text);
+
+		top.OpenPause();
+		GameRun.Frames(0.5f);
+		SettingsUI pause = InstanceManager.PopupManager.GetLastPopup() as SettingsUI;
+		Assert.True(pause.isPauseMenu);
+		Assert.Equal(0f, Time.timeScale);
+		Click(pause.closeButton, pause, "OnClosePopup");
+		GameRun.Frames(0.5f);
+		Assert.Equal(1f, Time.timeScale);
+		Assert.Equal(0, InstanceManager.PopupManager.GetPopupsCount());
+
+		Click(top.settingsBtn, top, "OnSettingsButton");
+		GameRun.Frames(0.5f);
+		Assert.False(((SettingsUI)InstanceManager.PopupManager.GetLastPopup()).isPauseMenu);
+		InstanceManager.PopupManager.GetLastPopup().Close();
+		GameRun.Frames(0.5f);
+
+		Click(top.profileButton, top, "OnProfileButton");
+		GameRun.Frames(0.5f);
+		Assert.IsType<PopupProfile>(InstanceManager.PopupManager.GetLastPopup());
+	}
+
+	[Fact]
+	public void A5DeviceSettingsConfigAndCustomizerChangeTheGame()
+	{
+		StartInCity();
+
+		// The server's answers, as the network passes them on (deviceSettings, the login's config,
+		// the customizer's payload).
+		InstanceManager.CustomSettings.LoadSettings(JSON.Parse("{\"FPS\":\"60\",\"antiAliasing\":\"4x\",\"sharing\":\"false\"}"));
+		InstanceManager.Config.PopulateRewritableParamsFromServer(JSON.Parse("{\"showProfileButton\":\"false\"}"));
+		InstanceManager.CustomizerManager.processCustomizer(JSON.Parse(
+			"{\"experiment\":{\"code\":\"7\",\"content\":{" +
+			"\"rules\":{\"ships\":{\"ship_dps_001\":{\"tidName\":\"TID_SHIP_CUSTOMIZED\"}}}," +
+			"\"popups\":{\"default\":{\"texts\":{\"title\":\"Welcome back\",\"message\":\"A gift\",\"button\":\"Take it\"}," +
+			"\"buttons\":{\"button\":{\"action\":\"reward\",\"param\":\"gift\"}},\"params\":{\"gift\":\"pc:10\"}}}}}}"));
+		GameRun.Frames(0.1f);
+
+		Assert.Equal(60, Application.targetFrameRate);
+		Assert.Equal(4, InstanceManager.CustomSettings.AntialiasingFactor);
+		Assert.False(InstanceManager.CustomSettings.SharingEnabled);
+		Assert.Equal("TID_SHIP_CUSTOMIZED", DefinitionsManager.Instance.GetDefinitionFromCategory("ships", "ship_dps_001").Get("tidName"));
+
+		// The tavern's flow shows the queued welcome popup; its button gives the reward.
+		UICamera.Notify(Object.FindObjectOfType<CityUI>().tavernButton.gameObject, "OnClick", null);
+		Assert.True(GameRun.Until(() => InstanceManager.PopupManager.GetLastPopup() is PopupWelcomeUI, 5));
+		PopupWelcomeUI welcome = (PopupWelcomeUI)InstanceManager.PopupManager.GetLastPopup();
+		Assert.Equal("Welcome back", welcome.titleLabel.text);
+		Assert.Equal("Take it", welcome.acceptLabel.text);
+		welcome.OnAcceptButton();
+		GameRun.Frames(0.5f);
+		Assert.Equal(60, InstanceManager.MyUserData.premiumCurrency);
+
+		// Back in the city, its top HUD has no profile button any more.
+		UICamera.Notify(Object.FindObjectOfType<TavernUI>().exitBtn.gameObject, "OnClick", null);
+		Assert.True(GameRun.Until(() => Object.FindObjectOfType<CityUI>() != null, 3));
+		GameRun.Frames(0.5f);
+		Assert.False(Object.FindObjectOfType<TopUI>().profileButton.activeSelf);
+	}
+
+	[Fact]
+	public void A6TheStartComparesTheLutAndDownloadsTheNewerFiles()
+	{
+		StartInCity();
+		string data = Application.persistentDataPath;
+		// Offline the server's LUT is the built-in one: nothing is newer, the LUT is kept.
+		Assert.True(File.Exists(ResourceLoader.GetVersionsFilePath()));
+		Assert.False(Directory.Exists(Path.Combine(data, "rules")));
+
+		string items = "<definitions><definition sku=\"it_new\"/></definitions>";
+		List<string> asked = new List<string>();
+		HttpListener server = ServeGzip("/2/rules/items.xml.gz", items, asked, out string prefix);
+		GameRun.FrameSleepMs = 5;
+		try
+		{
+			bool? error = null;
+			ResourceLoader.onDataUpdated = (failed, type) => error = failed;
+			string lut = "{\"" + prefix + "\":{\"rules/items.xml\":2,\"rules/rooms.xml\":1,\"rules/../../outside.xml\":9," +
+				"\"newsfeed/nf_victory.png\":5}}";
+			ResourceLoader.onUpdateData(lut, RequestNetwork.ACTION_ASSETS, "200");
+			Assert.True(GameRun.Until(() => error != null, 10));
+
+			Assert.False(error.Value);
+			Assert.Equal(new List<string> { "/2/rules/items.xml.gz" }, asked);
+			Assert.Equal(items, File.ReadAllText(Path.Combine(data, "rules", "items.xml")));
+			Assert.Equal(lut, File.ReadAllText(ResourceLoader.GetVersionsFilePath()));
+			Assert.Equal(prefix + "2/rules/items.xml", ResourceLoader.ObtainAssetURL("rules/items.xml"));
+		}
+		finally
+		{
+			GameRun.FrameSleepMs = 0;
+			server.Close();
+		}
+
+		Object loaded = null;
+		int loadedId = 0;
+		int id = InstanceManager.AssetLoader.LoadAsync("Prefabs/UI/TopUI", (asset, loadId) => { loaded = asset; loadedId = loadId; });
+		GameRun.Frames(0.1f);
+		Assert.IsType<GameObject>(loaded);
+		Assert.Equal(id, loadedId);
+	}
+
+	[Fact]
+	public void A7TheDemoFlowPresentsRestartsOnItsMissionAndTeachesTheMap()
+	{
+		StartInCity();
+
+		// A demo build: InstanceManager makes a DemoFlowManager, and the game loads again with it.
+		FieldInfo field = typeof(InstanceManager).GetField("flowManager", BindingFlags.Instance | BindingFlags.NonPublic);
+		InstanceManager.FlowManager.Destroy();
+		field.SetValue(InstanceManager.Instance, new DemoFlowManager());
+		FlowManager demo = InstanceManager.FlowManager;
+		demo.GoToLoading();
+		Assert.True(GameRun.Until(() => Application.loadedLevelName == "Tavern_butcher" && UISceneController.Instance != null && UISceneController.Instance.IsASpeechMissionBeingPlayed(), 10));
+		Assert.False(demo.IsShopUnlocked());
+		Assert.False(Object.FindObjectOfType<TavernUI>().exitBtn.IsEnabled);
+
+		// The presentation; then the player is restarted on the demo mission, offered in the tavern.
+		PlaySpeeches();
+		Mission mission = InstanceManager.MyUserData.missionData.GetMainMission();
+		Assert.Equal("mm_demo", mission.Sku);
+		Assert.Equal(Mission.EState.Offered, mission.State);
+
+		TableButton table = Object.FindObjectOfType<TableButton>();
+		Assert.True(UICamera.Notify(table.button.gameObject, "OnClick", null));
+		Assert.True(GameRun.Until(() => Object.FindObjectOfType<SpeechOption>() != null, 5));
+		PlaySpeeches();
+		Assert.Equal(Mission.EState.Running, mission.State);
+		Assert.Equal("TeachingMap", InstanceManager.MyUserData.FlagsData.GetFlagAsString("demo", "step"));
+		Assert.Equal(FlowManager.ETutorialType.TeachMap, demo.CurrentTutorialType);
+	}
+
+	[Fact]
+	public void A8TheDebugScenesAndTheProfilerRun()
+	{
+		StartInCity();
+		StringWriter log = new StringWriter();
+		TextWriter console = Console.Out;
+		Console.SetOut(log);
+		try
+		{
+			LoadDebugScene("RoomsTest");
+			Assert.Equal("laser_001", Object.FindObjectOfType<RoomView>().model.roomData.sku);
+			Input.SetKeyDown(KeyCode.A);
+			GameRun.Frames(0.1f);
+
+			LoadDebugScene("PopupSceneTest");
+			PopupSceneTest popupTest = Object.FindObjectOfType<PopupSceneTest>();
+			popupTest.playTest = true;
+			GameRun.Frames(0.5f);
+			Assert.Equal("TITLE", popupTest.popup.title.text);
+			Assert.Same(popupTest.popup, InstanceManager.PopupManager.GetLastPopup());
+			popupTest.popup.Close();
+			GameRun.Frames(0.5f);
+			Assert.Contains("OnClosed", log.ToString());
+
+			LoadDebugScene("SpeechMissionSceneTest");
+			Object.FindObjectOfType<SpeechMissionSceneTest>().playTest = true;
+			GameRun.Frames(0.5f);
+			Assert.True(UISceneController.Instance.IsASpeechMissionBeingPlayed());
+			PlaySpeeches();
+			Assert.False(UISceneController.Instance.IsASpeechMissionBeingPlayed());
+
+			LoadDebugScene("SpeechBattleFeedbackSceneTest");
+			Object.FindObjectOfType<SpeechBattleFeedbackSceneTest>().playTest = true;
+			Assert.True(GameRun.Until(() => log.ToString().Contains("Sequence is Done"), 10));
+
+			Heard heard = new Heard();
+			EventManager.Instance.AddEventListener(EventManager.EventName.PrepareWreck, heard);
+			EventManager.Instance.AddEventListener(EventManager.EventName.DismissWreck, heard);
+			LoadDebugScene("NavigationControllerTest");
+			Assert.True(GameRun.Until(() => heard.names.Contains(EventManager.EventName.DismissWreck), 20));
+			Assert.Equal(new List<EventManager.EventName> { EventManager.EventName.PrepareWreck, EventManager.EventName.DismissWreck }, heard.names);
+			EventManager.Instance.RemoveEventListeners(heard);
+
+			LoadDebugScene("MapControl");
+			Transform ship = Object.FindObjectOfType<MapControl>().ship;
+			Input.SetMousePosition(new Vector3(Screen.width * 0.75f, Screen.height * 0.5f, 0));
+			Input.SetMouseButtonDown(0);
+			GameRun.Frames(0.1f);
+			GameRun.Frames(1);
+			Assert.True(ship.position.x > 1f);
+			Assert.Equal(0f, ship.position.y, 3);
+
+			LoadDebugScene("HUD");
+			HUD hud = Object.FindObjectOfType<HUD>();
+			Vector3 corner = hud.hudCamera.ScreenToWorldPoint(new Vector3(0, 0, hud.hudCamera.nearClipPlane + 1));
+			Assert.Equal(corner, hud.panels[0].panel.transform.position);
+			Input.SetMouseButtonDown(0);
+			GameRun.Frames(0.1f);
+
+			Assert.DoesNotContain("Exception: ", log.ToString());
+		}
+		finally
+		{
+			Console.SetOut(console);
+		}
+
+		// The profiler's catalogue (Resources/profiler) against the definitions, and its report.
+		SSProfiler profiler = InstanceManager.SSProfiler;
+		Assert.Contains(profiler.GetResourcesPrefabs(), p => p.FullPrefabName == "Prefabs/UI/TopUI");
+		Assert.True(profiler.IsResourcesFileGenerated);
+		Assert.Contains(profiler.GetResourcesMissingPrefabs(), p => p.FullPrefabName == "Prefabs/Ships/ship_dps");
+		List<string> sent = new List<string>();
+		InstanceManager.RequestNetwork.onGameResponse += (action, response) => sent.Add(action);
+		profiler.SendReport();
+		GameRun.Frames(0.1f);
+		Assert.Contains(RequestNetwork.ACTION_DEBUG_MEMORY, sent);
+	}
+
+	/// <summary>Notes the events it hears.</summary>
+	private class Heard : EventListener
+	{
+		public List<EventManager.EventName> names = new List<EventManager.EventName>();
+
+		public void OnCustomEvent(EventManager.EventName _type, CustomEvent _ev)
+		{
+			names.Add(_type);
+		}
+	}
+
+	private static void LoadDebugScene(string _name)
+	{
+		Application.LoadLevel(_name);
+		GameRun.Frames(0.1f);
+		Assert.Equal(_name, Application.loadedLevelName);
+	}
+
+	/// <summary>The start, with the city's opening speeches played through (the first option each time).</summary>
+	private static void StartInCity()
+	{
+		GameRun.StartInCity();
+		PlaySpeeches();
+	}
+
+	private static void PlaySpeeches()
+	{
+		for(int i = 0; i < 100 && (UISceneController.Instance.IsASpeechMissionBeingPlayed() || UISceneController.Instance.IsThereFlowTasksPending()); i++)
+		{
+			SpeechOption option = Object.FindObjectOfType<SpeechOption>();
+			SpeechPlayerMission player = Object.FindObjectOfType<SpeechPlayerMission>();
+			if(option != null)
+			{
+				UICamera.Notify(option.gameObject, "OnClick", null);
+			}
+			else if(player != null)
+			{
+				player.OnTap();
+			}
+			GameRun.Frames(0.5f);
+		}
+	}
+
+	/// <summary>Clicks a button whose UIButton.onClick the editor wired to a handler (wired here when the file cannot say it).</summary>
+	private static void Click(GameObject button, MonoBehaviour target, string handler)
+	{
+		UIButton uiButton = button.GetComponent<UIButton>();
+		if(uiButton.onClick.Count == 0)
+		{
+			uiButton.onClick.Add(new EventDelegate(target, handler));
+		}
+		Assert.True(UICamera.Notify(button, "OnClick", null));
+	}
+
+	/// <summary>
+	/// A server on 127.0.0.1 that answers one path with the gzipped text and every other with 404,
+	/// noting the paths asked for.
+	/// </summary>
+	private static HttpListener ServeGzip(string path, string text, List<string> asked, out string prefix)
+	{
+		TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+		probe.Start();
+		int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+		probe.Stop();
+		prefix = "http://127.0.0.1:" + port + "/";
+
+		MemoryStream gz = new MemoryStream();
+		using(GZipStream zip = new GZipStream(gz, CompressionMode.Compress, true))
+		{
+			byte[] raw = Encoding.UTF8.GetBytes(text);
+			zip.Write(raw, 0, raw.Length);
+		}
+		byte[] body = gz.ToArray();
+
+		HttpListener listener = new HttpListener();
+		listener.Prefixes.Add(prefix);
+		listener.Start();
+		System.Threading.Tasks.Task.Run(() =>
+		{
+			while(listener.IsListening)
+			{
+				HttpListenerContext context;
+				try
+				{
+					context = listener.GetContext();
+				}
+				catch(Exception)
+				{
+					return;
+				}
+				lock(asked)
+				{
+					asked.Add(context.Request.Url.AbsolutePath);
+				}
+				bool found = context.Request.Url.AbsolutePath == path;
+				context.Response.StatusCode = found ? 200 : 404;
+				if(found)
+				{
+					context.Response.OutputStream.Write(body, 0, body.Length);
+				}
+				context.Response.Close();
+			}
+		});
+		return listener;
+	}
+}

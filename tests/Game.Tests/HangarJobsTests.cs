@@ -1,0 +1,430 @@
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+/// <summary>
+/// Jobs B1-B8: the city's hangar, its ships, rooms, looks and fleet, answered offline.
+/// </summary>
+public class HangarJobsTests
+{
+	[Fact]
+	public void B1TheHangarButtonMovesToTheHangarViewAndBackToTheCity()
+	{
+		StartInCity();
+		CityUI city = Object.FindObjectOfType<CityUI>();
+		NewHangarUI hangar = Object.FindObjectOfType<NewHangarUI>();
+
+		EnterHangar();
+		Assert.True(InstanceManager.FlowManager.IsInHangar);
+		Assert.False(city.hangarButton.GetIsVisible());
+		Assert.True(hangar.backToCityBtn.GetIsVisible());
+		Assert.Equal(hangar.hangarShipPosition.position, hangar.shipBase.position);
+
+		LeaveHangar();
+		Assert.False(InstanceManager.FlowManager.IsInHangar);
+		Assert.True(city.hangarButton.GetIsVisible() && city.hangarButton.IsEnabled);
+		Assert.Equal(InstanceManager.FlowManager.IsButtonUnlocked(UIMonoBehaviour.EButtonSceneId.Tavern), city.tavernButton.IsEnabled);
+		Assert.Equal(hangar.cityShipPosition.position, hangar.shipBase.position);
+	}
+
+	[Fact]
+	public void B2TheShipShownWhenLeavingTheHangarBecomesTheSelectedShip()
+	{
+		StartInCity();
+		UserData user = InstanceManager.MyUserData;
+		List<string> sent = RecordGameActions();
+		NewHangarUI hangar = Object.FindObjectOfType<NewHangarUI>();
+
+		EnterHangar();
+		Click(hangar.rightArrow, hangar, "OnNextShip");
+		GameRun.Frames(1);
+		Assert.Equal("ship_support_001", hangar.GetShipSelectedSku());
+		Assert.Equal("ship_support_001", Object.FindObjectOfType<ShipView>().model.shipData.sku);
+
+		LeaveHangar();
+		Assert.Equal(2, user.currentShip.sid);
+		Assert.Equal(2, user.currentShipSid);
+		Assert.Contains("ship/select", sent);
+	}
+
+	[Fact]
+	public void B3ADamagedShipIsStoppedBeforeSailingAndItsRepairIsSpedUpInTheHangar()
+	{
+		StartInCity();
+		UserData user = InstanceManager.MyUserData;
+		List<string> sent = RecordGameActions();
+		CityUI city = Object.FindObjectOfType<CityUI>();
+		NewHangarUI hangar = Object.FindObjectOfType<NewHangarUI>();
+		ShipData ship = user.currentShip;
+		ship.SetHP(15);
+		Assert.Equal(ShipData.EState.REPAIRING, ship.CurrentState);
+
+		// Sailing from the map with 15 HP (at most minHP of the hull): repair, or go to the hangar.
+		UICamera.Notify(city.mapButton.gameObject, "OnClick", null);
+		GameRun.Frames(1);
+		WorldMapAndNavigationController map = Object.FindObjectOfType<WorldMapAndNavigationController>();
+		UICamera.Notify(map.GetComponentsInChildren<UILabel>().First(l => l.gameObject.name == "node_oasis").gameObject, "OnClick", null);
+		UICamera.Notify(map.sailBtn.gameObject, "OnClick", null);
+		GameRun.Frames(0.5f);
+		PopupRepairShip repair = Object.FindObjectOfType<PopupRepairShip>();
+		Assert.Equal("43", repair.priceLabel.text);
+		Click(repair.cancelLabel.transform.parent.gameObject, repair, "OnNoClicked");
+		GameRun.Frames(2.5f);
+		Assert.True(InstanceManager.FlowManager.IsInHangar);
+
+		// The speed-up pays the missing HP in SC (repairPrice for a whole hull, rounded up).
+		ShipOptionButtons options = hangar.infoPanel.shipOptions;
+		Assert.Equal("43", options.speedUpBtn.textLabel.text);
+		Click(options.speedUpBtn.gameObject, hangar, "OnSpeedUp");
+		GameRun.Frames(0.5f);
+		Assert.Equal(957, user.softCurrency);
+		Assert.Equal(100, ship.currentHP);
+		Assert.Equal(ShipData.EState.IDLE, ship.CurrentState);
+		Assert.Contains("ship/repair", sent);
+	}
+
+	[Fact]
+	public void B4UpgradeTimedCancelSpeedUpAndInstantFollowTheShipLevels()
+	{
+		StartInCity();
+		UserData user = InstanceManager.MyUserData;
+		List<string> sent = RecordGameActions();
+		NewHangarUI hangar = Object.FindObjectOfType<NewHangarUI>();
+		ShipOptionButtons options = hangar.infoPanel.shipOptions;
+		ShipUpgradePanel panel = hangar.upgradePanel;
+		ShipData ship = user.currentShip;
+		EnterHangar();
+
+		// Timed: level 2 costs its gameCurrencyCost and takes its timeToUpgrade.
+		OpenUpgradePanel(hangar);
+		Assert.Equal("500", panel.startUpgradeBtn.textLabel.text);
+		Assert.Equal(" +40", Object.FindObjectOfType<CompareShipPanel>().healthSection.transform.Find("next_value_label").GetComponent<UILabel>().text);
+		Click(panel.startUpgradeBtn.gameObject, panel, "OnStartUpgrade");
+		GameRun.Frames(1);
+		Assert.Equal(500, user.softCurrency);
+		Assert.Equal(ShipData.EState.UPGRADING, ship.CurrentState);
+		Assert.InRange(ship.GetTimeToChageState(), 1790, 1800);
+
+		// Cancel: half the cost back (refundPercentage).
+		Click(options.cancelBtn, hangar, "OnCancel");
+		Confirm();
+		Assert.Equal(750, user.softCurrency);
+		Assert.Equal(ShipData.EState.IDLE, ship.CurrentState);
+		Assert.Equal(1, ship.level);
+
+		// Again, then speed up: the seconds left in PC (timeToPCRate 60).
+		OpenUpgradePanel(hangar);
+		Click(panel.startUpgradeBtn.gameObject, panel, "OnStartUpgrade");
+		GameRun.Frames(1);
+		Click(options.speedUpBtn.gameObject, hangar, "OnSpeedUp");
+		GameRun.Frames(0.5f);
+		Assert.Equal(250, user.softCurrency);
+		Assert.Equal(20, user.premiumCurrency);
+		Assert.Equal("ship_dps_002", ship.sku);
+		Assert.Equal(140, ship.maxHP);
+
+		// Instant to level 3: its cost and time in PC.
+		OpenUpgradePanel(hangar);
+		Assert.Equal("20", panel.instantUpgradeBtn.textLabel.text);
+		Click(panel.instantUpgradeBtn.gameObject, panel, "OnInstantUpgrade");
+		GameRun.Frames(0.5f);
+		Assert.Equal(0, user.premiumCurrency);
+		Assert.Equal(3, ship.level);
+		Assert.Equal(ShipData.EState.IDLE, ship.CurrentState);
+		Assert.Equal(new[] { "ship/upgrade/start", "ship/upgrade/cancel", "ship/upgrade/start", "ship/upgrade/speedup", "ship/upgrade/instant" },
+			sent.Where(a => a.StartsWith("ship/upgrade/")));
+	}
+
+	[Fact]
+	public void B5ARoomDraggedFromTheInventoryIntoAnEmptySlotIsSavedWithTheShip()
+	{
+		StartInCity();
+		UserData user = InstanceManager.MyUserData;
+		List<string> sent = RecordGameActions();
+		NewHangarUI hangar = Object.FindObjectOfType<NewHangarUI>();
+		EditShipUI edit = hangar.editShipUI;
+		ShipData ship = user.currentShip;
+		EnterHangar();
+
+		Click(hangar.infoPanel.shipOptions.editBtn, hangar, "OnEditShip");
+		GameRun.Frames(1.5f);
+		Tab(edit.roomInventory.attackTab, edit.roomInventory, "CategoryTab");
+		RoomButton fromInventory = edit.roomInventory.GetRoomButtons().First(b => b.gameObject.activeInHierarchy && b.data.sku == "laser_001");
+		RoomButton emptySlot = edit.currentLoadedRoomsRoot.GetComponentsInChildren<RoomButton>().First(b => b.data.IsEmpty() && b.data.category == RoomData.ERoomCategory.ATTACK);
+
+		Drag(fromInventory.gameObject, emptySlot.gameObject);
+		Assert.Equal(new[] { "special_kamikaze_001", "laser_001", "laser_001", "shield_001" }, ship.rooms.Select(r => r.sku));
+		Assert.Equal(0, user.inventoryData.GetAmount(InventoryData.EItemType.ROOM, "laser_001"));
+
+		// The first time a laser is fitted it is presented.
+		PopupItemPresentation presentation = Object.FindObjectOfType<PopupItemPresentation>();
+		Assert.Equal("New room", presentation.titleLabel.text);
+		UICamera.Notify(presentation.acceptButton, "OnClick", null);
+		GameRun.Frames(0.5f);
+
+		Click(edit.acceptBtn, edit, "OnAcceptButton");
+		GameRun.Frames(1);
+		Assert.Contains("ship/edit", sent);
+		Assert.False(edit.anchor.activeSelf);
+	}
+
+	[Fact]
+	public void B6UnboltSellAndUpgradeRoomsFromTheEditorShortcuts()
+	{
+		StartInCity();
+		UserData user = InstanceManager.MyUserData;
+		List<string> sent = RecordGameActions();
+		NewHangarUI hangar = Object.FindObjectOfType<NewHangarUI>();
+		EditShipUI edit = hangar.editShipUI;
+		ShipData ship = user.currentShip;
+		EnterHangar();
+		Click(hangar.infoPanel.shipOptions.editBtn, hangar, "OnEditShip");
+		GameRun.Frames(1.5f);
+
+		// Unbolt the shield of the inventory: its unboltR1 (the last copy asks first).
+		Tab(edit.roomInventory.defenseTab, edit.roomInventory, "CategoryTab");
+		RoomButton shield = edit.roomInventory.GetRoomButtons().First(b => b.gameObject.activeInHierarchy && b.data.sku == "shield_001");
+		Shortcut(shield, "Recycle", "OnRoomShotCut_Recycle");
+		Confirm();
+		PopupMessage unbolted = (PopupMessage)InstanceManager.PopupManager.GetLastPopup();
+		Assert.Equal("+2", unbolted.resourcesAnchorGO.GetComponentsInChildren<UILabel>()[0].text);
+		Click(unbolted.yesButton, unbolted, "OnYes");
+		GameRun.Frames(0.5f);
+		Assert.Equal(2, user.R1);
+		Assert.Equal(0, user.inventoryData.GetAmount(InventoryData.EItemType.ROOM, "shield_001"));
+
+		// Sell the laser fitted on the ship: its item's sellingPriceSC.
+		Tab(edit.roomInventory.attackTab, edit.roomInventory, "CategoryTab");
+		RoomButton fitted = edit.currentLoadedRoomsRoot.GetComponentsInChildren<RoomButton>().First(b => b.data.sku == "laser_001");
+		Shortcut(fitted, "Info", "OnRoomShotCut_ShowInfo");
+		PopInfoRoom info = Object.FindObjectOfType<PopInfoRoom>();
+		// Its sell handler, as the editor wires it (no sell control of the file outside the shop).
+		new EventDelegate(info, "OnSellRoom").Execute();
+		Confirm();
+		GameRun.Frames(1);
+		Assert.Equal(1050, user.softCurrency);
+		Assert.Equal(0, user.inventoryData.GetAmount(InventoryData.EItemType.ROOM, "laser_001"));
+		ClosePopups();
+
+		// Upgrade the fitted laser: the next roomOrder of its name, paid with its upgradePrice*.
+		Shortcut(fitted, "Upgrade", "OnRoomShotCut_Upgrade");
+		info = Object.FindObjectOfType<PopInfoRoom>();
+		Assert.Equal("100", info.upgradeResourcesPriceAnchorGO[3].GetComponent<UILabel>().text);
+		Click(info.upgrade2ButtonGO, info, "OnUpgradeButton");
+		GameRun.Frames(0.5f);
+		Assert.Equal(0, user.R1);
+		Assert.Equal(950, user.softCurrency);
+		Assert.Equal("laser_002", ship.rooms[1].sku);
+		Assert.Equal(new[] { "room/unbolt", "room/sell", "room/upgrade" }, sent.Where(a => a.StartsWith("room/")));
+	}
+
+	[Fact]
+	public void B7ASkinBoughtInTheCustomizationIsKeptOnTheShip()
+	{
+		StartInCity();
+		UserData user = InstanceManager.MyUserData;
+		List<string> sent = RecordGameActions();
+		NewHangarUI hangar = Object.FindObjectOfType<NewHangarUI>();
+		CustomizationUI customization = hangar.customizationUI;
+		ShipData ship = user.currentShip;
+		EnterHangar();
+
+		// Tuning opens from level 2: an instant upgrade first.
+		OpenUpgradePanel(hangar);
+		Click(hangar.upgradePanel.instantUpgradeBtn.gameObject, hangar.upgradePanel, "OnInstantUpgrade");
+		GameRun.Frames(0.5f);
+		Click(hangar.upgradePanel.backBtn.gameObject, hangar, "OnBackFromUpgrade");
+		GameRun.Frames(1);
+		Assert.Equal(2, ship.level);
+
+		Click(hangar.infoPanel.shipOptions.tunningBtn, hangar, "OnTunningButtonClicked");
+		GameRun.Frames(1.5f);
+		Click(customization.buttonSkins.gameObject, customization, "OnButtonSkinsClicked");
+		GameRun.Frames(1);
+		CustomizationItemBox skin = customization.GetComponentsInChildren<CustomizationItemBox>().First(b => b.GetSku() == "skin_raven_001");
+		Assert.Equal("150", skin.priceValue.text);
+		UICamera.Notify(skin.gameObject, "OnClick", null);
+		GameRun.Frames(0.5f);
+		Click(customization.buttonBuy.gameObject, customization, "OnButtonBuyClicked");
+		ConfirmPay();
+		Assert.Equal(850, user.softCurrency);
+		Assert.Equal(1, user.inventoryData.GetAmount(InventoryData.EItemType.TUNING, "skin_raven_001"));
+
+		Click(customization.buttonOk.gameObject, customization, "OnButtonOkClicked");
+		GameRun.Frames(1);
+		Assert.Equal("skin_raven_001", ship.GetSkin());
+		Assert.Equal(new[] { "purchase/tuning", "ship/tuning" }, sent.Where(a => a.Contains("tuning")));
+	}
+
+	[Fact]
+	public void B8AShipSentExploringCanBeCalledBackOrBringsItsRewardWhenDone()
+	{
+		StartInCity();
+		UserData user = InstanceManager.MyUserData;
+		NewHangarUI hangar = Object.FindObjectOfType<NewHangarUI>();
+		FleetManager fleet = InstanceManager.FleetManager;
+		EnterHangar();
+
+		// Send the current ship: the reward tier of its power (fleet_reward_001).
+		FleetExploreWidget slot = OpenFleet(hangar);
+		Assert.Equal("100", slot.Ready_RewardSCLabel.text);
+		UICamera.Notify(slot.buttonAccept.gameObject, "OnClick", null);
+		GameRun.Frames(1);
+		Assert.True(fleet.IsShipExploring("ship_dps_001"));
+		Assert.True(hangar.FleetManagementCancelButtonGO.activeSelf);
+
+		// Call it back from the hangar.
+		Click(hangar.FleetManagementCancelButtonGO, hangar, "OnFleetManagementCancelButtonClicked");
+		GameRun.Frames(0.5f);
+		UICamera.Notify(Object.FindObjectOfType<FleetCancelConfirmationPopup>().yesButton, "OnClick", null);
+		GameRun.Frames(1);
+		Assert.False(fleet.IsShipExploring("ship_dps_001"));
+		Assert.Equal(FleetManager.EExplorationState.READY, fleet.GetExplorationState(0));
+
+		// Send it again; an hour later (the tier's duration) the loot is collected.
+		slot = OpenFleet(hangar);
+		UICamera.Notify(slot.buttonAccept.gameObject, "OnClick", null);
+		GameRun.Frames(1);
+		fleet.GetExplorationData(0).endTime = InstanceManager.RequestNetwork.GetServerTime();
+		GameRun.Frames(0.5f);
+		Assert.Equal(FleetManager.EExplorationState.COMPLETED, fleet.GetExplorationState(0));
+		slot = OpenFleet(hangar);
+		UICamera.Notify(slot.buttonCollect.gameObject, "OnClick", null);
+		GameRun.Frames(2);
+		Assert.Equal(1100, user.softCurrency);
+		Assert.Equal(1, user.R1);
+		Assert.Equal(FleetManager.EExplorationState.READY, fleet.GetExplorationState(0));
+	}
+
+	// ---- helpers ----
+
+	/// <summary>Starts in the city and plays the speeches the city opens with, as a player taps through them.</summary>
+	private static void StartInCity()
+	{
+		GameRun.StartInCity();
+		for(int i = 0; i < 100 && (UISceneController.Instance.IsASpeechMissionBeingPlayed() || UISceneController.Instance.IsThereFlowTasksPending()); i++)
+		{
+			SpeechOption option = Object.FindObjectOfType<SpeechOption>();
+			SpeechPlayerMission player = Object.FindObjectOfType<SpeechPlayerMission>();
+			if(option != null)
+			{
+				UICamera.Notify(option.gameObject, "OnClick", null);
+			}
+			else if(player != null)
+			{
+				player.OnTap();
+			}
+			GameRun.Frames(0.5f);
+		}
+	}
+
+	private static void EnterHangar()
+	{
+		CityUI city = Object.FindObjectOfType<CityUI>();
+		Assert.True(UICamera.Notify(city.hangarButton.gameObject, "OnClick", null));
+		GameRun.Frames(2.5f);
+	}
+
+	/// <summary>The hangar's back button: it leads the user to the city (HangarLeadUserToCity).</summary>
+	private static void LeaveHangar()
+	{
+		EventManager.Instance.DispatchEvent(EventManager.EventName.HangarLeadUserToCity);
+		GameRun.Frames(2.5f);
+	}
+
+	private static void OpenUpgradePanel(NewHangarUI hangar)
+	{
+		Click(hangar.infoPanel.shipOptions.upgradeBtn, hangar, "OnUpgradeShip");
+		GameRun.Frames(1);
+		Assert.True(hangar.upgradePanel.gameObject.activeInHierarchy);
+	}
+
+	/// <summary>Presses yes on the open confirmation (its button wired to PopupMessage.OnYes).</summary>
+	private static void Confirm()
+	{
+		GameRun.Frames(0.5f);
+		PopupMessage popup = (PopupMessage)InstanceManager.PopupManager.GetLastPopup();
+		Click(popup.yesButton, popup, "OnYes");
+		GameRun.Frames(0.5f);
+	}
+
+	/// <summary>Taps a tab whose UIToggle.onChange the editor wired to a handler (wired here when the file cannot say it).</summary>
+	private static void Tab(UIToggle tab, MonoBehaviour target, string handler)
+	{
+		if(tab.onChange.Count == 0)
+		{
+			tab.onChange.Add(new EventDelegate(target, handler));
+		}
+		Assert.True(UICamera.Notify(tab.gameObject, "OnClick", null));
+		GameRun.Frames(0.5f);
+	}
+
+	/// <summary>Taps a room button of the editor, then the shortcut of that name (wired to the RoomButton handler).</summary>
+	private static void Shortcut(RoomButton room, string name, string handler)
+	{
+		UICamera.Notify(room.gameObject, "OnClick", null);
+		GameRun.Frames(0.5f);
+		Transform anchor = room.shortcutDownAnchorGO.activeSelf ? room.shortcutDownAnchorGO.transform : room.shortcutUpAnchorGO.transform;
+		Click(anchor.Find(name).gameObject, room, handler);
+		GameRun.Frames(0.5f);
+	}
+
+	/// <summary>Drags a button of the room inventory and drops it over another button.</summary>
+	private static void Drag(GameObject from, GameObject over)
+	{
+		Camera uiCamera = NGUITools.FindCameraForLayer(from.layer);
+		Input.SetMousePosition(uiCamera.WorldToViewportPoint(over.transform.position));
+		UICamera.Notify(from, "OnPress", true);
+		UICamera.Notify(from, "OnDrag", new Vector2(0f, 10f));
+		GameRun.Frames(0.2f);
+		UICamera.Notify(from, "OnPress", false);
+		GameRun.Frames(0.5f);
+	}
+
+	/// <summary>Closes the popups left open (their close buttons).</summary>
+	private static void ClosePopups()
+	{
+		while(InstanceManager.PopupManager.GetPopupsCount() > 0)
+		{
+			InstanceManager.PopupManager.GetLastPopup().Close();
+			GameRun.Frames(0.5f);
+		}
+	}
+
+	/// <summary>Opens the fleet popup from the hangar's fleet button; gives its first exploration slot.</summary>
+	private static FleetExploreWidget OpenFleet(NewHangarUI hangar)
+	{
+		ClosePopups();
+		Click(hangar.FleetManagementButtonGO, hangar, "OnFleetManagementButtonClicked");
+		GameRun.Frames(1);
+		return Object.FindObjectOfType<FleetUI>().GetComponentsInChildren<FleetExploreWidget>()[0];
+	}
+
+	/// <summary>Presses the pay button of the open purchase confirmation (wired to PopupMessage.OnYes).</summary>
+	private static void ConfirmPay()
+	{
+		GameRun.Frames(0.5f);
+		PopupMessage popup = (PopupMessage)InstanceManager.PopupManager.GetLastPopup();
+		Click(popup.pcButton, popup, "OnYes");
+		GameRun.Frames(0.5f);
+	}
+
+	private static List<string> RecordGameActions()
+	{
+		List<string> actions = new List<string>();
+		InstanceManager.RequestNetwork.onGameResponse += (action, response) => actions.Add(action);
+		return actions;
+	}
+
+	/// <summary>Clicks a button whose UIButton.onClick the editor wired to a handler (wired here when the file cannot say it).</summary>
+	private static void Click(GameObject button, MonoBehaviour target, string handler)
+	{
+		UIButton uiButton = button.GetComponent<UIButton>();
+		if(uiButton.onClick.Count == 0)
+		{
+			uiButton.onClick.Add(new EventDelegate(target, handler));
+		}
+		Assert.True(UICamera.Notify(button, "OnClick", null));
+	}
+}

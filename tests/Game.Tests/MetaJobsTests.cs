@@ -1,0 +1,232 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Reflection;
+using System.Text;
+using SimpleJSON;
+using UnityEngine;
+using Xunit;
+
+/// <summary>
+/// Jobs F7-F12: happy moments and the rate prompt, ads, the battle video, analytics, achievements
+/// and the merge of accounts, through their stand-ins. The stand-ins log what they are asked, so
+/// the log is read here.
+/// </summary>
+public class MetaJobsTests : IDisposable
+{
+	private readonly TextWriter console = Console.Out;
+	private readonly StringWriter log = new StringWriter();
+
+	public MetaJobsTests()
+	{
+		Console.SetOut(log);
+	}
+
+	public void Dispose()
+	{
+		Console.SetOut(console);
+	}
+
+	[Fact]
+	public void F7HappyMomentsRunTheirSequenceAndTheRatePromptKeepsItsAnswer()
+	{
+		GameRun.StartInCity();
+		HappyMomentsManager happyMoments = InstanceManager.HappyMomentsManager;
+
+		// Nothing before the shop has been taught; the sequence does not move.
+		Assert.Null(happyMoments.LaunchHappyMoment());
+		Assert.Equal(0, PlayerPrefs.GetInt("HappyMomentsSeqCounter", 0));
+
+		// Settings: intro "R,N". The prompt waits 300 s from the start.
+		InstanceManager.FlowManager.PersistFinishTutorial(FlowManager.ETutorialType.TeachShop);
+		GameRun.Frames(300);
+		SpeechTask rate = happyMoments.LaunchHappyMoment() as SpeechTask;
+		bool done = false;
+		rate.Perform(() => done = true);
+		Assert.True(GameRun.Until(() => UnityEngine.Object.FindObjectsOfType<SpeechOption>().Length == 2, 10));
+		SpeechOption later = Array.Find(UnityEngine.Object.FindObjectsOfType<SpeechOption>(), o => o.OptionId == 1);
+		Assert.Equal("Later", later.label.text);
+		UICamera.Notify(later.gameObject, "OnClick", null);
+		Assert.True(GameRun.Until(() => done, 10));
+		Assert.Equal(1, PlayerPrefs.GetInt("RATE_GAME_COUNT", 0));
+		Assert.Equal(0, PlayerPrefs.GetInt("RATE_GAME_RATED", 0));
+
+		// "N" registers the notifications again, with nothing to show; the answer holds the prompt
+		// back for a day.
+		Assert.Null(happyMoments.LaunchHappyMoment());
+		Assert.Equal(2, PlayerPrefs.GetInt("HappyMomentsSeqCounter", 0));
+		Assert.False(PopupRateManager.Instance.NeedsToShowPopup());
+	}
+
+	[Fact]
+	public void F8NoAdIsAvailableForTheCityNorForTheRewardedVideo()
+	{
+		GameRun.StartInCity();
+		AdsManager ads = InstanceManager.AdsManager;
+
+		// The server's config shows ads and AdColony's rewarded videos from the next load on. A won
+		// arena fight leaves an ad for the city; Chartboost has none, and the city goes on.
+		InstanceManager.Config.PopulateRewritableParamsFromServer(JSON.Parse("{\"showAdsEnabled\":\"true\",\"useAdColony\":\"true\"}"));
+		ads.RegisterEvent(AdsManager.AdEventReasons.PvPWin);
+		Reload();
+		Assert.True(GameRun.Until(() => log.ToString().Contains("WarnTaskIntroCityHasFinished"), 10));
+		string text = log.ToString();
+		Assert.True(text.IndexOf("showInterstitial") < text.IndexOf("intertitial failed to be loaded"));
+		Assert.False(ads.NeedsToShowAd());
+
+		// The rewarded video is not available: no reward is asked for.
+		ads.PlayV4VCAd("ADCOLONY_ZONE_ID", true, true);
+		Assert.Contains("V4VC FAILED!", log.ToString());
+	}
+
+	[Fact]
+	public void F9RecordingIsUnsupportedAndTheSharePopupPlaysNothing()
+	{
+		GameRun.StartInCity();
+		RecordingManager recording = RecordingManager.Instance;
+		Assert.False(recording.IsRecordingEnabled);
+
+		// A fight starts and ends: nothing is recorded.
+		EventManager.Instance.DispatchEvent(EventManager.EventName.StartFight);
+		EventManager.Instance.DispatchEvent(EventManager.EventName.EndFight);
+		GameRun.Frames(5);
+		Assert.DoesNotContain("[Everyplay stand-in]", log.ToString());
+
+		// The share offer (as ExternalViewUI shows it): sharing shows nothing, closing tells the battle.
+		Popup closed = null;
+		PopupEveryplay popup = InstanceManager.PopupFactory.GetEveryplaySharePopup(null, "TID_UI_POPUP_EVERYPLAY_DESC_01", p => closed = p);
+		InstanceManager.PopupManager.EnqueuePopup(popup);
+		GameRun.Frames(1);
+		Assert.Equal("An epic battle! Share the video.", popup.text.text);
+		Click(popup.transform.Find("Share").gameObject, popup, "OnShare");
+		Assert.DoesNotContain("ShowSharingModal", log.ToString());
+		Click(popup.transform.Find("Close").gameObject, popup, "OnCloseClicked");
+		Assert.Same(popup, closed);
+	}
+
+	[Fact]
+	public void F10MetricsEventsGoToTheAnalyticsAndTheLoadingFunnelIsEncrypted()
+	{
+		GameRun.StartInCity();
+		Assert.Contains("[NetworkManager] POST http://127.0.0.1:8090/api/loading/step", log.ToString());
+		// Without keys (the debug config) the SDKs stay off.
+		Assert.DoesNotContain("[Flurry stand-in]", log.ToString());
+
+		// The server's config gives the keys; the next load starts the SDKs and a session.
+		InstanceManager.Config.PopulateRewritableParamsFromServer(JSON.Parse(
+			"{\"flurryApiKey\":\"flurry-key\",\"omniataApiKey\":\"omniata-key\",\"mobileAppTracking\":{\"advertiserId\":\"1\",\"conversionKey\":\"k\"}}"));
+		using(HttpListener server = new HttpListener())
+		{
+			server.Prefixes.Add("http://127.0.0.1:8090/api/loading/");
+			server.Start();
+			IAsyncResult funnel = server.BeginGetContext(null, null);
+			Reload();
+
+			string text = log.ToString();
+			Assert.Contains("[Flurry stand-in] StartSession", text);
+			Assert.Contains("[Flurry stand-in] LogEvent 01_START_SESSION", text);
+			Assert.Contains("Session_nb=2", text);
+			Assert.Contains("[Omniata stand-in] TrackOm 01_START_SESSION", text);
+			Assert.Contains("[MAT stand-in] MeasureSession", text);
+
+			// The loading's end reaches the server encrypted (salt, IV and AES blocks, in base64).
+			Assert.True(funnel.AsyncWaitHandle.WaitOne(5000));
+			HttpListenerContext context = server.EndGetContext(funnel);
+			HttpListenerRequest request = context.Request;
+			string body = new StreamReader(request.InputStream, Encoding.UTF8).ReadToEnd();
+			context.Response.Close();
+			Assert.Equal("POST", request.HttpMethod);
+			Assert.Equal("Stand-in", request.Headers["X-Brand"]);
+			Assert.DoesNotContain("LOADING", body);
+			byte[] sealedBody = Convert.FromBase64String(body);
+			Assert.True(sealedBody.Length >= 48 && sealedBody.Length % 16 == 0);
+		}
+	}
+
+	[Fact]
+	public void F11AchievementsReportTheirProgress()
+	{
+		GameRun.StartInCity();
+
+		// At the start the profile is reported: the dps ship is level 1 of 2; there is no tank.
+		Dictionary<string, double> reported = ReportedProgress();
+		Assert.Equal(50, reported["ach_dps_level_2"]);
+		Assert.False(reported.ContainsKey("ach_tank_level_2"));
+
+		// An upgrade to level 2 (as the hangar's instant upgrade does) completes it.
+		ShipData ship = InstanceManager.MyUserData.currentShip;
+		ship.StartUpgrade("ship_dps_002", 1f);
+		ship.EndUpgrade();
+		Assert.Equal(100, reported["ach_dps_level_2"]);
+
+		// Chapters report their percentage.
+		ChapterProgress progress = new ChapterProgress();
+		progress.Setup("chapter_001", 40);
+		EventManager.Instance.DispatchEvent(progress);
+		Assert.Equal(40, reported["ach_chapter_001"], 3);
+	}
+
+	[Fact]
+	public void F12TheMergePopupKeepsTheLocalOrTheCloudGame()
+	{
+		GameRun.StartInCity();
+		LoginManager login = LoginManager.Instance;
+		login.InitializeExternalPlatform();
+		string reply = "{\"errorCode\":\"409\",\"cloud\":{\"deviceId\":\"cloud-device\",\"playtime\":\"7200\",\"ship\":\"ship_dps_003\"}}";
+
+		// The server refuses the link: the platform account holds another game.
+		InstanceManager.RequestNetwork.onMergeResponseError(JSON.Parse(reply));
+		GameRun.Frames(1);
+		PopupMergingAccounts popup = (PopupMergingAccounts)InstanceManager.PopupManager.GetLastPopup();
+		Assert.Equal("2h", popup.cloudGameplayTime.text);
+		Assert.Equal("Raven", popup.cloudHighestTierShipName.text);
+		Assert.Equal("3", popup.cloudHighestTierShipValue.text);
+		Assert.Equal("1", popup.localHighestTierShipValue.text);
+		Assert.Equal("Load the Google Play game", popup.cloudButtonLabel.text);
+
+		// Keep local: the account is linked to this game in place of the other.
+		List<string> social = new List<string>();
+		InstanceManager.RequestNetwork.onSocialResponse += (action, answer) => social.Add(action);
+		Click(popup.transform.Find("KeepLocal").gameObject, popup, "OnKeepLocalButtonClick");
+		Assert.Equal(new[] { RequestNetwork.ACTION_SOCIAL_ADD }, social.ToArray());
+
+		// Keep cloud: this device plays the other game and loads again.
+		InstanceManager.RequestNetwork.onMergeResponseError(JSON.Parse(reply));
+		GameRun.Frames(1);
+		popup = (PopupMergingAccounts)InstanceManager.PopupManager.GetLastPopup();
+		UISceneController city = UISceneController.Instance;
+		Click(popup.transform.Find("KeepCloud").gameObject, popup, "OnKeepCloudButtonClick");
+		Assert.Equal("cloud-device", login.DeviceId);
+		Assert.Equal("cloud-device", PlayerPrefs.GetString("LoginManager.DeviceId"));
+		WaitForANewCity(city);
+	}
+
+	/// <summary>Loads the game again, as its reload does, back to the city.</summary>
+	private static void Reload()
+	{
+		UISceneController before = UISceneController.Instance;
+		InstanceManager.FlowManager.GoToLoading();
+		WaitForANewCity(before);
+	}
+
+	private static void WaitForANewCity(UISceneController before)
+	{
+		Assert.True(GameRun.Until(() => UISceneController.Instance != null && UISceneController.Instance != before && Application.loadedLevelName == GameRun.City, 30));
+	}
+
+	/// <summary>Progress (0-100) per achievement that PlatformScoreManager keeps to report.</summary>
+	private static Dictionary<string, double> ReportedProgress()
+	{
+		FieldInfo field = typeof(PlatformScoreManager).GetField("reportedProgress", BindingFlags.Instance | BindingFlags.NonPublic);
+		return (Dictionary<string, double>)field.GetValue(InstanceManager.ScoreManager);
+	}
+
+	/// <summary>Clicks a button whose UIButton.onClick the editor wired to a handler of the popup.</summary>
+	private static void Click(GameObject button, MonoBehaviour target, string handler)
+	{
+		button.GetComponent<UIButton>().onClick.Add(new EventDelegate(target, handler));
+		UICamera.Notify(button, "OnClick", null);
+		GameRun.Frames(0.5f);
+	}
+}

@@ -1,0 +1,451 @@
+using System.Collections.Generic;
+using System.Linq;
+using SimpleJSON;
+using UnityEngine;
+using Xunit;
+
+/// <summary>
+/// Jobs F1-F6: rankings, leagues, daily missions, settings, profile and Facebook, local
+/// notifications; offline, through the city's buttons and the popups' prefab files.
+/// </summary>
+public class SocialJobsTests
+{
+	[Fact]
+	public void RankingsFillTheGlobalAndRegionLeaderboardsFromTheOfflineReplies()
+	{
+		GameRun.StartInCity();
+		RankingsPopup popup = OpenRankings();
+		List<string> answered = RecordLeaderboardReplies();
+
+		Click(popup.topPlayerTab);
+		Assert.True(GameRun.Until(() => popup.leaderboardBody.gameObject.activeSelf, 2));
+		UIToggle global = SubTab(popup, "globalTab");
+		EventDelegate.Add(global.onChange, popup.leaderboardBody.OnGlobalTab);
+		UIToggle region = SubTab(popup, "regionTab");
+		EventDelegate.Add(region.onChange, popup.leaderboardBody.OnRegionTab);
+
+		UICamera.Notify(global.gameObject, "OnClick", null);
+		Assert.Equal("--", popup.leaderboardBody.rankValue.text);
+		Assert.True(GameRun.Until(() => popup.leaderboardBody.rankValue.text == "1", 2));
+		RankingLineWidget line = popup.playersGrid.GetComponentsInChildren<RankingLineWidget>().Single();
+		Assert.Equal("Captain", line.nickName.text);
+		Assert.Equal("1000", line.eloLabel.text);
+		Assert.Equal(InstanceManager.RequestNetwork.i_uid, line.uid);
+
+		Click(region.gameObject);
+		Assert.True(GameRun.Until(() => answered.Contains("/api/leaderboard/local"), 2));
+		Assert.Equal("1", popup.leaderboardBody.rankValue.text);
+		Assert.Equal(new[] { "/api/leaderboard/global", "/api/leaderboard/local" }, answered.ToArray());
+
+		// Friends need the platform's sign-in, which no game service here gives: the tab asks to
+		// sign in and requests nothing.
+		Click(popup.friendsTab);
+		Assert.True(GameRun.Until(() => popup.friendsBody.gameObject.activeSelf, 2));
+		Assert.True(popup.friendsBody.gamecenterMessage.activeSelf);
+		Assert.False(popup.IsLoadingOn());
+		GameRun.Frames(0.2f);
+		Assert.Equal(2, answered.Count);
+	}
+
+	[Fact]
+	public void LeaguesShowMaintenanceOfflineThenALeagueRankingAndItsBonusFromTheServersReply()
+	{
+		GameRun.StartInCity();
+		RankingsPopup popup = OpenRankings();
+		LeaguesManager manager = InstanceManager.LeaguesManager;
+
+		PopupLeagues leagues = ShownLeagues(popup);
+		Assert.True(leagues.maintenancePage.activeSelf);
+		Assert.False(leagues.fightButton.gameObject.activeSelf);
+		manager.ApplyBonusWhenBattleWon();
+		Assert.Null(manager.GetBonusRawTransactionOfEndOfBattleWon());
+
+		// What a server answers for a player fighting in the silver league.
+		string me = InstanceManager.RequestNetwork.uid;
+		double timeOver = InstanceManager.RequestNetwork.GetServerTime() + 7200;
+		InstanceManager.RequestNetwork.onLeaderboardResponse("/api/league/info", JSON.Parse(
+			"{\"state\":\"FIGHTING_IN_A_LEAGUE\",\"seasonSku\":\"season_001\",\"leagueSku\":\"league_silver\",\"score\":\"1250\"," +
+			"\"position\":\"2\",\"timeOver\":\"" + (long)timeOver + "\",\"ranking\":[" +
+			"{\"uid\":\"7\",\"name\":\"Rival\",\"position\":\"1\",\"previousPosition\":\"2\",\"score\":\"1300\",\"totalWin\":\"3\",\"totalLoss\":\"1\"}," +
+			"{\"uid\":\"" + me + "\",\"name\":\"Captain\",\"position\":\"2\",\"previousPosition\":\"1\",\"score\":\"1250\"}]}"));
+		Click(popup.topPlayerTab);
+		Click(popup.leaguesTab);
+
+		leagues = ShownLeagues(popup);
+		Assert.True(leagues.rankingPage.activeSelf);
+		Assert.True(leagues.fightButton.gameObject.activeSelf);
+		Assert.Equal("Silver league", leagues.rankingLeagueWidget.leagueName.text);
+		Assert.Equal("100", leagues.rankingLeagueWidget.leagueBonusValue.text);
+		Assert.Equal("2", leagues.myPositionLabel.text);
+		LeaguesLineWidget[] lines = leagues.rankingGrid.GetComponentsInChildren<LeaguesLineWidget>();
+		Assert.Equal(new[] { "Rival", "Captain" }, lines.Select(l => l.nameLabel.text).ToArray());
+		Assert.Equal("75%", lines[0].battleWinsRatioLabel.text);
+		manager.ApplyBonusWhenBattleWon();
+		Assert.Equal("sc:100", manager.GetBonusRawTransactionOfEndOfBattleWon());
+
+		Click(leagues.infoButton);
+		PopupInfoLeagues info = null;
+		Assert.True(GameRun.Until(() => (info = Object.FindObjectOfType<PopupInfoLeagues>()) != null, 2));
+		GameRun.Frames(0.1f);
+		LeagueWidgetInfo[] infoLines = info.leaguesGrid.GetComponentsInChildren<LeagueWidgetInfo>();
+		Assert.Equal(new[] { "Bronze league", "Silver league", "Gold league" }, infoLines.Select(l => l.leagueName.text).ToArray());
+		Assert.Equal(new[] { "50", "100", "200" }, infoLines.Select(l => l.leagueBonusValue.text).ToArray());
+	}
+
+	[Fact]
+	public void ALeagueChangeShowsOnceAndAnAlmostOverLeagueWarnsInsteadOfFighting()
+	{
+		GameRun.StartInCity();
+		RankingsPopup popup = OpenRankings();
+		ShownLeagues(popup);
+		double timeOver = InstanceManager.RequestNetwork.GetServerTime() + 120;
+		InstanceManager.RequestNetwork.onLeaderboardResponse("/api/league/info", JSON.Parse(
+			"{\"state\":\"FIGHTING_IN_A_LEAGUE\",\"seasonSku\":\"season_001\",\"leagueSku\":\"league_gold\",\"score\":\"1510\"," +
+			"\"position\":\"9\",\"change\":\"PROMOTED\",\"timeOver\":\"" + (long)timeOver + "\",\"ranking\":[]}"));
+
+		Click(popup.topPlayerTab);
+		Click(popup.leaguesTab);
+		PopupLeagues leagues = ShownLeagues(popup);
+		Assert.True(leagues.promotionPage.activeSelf);
+		Assert.Equal("Promoted!", leagues.promotionTitleLabel.text);
+		Assert.Equal("Gold league", leagues.promotionLeagueWidget.leagueName.text);
+		Click(leagues.continueButton);
+		GameRun.Frames(0.2f);
+		Assert.True(leagues.rankingPage.activeSelf);
+
+		Click(leagues.fightButton.gameObject);
+		PopupMessage warning = Opened<PopupMessage>();
+		Assert.Equal("The season is almost over", warning.title.text);
+		Assert.Null(Object.FindObjectOfType<ArenaVSPopup>());
+	}
+
+	[Fact]
+	public void DailyMissionsProgressByPvPAreCollectedThenExpireAndRenew()
+	{
+		GameRun.StartInCity();
+		RankingsPopup popup = OpenRankings();
+		Click(popup.dailyMissionsTab);
+		DailyMissionsBody body = popup.dailyMissionsBody;
+		Assert.True(GameRun.Until(() => Widgets(body).Length == 2, 2));
+		DailyMissionWidget finish = Widgets(body)[0];
+		DailyMissionWidget win = Widgets(body)[1];
+		Assert.Equal("Finish 3 arena battles", finish.title.text);
+		Assert.Equal("0/3", finish.progressAmount.text);
+		Assert.Equal("Win 2 arena battles", win.title.text);
+		Assert.False(body.renewButton.activeSelf);
+
+		// Two won arena battles, as CityUI.GoToArena and PvPFightManager report them, each followed
+		// by the return to the city (PvPFlowManager.BackInCity), which syncs the progress.
+		DailyMissionsController controller = InstanceManager.DailyMissionsController;
+		for(int i = 0; i < 2; i++)
+		{
+			controller.Notify_PvPMatchStarted();
+			controller.Notify_PvPBattleDone(true);
+			controller.SyncWithServer();
+		}
+		GameRun.Frames(0.2f);
+		Assert.Equal("2/3", finish.progressAmount.text);
+		Assert.True(win.collectBtn.activeSelf);
+		Assert.False(finish.GetComponent<VALLARAButton>().isEnabled);
+
+		long premium = InstanceManager.MyUserData.premiumCurrency;
+		Click(win.gameObject);
+		Assert.Equal(premium + 5, InstanceManager.MyUserData.premiumCurrency);
+		Assert.True(win.tick.activeSelf);
+		Assert.Equal(DailyMission.EState.rewarded, controller.GetDailyMissions().Find(m => m.sku == "dm_pvp_win_001").state);
+
+		// The server's board of yesterday: past its 24 hours, so the controller reports the
+		// expiry and the board offers a renewal.
+		long yesterday = (long)((InstanceManager.RequestNetwork.GetServerTime() - 90000) * 1000);
+		controller.OnDailyMissionsReceived(JSON.Parse("{\"status\":\"RUNNING\",\"startingTime\":\"" + yesterday + "\",\"missions\":[" +
+			"{\"sku\":\"dm_pvp_finish_001\",\"status\":\"RUNNING\",\"progress\":\"2\"}]}"));
+		GameRun.Frames(0.2f);
+		Assert.Equal(DailyMissionsEngine.EStatus.expired, controller.GetStatus());
+		Assert.True(body.renewButton.activeSelf);
+		Assert.Equal("Expired", Widgets(body)[0].stateText.text);
+
+		EventDelegate.Add(body.renewButton.GetComponent<UIButton>().onClick, body.OnRenewButton);
+		Click(body.renewButton);
+		Assert.True(GameRun.Until(() => controller.GetStatus() == DailyMissionsEngine.EStatus.running && Widgets(body).Length == 2, 2));
+		Assert.Equal("0/3", Widgets(body)[0].progressAmount.text);
+		Assert.False(body.renewButton.activeSelf);
+	}
+
+	[Fact]
+	public void SettingsToggleMusicSoundAndAutofireAndTheLanguageReachesTheServer()
+	{
+		GameRun.StartInCity();
+		PassMissionSpeech();
+		Object.FindObjectOfType<TopUI>().OnSettingsButton();
+		SettingsUI settings = Opened<SettingsUI>();
+		SettingsManager manager = InstanceManager.SettingsManager;
+		Assert.True(settings.musicSwitch.value && settings.soundSwitch.value && settings.autofireSwitch.value);
+		EventDelegate.Add(settings.musicSwitch.onChange, settings.OnChangeMusic);
+		EventDelegate.Add(settings.soundSwitch.onChange, settings.OnChangeSound);
+		EventDelegate.Add(settings.autofireSwitch.onChange, settings.OnChangeAutofire);
+
+		Click(settings.musicSwitch.gameObject);
+		Click(settings.soundSwitch.gameObject);
+		Click(settings.autofireSwitch.gameObject);
+		Assert.False(manager.IsMusicEnabled());
+		Assert.False(manager.IsSoundEnabled());
+		Assert.False(manager.IsAutofireEnabled());
+		Assert.False(InstanceManager.AudioManager.GetComponent<AudioSource>().isPlaying);
+		Click(settings.musicSwitch.gameObject);
+		Assert.True(manager.IsMusicEnabled());
+		Assert.True(InstanceManager.AudioManager.GetComponent<AudioSource>().isPlaying);
+
+		List<string> sent = new List<string>();
+		InstanceManager.RequestNetwork.onGameResponse += (action, response) => sent.Add(action);
+		Assert.Equal("English", settings.languageLabel.text);
+		settings.OnLanguage();
+		LanguagesUI languages = Opened<LanguagesUI>();
+		UIEventTrigger[] flags = languages.languagesTable.GetComponentsInChildren<UIEventTrigger>();
+		Assert.Equal(new[] { "English", "Español" }, flags.Select(f => f.GetComponentInChildren<UILabel>().text).ToArray());
+		try
+		{
+			Click(flags[1].gameObject);
+			Assert.Equal("lang_spanish", manager.GetCurrentLanguage());
+			Assert.Equal("Sí", Localization.Get("TID_GEN_YES"));
+			Assert.DoesNotContain(RequestNetwork.ACTION_LANGUAGE, sent);
+			languages.OnClosePopup();
+			Assert.True(GameRun.Until(() => sent.Contains(RequestNetwork.ACTION_LANGUAGE), 2));
+			Assert.True(GameRun.Until(() => settings.languageLabel.text == "Español", 2));
+		}
+		finally
+		{
+			manager.SetCurrentLanguage("lang_english");
+		}
+	}
+
+	[Fact]
+	public void SettingsOpenNotificationsCreditsCommunityLinkDevicesAndThePolicy()
+	{
+		GameRun.StartInCity();
+		PassMissionSpeech();
+		Object.FindObjectOfType<TopUI>().OnSettingsButton();
+		SettingsUI settings = Opened<SettingsUI>();
+
+		settings.OnNotifications();
+		NotificationsUI notifications = Opened<NotificationsUI>();
+		Assert.Equal(new[] { "Ship repaired", "Ship upgraded" }, notifications.notificationsGrid.GetComponentsInChildren<NotificationItem>().Select(i => i.GetComponentInChildren<UILabel>().text).ToArray());
+		notifications.OnClosePopup();
+
+		settings.OnCreditsClicked();
+		PopupCredits credits = Opened<PopupCredits>();
+		Assert.True(GameRun.Until(() => credits.labelsParent.GetComponentsInChildren<UILabel>().Length > 0, 2));
+		credits.OnClose();
+
+		settings.OnCommuntyClicked();
+		Opened<PopupCommunity>().OnClosePopup();
+
+		settings.OnLinkDevices();
+		Opened<LinkDevicesUI>().OnClosePopup();
+		Assert.True(GameRun.Until(() => settings == null, 2));
+
+		Assert.True(InstanceManager.SettingsManager.HasToShowNewPolicy());
+		PopupPolicy policy = InstanceManager.PopupFactory.GetPolicyPopup();
+		InstanceManager.PopupManager.EnqueuePopup(policy);
+		Opened<PopupPolicy>().OnAccept();
+		Assert.False(InstanceManager.SettingsManager.HasToShowNewPolicy());
+	}
+
+	[Fact]
+	public void ProfileFacebookLoginReachesTheServerThenFriendsSyncAndShareAndInviteRun()
+	{
+		GameRun.StartInCity();
+		PassMissionSpeech();
+		Object.FindObjectOfType<TopUI>().OnProfileButton();
+		PopupProfile profile = Opened<PopupProfile>();
+		Assert.Equal("Captain", profile.playerName.text);
+		Assert.Equal("Raven", profile.ridingShipName.text);
+		Assert.Equal("Level 1", profile.ridingShipLevel.text);
+
+		List<string> social = new List<string>();
+		InstanceManager.RequestNetwork.onSocialResponse += (action, response) => social.Add(action);
+		int friendsUpdates = 0;
+		InstanceManager.FriendsManager.onFriendsUpdated += () => friendsUpdates++;
+		FacebookManager facebook = InstanceManager.FacebookManager;
+		profile.OnPictureClicked();
+		Assert.True(GameRun.Until(() => facebook.IsLoggedIn(), 2));
+		Assert.Equal(Facebook.Unity.FB.LOCAL_USER_NAME, facebook.userName);
+		Assert.True(GameRun.Until(() => friendsUpdates > 0, 2));
+		Assert.Equal(new[] { RequestNetwork.ACTION_SOCIAL_ADD, RequestNetwork.ACTION_SOCIAL_MAPPINGS }, social.ToArray());
+		Assert.Equal(0, InstanceManager.FriendsManager.GetFriendsPlayingAmount());
+		profile.OnClose();
+
+		using(LogCapture log = new LogCapture())
+		{
+			InstanceManager.NewsFeedManager.ShareBattleNewsFeed("Raven", "3");
+			InstanceManager.PopupManager.OpenInviteFriendsPopup();
+			Click(Opened<PopupFriends>().inviteButton);
+			GameRun.Frames(0.2f);
+			Assert.Contains("ShareLink https://www.example.com/news \"Victory over a level 3 enemy!\" \"My Raven won the battle.\"", log.Text);
+			Assert.Contains("[Toast] Posted Successfully", log.Text);
+			Assert.Contains("AppRequest \"Invite your friends\": \"Join me in the sandstorm!\"", log.Text);
+		}
+		Assert.Null(Object.FindObjectsOfType<PopupFriends>().FirstOrDefault(p => !p.IsClosed()));
+	}
+
+	[Fact]
+	public void NotificationsAreScheduledOnPauseClearedOnResumeAndFollowTheirSwitches()
+	{
+		GameRun.StartInCity();
+		PassMissionSpeech();
+		NotificationsManager notifications = NotificationsManager.Instance;
+		using(LogCapture log = new LogCapture())
+		{
+			Pause(true);
+			Assert.Equal(new[] { "0.16", "0.50", "1", "2", "3", "7", "14", "30", "60", "90" }, Scheduled(log.Text, NotificationsManager.NOTIFICATION_TYPE_INACTIVITY));
+		}
+		using(LogCapture log = new LogCapture())
+		{
+			Pause(false);
+			Assert.Contains("ClearInactivityNotifications", log.Text);
+			Assert.Empty(Scheduled(log.Text, NotificationsManager.NOTIFICATION_TYPE_INACTIVITY));
+		}
+		// A notification that is not configurable stays as its rule says.
+		notifications.SetNotificationEnabled(NotificationsManager.NOTIFICATION_TYPE_INACTIVITY, false);
+		Assert.True(notifications.IsNotificationEnabled(NotificationsManager.NOTIFICATION_TYPE_INACTIVITY));
+
+		Object.FindObjectOfType<TopUI>().OnSettingsButton();
+		Opened<SettingsUI>().OnNotifications();
+		NotificationItem repair = Opened<NotificationsUI>().notificationsGrid.GetComponentsInChildren<NotificationItem>()
+			.Single(i => i.notificationKey == NotificationsManager.NOTIFICATION_TYPE_SHIP_REPAIR);
+		EventDelegate.Add(repair.notificationSwitch.onChange, repair.OnChange);
+		Click(repair.notificationSwitch.gameObject);
+		Assert.False(notifications.IsNotificationEnabled(NotificationsManager.NOTIFICATION_TYPE_SHIP_REPAIR));
+		ShipData ship = InstanceManager.MyUserData.currentShip;
+		using(LogCapture log = new LogCapture())
+		{
+			ship.SetHP(50);
+			Assert.Empty(Scheduled(log.Text, NotificationsManager.NOTIFICATION_TYPE_SHIP_REPAIR));
+		}
+		Click(repair.notificationSwitch.gameObject);
+		using(LogCapture log = new LogCapture())
+		{
+			ship.SetHP(40);
+			Assert.Equal(new[] { ship.sku }, Scheduled(log.Text, NotificationsManager.NOTIFICATION_TYPE_SHIP_REPAIR));
+		}
+	}
+
+	// ---- helpers ----
+
+	/// <summary>
+	/// The app goes to the background (true) or comes back: every script hears it, as in Unity.
+	/// </summary>
+	private static void Pause(bool _paused)
+	{
+		foreach(GameObject go in Object.FindObjectsOfType<MonoBehaviour>().Select(m => m.gameObject).Distinct().ToArray())
+		{
+			go.SendMessage("OnApplicationPause", _paused, SendMessageOptions.DontRequireReceiver);
+		}
+	}
+
+	/// <summary>
+	/// The skus of the local notifications of the type that the log shows scheduled
+	/// ("[NOTIFICATIONS] : type / sku / seconds / text" lines).
+	/// </summary>
+	private static string[] Scheduled(string _log, string _type)
+	{
+		string prefix = "[NOTIFICATIONS] : " + _type + " / ";
+		return _log.Split('\n').Where(l => l.StartsWith(prefix)).Select(l => l.Substring(prefix.Length).Split(" / ")[0]).ToArray();
+	}
+
+	/// <summary>
+	/// The console output (the game's log) while it lives.
+	/// </summary>
+	private sealed class LogCapture : System.IDisposable
+	{
+		private readonly System.IO.TextWriter previous = System.Console.Out;
+		private readonly System.IO.StringWriter writer = new System.IO.StringWriter();
+
+		public LogCapture()
+		{
+			System.Console.SetOut(writer);
+		}
+
+		public string Text
+		{
+			get { return writer.ToString(); }
+		}
+
+		public void Dispose()
+		{
+			System.Console.SetOut(previous);
+		}
+	}
+
+	/// <summary>
+	/// The popup of the type once it is open (its open animation over).
+	/// </summary>
+	private static T Opened<T>() where T : Popup
+	{
+		T popup = null;
+		Assert.True(GameRun.Until(() => (popup = Object.FindObjectsOfType<T>().FirstOrDefault(p => !p.IsClosed())) != null && popup.transform.localScale == Vector3.one, 3), typeof(T).Name + " did not open");
+		return popup;
+	}
+
+	private static DailyMissionWidget[] Widgets(DailyMissionsBody _body)
+	{
+		return _body.missionsGrid.GetComponentsInChildren<DailyMissionWidget>();
+	}
+
+	private static PopupLeagues ShownLeagues(RankingsPopup _popup)
+	{
+		PopupLeagues leagues = null;
+		Assert.True(GameRun.Until(() => (leagues = _popup.leaguesBody.GetComponentInChildren<PopupLeagues>()) != null && !_popup.IsLoadingOn(), 2));
+		GameRun.Frames(0.1f);
+		return leagues;
+	}
+
+	/// <summary>
+	/// The city first presents the main mission in a speech, which hides the city's buttons: the
+	/// player taps through it and answers "Not now".
+	/// </summary>
+	private static CityUI PassMissionSpeech()
+	{
+		CityUI city = Object.FindObjectOfType<CityUI>();
+		Assert.True(GameRun.Until(delegate()
+		{
+			SpeechOption[] options = Object.FindObjectsOfType<SpeechOption>();
+			if(options.Length > 0)
+			{
+				UICamera.Notify(options[options.Length - 1].gameObject, "OnClick", null);
+			}
+			else if(Object.FindObjectOfType<SpeechView>() != null)
+			{
+				Object.FindObjectOfType<SpeechPlayerMission>().OnTap();
+			}
+			return city.arenaButton.gameObject.activeInHierarchy;
+		}, 10));
+		return city;
+	}
+
+	private static RankingsPopup OpenRankings()
+	{
+		CityUI city = PassMissionSpeech();
+		Click(city.arenaButton.gameObject);
+		RankingsPopup popup = null;
+		Assert.True(GameRun.Until(() => (popup = Object.FindObjectOfType<RankingsPopup>()) != null && popup.transform.localScale == Vector3.one, 3));
+		return popup;
+	}
+
+	private static UIToggle SubTab(RankingsPopup _popup, string _name)
+	{
+		return _popup.leaderboardBody.topPlayerOptions.transform.Find(_name).GetComponent<UIToggle>();
+	}
+
+	private static List<string> RecordLeaderboardReplies()
+	{
+		List<string> actions = new List<string>();
+		InstanceManager.RequestNetwork.onLeaderboardResponse += (action, response) => actions.Add(action);
+		return actions;
+	}
+
+	private static void Click(GameObject _go)
+	{
+		Assert.True(UICamera.Notify(_go, "OnClick", null), _go.name + " cannot be clicked");
+		GameRun.Frames(0.1f);
+	}
+}
