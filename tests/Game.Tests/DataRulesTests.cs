@@ -1,8 +1,12 @@
+using System;
+using System.IO;
 using SimpleJSON;
+using UnityEngine;
 using Xunit;
 
 /// <summary>
-/// Rules held by the plain data classes: scene names by index and the feat log's summing tree.
+/// Rules held by the plain data classes: scene names by index, flow sites, the debug config file and
+/// the feat log's summing tree.
 /// </summary>
 public class DataRulesTests
 {
@@ -45,5 +49,38 @@ public class DataRulesTests
 		log.SetAmount(new string[] { "kills" }, 3);
 		Assert.Equal(0, log.GetAmount(new string[] { "kills" }));
 		Assert.Null(log.ToJSON());
+	}
+
+	[Fact]
+	public void FlowSitesMapBothWaysAndUnknownsAreNone()
+	{
+		Assert.Equal("MAP", UserData.EFlowSiteToSku(UserData.EFlowSite.MAP));
+		Assert.Equal("NONE", UserData.EFlowSiteToSku((UserData.EFlowSite)9));
+		Assert.Equal(UserData.EFlowSite.PVP, UserData.SkuToEFlowSite("PVP"));
+		Assert.Equal(UserData.EFlowSite.NONE, UserData.SkuToEFlowSite("pvp"));
+		Assert.Equal(UserData.EFlowSite.NONE, UserData.SkuToEFlowSite(null));
+	}
+
+	[Fact]
+	public void DebugConfigFlagsAreInvertedAndDefaultToTrue()
+	{
+		Assert.True(new ConfigDebug().getDefinitionsFromAssetsLUT());
+
+		string folder = Path.Combine(Path.GetTempPath(), "GameTests", Guid.NewGuid().ToString("N"));
+		Directory.CreateDirectory(folder);
+		File.WriteAllText(Path.Combine(folder, "debug_config.txt"), "Use Local Definitions:true\nUse Universe Offline:yes\nServer Url:http://127.0.0.1:1\n");
+		string shipped = Engine.ResourcesPath;
+		Engine.ResourcesPath = folder;
+		try
+		{
+			ConfigDebug config = new ConfigDebug();
+			Assert.False(config.getDefinitionsFromAssetsLUT());
+			// A value that is not a bool falls back to true.
+			Assert.True(config.UsePersistenceInitialValuesOffline());
+		}
+		finally
+		{
+			Engine.ResourcesPath = shipped;
+		}
 	}
 }
