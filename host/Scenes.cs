@@ -31,7 +31,8 @@ public static class Scenes
 		"CityUI.tavernButton = tavernButton\n" +
 		"CityUI.hangarButton = hangarButton\n" +
 		"CityUI.arenaButton = arenaButton\n" +
-		"CityUI.mainButtons = mapButton, tavernButton, hangarButton, arenaButton\n";
+		"CityUI.mainButtons = mapButton, tavernButton, hangarButton, arenaButton\n" +
+		"CityUI.mapAndNavigationPrefab = Prefabs/UI/WorldMap/WorldMapAndNavigation\n";
 
 	const string MainCamera =
 		": Camera\n" +
@@ -63,13 +64,41 @@ public static class Scenes
 
 	// The navigation scene of a sector: the world map, the sailing between nodes and the battles
 	// (against the computer, and the arena fight).
+	// The fight: player 1 is the local player's ship (ShipControl, its room buttons one Pos_i per
+	// room that is not the special one), player 2 the opponent (PVPAI when it is the computer).
 	const string Navigation =
 		": NavigationController\n" +
 		"Fight: PvPFightManager\n" +
-		"HUD: Camera, UICamera\n" +
+		"Fight/Player1: ShipControl, PVPAI\n" +
+		"Fight/Player2: PVPAI\n" +
+		"Fight/Temp\n" +
+		"HUD: UIRoot, Camera, UICamera\n" +
 		"HUD/ExternalViewUI: ExternalViewUI\n" +
+		"HUD/ExternalViewUI/Controls/ButtonsRoot/Pos_0\n" +
+		"HUD/ExternalViewUI/Controls/ButtonsRoot/Pos_1\n" +
+		"HUD/ExternalViewUI/Controls/ButtonsRoot/Pos_2\n" +
+		"HUD/ExternalViewUI/Controls/ButtonsRoot/Pos_3\n" +
+		"HUD/ExternalViewUI/Controls/ButtonsRoot/Pos_4\n" +
+		"HUD/ExternalViewUI/Controls/ButtonsRoot/Pos_5\n" +
+		"HUD/ExternalViewUI/Controls/SpecialButtonRoot\n" +
+		"HUD/ExternalViewUI/Aiming\n" +
+		"HUD/ExternalViewUI/PlayerBars: ShipBarsUpdater\n" +
+		"HUD/ExternalViewUI/EnemyBars: ShipBarsUpdater\n" +
 		"NavigationController.fightManager = Fight\n" +
-		"PvPFightManager.hud = HUD/ExternalViewUI\n";
+		"PvPFightManager.player1 = Fight/Player1\n" +
+		"PvPFightManager.player2 = Fight/Player2\n" +
+		"PvPFightManager.tempObjectsRoot = Fight/Temp\n" +
+		"PvPFightManager.hud = HUD/ExternalViewUI\n" +
+		"ShipControl.roomButtonPrefab = Prefabs/UI/Battle/RoomButton\n" +
+		"ShipControl.savedRoom = null\n" +
+		"ShipControl.aimingLine = null\n" +
+		"ExternalViewUI.shipControl = Fight/Player1\n" +
+		"ExternalViewUI.contextHUDPrefab = Prefabs/UI/Battle/ContextHUD\n" +
+		"ExternalViewUI.raisingTextPrefab = Prefabs/UI/Battle/RaisingText\n" +
+		"ExternalViewUI.controlRoot = HUD/ExternalViewUI/Controls\n" +
+		"ExternalViewUI.aimingObject = HUD/ExternalViewUI/Aiming\n" +
+		"ExternalViewUI.playerBarsUpdater = HUD/ExternalViewUI/PlayerBars\n" +
+		"ExternalViewUI.enemyBarsUpdated = HUD/ExternalViewUI/EnemyBars\n";
 
 	// The arena's loading scene: the VS popup in loading mode, then the fight's scene.
 	const string PvPLoading =

@@ -49,9 +49,9 @@ public class Mission
 	public const string SIDE_CATEGORY = "sideMissions";
 
 	// Tags a mission fills in its speeches.
-	public const string TAG_DESTINATION = "[destination]";
-	public const string TAG_AMOUNT = "[amount]";
-	public const string TAG_PROGRESS = "[progress]";
+	private const string TAG_DESTINATION = "[destination]";
+	private const string TAG_AMOUNT = "[amount]";
+	private const string TAG_PROGRESS = "[progress]";
 
 	private const string ATT_SKU = "sku";
 	private const string ATT_STATE = "state";
@@ -260,20 +260,6 @@ public class Mission
 	public bool NeedsToBeCompletedInNode()
 	{
 		return goal.NeedsDestination() && !string.IsNullOrEmpty(nodeDestinationSku);
-	}
-
-	/// <summary>
-	/// The jump the mission is at, counted from its acceptance.
-	/// </summary>
-	public EStep GetCurrentStep()
-	{
-		if(!IsActive())
-		{
-			return EStep.None;
-		}
-		int step = stepsDone + 1;
-		int last = (int)EStep.FifthJump;
-		return (EStep)((step > last) ? last : step);
 	}
 
 	/// <summary>

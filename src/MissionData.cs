@@ -39,10 +39,11 @@ public class MissionData
 	/// </summary>
 	public void Reset()
 	{
-		ClearCandidateSideMissions();
-		for(int i = 0; i < sideMissions.Count; i++)
+		// Missions are dropped, not pooled: the tavern may still hold the ones it showed.
+		if(candidateSideMissions != null)
 		{
-			Mission.ReturnMission(sideMissions[i]);
+			candidateSideMissions.Clear(false);
+			candidateSideMissions = null;
 		}
 		sideMissions.Clear();
 		sideMissionsPickedAt.Clear();
@@ -622,6 +623,10 @@ public class MissionData
 		RemoveSideMission(_serverId, _notify);
 	}
 
+	/// <summary>
+	/// The mission stops running; while the tavern's candidates are kept it is offered there again,
+	/// from the start.
+	/// </summary>
 	private void RemoveSideMission(int _serverId, bool _sendMetric)
 	{
 		Mission mission = GetSideMissionByServerId(_serverId);
@@ -632,7 +637,17 @@ public class MissionData
 			{
 				InstanceManager.MetricsManager.SideMissionOver(mission.Sku, false);
 			}
-			Mission.ReturnMission(mission);
+
+			mission.State = Mission.EState.Offered;
+			mission.StepsDone = 0;
+			mission.AccumCurrentAmount = 0;
+			mission.Goal.HasBaton = false;
+			mission.DestinationPresented = false;
+			mission.ServerId = -1;
+			if(candidateSideMissions != null)
+			{
+				candidateSideMissions.RegisterMission(mission);
+			}
 			EventManager.Instance.DispatchEvent(EventManager.EventName.UpdateDangerLevel);
 		}
 	}

@@ -39,6 +39,7 @@ public class PresentMissionTask : Task
 			speechTask = InstanceManager.TaskManager.GetSpeechTaskOptionsSetFromContent(speechSku, _page);
 			if(speechTask != null)
 			{
+				missionToPresent.ProcessTags(speechTask);
 				string reward = RulesManager.Instance.GetMissionSuccessReward(missionDef);
 				if(!string.IsNullOrEmpty(reward))
 				{

@@ -22,7 +22,6 @@ public class SpeechView : MonoBehaviour
 	private float timer;
 	private EventDelegate.Callback onStepDone;
 
-	private string characterSku;
 	private string fullText;
 	private float charactersShown;
 	private bool isTalking;
@@ -166,7 +165,6 @@ public class SpeechView : MonoBehaviour
 
 	private void SetCharacter(string _characterSku)
 	{
-		characterSku = _characterSku;
 		if(nameLabel != null)
 		{
 			DefinitionNode def = DefinitionsManager.Instance.GetDefinitionFromCategory(CHARACTERS_CATEGORY, _characterSku);
@@ -180,11 +178,6 @@ public class SpeechView : MonoBehaviour
 				nameLabel.Tid = tidName;
 			}
 		}
-	}
-
-	public string GetCharacterSku()
-	{
-		return characterSku;
 	}
 
 	private void SetText(string _text, bool _typed)
@@ -327,7 +320,6 @@ public class SpeechView : MonoBehaviour
 		onStepDone = null;
 		action = SpeechStep.EAction.None;
 		isTalking = false;
-		characterSku = null;
 		SetText(string.Empty, false);
 		HideBody();
 	}

@@ -491,7 +491,7 @@ public class WorldMapAndNavigationController : MonoBehaviour, EventListener
 	/// <summary>
 	/// Chooses a node: one the ship can jump to becomes the destination.
 	/// </summary>
-	public void SelectNode(string _nodeSku)
+	private void SelectNode(string _nodeSku)
 	{
 		if(string.IsNullOrEmpty(_nodeSku) || !nodeObjects.ContainsKey(_nodeSku))
 		{
@@ -558,6 +558,14 @@ public class WorldMapAndNavigationController : MonoBehaviour, EventListener
 		if(state != EState.Map || selectedNodeSku == null)
 		{
 			return;
+		}
+
+		// Setting sail is what the map tutorial teaches: it ends here, before the flow may choose
+		// the event of the jump that follows it.
+		FlowManager flowManager = InstanceManager.FlowManager;
+		if(flowManager.CurrentTutorialType == FlowManager.ETutorialType.TeachMap)
+		{
+			flowManager.FinishTutorial(FlowManager.ETutorialType.TeachMap);
 		}
 
 		WorldMapManager wmm = InstanceManager.WorldMapManager;
@@ -1016,7 +1024,8 @@ public class WorldMapAndNavigationController : MonoBehaviour, EventListener
 
 	/// <summary>
 	/// Starts the arena fight the scene was loaded for, unless it is set up already: against the
-	/// computer (Session's ship and AI) for a fake match, else through the real-time server.
+	/// computer (Session's ship and AI) for a fake match, else through the real-time server against
+	/// the opponent it found.
 	/// </summary>
 	private void StartPvPBattle()
 	{
@@ -1034,7 +1043,11 @@ public class WorldMapAndNavigationController : MonoBehaviour, EventListener
 		}
 		else
 		{
+			// The opponent is the one the server's INFO named; a bot is played here by the
+			// computer with the AI of its ship.
+			PvPFlowManager.EnemyPlayerConfig enemy = InstanceManager.PvPFlowManager.enemyPlayerConfig;
 			fightManager.ConfigOnlineBattle(fightManager.LoadPlayer(InstanceManager.RequestNetwork.i_uid, InstanceManager.MyUserData.currentShip));
+			fightManager.SetupOnlinePlayer(enemy.id, enemy.ship, enemy.isBot, RulesManager.Instance.GetEnemyShipAISku(enemy.ship.sku));
 			fightManager.StartOnlineFight();
 		}
 	}

@@ -110,7 +110,7 @@ public class WorldMapEventType
 	/// An event from its "worldMapEvents" definition: type, power, weight, reward (a raw transaction),
 	/// speechContext, enemyLabel, enemyShip (a fixed "enemyShips" sku) and boss. Null for no definition.
 	/// </summary>
-	public static WorldMapEventType GetEventTypeFromDefinition(DefinitionNode _def, long _missionId)
+	private static WorldMapEventType GetEventTypeFromDefinition(DefinitionNode _def, long _missionId)
 	{
 		if(_def == null)
 		{
@@ -138,7 +138,7 @@ public class WorldMapEventType
 
 	// Skus -----------------------------------------------------------------------------------
 
-	public static EType SkuToEType(string _value)
+	private static EType SkuToEType(string _value)
 	{
 		int index = typeSkus.IndexOf(_value);
 		return (index == -1) ? EType.None : (EType)index;
@@ -153,7 +153,7 @@ public class WorldMapEventType
 	/// <summary>
 	/// "low", "mid" or "high" (any case); anything else is None.
 	/// </summary>
-	public static RulesManager.EPower SkuToEPower(string _value)
+	private static RulesManager.EPower SkuToEPower(string _value)
 	{
 		RulesManager.EPower result;
 		if(string.IsNullOrEmpty(_value) || !Enum.TryParse<RulesManager.EPower>(_value.Trim(), true, out result))

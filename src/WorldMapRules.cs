@@ -2,13 +2,13 @@ using System.Collections.Generic;
 using UnityEngine;
 
 /// <summary>
-/// The world map as the definitions describe it: sectors ("worldMapSectors"), nodes
+/// The world map as the definitions describe it: sectors ("sectors"), nodes
 /// ("worldMapNodes") and the edges that join them ("worldMapEdges"), with the events and hazards of
 /// each edge. Read once when built.
 /// </summary>
 public class WorldMapRules
 {
-	public const string SECTORS_CATEGORY = "worldMapSectors";
+	public const string SECTORS_CATEGORY = "sectors";
 	public const string NODES_CATEGORY = "worldMapNodes";
 	public const string EDGES_CATEGORY = "worldMapEdges";
 
