@@ -63,9 +63,10 @@ public static class Scenes
 		"TavernUI.tablePositions = Camera/TavernUI/Tables/Table0, Camera/TavernUI/Tables/Table1, Camera/TavernUI/Tables/Table2\n";
 
 	// The navigation scene of a sector: the world map, the sailing between nodes and the battles
-	// (against the computer, and the arena fight).
-	// The fight: player 1 is the local player's ship (ShipControl, its room buttons one Pos_i per
-	// room that is not the special one), player 2 the opponent (PVPAI when it is the computer).
+	// (against the computer, and the arena fight). In the fight player 1 is the local player's ship
+	// (ShipControl; its room buttons go to Pos_i, one per room that is not the special one), player
+	// 2 the opponent (PVPAI when it is the computer). The HUD's buttons call ExternalViewUI's
+	// OnRetreatBtnClicked (arena) and OnPauseBtnClicked (other fights).
 	const string Navigation =
 		": NavigationController\n" +
 		"Fight: PvPFightManager\n" +
@@ -84,6 +85,8 @@ public static class Scenes
 		"HUD/ExternalViewUI/Aiming\n" +
 		"HUD/ExternalViewUI/PlayerBars: ShipBarsUpdater\n" +
 		"HUD/ExternalViewUI/EnemyBars: ShipBarsUpdater\n" +
+		"HUD/ExternalViewUI/Retreat: UIButton, BoxCollider\n" +
+		"HUD/ExternalViewUI/PauseRoot/Pause: UIButton, BoxCollider\n" +
 		"NavigationController.fightManager = Fight\n" +
 		"PvPFightManager.player1 = Fight/Player1\n" +
 		"PvPFightManager.player2 = Fight/Player2\n" +
@@ -98,7 +101,10 @@ public static class Scenes
 		"ExternalViewUI.controlRoot = HUD/ExternalViewUI/Controls\n" +
 		"ExternalViewUI.aimingObject = HUD/ExternalViewUI/Aiming\n" +
 		"ExternalViewUI.playerBarsUpdater = HUD/ExternalViewUI/PlayerBars\n" +
-		"ExternalViewUI.enemyBarsUpdated = HUD/ExternalViewUI/EnemyBars\n";
+		"ExternalViewUI.enemyBarsUpdated = HUD/ExternalViewUI/EnemyBars\n" +
+		"ExternalViewUI.retreatBtn = HUD/ExternalViewUI/Retreat\n" +
+		"ExternalViewUI.pauseButtonRoot = HUD/ExternalViewUI/PauseRoot\n" +
+		"ExternalViewUI.pauseBtn = HUD/ExternalViewUI/PauseRoot/Pause\n";
 
 	// The arena's loading scene: the VS popup in loading mode, then the fight's scene.
 	const string PvPLoading =

@@ -1,0 +1,330 @@
+extern alias server;
+
+using System;
+using System.Linq;
+using SimpleJSON;
+using UnityEngine;
+using Xunit;
+using Object = UnityEngine.Object;
+
+/// <summary>
+/// Jobs D1-D4: a battle against the computer, the arena match offline and online, retreat and
+/// results. The battles run in the navigation scene, where PvPFightManager sets them up.
+/// </summary>
+public class BattleJobsTests
+{
+	[Fact]
+	public void D1ThePlayersLaserHitsTheEnemyAndTheFightEndsWithAWinner()
+	{
+		GameRun.StartInCity();
+		InstanceManager.PvPFlowManager.StartFakeMatch();
+		PvPFightManager fight = WaitForFight();
+		long me = InstanceManager.RequestNetwork.i_uid;
+		ShipController enemy = fight.GetEnemyShip(me);
+
+		// The HUD: a marker per ship and per room (not the special one), a button per own room.
+		ContextHUD[] markers = Object.FindObjectsOfType<ContextHUD>();
+		Assert.Equal(6, markers.Length);
+		RoomButton laser = Object.FindObjectsOfType<RoomButton>().Single(b => b.transform.parent.name == "Pos_0");
+		Assert.Equal("laser_001", laser.room.roomData.sku);
+		ContextHUD target = markers.Single(m => m.room != null && m.room.model.owner == enemy.GetOwner() && m.room.model.roomData.sku == "shield_001");
+
+		// The player picks the laser, then the enemy's shield room: it fires once it has energy.
+		UICamera.Notify(laser.gameObject, "OnClick", null);
+		UICamera.Notify(target.gameObject, "OnClick", null);
+		Assert.True(GameRun.Until(() => target.room.model.currentHP < 20, 6));
+		GameRun.Frames(0.1f);
+		Assert.True(target.healthBar.fillAmount < 1);
+
+		EndFight end = WaitForEnd(120);
+		Assert.Equal(0, end.reason);
+		ShipModel loser = fight.GetEnemyShip(end.winner).model;
+		Assert.True(loser.currentHP <= 0 || !loser.HasRoomsAlive());
+		Assert.Equal(PvPFightManager.EFightState.END, fight.state);
+	}
+
+	[Fact]
+	public void D2OfflineTheArenasFightButtonFindsTheComputerAndStartsTheFight()
+	{
+		GameRun.StartInCity();
+		PassMissionSpeech();
+		UICamera.Notify(Object.FindObjectOfType<CityUI>().arenaButton.gameObject, "OnClick", null);
+		RankingsPopup rankings = WaitForPopup<RankingsPopup>(3);
+		UICamera.Notify(rankings.topPlayerTab, "OnClick", null);
+		Assert.True(GameRun.Until(() => rankings.leaderboardBody.gameObject.activeInHierarchy, 3));
+		Click(rankings.leaderboardBody.fightBtn.gameObject, rankings, "OnFightBtn");
+		GameRun.Frames(0.2f);
+
+		ArenaVSPopup searching = Object.FindObjectOfType<ArenaVSPopup>();
+		Assert.Equal(ArenaVSPopup.EMode.SEARCHING, searching.mode);
+		Assert.True(InstanceManager.PvPFlowManager.IsFakePvP);
+		Assert.True(GameRun.Until(() => Application.loadedLevelName == "PvPLoading", 10));
+		GameRun.Frames(0.2f);
+		ArenaVSPopup vs = Object.FindObjectOfType<PvPLoadingScene>().arenaPopup;
+		Assert.Equal(ArenaVSPopup.EMode.LOADING, vs.mode);
+		Assert.Equal("Rival", vs.player2.nameLabel.text);
+
+		PvPFightManager fight = WaitForFight();
+		Assert.Equal(UserData.EFlowSite.PVP, InstanceManager.MyUserData.GetFlowSite());
+		ShipController enemy = fight.GetEnemyShip(InstanceManager.RequestNetwork.i_uid);
+		Assert.Equal("ship_dps_001", enemy.model.shipData.sku);
+		// The computer plays it.
+		Assert.True(GameRun.Until(() => enemy.model.rooms.Any(r => r.IsActivated()), 10));
+	}
+
+	[Fact]
+	public void D3OnlineTheServersBotIsFoughtUntilThePlayerRetreats()
+	{
+		server::GameServer gameServer = new server::GameServer(GetServerPort());
+		gameServer.Start();
+		GameRun.FrameSleepMs = 5;
+		try
+		{
+			GameRun.StartInCity();
+			Assert.True(InstanceManager.RequestNetwork.IsOnline());
+			Object.FindObjectOfType<CityUI>().OnFightBtn();
+			PvPFightManager fight = WaitForFight();
+			Assert.False(InstanceManager.PvPFlowManager.IsFakePvP);
+			Assert.Equal(server::GameServer.BOT_ID, fight.GetEnemyShip(InstanceManager.RequestNetwork.i_uid).GetOwner());
+			// Connected where the match reply said: the server's loopback listener.
+			Assert.True(RealTimeNetwork.Instance.IsConnected());
+			Assert.Equal("127.0.0.1", RealTimeNetwork.Instance.Host);
+
+			// The retreat button, then the confirmation.
+			ExternalViewUI hud = fight.GetHud();
+			Assert.True(hud.retreatBtn.activeInHierarchy);
+			Click(hud.retreatBtn, hud, "OnRetreatBtnClicked");
+			GameRun.Frames(0.5f);
+			PopupMessage confirm = InstanceManager.PopupManager.GetLastPopup() as PopupMessage;
+			Click(confirm.yesButton.gameObject, confirm, "OnYes");
+			EndFight end = WaitForEnd(10);
+			Assert.Equal(2, end.reason);
+			Assert.Equal(server::GameServer.BOT_ID, end.winner);
+			Assert.Equal(980, gameServer.FindPlayer(InstanceManager.RequestNetwork.i_uid).Elo);
+			Assert.Equal(980, InstanceManager.MyUserData.elo);
+
+			PopupPvPBattleResults results = WaitForPopup<PopupPvPBattleResults>(10);
+			Assert.False(results.IsVictory);
+			Assert.Equal("980", results.player1.score.text);
+			Assert.Equal("Surrendered", results.player1.stampLabel.text);
+		}
+		finally
+		{
+			GameRun.FrameSleepMs = 0;
+			gameServer.Stop();
+		}
+	}
+
+	[Fact]
+	public void D4AWonLeagueFightGivesTheLeagueChestOnTheFirstTap()
+	{
+		server::GameServer gameServer = new server::GameServer(GetServerPort());
+		gameServer.Start();
+		GameRun.FrameSleepMs = 5;
+		try
+		{
+			GameRun.StartInCity();
+			UserData user = InstanceManager.MyUserData;
+			Object.FindObjectOfType<CityUI>().OnFightBtn();
+			PvPFightManager fight = WaitForFight();
+			long me = InstanceManager.RequestNetwork.i_uid;
+
+			// What a server answers for a player of the silver league (the stand-in runs none).
+			InstanceManager.RequestNetwork.onLeaderboardResponse("/api/league/info", JSON.Parse(
+				"{\"state\":\"FIGHTING_IN_A_LEAGUE\",\"seasonSku\":\"season_001\",\"leagueSku\":\"league_silver\",\"score\":\"1250\",\"position\":\"2\"}"));
+			// The stand-in plays no fight out: the end a server sends when the bot's ship is down
+			// arrives on the socket's queue.
+			GameMessage.Message won = new GameMessage.Message();
+			won.type = GameMessage.Message.MessageType.END_BATTLE;
+			won.endBattle = new GameMessage.EndBattle();
+			won.endBattle.endBattleState = GameMessage.EndBattle.BattleStateType.SERVER;
+			won.endBattle.winnerId = me;
+			won.endBattle.winnerOutcome = new GameMessage.EndBattle.RankingOutcome();
+			won.endBattle.winnerOutcome.currentELO = 1020;
+			won.endBattle.winnerOutcome.deltaELO = 20;
+			won.endBattle.winnerOutcome.currentLeague = "league_silver";
+			won.endBattle.loserOutcome = new GameMessage.EndBattle.RankingOutcome();
+			lock(RealTimeNetwork.Instance.recieveMutex)
+			{
+				RealTimeNetwork.Instance.messagesToProcess.Enqueue(won);
+			}
+			EndFight end = WaitForEnd(10);
+			Assert.Equal(me, end.winner);
+			Assert.Equal(0, end.reason);
+			Assert.Equal(1020, user.elo);
+
+			PopupPvPBattleResults results = WaitForPopup<PopupPvPBattleResults>(10);
+			Assert.True(results.IsVictory);
+			Assert.Equal("Victory", results.title.text);
+			Assert.Equal("100", results.bonusRewardAmount.text);
+			long sc = user.softCurrency;
+			GameObject background = results.transform.Find("Background").gameObject;
+			Assert.True(GameRun.Until(delegate()
+			{
+				Click(background, results, "OnTap");
+				return user.softCurrency != sc;
+			}, 10));
+			Assert.Equal(sc + 100, user.softCurrency);
+			Assert.True(GameRun.Until(() => results.IsClosed(), 3));
+			WaitForPopup<PopupPlunder>(3);
+		}
+		finally
+		{
+			GameRun.FrameSleepMs = 0;
+			gameServer.Stop();
+		}
+	}
+
+	[Fact]
+	public void D4BALostBattleOnTheMapShowsItsSummaryAfterTheCrewsAdviceAndTheShipGoesBack()
+	{
+		GameRun.StartInCity();
+		// The player has had the special room's tutorial: the battle reminds of the special room.
+		InstanceManager.FlowManager.PersistFinishTutorial(FlowManager.ETutorialType.BattleSpecialRoom);
+		SailTo("node_oasis");
+		Assert.True(GameRun.Until(() => PassSpeeches() && Object.FindObjectOfType<TavernUI>() != null, 30));
+		SailTo("node_scavengers");
+		PvPFightManager fight = null;
+		Assert.True(GameRun.Until(() => PassSpeeches() && (fight = Object.FindObjectOfType<PvPFightManager>()) != null && fight.state == PvPFightManager.EFightState.FIGHT, 30));
+
+		// The player keeps the shield up; the energy it spends loads the special room, and a
+		// special room left unused gets the crew's advice.
+		ShipControl control = Object.FindObjectOfType<ShipControl>();
+		RoomButton shield = Object.FindObjectsOfType<RoomButton>().Single(b => b.room != null && b.room.roomData.sku == "shield_001");
+		SpeechView advice = null;
+		Assert.True(GameRun.Until(delegate()
+		{
+			if(control.savedRoom == null)
+			{
+				UICamera.Notify(shield.gameObject, "OnClick", null);
+			}
+			advice = UISceneController.Instance.speechPlayerBattleFeedback.GetComponentInChildren<SpeechView>();
+			return advice != null;
+		}, 90));
+		GameRun.Frames(1);
+		Assert.Equal("The special room is loaded, captain. Use it!", advice.textLabel.text);
+
+		// Then the player does nothing and loses.
+		EndFight end = WaitForEnd(120);
+		Assert.NotEqual(InstanceManager.RequestNetwork.i_uid, end.winner);
+		PopupBattleResult summary = WaitForPopup<PopupBattleResult>(10);
+		Assert.Equal("Defeat", summary.title.text);
+		Assert.Equal("10", summary.softLabel.text);
+		UICamera.Notify(summary.okBtn, "OnClick", null);
+		Assert.True(GameRun.Until(() => PassSpeeches() && Application.loadedLevelName == GameRun.City && Object.FindObjectOfType<CityUI>() != null, 30));
+	}
+
+	// ---- helpers ----
+
+	private static PvPFightManager WaitForFight()
+	{
+		PvPFightManager fight = null;
+		Assert.True(GameRun.Until(() => (fight = Object.FindObjectOfType<PvPFightManager>()) != null && fight.state == PvPFightManager.EFightState.FIGHT, 20), "The fight did not start");
+		return fight;
+	}
+
+	private static EndFight WaitForEnd(float _seconds)
+	{
+		EndFight end = null;
+		Listener listener = new Listener(e => end = e as EndFight);
+		EventManager.Instance.AddEventListener(EventManager.EventName.EndFight, listener);
+		Assert.True(GameRun.Until(() => end != null, _seconds), "The fight did not end");
+		return end;
+	}
+
+	private static T WaitForPopup<T>(float _seconds) where T : Popup
+	{
+		T popup = null;
+		Assert.True(GameRun.Until(() => (popup = Object.FindObjectsOfType<T>().FirstOrDefault(p => !p.IsClosed())) != null, _seconds), typeof(T).Name + " did not open");
+		return popup;
+	}
+
+	/// <summary>The city presents the main mission first; the player answers "Not now".</summary>
+	private static void PassMissionSpeech()
+	{
+		Assert.True(GameRun.Until(delegate()
+		{
+			SpeechOption[] options = Object.FindObjectsOfType<SpeechOption>();
+			if(options.Length > 0)
+			{
+				UICamera.Notify(options[options.Length - 1].gameObject, "OnClick", null);
+			}
+			else if(Object.FindObjectOfType<SpeechView>() != null)
+			{
+				Object.FindObjectOfType<SpeechPlayerMission>().OnTap();
+			}
+			return !UISceneController.Instance.IsASpeechMissionBeingPlayed() && !UISceneController.Instance.IsThereFlowTasksPending();
+		}, 30));
+	}
+
+	/// <summary>
+	/// Once the speeches of the place are passed, opens the map (the city's map button, or the
+	/// tavern's) and sails to the node.
+	/// </summary>
+	private static void SailTo(string _node)
+	{
+		GameRun.Frames(3);
+		Assert.True(GameRun.Until(() => PassSpeeches(), 30));
+		CityUI city = Object.FindObjectOfType<CityUI>();
+		UICamera.Notify(city != null ? city.mapButton.gameObject : Object.FindObjectOfType<TavernUI>().runningLogBtn.gameObject, "OnClick", null);
+		GameRun.Frames(1);
+		WorldMapAndNavigationController map = Object.FindObjectOfType<WorldMapAndNavigationController>();
+		UICamera.Notify(map.GetComponentsInChildren<UILabel>().First(l => l.gameObject.name == _node).gameObject, "OnClick", null);
+		UICamera.Notify(map.sailBtn.gameObject, "OnClick", null);
+	}
+
+	/// <summary>Taps through a speech playing (its first option); true when none plays.</summary>
+	private static bool PassSpeeches()
+	{
+		UISceneController scene = UISceneController.Instance;
+		if(scene == null || (!scene.IsASpeechMissionBeingPlayed() && !scene.IsThereFlowTasksPending()))
+		{
+			return true;
+		}
+		SpeechOption option = Object.FindObjectOfType<SpeechOption>();
+		SpeechPlayerMission player = Object.FindObjectOfType<SpeechPlayerMission>();
+		if(option != null)
+		{
+			UICamera.Notify(option.gameObject, "OnClick", null);
+		}
+		else if(player != null)
+		{
+			player.OnTap();
+		}
+		return false;
+	}
+
+	/// <summary>Clicks a button whose UIButton.onClick the editor wired to a handler (wired here).</summary>
+	private static void Click(GameObject _button, MonoBehaviour _target, string _handler)
+	{
+		UIButton button = _button.GetComponent<UIButton>();
+		if(button.onClick.Count == 0)
+		{
+			button.onClick.Add(new EventDelegate(_target, _handler));
+		}
+		Assert.True(UICamera.Notify(_button, "OnClick", null));
+	}
+
+	/// <summary>The port of the "Server Url:" line of Resources/debug_config.</summary>
+	private static int GetServerPort()
+	{
+		TextAsset settings = Resources.Load("debug_config", typeof(TextAsset)) as TextAsset;
+		string line = settings.text.Split('\n').First(l => l.StartsWith("Server Url:"));
+		return new Uri(line.Substring("Server Url:".Length).Trim()).Port;
+	}
+
+	private sealed class Listener : EventListener
+	{
+		private readonly Action<CustomEvent> action;
+
+		public Listener(Action<CustomEvent> _action)
+		{
+			action = _action;
+		}
+
+		public void OnCustomEvent(EventManager.EventName _type, CustomEvent _ev)
+		{
+			action(_ev);
+		}
+	}
+}
