@@ -52,7 +52,7 @@ public class BattleJobsTests
 		RankingsPopup rankings = WaitForPopup<RankingsPopup>(3);
 		UICamera.Notify(rankings.topPlayerTab, "OnClick", null);
 		Assert.True(GameRun.Until(() => rankings.leaderboardBody.gameObject.activeInHierarchy, 3));
-		Click(rankings.leaderboardBody.fightBtn.gameObject, rankings, "OnFightBtn");
+		GameRun.Click(rankings.leaderboardBody.fightBtn.gameObject, rankings, "OnFightBtn");
 		GameRun.Frames(0.2f);
 
 		ArenaVSPopup searching = Object.FindObjectOfType<ArenaVSPopup>();
@@ -75,7 +75,7 @@ public class BattleJobsTests
 	[Fact]
 	public void D3OnlineTheServersBotIsFoughtUntilThePlayerRetreats()
 	{
-		server::GameServer gameServer = new server::GameServer(GetServerPort());
+		server::GameServer gameServer = new server::GameServer(GameRun.ServerPort());
 		gameServer.Start();
 		GameRun.FrameSleepMs = 5;
 		try
@@ -93,10 +93,10 @@ public class BattleJobsTests
 			// The retreat button, then the confirmation.
 			ExternalViewUI hud = fight.GetHud();
 			Assert.True(hud.retreatBtn.activeInHierarchy);
-			Click(hud.retreatBtn, hud, "OnRetreatBtnClicked");
+			GameRun.Click(hud.retreatBtn, hud, "OnRetreatBtnClicked");
 			GameRun.Frames(0.5f);
 			PopupMessage confirm = InstanceManager.PopupManager.GetLastPopup() as PopupMessage;
-			Click(confirm.yesButton.gameObject, confirm, "OnYes");
+			GameRun.Click(confirm.yesButton.gameObject, confirm, "OnYes");
 			EndFight end = WaitForEnd(10);
 			Assert.Equal(2, end.reason);
 			Assert.Equal(server::GameServer.BOT_ID, end.winner);
@@ -118,7 +118,7 @@ public class BattleJobsTests
 	[Fact]
 	public void D4AWonLeagueFightGivesTheLeagueChestOnTheFirstTap()
 	{
-		server::GameServer gameServer = new server::GameServer(GetServerPort());
+		server::GameServer gameServer = new server::GameServer(GameRun.ServerPort());
 		gameServer.Start();
 		GameRun.FrameSleepMs = 5;
 		try
@@ -161,7 +161,7 @@ public class BattleJobsTests
 			GameObject background = results.transform.Find("Background").gameObject;
 			Assert.True(GameRun.Until(delegate()
 			{
-				Click(background, results, "OnTap");
+				GameRun.Click(background, results, "OnTap");
 				return user.softCurrency != sc;
 			}, 10));
 			Assert.Equal(sc + 100, user.softCurrency);
@@ -226,7 +226,7 @@ public class BattleJobsTests
 	private static EndFight WaitForEnd(float _seconds)
 	{
 		EndFight end = null;
-		Listener listener = new Listener(e => end = e as EndFight);
+		GameRun.Listener listener = new GameRun.Listener(e => end = e as EndFight);
 		EventManager.Instance.AddEventListener(EventManager.EventName.EndFight, listener);
 		Assert.True(GameRun.Until(() => end != null, _seconds), "The fight did not end");
 		return end;
@@ -292,39 +292,5 @@ public class BattleJobsTests
 			player.OnTap();
 		}
 		return false;
-	}
-
-	/// <summary>Clicks a button whose UIButton.onClick the editor wired to a handler (wired here).</summary>
-	private static void Click(GameObject _button, MonoBehaviour _target, string _handler)
-	{
-		UIButton button = _button.GetComponent<UIButton>();
-		if(button.onClick.Count == 0)
-		{
-			button.onClick.Add(new EventDelegate(_target, _handler));
-		}
-		Assert.True(UICamera.Notify(_button, "OnClick", null));
-	}
-
-	/// <summary>The port of the "Server Url:" line of Resources/debug_config.</summary>
-	private static int GetServerPort()
-	{
-		TextAsset settings = Resources.Load("debug_config", typeof(TextAsset)) as TextAsset;
-		string line = settings.text.Split('\n').First(l => l.StartsWith("Server Url:"));
-		return new Uri(line.Substring("Server Url:".Length).Trim()).Port;
-	}
-
-	private sealed class Listener : EventListener
-	{
-		private readonly Action<CustomEvent> action;
-
-		public Listener(Action<CustomEvent> _action)
-		{
-			action = _action;
-		}
-
-		public void OnCustomEvent(EventManager.EventName _type, CustomEvent _ev)
-		{
-			action(_ev);
-		}
 	}
 }

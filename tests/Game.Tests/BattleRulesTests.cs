@@ -157,7 +157,7 @@ public class BattleRulesTests
 		PvPFightManager fight = Fight("enm_raider_001", 10);
 		ShipController me = Me(fight), enemy = Enemy(fight);
 		EndFight end = null;
-		EventManager.Instance.AddEventListener(EventManager.EventName.EndFight, new Listener(e => end = e as EndFight));
+		EventManager.Instance.AddEventListener(EventManager.EventName.EndFight, new GameRun.Listener(e => end = e as EndFight));
 		Fire(fight, enemy, Room(enemy, "laser_001"), Room(me, "laser_001"));
 		Assert.Equal(4, me.model.currentHP);
 		Fire(fight, enemy, Room(enemy, "laser_001"), Room(me, "laser_001"));
@@ -174,16 +174,16 @@ public class BattleRulesTests
 		// fight at once.
 		fight = Fight("enm_raider_001", -1, false);
 		end = null;
-		EventManager.Instance.AddEventListener(EventManager.EventName.EndFight, new Listener(e => end = e as EndFight));
+		EventManager.Instance.AddEventListener(EventManager.EventName.EndFight, new GameRun.Listener(e => end = e as EndFight));
 		ExternalViewUI hud = fight.GetHud();
 		Assert.True(hud.pauseBtn.activeInHierarchy);
-		Click(hud.pauseBtn, hud, "OnPauseBtnClicked");
+		GameRun.Click(hud.pauseBtn, hud, "OnPauseBtnClicked");
 		SettingsUI pause = null;
 		Assert.True(GameRun.Until(() => (pause = InstanceManager.PopupManager.GetLastPopup() as SettingsUI) != null, 2));
-		Click(pause.surrenderButton, pause, "OnSurrender");
+		GameRun.Click(pause.surrenderButton, pause, "OnSurrender");
 		GameRun.Frames(0.5f);
 		PopupMessage confirm = InstanceManager.PopupManager.GetLastPopup() as PopupMessage;
-		Click(confirm.yesButton.gameObject, confirm, "OnYes");
+		GameRun.Click(confirm.yesButton.gameObject, confirm, "OnYes");
 		Assert.True(GameRun.Until(() => end != null, 2));
 		Assert.Equal(Enemy(fight).GetOwner(), end.winner);
 		Assert.Equal(2, end.reason);
@@ -277,31 +277,5 @@ public class BattleRulesTests
 		WaitReady(_ship, _weapon);
 		Use(_fight, _weapon, _target);
 		GameRun.Frames(_weapon.model.roomData.weapon.charge + 0.2f);
-	}
-
-	/// <summary>Clicks a button whose UIButton.onClick the editor wired to a handler (wired here).</summary>
-	private static void Click(GameObject _button, MonoBehaviour _target, string _handler)
-	{
-		UIButton button = _button.GetComponent<UIButton>();
-		if(button.onClick.Count == 0)
-		{
-			button.onClick.Add(new EventDelegate(_target, _handler));
-		}
-		Assert.True(UICamera.Notify(_button, "OnClick", null));
-	}
-
-	private sealed class Listener : EventListener
-	{
-		private readonly Action<CustomEvent> action;
-
-		public Listener(Action<CustomEvent> _action)
-		{
-			action = _action;
-		}
-
-		public void OnCustomEvent(EventManager.EventName _type, CustomEvent _ev)
-		{
-			action(_ev);
-		}
 	}
 }

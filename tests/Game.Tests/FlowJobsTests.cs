@@ -20,7 +20,7 @@ public class FlowJobsTests
 	[Fact]
 	public void A2SceneChangesLoadTheirScenesFromTheSceneTable()
 	{
-		StartInCity();
+		GameRun.StartInQuietCity();
 		FlowManager flow = InstanceManager.FlowManager;
 
 		Assert.True(UICamera.Notify(Object.FindObjectOfType<CityUI>().tavernButton.gameObject, "OnClick", null));
@@ -55,7 +55,7 @@ public class FlowJobsTests
 	[Fact]
 	public void A3EscapeAsksToQuitAndYesQuits()
 	{
-		StartInCity();
+		GameRun.StartInQuietCity();
 
 		Input.SetKeyDown(KeyCode.Escape);
 		GameRun.Frames(0.5f);
@@ -63,14 +63,14 @@ public class FlowJobsTests
 		Assert.Equal("Exit", exit.title.text);
 		Assert.Equal(0f, Time.timeScale);
 
-		Click(exit.yesButton, exit, "OnYes");
+		GameRun.Click(exit.yesButton, exit, "OnYes");
 		Assert.True(Engine.QuitRequested);
 	}
 
 	[Fact]
 	public void A3BackClosesTheOpenPopupFirstAndNoResumesTheGame()
 	{
-		StartInCity();
+		GameRun.StartInQuietCity();
 		TopUI top = Object.FindObjectOfType<TopUI>();
 
 		// An open popup takes the back button: it closes, and no exit confirmation comes.
@@ -95,7 +95,7 @@ public class FlowJobsTests
 	[Fact]
 	public void A4TopHudFollowsTransactionsAndPausesTheGame()
 	{
-		StartInCity();
+		GameRun.StartInQuietCity();
 		TopUI top = Object.FindObjectOfType<TopUI>();
 		Assert.Equal("1000", top.softCurrencyLabel.text);
 
@@ -109,18 +109,18 @@ public class FlowJobsTests
 		SettingsUI pause = InstanceManager.PopupManager.GetLastPopup() as SettingsUI;
 		Assert.True(pause.isPauseMenu);
 		Assert.Equal(0f, Time.timeScale);
-		Click(pause.closeButton, pause, "OnClosePopup");
+		GameRun.Click(pause.closeButton, pause, "OnClosePopup");
 		GameRun.Frames(0.5f);
 		Assert.Equal(1f, Time.timeScale);
 		Assert.Equal(0, InstanceManager.PopupManager.GetPopupsCount());
 
-		Click(top.settingsBtn, top, "OnSettingsButton");
+		GameRun.Click(top.settingsBtn, top, "OnSettingsButton");
 		GameRun.Frames(0.5f);
 		Assert.False(((SettingsUI)InstanceManager.PopupManager.GetLastPopup()).isPauseMenu);
 		InstanceManager.PopupManager.GetLastPopup().Close();
 		GameRun.Frames(0.5f);
 
-		Click(top.profileButton, top, "OnProfileButton");
+		GameRun.Click(top.profileButton, top, "OnProfileButton");
 		GameRun.Frames(0.5f);
 		Assert.IsType<PopupProfile>(InstanceManager.PopupManager.GetLastPopup());
 	}
@@ -128,7 +128,7 @@ public class FlowJobsTests
 	[Fact]
 	public void A5DeviceSettingsConfigAndCustomizerChangeTheGame()
 	{
-		StartInCity();
+		GameRun.StartInQuietCity();
 
 		// The server's answers, as the network passes them on (deviceSettings, the login's config,
 		// the customizer's payload).
@@ -166,7 +166,7 @@ public class FlowJobsTests
 	[Fact]
 	public void A6TheStartComparesTheLutAndDownloadsTheNewerFiles()
 	{
-		StartInCity();
+		GameRun.StartInQuietCity();
 		string data = Application.persistentDataPath;
 		// Offline the server's LUT is the built-in one: nothing is newer, the LUT is kept.
 		Assert.True(File.Exists(ResourceLoader.GetVersionsFilePath()));
@@ -208,7 +208,7 @@ public class FlowJobsTests
 	[Fact]
 	public void A7TheDemoFlowPresentsRestartsOnItsMissionAndTeachesTheMap()
 	{
-		StartInCity();
+		GameRun.StartInQuietCity();
 
 		// A demo build: InstanceManager makes a DemoFlowManager, and the game loads again with it.
 		FieldInfo field = typeof(InstanceManager).GetField("flowManager", BindingFlags.Instance | BindingFlags.NonPublic);
@@ -221,7 +221,7 @@ public class FlowJobsTests
 		Assert.False(Object.FindObjectOfType<TavernUI>().exitBtn.IsEnabled);
 
 		// The presentation; then the player is restarted on the demo mission, offered in the tavern.
-		PlaySpeeches();
+		GameRun.PlaySpeeches();
 		Mission mission = InstanceManager.MyUserData.missionData.GetMainMission();
 		Assert.Equal("mm_demo", mission.Sku);
 		Assert.Equal(Mission.EState.Offered, mission.State);
@@ -229,7 +229,7 @@ public class FlowJobsTests
 		TableButton table = Object.FindObjectOfType<TableButton>();
 		Assert.True(UICamera.Notify(table.button.gameObject, "OnClick", null));
 		Assert.True(GameRun.Until(() => Object.FindObjectOfType<SpeechOption>() != null, 5));
-		PlaySpeeches();
+		GameRun.PlaySpeeches();
 		Assert.Equal(Mission.EState.Running, mission.State);
 		Assert.Equal("TeachingMap", InstanceManager.MyUserData.FlagsData.GetFlagAsString("demo", "step"));
 		Assert.Equal(FlowManager.ETutorialType.TeachMap, demo.CurrentTutorialType);
@@ -238,7 +238,7 @@ public class FlowJobsTests
 	[Fact]
 	public void A8TheDebugScenesAndTheProfilerRun()
 	{
-		StartInCity();
+		GameRun.StartInQuietCity();
 		StringWriter log = new StringWriter();
 		TextWriter console = Console.Out;
 		Console.SetOut(log);
@@ -263,7 +263,7 @@ public class FlowJobsTests
 			Object.FindObjectOfType<SpeechMissionSceneTest>().playTest = true;
 			GameRun.Frames(0.5f);
 			Assert.True(UISceneController.Instance.IsASpeechMissionBeingPlayed());
-			PlaySpeeches();
+			GameRun.PlaySpeeches();
 			Assert.False(UISceneController.Instance.IsASpeechMissionBeingPlayed());
 
 			LoadDebugScene("SpeechBattleFeedbackSceneTest");
@@ -329,42 +329,6 @@ public class FlowJobsTests
 		Application.LoadLevel(_name);
 		GameRun.Frames(0.1f);
 		Assert.Equal(_name, Application.loadedLevelName);
-	}
-
-	/// <summary>The start, with the city's opening speeches played through (the first option each time).</summary>
-	private static void StartInCity()
-	{
-		GameRun.StartInCity();
-		PlaySpeeches();
-	}
-
-	private static void PlaySpeeches()
-	{
-		for(int i = 0; i < 100 && (UISceneController.Instance.IsASpeechMissionBeingPlayed() || UISceneController.Instance.IsThereFlowTasksPending()); i++)
-		{
-			SpeechOption option = Object.FindObjectOfType<SpeechOption>();
-			SpeechPlayerMission player = Object.FindObjectOfType<SpeechPlayerMission>();
-			if(option != null)
-			{
-				UICamera.Notify(option.gameObject, "OnClick", null);
-			}
-			else if(player != null)
-			{
-				player.OnTap();
-			}
-			GameRun.Frames(0.5f);
-		}
-	}
-
-	/// <summary>Clicks a button whose UIButton.onClick the editor wired to a handler (wired here when the file cannot say it).</summary>
-	private static void Click(GameObject button, MonoBehaviour target, string handler)
-	{
-		UIButton uiButton = button.GetComponent<UIButton>();
-		if(uiButton.onClick.Count == 0)
-		{
-			uiButton.onClick.Add(new EventDelegate(target, handler));
-		}
-		Assert.True(UICamera.Notify(button, "OnClick", null));
 	}
 
 	/// <summary>

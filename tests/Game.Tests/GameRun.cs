@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.Threading;
@@ -30,6 +31,73 @@ public static class GameRun
 			throw new Exception("The game did not reach the city; it is in " + Application.loadedLevelName);
 		}
 		Frames(1);
+	}
+
+	/// <summary>
+	/// Starts in the city, then plays through the speeches and flow tasks the city opens with (the
+	/// first mission's briefing), answering each with its first option, so the city's buttons are
+	/// free.
+	/// </summary>
+	public static void StartInQuietCity()
+	{
+		StartInCity();
+		Frames(3);
+		PlaySpeeches();
+	}
+
+	/// <summary>Taps through the speeches being played, taking each speech's first option.</summary>
+	public static void PlaySpeeches()
+	{
+		for(int i = 0; i < 100 && (UISceneController.Instance.IsASpeechMissionBeingPlayed() || UISceneController.Instance.IsThereFlowTasksPending()); i++)
+		{
+			SpeechOption option = UnityEngine.Object.FindObjectOfType<SpeechOption>();
+			SpeechPlayerMission player = UnityEngine.Object.FindObjectOfType<SpeechPlayerMission>();
+			if(option != null)
+			{
+				UICamera.Notify(option.gameObject, "OnClick", null);
+			}
+			else if(player != null)
+			{
+				player.OnTap();
+			}
+			Frames(0.5f);
+		}
+	}
+
+	/// <summary>
+	/// Clicks a button whose handler the Unity editor wired (its onClick list is in no file): the
+	/// handler is added first if the list is empty, as the saved scene would have it.
+	/// </summary>
+	public static bool Click(GameObject button, MonoBehaviour target, string handler)
+	{
+		UIButton uiButton = button.GetComponent<UIButton>();
+		if(uiButton.onClick.Count == 0)
+		{
+			uiButton.onClick.Add(new EventDelegate(target, handler));
+		}
+		return UICamera.Notify(button, "OnClick", null);
+	}
+
+	/// <summary>The game actions the network answers from now on, in order.</summary>
+	public static List<string> RecordGameActions()
+	{
+		List<string> actions = new List<string>();
+		InstanceManager.RequestNetwork.onGameResponse += (action, response) => actions.Add(action);
+		return actions;
+	}
+
+	/// <summary>The port of the game's server setting (the "Server Url" line of debug_config).</summary>
+	public static int ServerPort()
+	{
+		TextAsset settings = Resources.Load("debug_config", typeof(TextAsset)) as TextAsset;
+		foreach(string line in settings.text.Split('\n'))
+		{
+			if(line.StartsWith("Server Url:"))
+			{
+				return new Uri(line.Substring("Server Url:".Length).Trim()).Port;
+			}
+		}
+		throw new Exception("No Server Url in debug_config");
 	}
 
 	/// <summary>
@@ -83,5 +151,21 @@ public static class GameRun
 	public static void Frames(float seconds)
 	{
 		Until(() => false, seconds);
+	}
+
+	/// <summary>An event listener that hands each event to a callback.</summary>
+	public sealed class Listener : EventListener
+	{
+		private readonly Action<CustomEvent> action;
+
+		public Listener(Action<CustomEvent> _action)
+		{
+			action = _action;
+		}
+
+		public void OnCustomEvent(EventManager.EventName _type, CustomEvent _ev)
+		{
+			action(_ev);
+		}
 	}
 }

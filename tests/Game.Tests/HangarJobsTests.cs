@@ -11,7 +11,7 @@ public class HangarJobsTests
 	[Fact]
 	public void B1TheHangarButtonMovesToTheHangarViewAndBackToTheCity()
 	{
-		StartInCity();
+		GameRun.StartInQuietCity();
 		CityUI city = Object.FindObjectOfType<CityUI>();
 		NewHangarUI hangar = Object.FindObjectOfType<NewHangarUI>();
 
@@ -31,13 +31,13 @@ public class HangarJobsTests
 	[Fact]
 	public void B2TheShipShownWhenLeavingTheHangarBecomesTheSelectedShip()
 	{
-		StartInCity();
+		GameRun.StartInQuietCity();
 		UserData user = InstanceManager.MyUserData;
-		List<string> sent = RecordGameActions();
+		List<string> sent = GameRun.RecordGameActions();
 		NewHangarUI hangar = Object.FindObjectOfType<NewHangarUI>();
 
 		EnterHangar();
-		Click(hangar.rightArrow, hangar, "OnNextShip");
+		GameRun.Click(hangar.rightArrow, hangar, "OnNextShip");
 		GameRun.Frames(1);
 		Assert.Equal("ship_support_001", hangar.GetShipSelectedSku());
 		Assert.Equal("ship_support_001", Object.FindObjectOfType<ShipView>().model.shipData.sku);
@@ -51,9 +51,9 @@ public class HangarJobsTests
 	[Fact]
 	public void B3ADamagedShipIsStoppedBeforeSailingAndItsRepairIsSpedUpInTheHangar()
 	{
-		StartInCity();
+		GameRun.StartInQuietCity();
 		UserData user = InstanceManager.MyUserData;
-		List<string> sent = RecordGameActions();
+		List<string> sent = GameRun.RecordGameActions();
 		CityUI city = Object.FindObjectOfType<CityUI>();
 		NewHangarUI hangar = Object.FindObjectOfType<NewHangarUI>();
 		ShipData ship = user.currentShip;
@@ -69,14 +69,14 @@ public class HangarJobsTests
 		GameRun.Frames(0.5f);
 		PopupRepairShip repair = Object.FindObjectOfType<PopupRepairShip>();
 		Assert.Equal("43", repair.priceLabel.text);
-		Click(repair.cancelLabel.transform.parent.gameObject, repair, "OnNoClicked");
+		GameRun.Click(repair.cancelLabel.transform.parent.gameObject, repair, "OnNoClicked");
 		GameRun.Frames(2.5f);
 		Assert.True(InstanceManager.FlowManager.IsInHangar);
 
 		// The speed-up pays the missing HP in SC (repairPrice for a whole hull, rounded up).
 		ShipOptionButtons options = hangar.infoPanel.shipOptions;
 		Assert.Equal("43", options.speedUpBtn.textLabel.text);
-		Click(options.speedUpBtn.gameObject, hangar, "OnSpeedUp");
+		GameRun.Click(options.speedUpBtn.gameObject, hangar, "OnSpeedUp");
 		GameRun.Frames(0.5f);
 		Assert.Equal(957, user.softCurrency);
 		Assert.Equal(100, ship.currentHP);
@@ -87,9 +87,9 @@ public class HangarJobsTests
 	[Fact]
 	public void B4UpgradeTimedCancelSpeedUpAndInstantFollowTheShipLevels()
 	{
-		StartInCity();
+		GameRun.StartInQuietCity();
 		UserData user = InstanceManager.MyUserData;
-		List<string> sent = RecordGameActions();
+		List<string> sent = GameRun.RecordGameActions();
 		NewHangarUI hangar = Object.FindObjectOfType<NewHangarUI>();
 		ShipOptionButtons options = hangar.infoPanel.shipOptions;
 		ShipUpgradePanel panel = hangar.upgradePanel;
@@ -100,14 +100,14 @@ public class HangarJobsTests
 		OpenUpgradePanel(hangar);
 		Assert.Equal("500", panel.startUpgradeBtn.textLabel.text);
 		Assert.Equal(" +40", Object.FindObjectOfType<CompareShipPanel>().healthSection.transform.Find("next_value_label").GetComponent<UILabel>().text);
-		Click(panel.startUpgradeBtn.gameObject, panel, "OnStartUpgrade");
+		GameRun.Click(panel.startUpgradeBtn.gameObject, panel, "OnStartUpgrade");
 		GameRun.Frames(1);
 		Assert.Equal(500, user.softCurrency);
 		Assert.Equal(ShipData.EState.UPGRADING, ship.CurrentState);
 		Assert.InRange(ship.GetTimeToChageState(), 1790, 1800);
 
 		// Cancel: half the cost back (refundPercentage).
-		Click(options.cancelBtn, hangar, "OnCancel");
+		GameRun.Click(options.cancelBtn, hangar, "OnCancel");
 		Confirm();
 		Assert.Equal(750, user.softCurrency);
 		Assert.Equal(ShipData.EState.IDLE, ship.CurrentState);
@@ -115,9 +115,9 @@ public class HangarJobsTests
 
 		// Again, then speed up: the seconds left in PC (timeToPCRate 60).
 		OpenUpgradePanel(hangar);
-		Click(panel.startUpgradeBtn.gameObject, panel, "OnStartUpgrade");
+		GameRun.Click(panel.startUpgradeBtn.gameObject, panel, "OnStartUpgrade");
 		GameRun.Frames(1);
-		Click(options.speedUpBtn.gameObject, hangar, "OnSpeedUp");
+		GameRun.Click(options.speedUpBtn.gameObject, hangar, "OnSpeedUp");
 		GameRun.Frames(0.5f);
 		Assert.Equal(250, user.softCurrency);
 		Assert.Equal(20, user.premiumCurrency);
@@ -127,7 +127,7 @@ public class HangarJobsTests
 		// Instant to level 3: its cost and time in PC.
 		OpenUpgradePanel(hangar);
 		Assert.Equal("20", panel.instantUpgradeBtn.textLabel.text);
-		Click(panel.instantUpgradeBtn.gameObject, panel, "OnInstantUpgrade");
+		GameRun.Click(panel.instantUpgradeBtn.gameObject, panel, "OnInstantUpgrade");
 		GameRun.Frames(0.5f);
 		Assert.Equal(0, user.premiumCurrency);
 		Assert.Equal(3, ship.level);
@@ -139,15 +139,15 @@ public class HangarJobsTests
 	[Fact]
 	public void B5ARoomDraggedFromTheInventoryIntoAnEmptySlotIsSavedWithTheShip()
 	{
-		StartInCity();
+		GameRun.StartInQuietCity();
 		UserData user = InstanceManager.MyUserData;
-		List<string> sent = RecordGameActions();
+		List<string> sent = GameRun.RecordGameActions();
 		NewHangarUI hangar = Object.FindObjectOfType<NewHangarUI>();
 		EditShipUI edit = hangar.editShipUI;
 		ShipData ship = user.currentShip;
 		EnterHangar();
 
-		Click(hangar.infoPanel.shipOptions.editBtn, hangar, "OnEditShip");
+		GameRun.Click(hangar.infoPanel.shipOptions.editBtn, hangar, "OnEditShip");
 		GameRun.Frames(1.5f);
 		Tab(edit.roomInventory.attackTab, edit.roomInventory, "CategoryTab");
 		RoomButton fromInventory = edit.roomInventory.GetRoomButtons().First(b => b.gameObject.activeInHierarchy && b.data.sku == "laser_001");
@@ -163,7 +163,7 @@ public class HangarJobsTests
 		UICamera.Notify(presentation.acceptButton, "OnClick", null);
 		GameRun.Frames(0.5f);
 
-		Click(edit.acceptBtn, edit, "OnAcceptButton");
+		GameRun.Click(edit.acceptBtn, edit, "OnAcceptButton");
 		GameRun.Frames(1);
 		Assert.Contains("ship/edit", sent);
 		Assert.False(edit.anchor.activeSelf);
@@ -172,14 +172,14 @@ public class HangarJobsTests
 	[Fact]
 	public void B6UnboltSellAndUpgradeRoomsFromTheEditorShortcuts()
 	{
-		StartInCity();
+		GameRun.StartInQuietCity();
 		UserData user = InstanceManager.MyUserData;
-		List<string> sent = RecordGameActions();
+		List<string> sent = GameRun.RecordGameActions();
 		NewHangarUI hangar = Object.FindObjectOfType<NewHangarUI>();
 		EditShipUI edit = hangar.editShipUI;
 		ShipData ship = user.currentShip;
 		EnterHangar();
-		Click(hangar.infoPanel.shipOptions.editBtn, hangar, "OnEditShip");
+		GameRun.Click(hangar.infoPanel.shipOptions.editBtn, hangar, "OnEditShip");
 		GameRun.Frames(1.5f);
 
 		// Unbolt the shield of the inventory: its unboltR1 (the last copy asks first).
@@ -189,7 +189,7 @@ public class HangarJobsTests
 		Confirm();
 		PopupMessage unbolted = (PopupMessage)InstanceManager.PopupManager.GetLastPopup();
 		Assert.Equal("+2", unbolted.resourcesAnchorGO.GetComponentsInChildren<UILabel>()[0].text);
-		Click(unbolted.yesButton, unbolted, "OnYes");
+		GameRun.Click(unbolted.yesButton, unbolted, "OnYes");
 		GameRun.Frames(0.5f);
 		Assert.Equal(2, user.R1);
 		Assert.Equal(0, user.inventoryData.GetAmount(InventoryData.EItemType.ROOM, "shield_001"));
@@ -211,7 +211,7 @@ public class HangarJobsTests
 		Shortcut(fitted, "Upgrade", "OnRoomShotCut_Upgrade");
 		info = Object.FindObjectOfType<PopInfoRoom>();
 		Assert.Equal("100", info.upgradeResourcesPriceAnchorGO[3].GetComponent<UILabel>().text);
-		Click(info.upgrade2ButtonGO, info, "OnUpgradeButton");
+		GameRun.Click(info.upgrade2ButtonGO, info, "OnUpgradeButton");
 		GameRun.Frames(0.5f);
 		Assert.Equal(0, user.R1);
 		Assert.Equal(950, user.softCurrency);
@@ -222,9 +222,9 @@ public class HangarJobsTests
 	[Fact]
 	public void B7ASkinBoughtInTheCustomizationIsKeptOnTheShip()
 	{
-		StartInCity();
+		GameRun.StartInQuietCity();
 		UserData user = InstanceManager.MyUserData;
-		List<string> sent = RecordGameActions();
+		List<string> sent = GameRun.RecordGameActions();
 		NewHangarUI hangar = Object.FindObjectOfType<NewHangarUI>();
 		CustomizationUI customization = hangar.customizationUI;
 		ShipData ship = user.currentShip;
@@ -232,26 +232,26 @@ public class HangarJobsTests
 
 		// Tuning opens from level 2: an instant upgrade first.
 		OpenUpgradePanel(hangar);
-		Click(hangar.upgradePanel.instantUpgradeBtn.gameObject, hangar.upgradePanel, "OnInstantUpgrade");
+		GameRun.Click(hangar.upgradePanel.instantUpgradeBtn.gameObject, hangar.upgradePanel, "OnInstantUpgrade");
 		GameRun.Frames(0.5f);
-		Click(hangar.upgradePanel.backBtn.gameObject, hangar, "OnBackFromUpgrade");
+		GameRun.Click(hangar.upgradePanel.backBtn.gameObject, hangar, "OnBackFromUpgrade");
 		GameRun.Frames(1);
 		Assert.Equal(2, ship.level);
 
-		Click(hangar.infoPanel.shipOptions.tunningBtn, hangar, "OnTunningButtonClicked");
+		GameRun.Click(hangar.infoPanel.shipOptions.tunningBtn, hangar, "OnTunningButtonClicked");
 		GameRun.Frames(1.5f);
-		Click(customization.buttonSkins.gameObject, customization, "OnButtonSkinsClicked");
+		GameRun.Click(customization.buttonSkins.gameObject, customization, "OnButtonSkinsClicked");
 		GameRun.Frames(1);
 		CustomizationItemBox skin = customization.GetComponentsInChildren<CustomizationItemBox>().First(b => b.GetSku() == "skin_raven_001");
 		Assert.Equal("150", skin.priceValue.text);
 		UICamera.Notify(skin.gameObject, "OnClick", null);
 		GameRun.Frames(0.5f);
-		Click(customization.buttonBuy.gameObject, customization, "OnButtonBuyClicked");
+		GameRun.Click(customization.buttonBuy.gameObject, customization, "OnButtonBuyClicked");
 		ConfirmPay();
 		Assert.Equal(850, user.softCurrency);
 		Assert.Equal(1, user.inventoryData.GetAmount(InventoryData.EItemType.TUNING, "skin_raven_001"));
 
-		Click(customization.buttonOk.gameObject, customization, "OnButtonOkClicked");
+		GameRun.Click(customization.buttonOk.gameObject, customization, "OnButtonOkClicked");
 		GameRun.Frames(1);
 		Assert.Equal("skin_raven_001", ship.GetSkin());
 		Assert.Equal(new[] { "purchase/tuning", "ship/tuning" }, sent.Where(a => a.Contains("tuning")));
@@ -260,7 +260,7 @@ public class HangarJobsTests
 	[Fact]
 	public void B8AShipSentExploringCanBeCalledBackOrBringsItsRewardWhenDone()
 	{
-		StartInCity();
+		GameRun.StartInQuietCity();
 		UserData user = InstanceManager.MyUserData;
 		NewHangarUI hangar = Object.FindObjectOfType<NewHangarUI>();
 		FleetManager fleet = InstanceManager.FleetManager;
@@ -275,7 +275,7 @@ public class HangarJobsTests
 		Assert.True(hangar.FleetManagementCancelButtonGO.activeSelf);
 
 		// Call it back from the hangar.
-		Click(hangar.FleetManagementCancelButtonGO, hangar, "OnFleetManagementCancelButtonClicked");
+		GameRun.Click(hangar.FleetManagementCancelButtonGO, hangar, "OnFleetManagementCancelButtonClicked");
 		GameRun.Frames(0.5f);
 		UICamera.Notify(Object.FindObjectOfType<FleetCancelConfirmationPopup>().yesButton, "OnClick", null);
 		GameRun.Frames(1);
@@ -299,26 +299,6 @@ public class HangarJobsTests
 
 	// ---- helpers ----
 
-	/// <summary>Starts in the city and plays the speeches the city opens with, as a player taps through them.</summary>
-	private static void StartInCity()
-	{
-		GameRun.StartInCity();
-		for(int i = 0; i < 100 && (UISceneController.Instance.IsASpeechMissionBeingPlayed() || UISceneController.Instance.IsThereFlowTasksPending()); i++)
-		{
-			SpeechOption option = Object.FindObjectOfType<SpeechOption>();
-			SpeechPlayerMission player = Object.FindObjectOfType<SpeechPlayerMission>();
-			if(option != null)
-			{
-				UICamera.Notify(option.gameObject, "OnClick", null);
-			}
-			else if(player != null)
-			{
-				player.OnTap();
-			}
-			GameRun.Frames(0.5f);
-		}
-	}
-
 	private static void EnterHangar()
 	{
 		CityUI city = Object.FindObjectOfType<CityUI>();
@@ -335,7 +315,7 @@ public class HangarJobsTests
 
 	private static void OpenUpgradePanel(NewHangarUI hangar)
 	{
-		Click(hangar.infoPanel.shipOptions.upgradeBtn, hangar, "OnUpgradeShip");
+		GameRun.Click(hangar.infoPanel.shipOptions.upgradeBtn, hangar, "OnUpgradeShip");
 		GameRun.Frames(1);
 		Assert.True(hangar.upgradePanel.gameObject.activeInHierarchy);
 	}
@@ -345,7 +325,7 @@ public class HangarJobsTests
 	{
 		GameRun.Frames(0.5f);
 		PopupMessage popup = (PopupMessage)InstanceManager.PopupManager.GetLastPopup();
-		Click(popup.yesButton, popup, "OnYes");
+		GameRun.Click(popup.yesButton, popup, "OnYes");
 		GameRun.Frames(0.5f);
 	}
 
@@ -366,7 +346,7 @@ public class HangarJobsTests
 		UICamera.Notify(room.gameObject, "OnClick", null);
 		GameRun.Frames(0.5f);
 		Transform anchor = room.shortcutDownAnchorGO.activeSelf ? room.shortcutDownAnchorGO.transform : room.shortcutUpAnchorGO.transform;
-		Click(anchor.Find(name).gameObject, room, handler);
+		GameRun.Click(anchor.Find(name).gameObject, room, handler);
 		GameRun.Frames(0.5f);
 	}
 
@@ -396,7 +376,7 @@ public class HangarJobsTests
 	private static FleetExploreWidget OpenFleet(NewHangarUI hangar)
 	{
 		ClosePopups();
-		Click(hangar.FleetManagementButtonGO, hangar, "OnFleetManagementButtonClicked");
+		GameRun.Click(hangar.FleetManagementButtonGO, hangar, "OnFleetManagementButtonClicked");
 		GameRun.Frames(1);
 		return Object.FindObjectOfType<FleetUI>().GetComponentsInChildren<FleetExploreWidget>()[0];
 	}
@@ -406,25 +386,7 @@ public class HangarJobsTests
 	{
 		GameRun.Frames(0.5f);
 		PopupMessage popup = (PopupMessage)InstanceManager.PopupManager.GetLastPopup();
-		Click(popup.pcButton, popup, "OnYes");
+		GameRun.Click(popup.pcButton, popup, "OnYes");
 		GameRun.Frames(0.5f);
-	}
-
-	private static List<string> RecordGameActions()
-	{
-		List<string> actions = new List<string>();
-		InstanceManager.RequestNetwork.onGameResponse += (action, response) => actions.Add(action);
-		return actions;
-	}
-
-	/// <summary>Clicks a button whose UIButton.onClick the editor wired to a handler (wired here when the file cannot say it).</summary>
-	private static void Click(GameObject button, MonoBehaviour target, string handler)
-	{
-		UIButton uiButton = button.GetComponent<UIButton>();
-		if(uiButton.onClick.Count == 0)
-		{
-			uiButton.onClick.Add(new EventDelegate(target, handler));
-		}
-		Assert.True(UICamera.Notify(button, "OnClick", null));
 	}
 }

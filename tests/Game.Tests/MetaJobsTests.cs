@@ -225,8 +225,7 @@ public class MetaJobsTests : IDisposable
 	/// <summary>Clicks a button whose UIButton.onClick the editor wired to a handler of the popup.</summary>
 	private static void Click(GameObject button, MonoBehaviour target, string handler)
 	{
-		button.GetComponent<UIButton>().onClick.Add(new EventDelegate(target, handler));
-		UICamera.Notify(button, "OnClick", null);
+		GameRun.Click(button, target, handler);
 		GameRun.Frames(0.5f);
 	}
 }

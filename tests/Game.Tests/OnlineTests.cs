@@ -1,7 +1,5 @@
 extern alias server;
 
-using System;
-using UnityEngine;
 using Xunit;
 
 /// <summary>
@@ -14,7 +12,7 @@ public class OnlineTests
 	[Fact]
 	public void StartLogsInOnlineAndLoadsTheUniverseFromTheServer()
 	{
-		server::GameServer gameServer = new server::GameServer(GetServerUrl().Port);
+		server::GameServer gameServer = new server::GameServer(GameRun.ServerPort());
 		gameServer.Start();
 		GameRun.FrameSleepMs = 5;
 		try
@@ -34,21 +32,5 @@ public class OnlineTests
 			GameRun.FrameSleepMs = 0;
 			gameServer.Stop();
 		}
-	}
-
-	/// <summary>
-	/// The "Server Url:" line of Resources/debug_config, as RequestNetworkOnline reads it.
-	/// </summary>
-	private static Uri GetServerUrl()
-	{
-		TextAsset settings = Resources.Load("debug_config", typeof(TextAsset)) as TextAsset;
-		foreach(string line in settings.text.Split('\n'))
-		{
-			if(line.StartsWith("Server Url:"))
-			{
-				return new Uri(line.Substring("Server Url:".Length).Trim());
-			}
-		}
-		throw new Exception("No Server Url in debug_config");
 	}
 }

@@ -11,9 +11,9 @@ public class ShopJobsTests
 	[Fact]
 	public void C1BrowseTheShopAndBuyARoomAShipAndAnSCPack()
 	{
-		StartInQuietCity();
+		GameRun.StartInQuietCity();
 		UserData user = InstanceManager.MyUserData;
-		List<string> sent = RecordGameActions();
+		List<string> sent = GameRun.RecordGameActions();
 
 		ShopUI shop = OpenShop();
 		Assert.Equal(5, shop.GetComponentsInChildren<UIToggle>().Length);
@@ -52,9 +52,9 @@ public class ShopJobsTests
 	[Fact]
 	public void C2BuyAndOpenTheFreeRoomPack()
 	{
-		StartInQuietCity();
+		GameRun.StartInQuietCity();
 		UserData user = InstanceManager.MyUserData;
-		List<string> sent = RecordGameActions();
+		List<string> sent = GameRun.RecordGameActions();
 
 		// The shop opens on the packs; the free pack is due, in place of the paid pack it replaces.
 		ShopUI shop = OpenShop();
@@ -88,7 +88,7 @@ public class ShopJobsTests
 	[Fact]
 	public void C3BuyPremiumCurrencyAndTheStarterPackThroughTheStore()
 	{
-		StartInQuietCity();
+		GameRun.StartInQuietCity();
 		UserData user = InstanceManager.MyUserData;
 		ShopUI shop = OpenShop();
 		OpenTab(shop, "TID_SHOP_CATEGORY_CURRENCY");
@@ -126,7 +126,7 @@ public class ShopJobsTests
 	[Fact]
 	public void C4PayWithMissingResources()
 	{
-		StartInQuietCity();
+		GameRun.StartInQuietCity();
 		UserData user = InstanceManager.MyUserData;
 		ShopUI shop = OpenShop();
 
@@ -167,9 +167,9 @@ public class ShopJobsTests
 	[Fact]
 	public void C5PlunderAfterAWonBattle()
 	{
-		StartInQuietCity();
+		GameRun.StartInQuietCity();
 		UserData user = InstanceManager.MyUserData;
-		List<string> sent = RecordGameActions();
+		List<string> sent = GameRun.RecordGameActions();
 
 		// After a won battle the plunder opens as ExternalViewUI opens it, with the extra boxes.
 		PopupPlunder plunder = null;
@@ -200,34 +200,6 @@ public class ShopJobsTests
 	}
 
 	// ---- helpers ----
-
-	/// <summary>Starts in the city and plays through the flow's speeches there (first option, or a tap).</summary>
-	private static void StartInQuietCity()
-	{
-		GameRun.StartInCity();
-		GameRun.Frames(3);
-		for(int i = 0; i < 100 && (UISceneController.Instance.IsASpeechMissionBeingPlayed() || UISceneController.Instance.IsThereFlowTasksPending()); i++)
-		{
-			SpeechOption option = Object.FindObjectOfType<SpeechOption>();
-			SpeechPlayerMission player = Object.FindObjectOfType<SpeechPlayerMission>();
-			if(option != null)
-			{
-				UICamera.Notify(option.gameObject, "OnClick", null);
-			}
-			else if(player != null)
-			{
-				player.OnTap();
-			}
-			GameRun.Frames(0.5f);
-		}
-	}
-
-	private static List<string> RecordGameActions()
-	{
-		List<string> actions = new List<string>();
-		InstanceManager.RequestNetwork.onGameResponse += (action, response) => actions.Add(action);
-		return actions;
-	}
 
 	private static ShopUI OpenShop()
 	{
@@ -296,12 +268,7 @@ public class ShopJobsTests
 	/// <summary>Clicks a button whose UIButton.onClick the editor wired to a handler of the popup.</summary>
 	private static void Click(GameObject button, MonoBehaviour target, string handler)
 	{
-		UIButton uiButton = button.GetComponent<UIButton>();
-		if(uiButton.onClick.Count == 0)
-		{
-			uiButton.onClick.Add(new EventDelegate(target, handler));
-		}
-		UICamera.Notify(button, "OnClick", null);
+		GameRun.Click(button, target, handler);
 		GameRun.Frames(0.5f);
 	}
 }

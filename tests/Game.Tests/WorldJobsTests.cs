@@ -17,7 +17,7 @@ public class WorldJobsTests
 		GameRun.StartInCity();
 		UserData user = InstanceManager.MyUserData;
 		WorldMapManager worldMap = InstanceManager.WorldMapManager;
-		List<string> sent = RecordGameActions();
+		List<string> sent = GameRun.RecordGameActions();
 		Choose("Set the course");
 		Mission mission = user.missionData.GetMainMission();
 		long sc = user.softCurrency;
@@ -169,13 +169,6 @@ public class WorldJobsTests
 		Assert.True(UICamera.Notify(map.missionLogRoot.Find("Mission_" + hunt.Id + "/CancelBtn").gameObject, "OnClick", null));
 		Assert.Equal(0, missions.GetDangerLevelScore());
 		Assert.Equal(1, ColouredIcons(danger));
-	}
-
-	private static List<string> RecordGameActions()
-	{
-		List<string> actions = new List<string>();
-		InstanceManager.RequestNetwork.onGameResponse += (action, response) => actions.Add(action);
-		return actions;
 	}
 
 	private static void Click(SSButtonScene _button)
