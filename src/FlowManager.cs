@@ -157,7 +157,6 @@ public class FlowManager : EventListener
 	private bool isInHangar;
 
 	private ETutorialType currentTutorialType = ETutorialType.None;
-	private ETutorialType pausedTutorialType = ETutorialType.None;
 	private Dictionary<ETutorialType, TutorialStep> tutorialSteps = new Dictionary<ETutorialType, TutorialStep>();
 
 	private List<Mission> missionsCompletedToPresent = new List<Mission>();
@@ -447,7 +446,6 @@ public class FlowManager : EventListener
 	{
 		IsInHangar = false;
 		currentTutorialType = ETutorialType.None;
-		pausedTutorialType = ETutorialType.None;
 		missionsCompletedToPresent.Clear();
 		happyMomentPending = false;
 		state = EState.WaitingForLogin;
@@ -1042,14 +1040,12 @@ public class FlowManager : EventListener
 	/// </summary>
 	public void PauseTutorial()
 	{
-		pausedTutorialType = currentTutorialType;
 		currentTutorialType = ETutorialType.None;
 	}
 
 	public void ResumeTutorial(ETutorialType _tutorialType)
 	{
 		currentTutorialType = _tutorialType;
-		pausedTutorialType = ETutorialType.None;
 	}
 
 	/// <summary>

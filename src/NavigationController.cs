@@ -79,11 +79,12 @@ public class NavigationController : MonoBehaviour
 	}
 
 	/// <summary>
-	/// Starts the prepared fight.
+	/// Starts the prepared fight; startFlowTutorial lets it start the battle tutorial the flow has
+	/// pending, as the arena's fights do.
 	/// </summary>
-	public void StartBattle(bool specialRoomUnlocked, bool showExtraPlunder, bool showExtraPlunderTutorial, bool showRetreatBtn)
+	public void StartBattle(bool specialRoomUnlocked, bool showExtraPlunder, bool showExtraPlunderTutorial, bool showRetreatBtn, bool startFlowTutorial = false)
 	{
-		GetFightManager().StartOfflineFight(specialRoomUnlocked, showExtraPlunder, showExtraPlunderTutorial, showRetreatBtn);
+		GetFightManager().StartOfflineFight(specialRoomUnlocked, showExtraPlunder, showExtraPlunderTutorial, showRetreatBtn, PvPFightManager.ETutorialType.None, startFlowTutorial);
 	}
 
 	public void PrepareToWreck(float time)

@@ -402,40 +402,17 @@ public class RequestNetworkOffline : RequestNetwork
 		}
 
 		TextAsset asset = Resources.Load(PROFILE_RESOURCE, typeof(TextAsset)) as TextAsset;
-		universe = asset != null ? JSON.Parse(asset.text) : null;
-		if(universe == null)
-		{
-			Debug.LogError("[RequestNetwork] The offline profile " + PROFILE_RESOURCE + " is missing or not valid JSON");
-			universe = new JSONClass();
-		}
+		universe = JSON.Parse(asset.text);
 
 		SyncProfileWithUserData();
 	}
 
 	/// <summary>
-	/// The player's part of the universe: the object holding "ships", the universe itself or one
-	/// of its members.
+	/// The player's part of the universe: the universe itself, which holds "ships".
 	/// </summary>
 	private JSONClass GetProfile()
 	{
-		JSONClass root = universe as JSONClass;
-		if(root == null)
-		{
-			universe = root = new JSONClass();
-		}
-
-		if(root["ships"] == null)
-		{
-			foreach(JSONNode member in root.Childs)
-			{
-				JSONClass candidate = member as JSONClass;
-				if(candidate != null && candidate["ships"] != null)
-				{
-					return candidate;
-				}
-			}
-		}
-		return root;
+		return (JSONClass)universe;
 	}
 
 	/// <summary>

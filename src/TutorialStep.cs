@@ -21,7 +21,6 @@ public class TutorialStep
 	}
 
 	private FlowManager.ETutorialType type = FlowManager.ETutorialType.None;
-	private string sku;
 	private FlowManager.ETutorialCategory category;
 	private string missionSku;
 	private EUnlockWhen unlockWhen = EUnlockWhen.Always;
@@ -30,20 +29,19 @@ public class TutorialStep
 	private EBattleMode battleMode = EBattleMode.Any;
 
 	public FlowManager.ETutorialType Type { get { return type; } }
-	public string Sku { get { return sku; } }
 	public FlowManager.ETutorialCategory Category { get { return category; } }
 	public bool IsASuggestion { get { return isASuggestion; } }
 
 	public void SetupUnlockByMission(FlowManager.ETutorialType _type, string _sku, FlowManager.ETutorialCategory _category, string _missionSku, EUnlockWhen _unlockWhen, bool _isASuggestion, EBattleMode _battleMode)
 	{
-		Setup(_type, _sku, _category, _isASuggestion, _battleMode);
+		Setup(_type, _category, _isASuggestion, _battleMode);
 		missionSku = _missionSku;
 		unlockWhen = _unlockWhen;
 	}
 
 	public void SetupUnlockByMissionStep(FlowManager.ETutorialType _type, string _sku, FlowManager.ETutorialCategory _category, string _missionSku, Mission.EStep _missionStep, bool _isASuggestion, EBattleMode _battleMode)
 	{
-		Setup(_type, _sku, _category, _isASuggestion, _battleMode);
+		Setup(_type, _category, _isASuggestion, _battleMode);
 		missionSku = _missionSku;
 		missionStep = _missionStep;
 		unlockWhen = EUnlockWhen.MissionStep;
@@ -51,15 +49,14 @@ public class TutorialStep
 
 	public void SetupAlwaysUnlocked(FlowManager.ETutorialType _type, string _sku, FlowManager.ETutorialCategory _category, bool _isASuggestion, EBattleMode _battleMode)
 	{
-		Setup(_type, _sku, _category, _isASuggestion, _battleMode);
+		Setup(_type, _category, _isASuggestion, _battleMode);
 		missionSku = null;
 		unlockWhen = EUnlockWhen.Always;
 	}
 
-	private void Setup(FlowManager.ETutorialType _type, string _sku, FlowManager.ETutorialCategory _category, bool _isASuggestion, EBattleMode _battleMode)
+	private void Setup(FlowManager.ETutorialType _type, FlowManager.ETutorialCategory _category, bool _isASuggestion, EBattleMode _battleMode)
 	{
 		type = _type;
-		sku = _sku;
 		category = _category;
 		isASuggestion = _isASuggestion;
 		battleMode = _battleMode;

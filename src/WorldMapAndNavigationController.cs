@@ -1052,10 +1052,13 @@ public class WorldMapAndNavigationController : MonoBehaviour, EventListener
 		}
 	}
 
+	/// <summary>
+	/// The fake match starts the battle tutorial pending, as the real-time one does.
+	/// </summary>
 	private void OnPvPEncounterReady()
 	{
 		NavigationController navigation = GetNavigationController();
 		navigation.onStepDone = null;
-		navigation.StartBattle(true, true, false, true);
+		navigation.StartBattle(true, true, false, true, true);
 	}
 }

@@ -26,7 +26,6 @@ public class WorldMapEventType
 	private EType type;
 	private RulesManager.EPower power;
 	private int weight;
-	private int dice;
 	private long missionId;
 	private string rawReward;
 	private string speechContext;
@@ -47,7 +46,6 @@ public class WorldMapEventType
 		type = EType.None;
 		power = RulesManager.EPower.None;
 		weight = 0;
-		dice = -1;
 		missionId = -1;
 		rawReward = null;
 		speechContext = null;
@@ -175,9 +173,9 @@ public class WorldMapEventType
 	public int Weight { get { return weight; } set { weight = value; } }
 
 	/// <summary>
-	/// The roll this event got; -1 when it was not rolled.
+	/// The roll this event got; nothing reads it back, so it is not kept.
 	/// </summary>
-	public int Dice { get { return dice; } set { dice = value; } }
+	public int Dice { set { } }
 
 	/// <summary>
 	/// Id of the mission that made the event; -1 for a map event.

@@ -16,7 +16,7 @@ namespace Facebook.Unity
 	/// <summary>
 	/// The SDK entry point. LogInWithReadPermissions logs in the local test user (LOCAL_USER_ID /
 	/// LOCAL_USER_NAME) with a token made here; API answers "/me" from that user and any user's
-	/// "/{id}/picture" as a silhouette with no image address.
+	/// "/{id}/picture" as a picture with no image address.
 	/// </summary>
 	public static class FB
 	{
@@ -164,7 +164,7 @@ namespace Facebook.Unity
 			// Every user has a picture edge; nobody has a photo here.
 			if (parts.Length == 2 && parts[1] == "picture")
 			{
-				return Picture(queryString).ToString();
+				return Picture().ToString();
 			}
 			if (!IsLoggedIn)
 			{
@@ -208,9 +208,6 @@ namespace Facebook.Unity
 					friends["data"] = new JSONArray();
 					profile["friends"] = friends;
 					break;
-				case "picture":
-					profile["picture"] = Picture(string.Empty);
-					break;
 				}
 			}
 			if (profile["id"] == null)
@@ -220,20 +217,10 @@ namespace Facebook.Unity
 			return profile;
 		}
 
-		/// <summary>No photo: a silhouette with no image address (the game then loads a blank texture).</summary>
-		private static JSONNode Picture(string queryString)
+		/// <summary>No photo: no image address (the game then loads a blank texture).</summary>
+		private static JSONNode Picture()
 		{
-			string size = string.Empty;
-			int value;
-			if (int.TryParse(GetParameter(queryString, "width"), out value))
-			{
-				size += "\"width\":" + value + ",";
-			}
-			if (int.TryParse(GetParameter(queryString, "height"), out value))
-			{
-				size += "\"height\":" + value + ",";
-			}
-			return JSON.Parse("{\"data\":{" + size + "\"is_silhouette\":true,\"url\":\"\"}}");
+			return JSON.Parse("{\"data\":{\"url\":\"\"}}");
 		}
 
 		/// <summary>Top-level names of a fields list, e.g. "id,friends.limit(100).fields(id)" gives id, friends.</summary>

@@ -34,7 +34,6 @@ public class UIWidget : MonoBehaviour
 	protected int mDepth = 0;
 
 	protected bool mChanged = true;
-	private Transform mAnchorTarget;
 
 	public Color color
 	{
@@ -172,10 +171,10 @@ public class UIWidget : MonoBehaviour
 		height = _height;
 	}
 
-	/// Anchors the widget to a target (null removes the anchor). Only the target is kept.
+	/// Anchors the widget to a target (null removes the anchor). Nothing is laid out; the widget is
+	/// only marked changed.
 	public void SetAnchor(GameObject _target)
 	{
-		mAnchorTarget = (_target != null) ? _target.transform : null;
 		mChanged = true;
 	}
 

@@ -39,11 +39,6 @@ namespace UnityEngine
 
 		public static int targetFrameRate { get; set; } = -1;
 
-		public static string version
-		{
-			get { return "1.0"; }
-		}
-
 		/// <summary>Engine.DataPath, created on first use.</summary>
 		public static string persistentDataPath
 		{
@@ -105,10 +100,7 @@ namespace UnityEngine
 			if (pendingLevel == null)
 				return;
 			if (pendingOperation != null && !pendingOperation.allowSceneActivation)
-			{
-				pendingOperation.progressValue = 0.9f;
 				return;
-			}
 			string name = pendingLevel;
 			AsyncOperation op = pendingOperation;
 			pendingLevel = null;

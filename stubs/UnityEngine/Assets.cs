@@ -35,11 +35,6 @@ namespace UnityEngine
 			}
 		}
 
-		public byte[] bytes
-		{
-			get { return data; }
-		}
-
 		public override string ToString()
 		{
 			return text;
@@ -112,49 +107,22 @@ namespace UnityEngine
 	public sealed class Sprite : Object
 	{
 		[SerializeField]
-		Texture2D textureValue;
-		[SerializeField]
 		Rect rectValue;
 
 		internal Sprite(string name, Texture2D texture)
 		{
 			engineName = name;
-			textureValue = texture;
 			rectValue = new Rect(0f, 0f, texture.width, texture.height);
-		}
-
-		public Texture2D texture
-		{
-			get { return textureValue; }
-		}
-
-		public Rect rect
-		{
-			get { return rectValue; }
 		}
 
 		public Bounds bounds
 		{
 			get { return new Bounds(Vector3.zero, new Vector3(rectValue.width / 100f, rectValue.height / 100f, 0f)); }
 		}
-
-		public Vector2 pivot
-		{
-			get { return new Vector2(rectValue.width / 2f, rectValue.height / 2f); }
-		}
 	}
 
 	public sealed class AudioClip : Object
 	{
-		public float length
-		{
-			get { return 1f; }
-		}
-
-		public int samples
-		{
-			get { return 44100; }
-		}
 	}
 
 	public class Shader : Object
@@ -178,43 +146,10 @@ namespace UnityEngine
 	public class Material : Object
 	{
 		[SerializeField]
-		Shader shaderValue;
-		[SerializeField]
-		Color colorValue = Color.white;
-		[SerializeField]
 		Texture mainTextureValue;
-		readonly Dictionary<string, float> floats = new Dictionary<string, float>();
-		readonly Dictionary<string, Color> colors = new Dictionary<string, Color>();
-		readonly Dictionary<string, Texture> textures = new Dictionary<string, Texture>();
-		readonly Dictionary<string, Matrix4x4> matrices = new Dictionary<string, Matrix4x4>();
 
 		public Material()
 		{
-		}
-
-		public Material(Shader shader)
-		{
-			shaderValue = shader;
-		}
-
-		public Material(Material source)
-		{
-			shaderValue = source.shaderValue;
-			colorValue = source.colorValue;
-			mainTextureValue = source.mainTextureValue;
-			engineName = source.engineName;
-		}
-
-		public Shader shader
-		{
-			get { return shaderValue; }
-			set { shaderValue = value; }
-		}
-
-		public Color color
-		{
-			get { return colorValue; }
-			set { colorValue = value; }
 		}
 
 		public Texture mainTexture
@@ -227,27 +162,13 @@ namespace UnityEngine
 		public Vector2 mainTextureScale { get; set; } = Vector2.one;
 		public int renderQueue { get; set; } = 2000;
 
-		public void SetFloat(string propertyName, float value) { floats[propertyName] = value; }
-		public float GetFloat(string propertyName) { float v; return floats.TryGetValue(propertyName, out v) ? v : 0f; }
-		public void SetInt(string propertyName, int value) { floats[propertyName] = value; }
-		public int GetInt(string propertyName) { return (int)GetFloat(propertyName); }
-		public void SetColor(string propertyName, Color value) { colors[propertyName] = value; }
-		public void SetMatrix(string propertyName, Matrix4x4 value) { matrices[propertyName] = value; }
+		public void SetFloat(string propertyName, float value) { }
+		public void SetMatrix(string propertyName, Matrix4x4 value) { }
 	}
 
 	public sealed class Font : Object
 	{
-		public int fontSize
-		{
-			get { return 16; }
-		}
-
 		public Material material { get; set; }
-
-		public bool dynamic
-		{
-			get { return true; }
-		}
 
 		/// <summary>Every character is a plain box of about half the size in width.</summary>
 		public bool GetCharacterInfo(char ch, out CharacterInfo info, int size, FontStyle style)
@@ -292,10 +213,6 @@ namespace UnityEngine
 		public FontStyle style;
 		public int advance { get; set; }
 		public int glyphWidth { get; set; }
-		public int minX { get { return 0; } }
-		public int maxX { get { return glyphWidth; } }
-		public int minY { get { return 0; } }
-		public int maxY { get { return size; } }
 	}
 
 	public enum FontStyle

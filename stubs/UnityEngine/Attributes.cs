@@ -1,6 +1,5 @@
 // Stand-in for UnityEngine's script attributes (Unity engine): SerializeField, HideInInspector,
-// ExecuteInEditMode, RequireComponent (AddComponent adds the required components first) and
-// AddComponentMenu.
+// ExecuteInEditMode and RequireComponent (AddComponent adds the required components first).
 
 namespace UnityEngine
 {
@@ -44,18 +43,6 @@ namespace UnityEngine
 			m_Type0 = requiredComponent;
 			m_Type1 = requiredComponent2;
 			m_Type2 = requiredComponent3;
-		}
-	}
-
-	[AttributeUsage(AttributeTargets.Class)]
-	public sealed class AddComponentMenu : Attribute
-	{
-		public AddComponentMenu(string menuName)
-		{
-		}
-
-		public AddComponentMenu(string menuName, int order)
-		{
 		}
 	}
 }

@@ -5,7 +5,6 @@
 namespace UnityEngine
 {
 	using System;
-	using System.Collections.Generic;
 
 	public sealed class Camera : Behaviour
 	{
@@ -134,7 +133,6 @@ namespace UnityEngine
 		public bool enabled { get { return enabledValue; } set { enabledValue = value; } }
 		public int sortingOrder { get { return sortingOrderValue; } set { sortingOrderValue = value; } }
 		public string sortingLayerName { get { return sortingLayerNameValue; } set { sortingLayerNameValue = value; } }
-		public bool isVisible { get { return enabledValue && gameObject.activeInHierarchy; } }
 
 		public Material material
 		{
@@ -151,12 +149,6 @@ namespace UnityEngine
 		{
 			get { return material; }
 			set { material = value; }
-		}
-
-		public Material[] materials
-		{
-			get { return materialsValue; }
-			set { materialsValue = value ?? new Material[0]; }
 		}
 
 		public Material[] sharedMaterials
@@ -180,54 +172,18 @@ namespace UnityEngine
 	{
 		[SerializeField]
 		Color colorValue = Color.white;
-		[SerializeField]
-		Sprite spriteValue;
 
 		public Color color { get { return colorValue; } set { colorValue = value; } }
-		public Sprite sprite { get { return spriteValue; } set { spriteValue = value; } }
 	}
 
 	public sealed class LineRenderer : Renderer
 	{
-		[SerializeField]
-		Vector3[] positions = new Vector3[2];
-		[SerializeField]
-		float startWidthValue = 1f;
-		[SerializeField]
-		float endWidthValue = 1f;
-		[SerializeField]
-		bool useWorldSpaceValue = true;
-
-		public void SetPosition(int index, Vector3 position)
-		{
-			if (index < 0 || index >= positions.Length)
-			{
-				Debug.LogError("LineRenderer.SetPosition index out of bounds!");
-				return;
-			}
-			positions[index] = position;
-		}
-
-		public void SetWidth(float start, float end)
-		{
-			startWidthValue = start;
-			endWidthValue = end;
-		}
+		public void SetPosition(int index, Vector3 position) { }
+		public void SetWidth(float start, float end) { }
 	}
 
 	public sealed class Light : Behaviour
 	{
-		[SerializeField]
-		Color colorValue = Color.white;
-		[SerializeField]
-		float intensityValue = 1f;
-		[SerializeField]
-		float rangeValue = 10f;
-
-		public Color color { get { return colorValue; } set { colorValue = value; } }
-		public float intensity { get { return intensityValue; } set { intensityValue = value; } }
-		public float range { get { return rangeValue; } set { rangeValue = value; } }
-		public int cullingMask { get; set; } = -1;
 	}
 
 	public class Collider : Component
@@ -264,41 +220,19 @@ namespace UnityEngine
 
 	public sealed class Animator : Behaviour
 	{
-		readonly Dictionary<string, float> floats = new Dictionary<string, float>();
-		readonly Dictionary<string, int> ints = new Dictionary<string, int>();
-		readonly Dictionary<string, bool> bools = new Dictionary<string, bool>();
-
-		public float speed { get; set; } = 1f;
-
-		/// <summary>The state last asked for with Play.</summary>
-		public string currentState { get; private set; }
-
 		public void Play(string stateName) { Play(stateName, -1, 0f); }
 		public void Play(string stateName, int layer) { Play(stateName, layer, 0f); }
-		public void Play(string stateName, int layer, float normalizedTime) { currentState = stateName; }
-		public void SetBool(string name, bool value) { bools[name] = value; }
-		public void SetFloat(string name, float value) { floats[name] = value; }
+		public void Play(string stateName, int layer, float normalizedTime) { }
+		public void SetBool(string name, bool value) { }
 	}
 
 	public sealed class AudioSource : Behaviour
 	{
 		[SerializeField]
 		AudioClip clipValue;
-		[SerializeField]
-		float volumeValue = 1f;
-		[SerializeField]
-		bool loopValue;
-		[SerializeField]
-		bool playOnAwakeValue = true;
 		bool playing;
 
 		public AudioClip clip { get { return clipValue; } set { clipValue = value; } }
-		public float volume { get { return volumeValue; } set { volumeValue = value; } }
-		public bool loop { get { return loopValue; } set { loopValue = value; } }
-		public bool playOnAwake { get { return playOnAwakeValue; } set { playOnAwakeValue = value; } }
-		public float pitch { get; set; } = 1f;
-		public bool mute { get; set; }
-		public float time { get; set; }
 
 		public bool isPlaying
 		{
@@ -308,25 +242,15 @@ namespace UnityEngine
 		public void Play() { playing = true; }
 		public void PlayDelayed(float delay) { playing = true; }
 		public void Stop() { playing = false; }
-		public void Pause() { playing = false; }
 	}
 
 	public sealed class ParticleSystem : Component
 	{
 		[SerializeField]
 		bool loopValue = true;
-		[SerializeField]
-		float durationValue = 5f;
-		[SerializeField]
-		bool playOnAwakeValue = true;
-		[SerializeField]
-		Color startColorValue = Color.white;
 		bool playing;
 
 		public bool loop { get { return loopValue; } set { loopValue = value; } }
-		public float duration { get { return durationValue; } }
-		public bool playOnAwake { get { return playOnAwakeValue; } set { playOnAwakeValue = value; } }
-		public Color startColor { get { return startColorValue; } set { startColorValue = value; } }
 		public float time { get; set; }
 
 		public int particleCount { get { return 0; } }

@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine's coroutine types and scheduler (Unity engine): Coroutine, YieldInstruction,
-// WaitForSeconds, WaitForEndOfFrame, AsyncOperation, ResourceRequest, and the engine side that resumes
+// WaitForSeconds, AsyncOperation, ResourceRequest, and the engine side that resumes
 // coroutines each frame and runs delayed Invoke calls.
 
 namespace UnityEngine
@@ -18,7 +18,6 @@ namespace UnityEngine
 		{
 			NextFrame,
 			Seconds,
-			EndOfFrame,
 			Routine,
 			Async,
 			Download
@@ -49,29 +48,17 @@ namespace UnityEngine
 		}
 	}
 
-	public sealed class WaitForEndOfFrame : YieldInstruction
-	{
-	}
-
 	/// <summary>A running load (level or resource); coroutines that yield it resume when it is done.</summary>
 	public class AsyncOperation : YieldInstruction
 	{
 		internal bool done;
-		internal float progressValue;
 
 		public bool isDone
 		{
 			get { return done; }
 		}
 
-		public float progress
-		{
-			get { return progressValue; }
-		}
-
 		public bool allowSceneActivation { get; set; }
-
-		public int priority { get; set; }
 
 		internal AsyncOperation()
 		{
@@ -81,7 +68,6 @@ namespace UnityEngine
 		internal void Complete()
 		{
 			done = true;
-			progressValue = 1f;
 		}
 	}
 
@@ -110,7 +96,6 @@ namespace UnityEngine
 
 		static readonly List<Coroutine> active = new List<Coroutine>();
 		static readonly List<PendingInvoke> invokes = new List<PendingInvoke>();
-		static bool inEndOfFrame;
 
 		internal static void Reset()
 		{
@@ -118,7 +103,6 @@ namespace UnityEngine
 				c.finished = true;
 			active.Clear();
 			invokes.Clear();
-			inEndOfFrame = false;
 		}
 
 		internal static Coroutine Start(MonoBehaviour engineOwner, IEnumerator routine, string methodName)
@@ -177,14 +161,6 @@ namespace UnityEngine
 			{
 				c.wait = Coroutine.EWait.Seconds;
 				c.resumeTime = Time.time + ((WaitForSeconds)current).seconds;
-			}
-			else if (current is WaitForEndOfFrame)
-			{
-				c.wait = Coroutine.EWait.EndOfFrame;
-				if (inEndOfFrame)
-					c.yieldFrame = Time.frameCount;
-				else
-					c.yieldFrame = Time.frameCount - 1;
 			}
 			else if (current is Coroutine)
 			{
@@ -249,7 +225,7 @@ namespace UnityEngine
 		{
 			foreach (Coroutine c in active.ToArray())
 			{
-				if (c.finished || c.wait == Coroutine.EWait.EndOfFrame)
+				if (c.finished)
 					continue;
 				if (c.engineOwner.EngineIsDead())
 				{
@@ -259,23 +235,6 @@ namespace UnityEngine
 				}
 				if (Ready(c))
 					Step(c);
-			}
-		}
-
-		internal static void RunEndOfFrame()
-		{
-			inEndOfFrame = true;
-			try
-			{
-				foreach (Coroutine c in active.ToArray())
-				{
-					if (!c.finished && c.wait == Coroutine.EWait.EndOfFrame && c.yieldFrame < Time.frameCount)
-						Step(c);
-				}
-			}
-			finally
-			{
-				inEndOfFrame = false;
 			}
 		}
 

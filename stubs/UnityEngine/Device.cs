@@ -1,5 +1,6 @@
 // Stand-in for UnityEngine's Screen, SystemInfo, QualitySettings, SleepTimeout and LayerMask (Unity
-// engine): a fixed 1280x720 screen, plain device values, and a fixed table of layer names.
+// engine): a 1280x720 screen (SetResolution changes it), plain device values, and a fixed table of
+// layer names.
 
 namespace UnityEngine
 {
@@ -39,16 +40,13 @@ namespace UnityEngine
 		public static string deviceName { get { return "stand-in"; } }
 		public static int graphicsDeviceID { get { return 0; } }
 		public static string graphicsDeviceVendor { get { return "None"; } }
-		public static string graphicsDeviceName { get { return "None"; } }
 		public static string operatingSystem { get { return "Android OS 4.4 / API-19"; } }
-		public static bool supportsImageEffects { get { return true; } }
 	}
 
 	public static class QualitySettings
 	{
 		public static int masterTextureLimit { get; set; }
 		public static float shadowDistance { get; set; } = 50f;
-		public static int antiAliasing { get; set; }
 	}
 
 	public struct LayerMask

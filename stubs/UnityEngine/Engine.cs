@@ -93,7 +93,6 @@ namespace UnityEngine
 				if (mb.engineStarted && IsRunning(mb))
 					Lifecycle.Send(mb, "LateUpdate");
 			}
-			Coroutines.RunEndOfFrame();
 			RunDestroys();
 			Application.RunPendingLoad();
 			Input.EndFrame();

@@ -12,29 +12,19 @@ namespace UnityEngine
 			set { currentSkin = value ?? new GUISkin(); }
 		}
 
-		public static Color color { get; set; } = Color.white;
-		public static bool enabled { get; set; } = true;
-		public static int depth { get; set; }
-
 		public static bool Button(Rect position, string text) { return false; }
 		public static bool Button(Rect position, Texture image) { return false; }
 		public static bool Toggle(Rect position, bool value, string text) { return value; }
-		public static void Label(Rect position, string text) { }
-		public static void Box(Rect position, string text) { }
 	}
 
 	public sealed class GUISkin : Object
 	{
 		public GUIStyle button { get; set; } = new GUIStyle();
 		public GUIStyle toggle { get; set; } = new GUIStyle();
-		public GUIStyle label { get; set; } = new GUIStyle();
-		public GUIStyle box { get; set; } = new GUIStyle();
 	}
 
 	public sealed class GUIStyle
 	{
 		public int fontSize { get; set; }
-		public FontStyle fontStyle { get; set; }
-		public Font font { get; set; }
 	}
 }

@@ -96,13 +96,6 @@ namespace UnityEngine
 			}
 		}
 
-		/// <summary>Obsolete Unity name for activeSelf/SetActive.</summary>
-		public bool active
-		{
-			get { return activeInHierarchy; }
-			set { SetActive(value); }
-		}
-
 		public void SetActive(bool value)
 		{
 			if (engineDestroyed || engineActiveSelf == value)

@@ -33,11 +33,6 @@ namespace UnityEngine
 		public float yMin { get { return y; } set { float oldMax = yMax; y = value; height = oldMax - y; } }
 		public float xMax { get { return x + width; } set { width = value - x; } }
 		public float yMax { get { return y + height; } set { height = value - y; } }
-		public Vector2 position { get { return new Vector2(x, y); } set { x = value.x; y = value.y; } }
-		public Vector2 size { get { return new Vector2(width, height); } set { width = value.x; height = value.y; } }
-		public Vector2 center { get { return new Vector2(x + width / 2f, y + height / 2f); } set { x = value.x - width / 2f; y = value.y - height / 2f; } }
-		public Vector2 min { get { return new Vector2(xMin, yMin); } }
-		public Vector2 max { get { return new Vector2(xMax, yMax); } }
 
 		public bool Contains(Vector2 point)
 		{
@@ -73,7 +68,6 @@ namespace UnityEngine
 
 		public Vector3 center { get { return boundsCenter; } set { boundsCenter = value; } }
 		public Vector3 size { get { return boundsExtents * 2f; } set { boundsExtents = value * 0.5f; } }
-		public Vector3 extents { get { return boundsExtents; } set { boundsExtents = value; } }
 		public Vector3 min { get { return boundsCenter - boundsExtents; } set { SetMinMax(value, max); } }
 		public Vector3 max { get { return boundsCenter + boundsExtents; } set { SetMinMax(min, value); } }
 
@@ -92,13 +86,6 @@ namespace UnityEngine
 		{
 			Encapsulate(bounds.min);
 			Encapsulate(bounds.max);
-		}
-
-		public bool Contains(Vector3 point)
-		{
-			Vector3 lo = min;
-			Vector3 hi = max;
-			return point.x >= lo.x && point.y >= lo.y && point.z >= lo.z && point.x <= hi.x && point.y <= hi.y && point.z <= hi.z;
 		}
 
 		public bool Intersects(Bounds other)
@@ -123,9 +110,6 @@ namespace UnityEngine
 			rayDirection = direction.normalized;
 		}
 
-		public Vector3 origin { get { return rayOrigin; } set { rayOrigin = value; } }
-		public Vector3 direction { get { return rayDirection; } set { rayDirection = value.normalized; } }
-
 		public Vector3 GetPoint(float distance)
 		{
 			return rayOrigin + rayDirection * distance;
@@ -139,11 +123,7 @@ namespace UnityEngine
 
 	public struct RaycastHit
 	{
-		public Vector3 point { get; set; }
-		public Vector3 normal { get; set; }
-		public float distance { get; set; }
 		public Collider collider { get; set; }
-		public Transform transform { get { return collider != null ? collider.transform : null; } }
 	}
 
 	/// <summary>No physics world: nothing is ever hit.</summary>

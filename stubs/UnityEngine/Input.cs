@@ -46,11 +46,6 @@ namespace UnityEngine
 			get { return 0; }
 		}
 
-		public static Touch[] touches
-		{
-			get { return new Touch[0]; }
-		}
-
 		public static Touch GetTouch(int index)
 		{
 			throw new System.ArgumentException("Index out of bounds.");
@@ -101,11 +96,7 @@ namespace UnityEngine
 
 	public struct Touch
 	{
-		public int fingerId { get; set; }
 		public Vector2 position { get; set; }
-		public Vector2 deltaPosition { get; set; }
-		public float deltaTime { get; set; }
-		public TouchPhase phase { get; set; }
 	}
 
 	public enum KeyCode

@@ -68,10 +68,5 @@ namespace UnityEngine
 		{
 			Coroutines.AddInvoke(this, methodName, time);
 		}
-
-		public static void print(object message)
-		{
-			Debug.Log(message);
-		}
 	}
 }

@@ -39,11 +39,6 @@ namespace UnityEngine
 			engineName = value ?? "";
 		}
 
-		public int GetInstanceID()
-		{
-			return instanceId;
-		}
-
 		/// <summary>True when the object is gone: destroyed, or a component that never got a GameObject.</summary>
 		internal virtual bool EngineIsDead()
 		{

@@ -3,24 +3,14 @@
 
 namespace UnityEngine
 {
-	using System;
-
 	public static class Random
 	{
 		internal const int DefaultSeed = 12345;
 
-		static int currentSeed = DefaultSeed;
 		static System.Random generator = new System.Random(DefaultSeed);
-
-		public static int seed
-		{
-			get { return currentSeed; }
-			set { InitState(value); }
-		}
 
 		public static void InitState(int newSeed)
 		{
-			currentSeed = newSeed;
 			generator = new System.Random(newSeed);
 		}
 

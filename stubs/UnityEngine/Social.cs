@@ -4,21 +4,10 @@ using System;
 
 namespace UnityEngine.SocialPlatforms
 {
-	public enum UserState
-	{
-		Online = 0,
-		OnlineAndAway = 1,
-		OnlineAndBusy = 2,
-		Offline = 3,
-		Playing = 4
-	}
-
 	public interface IUserProfile
 	{
 		string userName { get; }
 		string id { get; }
-		UserState state { get; }
-		Texture2D image { get; }
 	}
 
 	public interface ILocalUser : IUserProfile
@@ -32,8 +21,6 @@ namespace UnityEngine.SocialPlatforms
 	{
 		public string userName { get { return "Player"; } }
 		public string id { get { return "0"; } }
-		public UserState state { get { return UserState.Offline; } }
-		public Texture2D image { get { return null; } }
 		public IUserProfile[] friends { get { return new IUserProfile[0]; } }
 		public bool authenticated { get { return false; } }
 

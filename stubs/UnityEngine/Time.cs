@@ -25,13 +25,11 @@ namespace UnityEngine
 		public static float timeScale
 		{
 			get { return timeScaleValue; }
-			set { timeScaleValue = value < 0f ? 0f : value; }
+			set { timeScaleValue = value; }
 		}
 
 		internal static void Advance(float dt)
 		{
-			if (dt < 0f)
-				dt = 0f;
 			frameCount++;
 			unscaledDeltaTime = dt;
 			deltaTime = dt * timeScaleValue;

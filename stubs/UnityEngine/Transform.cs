@@ -81,16 +81,6 @@ namespace UnityEngine
 			set { rotation = Quaternion.LookRotation(value); }
 		}
 
-		public Vector3 right
-		{
-			get { return rotation * Vector3.right; }
-		}
-
-		public Vector3 up
-		{
-			get { return rotation * Vector3.up; }
-		}
-
 		public Vector3 TransformPoint(Vector3 point)
 		{
 			Vector3 p = localRotationValue * Vector3.Scale(localScaleValue, point) + localPositionValue;

@@ -1,7 +1,7 @@
 // Stand-in for UnityEngine's WWW (Unity engine): an HTTP request through HttpClient (GET, or POST when
 // there is a body), done in the background; coroutines that yield it resume when it is done.
-// file:// URLs read the file. responseHeaders has the status line under "STATUS", header names
-// upper-cased; error is null on success, else e.g. "404 Not Found".
+// responseHeaders has the status line under "STATUS", header names upper-cased; error is null on
+// success, else e.g. "404 Not Found".
 
 namespace UnityEngine
 {
@@ -17,7 +17,6 @@ namespace UnityEngine
 	{
 		static readonly HttpClient client = new HttpClient();
 
-		readonly string requestUrl;
 		readonly CancellationTokenSource cancel = new CancellationTokenSource();
 		readonly object gate = new object();
 		volatile bool done;
@@ -39,7 +38,6 @@ namespace UnityEngine
 
 		public WWW(string url, byte[] postData, Dictionary<string, string> headers)
 		{
-			requestUrl = url;
 			Task.Run(() => Run(url, postData, headers));
 		}
 
@@ -47,20 +45,6 @@ namespace UnityEngine
 		{
 			try
 			{
-				if (url != null && url.StartsWith("file://", StringComparison.OrdinalIgnoreCase))
-				{
-					string path = new Uri(url).LocalPath;
-					if (File.Exists(path))
-					{
-						data = File.ReadAllBytes(path);
-						received = data.Length;
-					}
-					else
-					{
-						errorText = "Couldn't open file " + path;
-					}
-					return;
-				}
 				using (HttpRequestMessage request = new HttpRequestMessage(postData != null ? HttpMethod.Post : HttpMethod.Get, url))
 				{
 					if (postData != null)
@@ -120,11 +104,6 @@ namespace UnityEngine
 			{
 				done = true;
 			}
-		}
-
-		public string url
-		{
-			get { return requestUrl; }
 		}
 
 		public bool isDone

@@ -33,6 +33,7 @@ public class MetaJobsTests : IDisposable
 	{
 		GameRun.StartInCity();
 		HappyMomentsManager happyMoments = InstanceManager.HappyMomentsManager;
+		InstanceManager.MyUserData.FlagsData.SetFlagAsBool("tutorial", "tutorial_TeachShop", false);
 
 		// Nothing before the shop has been taught; the sequence does not move.
 		Assert.Null(happyMoments.LaunchHappyMoment());

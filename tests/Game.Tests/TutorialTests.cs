@@ -1,0 +1,215 @@
+using System.Linq;
+using UnityEngine;
+using Xunit;
+using Object = UnityEngine.Object;
+
+/// <summary>
+/// Job E4: the hangar, shop and battle tutorials, each started where the game starts it, stepped
+/// through by the player and saved as played, with the tutorial funnel following.
+/// </summary>
+public class TutorialTests
+{
+	[Fact]
+	public void E4TheEditShipTutorialLeadsToTheHangarTeachesToFitARoomAndIsSavedOnLeaving()
+	{
+		GameRun.StartInCity();
+		FlowManager flow = InstanceManager.FlowManager;
+		UserData user = InstanceManager.MyUserData;
+		TutorialFunnel funnel = InstanceManager.MetricsManager.tutorialFunnel;
+		CityUI city = Object.FindObjectOfType<CityUI>();
+		NewHangarUI hangar = Object.FindObjectOfType<NewHangarUI>();
+		ShipOptionButtons options = hangar.infoPanel.shipOptions;
+
+		// A player not taught to edit the ship: the city's flow offers it after the briefing and
+		// points at the hangar.
+		user.FlagsData.SetFlagAsBool("tutorial", "tutorial_EditShip", false);
+		PlayUntilTutorial(FlowManager.ETutorialType.EditShip);
+		Assert.True(UISceneController.Instance.TutorialArrowIsActive);
+		Assert.True(UICamera.Notify(city.hangarButton.gameObject, "OnClick", null));
+		GameRun.Frames(2.5f);
+
+		// In the hangar only the edit button works.
+		Assert.True(options.editBtn.GetComponent<VALLARAButton>().isEnabled);
+		Assert.False(options.upgradeBtn.GetComponent<VALLARAButton>().isEnabled);
+		funnel.WaittingForStep = 12;
+		Assert.Equal("02.04_click_edit", funnel.GetWaittingForStep());
+		GameRun.Click(options.editBtn, hangar, "OnEditShip");
+		GameRun.Frames(1.5f);
+		Assert.Equal("02.05_drag_room", funnel.GetWaittingForStep());
+
+		// The first attack room of the inventory is taught, to the empty attack slot.
+		EditShipUI edit = hangar.editShipUI;
+		RoomButton taught = edit.roomInventory.GetRoomButtons().Single(b => b.gameObject.activeInHierarchy && b.currentViewMode == RoomButton.EButtonViewMode.EDIT_NORMAL);
+		Assert.Equal("laser_001", taught.data.sku);
+		RoomButton emptySlot = edit.currentLoadedRoomsRoot.GetComponentsInChildren<RoomButton>().Single(b => b.currentViewMode == RoomButton.EButtonViewMode.EDIT_NORMAL);
+		Drag(taught.gameObject, emptySlot.gameObject);
+		Assert.Equal("laser_001", user.currentShip.rooms[2].sku);
+		Assert.Equal("02.06_install_room", funnel.GetWaittingForStep());
+		PopupItemPresentation presentation = Object.FindObjectOfType<PopupItemPresentation>();
+		UICamera.Notify(presentation.acceptButton, "OnClick", null);
+		GameRun.Frames(0.5f);
+
+		// Then accepting, which keeps it as played; once the ship is back the back button is
+		// taught, and it ends the tutorial.
+		Assert.True(UISceneController.Instance.TutorialArrowIsActive);
+		GameRun.Click(edit.acceptBtn, edit, "OnAcceptButton");
+		GameRun.Frames(0.5f);
+		Assert.False(UISceneController.Instance.TutorialArrowIsActive);
+		Assert.Equal("02.07_city", funnel.GetWaittingForStep());
+		Assert.True(flow.HasTutorialTypeBeenPlayed(FlowManager.ETutorialType.EditShip));
+		Assert.True(GameRun.Until(() => UISceneController.Instance.TutorialArrowIsActive, 5));
+		Assert.Equal(FlowManager.ETutorialType.EditShip, flow.CurrentTutorialType);
+		// (the hangar's back button leads the user to the city)
+		EventManager.Instance.DispatchEvent(EventManager.EventName.HangarLeadUserToCity);
+		GameRun.Frames(2.5f);
+		Assert.Equal(FlowManager.ETutorialType.None, flow.CurrentTutorialType);
+		Assert.Equal("true", user.FlagsData.GetFlagAsString("tutorial", "tutorial_EditShip"));
+		Assert.Equal("02.08_click_speech_map", funnel.GetWaittingForStep());
+	}
+
+	[Fact]
+	public void E4TheShopTutorialPointsAtTheShopOpensItsRoomAndEndsWhenTheRoomIsBought()
+	{
+		GameRun.StartInCity();
+		FlowManager flow = InstanceManager.FlowManager;
+		UserData user = InstanceManager.MyUserData;
+		TutorialFunnel funnel = InstanceManager.MetricsManager.tutorialFunnel;
+		TopUI top = Object.FindObjectOfType<TopUI>();
+		VALLARAButton shopButton = top.shopBtn.GetComponentInChildren<VALLARAButton>();
+
+		// A player not taught the shop: it stays locked until the flow plays its tutorial, which
+		// points at the shop button after a second.
+		user.FlagsData.SetFlagAsBool("tutorial", "tutorial_TeachShop", false);
+		Assert.False(flow.IsShopUnlocked());
+		PlayUntilTutorial(FlowManager.ETutorialType.TeachShop);
+		Assert.False(shopButton.isEnabled);
+		Assert.True(GameRun.Until(() => UISceneController.Instance.TutorialArrowIsActive, 2));
+		Assert.True(shopButton.isEnabled);
+
+		// The shop opens on the attack rooms and, after the focus, points at the tutorial's room.
+		funnel.WaittingForStep = 69;
+		Assert.Equal("10.05_open_shop", funnel.GetWaittingForStep());
+		UICamera.Notify(top.shopBtn, "OnClick", null);
+		GameRun.Frames(0.5f);
+		ShopUI shop = InstanceManager.PopupManager.GetShopOpened();
+		Assert.True(shop.IsPlayingTutorial());
+		Assert.Equal("10.06_click_info", funnel.GetWaittingForStep());
+		Assert.True(GameRun.Until(() => UISceneController.Instance.TutorialArrowIsActive, 3));
+		// (lifted over the tutorial's curtain)
+		RoomShopButton laser = Object.FindObjectsOfType<RoomShopButton>().Single();
+		Assert.Equal("it_laser_001", laser.Definition.Get("sku"));
+
+		// Its info popup teaches to buy it: the tutorial is kept as played and the shop closes.
+		UICamera.Notify(laser.gameObject, "OnClick", null);
+		GameRun.Frames(1);
+		Assert.Equal("10.07_buy_room", funnel.GetWaittingForStep());
+		PopInfoRoom info = Object.FindObjectOfType<PopInfoRoom>();
+		UICamera.Notify(info.sellButton.gameObject, "OnClick", null);
+		Assert.True(flow.HasTutorialTypeBeenPlayed(FlowManager.ETutorialType.TeachShop));
+		Assert.True(GameRun.Until(() => InstanceManager.PopupManager.GetShopOpened() == null, 5));
+		Assert.Equal(FlowManager.ETutorialType.None, flow.CurrentTutorialType);
+		Assert.Equal("true", user.FlagsData.GetFlagAsString("tutorial", "tutorial_TeachShop"));
+		Assert.True(flow.IsShopUnlocked());
+
+		// The purchase confirmed, the funnel moves on.
+		PopupMessage confirmation = (PopupMessage)InstanceManager.PopupManager.GetLastPopup();
+		GameRun.Click(confirmation.pcButton, confirmation, "OnYes");
+		GameRun.Frames(0.5f);
+		Assert.Equal(2, user.inventoryData.GetAmount(InventoryData.EItemType.ROOM, "laser_001"));
+		Assert.Equal("10.08_city", funnel.GetWaittingForStep());
+	}
+
+	[Fact]
+	public void E4TheArenasFakeFightPlaysTheEnergyAndShootTutorialAndSavesItWhenTheFightEnds()
+	{
+		GameRun.StartInQuietCity();
+		FlowManager flow = InstanceManager.FlowManager;
+		UserData user = InstanceManager.MyUserData;
+		TutorialFunnel funnel = InstanceManager.MetricsManager.tutorialFunnel;
+		long me = InstanceManager.RequestNetwork.i_uid;
+
+		// A player not taught to fight: offline, the arena's fight is the fake match, which starts
+		// the battle tutorial pending.
+		user.FlagsData.SetFlagAsBool("tutorial", "tutorial_BattleEnergyAndShoot", false);
+		funnel.WaittingForStep = 2;
+		Assert.Equal("01.03_waited_for_energy", funnel.GetWaittingForStep());
+		Object.FindObjectOfType<CityUI>().OnFightBtn();
+		Assert.True(GameRun.Until(() => flow.CurrentTutorialType == FlowManager.ETutorialType.BattleEnergyAndShoot, 20));
+		PvPFightManager fight = Object.FindObjectOfType<PvPFightManager>();
+		Assert.True(InstanceManager.PvPFlowManager.IsFakePvP);
+
+		// The crew explains the energy, then teaches to pick a weapon and a target.
+		WaitForFeedback("Our rooms run on energy, captain. Watch the bar fill up.");
+		WaitForFeedback("We have energy. Pick a weapon room.");
+		Assert.Equal("01.04_select_room", funnel.GetWaittingForStep());
+		RoomButton laser = Object.FindObjectsOfType<RoomButton>().Single(b => b.transform.parent.name == "Pos_0");
+		UICamera.Notify(laser.gameObject, "OnClick", null);
+		WaitForFeedback("Now pick a room of the enemy to aim at.");
+		Assert.Equal("01.05_select_target_1", funnel.GetWaittingForStep());
+		ContextHUD target = Object.FindObjectsOfType<ContextHUD>().Single(m => m.room != null && m.room.model.owner != me && m.room.model.roomData.sku == "laser_001");
+		UICamera.Notify(target.gameObject, "OnClick", null);
+		WaitForFeedback("Target locked! The room fires whenever it has energy.");
+		Assert.Equal("01.06_kill_target_1", funnel.GetWaittingForStep());
+		Assert.Equal(FlowManager.ETutorialType.BattleEnergyAndShoot, flow.CurrentTutorialType);
+
+		// However the fight ends (here the player retreats), the tutorial ends with it, saved as
+		// played.
+		ExternalViewUI hud = fight.GetHud();
+		GameRun.Click(hud.retreatBtn, hud, "OnRetreatBtnClicked");
+		GameRun.Frames(0.5f);
+		PopupMessage confirm = (PopupMessage)InstanceManager.PopupManager.GetLastPopup();
+		GameRun.Click(confirm.yesButton.gameObject, confirm, "OnYes");
+		Assert.True(GameRun.Until(() => fight.state == PvPFightManager.EFightState.END, 10));
+		WaitForFeedback("Well fought, captain!");
+		Assert.Equal(FlowManager.ETutorialType.None, flow.CurrentTutorialType);
+		Assert.Equal("true", user.FlagsData.GetFlagAsString("tutorial", "tutorial_BattleEnergyAndShoot"));
+	}
+
+	// ---- helpers ----
+
+	/// <summary>Plays the speeches the city opens with, first options, until the flow starts the tutorial.</summary>
+	private static void PlayUntilTutorial(FlowManager.ETutorialType _type)
+	{
+		Assert.True(GameRun.Until(delegate()
+		{
+			if(InstanceManager.FlowManager.CurrentTutorialType == _type)
+			{
+				return true;
+			}
+			SpeechOption option = Object.FindObjectOfType<SpeechOption>();
+			SpeechPlayerMission player = Object.FindObjectOfType<SpeechPlayerMission>();
+			if(option != null)
+			{
+				UICamera.Notify(option.gameObject, "OnClick", null);
+			}
+			else if(player != null)
+			{
+				player.OnTap();
+			}
+			GameRun.Frames(0.5f);
+			return false;
+		}, 30), "The tutorial " + _type + " did not start");
+	}
+
+	/// <summary>Waits until the crew's battle feedback shows the line.</summary>
+	private static void WaitForFeedback(string _text)
+	{
+		Assert.True(GameRun.Until(delegate()
+		{
+			SpeechView view = UISceneController.Instance.speechPlayerBattleFeedback.GetComponentInChildren<SpeechView>();
+			return view != null && view.textLabel.text == _text;
+		}, 20), "No feedback: " + _text);
+	}
+
+	/// <summary>Drags a button of the room inventory and drops it over another button.</summary>
+	private static void Drag(GameObject _from, GameObject _over)
+	{
+		Camera uiCamera = NGUITools.FindCameraForLayer(_from.layer);
+		Input.SetMousePosition(uiCamera.WorldToViewportPoint(_over.transform.position));
+		UICamera.Notify(_from, "OnPress", true);
+		UICamera.Notify(_from, "OnDrag", new Vector2(0f, 10f));
+		GameRun.Frames(0.2f);
+		UICamera.Notify(_from, "OnPress", false);
+		GameRun.Frames(0.5f);
+	}
+}
