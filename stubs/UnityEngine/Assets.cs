@@ -4,7 +4,6 @@
 namespace UnityEngine
 {
 	using System;
-	using System.Collections.Generic;
 	using System.Text;
 
 	public class TextAsset : Object
