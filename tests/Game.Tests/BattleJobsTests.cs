@@ -244,15 +244,7 @@ public class BattleJobsTests
 	{
 		Assert.True(GameRun.Until(delegate()
 		{
-			SpeechOption[] options = Object.FindObjectsOfType<SpeechOption>();
-			if(options.Length > 0)
-			{
-				UICamera.Notify(options[options.Length - 1].gameObject, "OnClick", null);
-			}
-			else if(Object.FindObjectOfType<SpeechView>() != null)
-			{
-				Object.FindObjectOfType<SpeechPlayerMission>().OnTap();
-			}
+			GameRun.TapSpeech(true);
 			return !UISceneController.Instance.IsASpeechMissionBeingPlayed() && !UISceneController.Instance.IsThereFlowTasksPending();
 		}, 30));
 	}
@@ -281,16 +273,7 @@ public class BattleJobsTests
 		{
 			return true;
 		}
-		SpeechOption option = Object.FindObjectOfType<SpeechOption>();
-		SpeechPlayerMission player = Object.FindObjectOfType<SpeechPlayerMission>();
-		if(option != null)
-		{
-			UICamera.Notify(option.gameObject, "OnClick", null);
-		}
-		else if(player != null)
-		{
-			player.OnTap();
-		}
+		GameRun.TapSpeech(false);
 		return false;
 	}
 }

@@ -50,17 +50,26 @@ public static class GameRun
 	{
 		for(int i = 0; i < 100 && (UISceneController.Instance.IsASpeechMissionBeingPlayed() || UISceneController.Instance.IsThereFlowTasksPending()); i++)
 		{
-			SpeechOption option = UnityEngine.Object.FindObjectOfType<SpeechOption>();
-			SpeechPlayerMission player = UnityEngine.Object.FindObjectOfType<SpeechPlayerMission>();
-			if(option != null)
-			{
-				UICamera.Notify(option.gameObject, "OnClick", null);
-			}
-			else if(player != null)
-			{
-				player.OnTap();
-			}
+			TapSpeech(false);
 			Frames(0.5f);
+		}
+	}
+
+	/// <summary>
+	/// One tap on the speech being played: its first (or last) option when options show, otherwise
+	/// the speech itself, to move to its next line.
+	/// </summary>
+	public static void TapSpeech(bool lastOption)
+	{
+		SpeechOption[] options = UnityEngine.Object.FindObjectsOfType<SpeechOption>();
+		SpeechPlayerMission player = UnityEngine.Object.FindObjectOfType<SpeechPlayerMission>();
+		if(options.Length > 0)
+		{
+			UICamera.Notify(options[lastOption ? options.Length - 1 : 0].gameObject, "OnClick", null);
+		}
+		else if(player != null)
+		{
+			player.OnTap();
 		}
 	}
 

@@ -408,15 +408,7 @@ public class SocialJobsTests
 		CityUI city = Object.FindObjectOfType<CityUI>();
 		Assert.True(GameRun.Until(delegate()
 		{
-			SpeechOption[] options = Object.FindObjectsOfType<SpeechOption>();
-			if(options.Length > 0)
-			{
-				UICamera.Notify(options[options.Length - 1].gameObject, "OnClick", null);
-			}
-			else if(Object.FindObjectOfType<SpeechView>() != null)
-			{
-				Object.FindObjectOfType<SpeechPlayerMission>().OnTap();
-			}
+			GameRun.TapSpeech(true);
 			return city.arenaButton.gameObject.activeInHierarchy;
 		}, 10));
 		return city;

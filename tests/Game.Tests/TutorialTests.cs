@@ -176,16 +176,7 @@ public class TutorialTests
 			{
 				return true;
 			}
-			SpeechOption option = Object.FindObjectOfType<SpeechOption>();
-			SpeechPlayerMission player = Object.FindObjectOfType<SpeechPlayerMission>();
-			if(option != null)
-			{
-				UICamera.Notify(option.gameObject, "OnClick", null);
-			}
-			else if(player != null)
-			{
-				player.OnTap();
-			}
+			GameRun.TapSpeech(false);
 			GameRun.Frames(0.5f);
 			return false;
 		}, 30), "The tutorial " + _type + " did not start");
