@@ -125,6 +125,7 @@ public class CityTavernLightController {
 		PauseRepairingShip();
 		// For a damaged ship the decline button still continues to the fight.
 		InstanceManager.PopupFactory.ShowConfirmationSpeedUp(message, responseNo, OnRepairShipBtn, OnShipIsReady, InstanceManager.MyUserData.currentShip.GetRepairPrice(), true);
+		InstanceManager.PopupManager.GetLastPopup().onClosed = OnRepairPopupClosed;
 	}
 
 	private void ShowYourShipIsUpgrading(){
@@ -174,6 +175,12 @@ public class CityTavernLightController {
 			ResumeRepairingShip();
 		}
 		if (onGoToHangar != null)onGoToHangar();
+	}
+
+	private void OnRepairPopupClosed(Popup _popup){
+		if (repairingShipHasBeenPaused){
+			ResumeRepairingShip();
+		}
 	}
 
 	private void OnShipIsReady(){

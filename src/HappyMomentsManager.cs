@@ -37,9 +37,8 @@ public class HappyMomentsManager
         }
 
         seqCounter = UnityEngine.PlayerPrefs.GetInt(KEY_SEQ_COUNTER, 0);
-        // Both sequences must be defined or this throws. With 2 intro and 4 main entries, a saved
-        // counter of 5 or more goes back to 2; the last main entry is never reached.
-        if (seqCounter >= mainSeq.Length + introSeq.Length - 1)
+        // Both sequences must be defined or this throws.
+        if (seqCounter >= mainSeq.Length + introSeq.Length)
         {
             seqCounter = introSeq.Length;
         }
@@ -67,7 +66,7 @@ public class HappyMomentsManager
             // The counter is saved before anything is shown, so a skipped or unavailable prompt
             // still uses up its turn.
             seqCounter++;
-            if (seqCounter >= mainSeq.Length + numIntro - 1)
+            if (seqCounter >= mainSeq.Length + numIntro)
             {
                 seqCounter = numIntro;
             }

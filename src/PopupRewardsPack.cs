@@ -361,7 +361,7 @@ public class PopupRewardsPack : Popup
 		RoomData data = RoomData.CreateRoomData(asset3DName);
 
 		roomName.Tid = def.Get("tidName");
-		roomType.Tid = (data.category == RoomData.ERoomCategory.ATTACK) ? "TID_UI_POPUP_ROOM_ATTACK" : "TID_UI_POPUP_ROOM_ATTACK";
+		roomType.Tid = (data.category == RoomData.ERoomCategory.ATTACK) ? "TID_UI_POPUP_ROOM_ATTACK" : "TID_UI_POPUP_ROOM_SUPPORT";
 
 		if (realRoomIcon != null) 
 		{

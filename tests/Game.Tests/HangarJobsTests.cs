@@ -57,10 +57,10 @@ public class HangarJobsTests
 		CityUI city = Object.FindObjectOfType<CityUI>();
 		NewHangarUI hangar = Object.FindObjectOfType<NewHangarUI>();
 		ShipData ship = user.currentShip;
-		ship.SetHP(15);
-		Assert.Equal(ShipData.EState.REPAIRING, ship.CurrentState);
+		ship.SetHP(40);
 
-		// Sailing from the map with 15 HP (at most minHP of the hull): repair, or go to the hangar.
+		// Sailing from the map with 40 HP (at most askForRepair): closing the repair offer lets the
+		// repair go on.
 		UICamera.Notify(city.mapButton.gameObject, "OnClick", null);
 		GameRun.Frames(1);
 		WorldMapAndNavigationController map = Object.FindObjectOfType<WorldMapAndNavigationController>();
@@ -68,6 +68,16 @@ public class HangarJobsTests
 		UICamera.Notify(map.sailBtn.gameObject, "OnClick", null);
 		GameRun.Frames(0.5f);
 		PopupRepairShip repair = Object.FindObjectOfType<PopupRepairShip>();
+		GameRun.Click(repair.closeButton, repair, "OnCloseClicked");
+
+		// With 15 HP (at most minHP of the hull): repair, or go to the hangar.
+		ship.SetHP(15);
+		GameRun.Frames(0.5f);
+		Assert.False(ship.repairingPaused);
+		Assert.Equal(ShipData.EState.REPAIRING, ship.CurrentState);
+		UICamera.Notify(map.sailBtn.gameObject, "OnClick", null);
+		GameRun.Frames(0.5f);
+		repair = Object.FindObjectOfType<PopupRepairShip>();
 		Assert.Equal("43", repair.priceLabel.text);
 		GameRun.Click(repair.cancelLabel.transform.parent.gameObject, repair, "OnNoClicked");
 		GameRun.Frames(2.5f);

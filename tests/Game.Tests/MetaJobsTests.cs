@@ -58,6 +58,15 @@ public class MetaJobsTests : IDisposable
 		Assert.Null(happyMoments.LaunchHappyMoment());
 		Assert.Equal(2, PlayerPrefs.GetInt("HappyMomentsSeqCounter", 0));
 		Assert.False(PopupRateManager.Instance.NeedsToShowPopup());
+
+		// The main sequence "F,R,N,F" runs to its last entry, then starts over.
+		for(int i = 0; i < 3; i++)
+		{
+			happyMoments.LaunchHappyMoment();
+		}
+		Assert.Equal(5, PlayerPrefs.GetInt("HappyMomentsSeqCounter", 0));
+		happyMoments.LaunchHappyMoment();
+		Assert.Equal(2, PlayerPrefs.GetInt("HappyMomentsSeqCounter", 0));
 	}
 
 	[Fact]

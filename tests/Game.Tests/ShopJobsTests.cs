@@ -74,8 +74,10 @@ public class ShopJobsTests
 		Assert.Null(Object.FindObjectOfType<PopupOpenPack>());
 		Assert.Equal(2, rewards.GetComponentsInChildren<RoomButton>(true).Length);
 		Assert.Equal("TID_ROOM_SHIELD_NAME", rewards.roomName.Tid);
+		Assert.Equal("TID_UI_POPUP_ROOM_SUPPORT", rewards.roomType.Tid);
 		GameRun.Frames(4);
 		Assert.Equal("TID_ROOM_LASER_NAME", rewards.roomName.Tid);
+		Assert.Equal("TID_UI_POPUP_ROOM_ATTACK", rewards.roomType.Tid);
 		Assert.True(rewards.closeButton.activeSelf);
 		Click(rewards.closeButton, rewards, "OnClosePopup");
 		Assert.Null(Object.FindObjectOfType<PopupRewardsPack>());
