@@ -230,7 +230,7 @@ public class HangarJobsTests
 	}
 
 	[Fact]
-	public void B7ASkinBoughtInTheCustomizationIsKeptOnTheShip()
+	public void B7ASkinAndAPartBoughtInTheCustomizationAreKeptOnTheShip()
 	{
 		GameRun.StartInQuietCity();
 		UserData user = InstanceManager.MyUserData;
@@ -248,23 +248,25 @@ public class HangarJobsTests
 		GameRun.Frames(1);
 		Assert.Equal(2, ship.level);
 
+		// It opens on the parts: the Engine tab selects the fitted engine, and another is bought.
 		GameRun.Click(hangar.infoPanel.shipOptions.tunningBtn, hangar, "OnTunningButtonClicked");
 		GameRun.Frames(1.5f);
+		Tab(customization.piecesPage.tabButtons[1], customization.piecesPage, "OnTabButtonClicked");
+		Assert.Equal("part_raven_engine_001", customization.scrollView.selectedBox.GetComponent<CustomizationItemBox>().GetSku());
+		BuyItem(customization, "part_raven_engine_002", "100");
+		Assert.Equal(900, user.softCurrency);
+
 		GameRun.Click(customization.buttonSkins.gameObject, customization, "OnButtonSkinsClicked");
 		GameRun.Frames(1);
-		CustomizationItemBox skin = customization.GetComponentsInChildren<CustomizationItemBox>().First(b => b.GetSku() == "skin_raven_001");
-		Assert.Equal("150", skin.priceValue.text);
-		UICamera.Notify(skin.gameObject, "OnClick", null);
-		GameRun.Frames(0.5f);
-		GameRun.Click(customization.buttonBuy.gameObject, customization, "OnButtonBuyClicked");
-		ConfirmPay();
-		Assert.Equal(850, user.softCurrency);
+		BuyItem(customization, "skin_raven_001", "150");
+		Assert.Equal(750, user.softCurrency);
 		Assert.Equal(1, user.inventoryData.GetAmount(InventoryData.EItemType.TUNING, "skin_raven_001"));
 
 		GameRun.Click(customization.buttonOk.gameObject, customization, "OnButtonOkClicked");
 		GameRun.Frames(1);
 		Assert.Equal("skin_raven_001", ship.GetSkin());
-		Assert.Equal(new[] { "purchase/tuning", "ship/tuning" }, sent.Where(a => a.Contains("tuning")));
+		Assert.Equal("part_raven_engine_002", ship.GetPartSku(1));
+		Assert.Equal(new[] { "purchase/tuning", "purchase/tuning", "ship/tuning" }, sent.Where(a => a.Contains("tuning")));
 	}
 
 	[Fact]
@@ -389,6 +391,17 @@ public class HangarJobsTests
 		GameRun.Click(hangar.FleetManagementButtonGO, hangar, "OnFleetManagementButtonClicked");
 		GameRun.Frames(1);
 		return Object.FindObjectOfType<FleetUI>().GetComponentsInChildren<FleetExploreWidget>()[0];
+	}
+
+	/// <summary>Picks an item of the customization list (it shows its price) and buys it.</summary>
+	private static void BuyItem(CustomizationUI _customization, string _sku, string _price)
+	{
+		CustomizationItemBox box = _customization.GetComponentsInChildren<CustomizationItemBox>().First(b => b.GetSku() == _sku);
+		Assert.Equal(_price, box.priceValue.text);
+		UICamera.Notify(box.gameObject, "OnClick", null);
+		GameRun.Frames(0.5f);
+		GameRun.Click(_customization.buttonBuy.gameObject, _customization, "OnButtonBuyClicked");
+		ConfirmPay();
 	}
 
 	/// <summary>Presses the pay button of the open purchase confirmation (wired to PopupMessage.OnYes).</summary>
