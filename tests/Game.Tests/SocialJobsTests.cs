@@ -293,17 +293,10 @@ public class SocialJobsTests
 		GameRun.StartInCity();
 		PassMissionSpeech();
 		NotificationsManager notifications = NotificationsManager.Instance;
-		using(LogCapture log = new LogCapture())
-		{
-			Pause(true);
-			Assert.Equal(new[] { "0.16", "0.50", "1", "2", "3", "7", "14", "30", "60", "90" }, Scheduled(log.Text, NotificationsManager.NOTIFICATION_TYPE_INACTIVITY));
-		}
-		using(LogCapture log = new LogCapture())
-		{
-			Pause(false);
-			Assert.Contains("ClearInactivityNotifications", log.Text);
-			Assert.Empty(Scheduled(log.Text, NotificationsManager.NOTIFICATION_TYPE_INACTIVITY));
-		}
+		Pause(true);
+		Assert.Equal(new[] { "0.16", "0.50", "1", "2", "3", "7", "14", "30", "60", "90" }, Scheduled(NotificationsManager.NOTIFICATION_TYPE_INACTIVITY));
+		Pause(false);
+		Assert.Empty(Scheduled(NotificationsManager.NOTIFICATION_TYPE_INACTIVITY));
 		// A notification that is not configurable stays as its rule says.
 		notifications.SetNotificationEnabled(NotificationsManager.NOTIFICATION_TYPE_INACTIVITY, false);
 		Assert.True(notifications.IsNotificationEnabled(NotificationsManager.NOTIFICATION_TYPE_INACTIVITY));
@@ -316,17 +309,11 @@ public class SocialJobsTests
 		Click(repair.notificationSwitch.gameObject);
 		Assert.False(notifications.IsNotificationEnabled(NotificationsManager.NOTIFICATION_TYPE_SHIP_REPAIR));
 		ShipData ship = InstanceManager.MyUserData.currentShip;
-		using(LogCapture log = new LogCapture())
-		{
-			ship.SetHP(50);
-			Assert.Empty(Scheduled(log.Text, NotificationsManager.NOTIFICATION_TYPE_SHIP_REPAIR));
-		}
+		ship.SetHP(50);
+		Assert.Empty(Scheduled(NotificationsManager.NOTIFICATION_TYPE_SHIP_REPAIR));
 		Click(repair.notificationSwitch.gameObject);
-		using(LogCapture log = new LogCapture())
-		{
-			ship.SetHP(40);
-			Assert.Equal(new[] { ship.sku }, Scheduled(log.Text, NotificationsManager.NOTIFICATION_TYPE_SHIP_REPAIR));
-		}
+		ship.SetHP(40);
+		Assert.Equal(new[] { ship.sku }, Scheduled(NotificationsManager.NOTIFICATION_TYPE_SHIP_REPAIR));
 	}
 
 	// ---- helpers ----
@@ -343,13 +330,11 @@ public class SocialJobsTests
 	}
 
 	/// <summary>
-	/// The skus of the local notifications of the type that the log shows scheduled
-	/// ("[NOTIFICATIONS] : type / sku / seconds / text" lines).
+	/// The skus of the local notifications of the type that the device keeps scheduled.
 	/// </summary>
-	private static string[] Scheduled(string _log, string _type)
+	private static string[] Scheduled(string _type)
 	{
-		string prefix = "[NOTIFICATIONS] : " + _type + " / ";
-		return _log.Split('\n').Where(l => l.StartsWith(prefix)).Select(l => l.Substring(prefix.Length).Split(" / ")[0]).ToArray();
+		return org.valdemex.localnotifications.UbiNotification.GetScheduledLocalNotifications(_type).ToArray();
 	}
 
 	/// <summary>
