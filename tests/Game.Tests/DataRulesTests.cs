@@ -1,15 +1,30 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
 using SimpleJSON;
 using UnityEngine;
 using Xunit;
 
 /// <summary>
 /// Rules held by the plain data classes: scene names by index, flow sites, the debug config file and
-/// the feat log's summing tree.
+/// the feat log's summing tree; and the texts the data names.
 /// </summary>
 public class DataRulesTests
 {
+	[Fact]
+	public void EveryTextIdOfTheRulesAndPrefabsHasATextInEachIncludedLanguage()
+	{
+		string folder = Engine.ResourcesPath;
+		string[] tids = Directory.GetFiles(folder, "*.xml", SearchOption.AllDirectories).Concat(Directory.GetFiles(folder, "*.prefab", SearchOption.AllDirectories))
+			.SelectMany(f => Regex.Matches(File.ReadAllText(f), @"\bTID_\w+").Select(m => m.Value)).Distinct().ToArray();
+		foreach(string language in File.ReadAllLines(Path.Combine(folder, "localization", "included_languages.txt")).Where(l => l.Trim().Length > 0))
+		{
+			string texts = File.ReadAllText(Path.Combine(folder, "localization", language.Trim() + ".txt"));
+			Assert.Empty(tids.Where(t => !Regex.IsMatch(texts, "^" + t + "=", RegexOptions.Multiline)).Select(t => language + ": " + t));
+		}
+	}
+
 	[Fact]
 	public void SceneByIndexGivesTheNameOnlyInsideTheList()
 	{
