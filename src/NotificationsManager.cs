@@ -502,7 +502,7 @@ public sealed class NotificationsManager : MonoBehaviour
 		#if (UNITY_ANDROID && !UNITY_EDITOR)
 		AndroidJavaClass ubiNotificationClass 	= new AndroidJavaClass("org.valdemex.localnotifications.UbiNotification");
 		DateTime date1							= dateTime;
-		int timeUntilNotification				= (int)date1.Subtract(DateTime.Now).TotalMilliseconds;
+		long timeUntilNotification				= (long)date1.Subtract(DateTime.Now).TotalMilliseconds;
 		Debug.Log("Schedule notification for " + dateTime.ToString() + " which means in " + timeUntilNotification + "ms");
 		ubiNotificationClass.CallStatic("ScheduleLocalNotification", timeUntilNotification, type, sku, bodyText);
 		#endif

@@ -21,7 +21,7 @@ namespace org.valdemex.localnotifications
 		}
 
 		/// <summary>A notification of the same type and sku replaces the one kept.</summary>
-		public static void ScheduleLocalNotification(int milliseconds, string type, string sku, string text)
+		public static void ScheduleLocalNotification(long milliseconds, string type, string sku, string text)
 		{
 			CancelScheduledLocalNotification(type, sku);
 			scheduled.Add((type, sku, DateTime.Now.AddMilliseconds(milliseconds), text));
