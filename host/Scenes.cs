@@ -4,18 +4,25 @@ using UnityEngine;
 /// <summary>
 /// The engine's part of the scenes: what the root objects of each scene of BuildSettings.scenes
 /// carry (scene files are not written). Each root is either prefab text (the form of
-/// Resources/*.prefab) or the Resources path of a prefab to instantiate.
+/// Resources/*.prefab) or the Resources path of a prefab to instantiate (a name with a '/'), with
+/// null or the field lines the scene changes on the copy (e.g. the handlers it wires to another root).
 /// </summary>
 public static class Scenes
 {
-	// The UI root every UI scene has: its camera and the scene's UISceneController.
+	// The UI root every UI scene has: its camera and the scene's UISceneController, whose mission
+	// speeches move on with a tap on their tap collider.
 	const string UIRoot =
 		": UIRoot\n" +
 		"Camera: Camera, UICamera\n" +
 		"Camera/UISceneController: UISceneController\n" +
 		"Camera/UISceneController/PopupsCurtainTop: UISprite\n" +
+		"Camera/UISceneController/speechPlayerMission: SpeechPlayerMission\n" +
+		"Camera/UISceneController/speechPlayerMission/tapCollider: UIButton, BoxCollider\n" +
 		"UISceneController.topUI = null\n" +
-		"UISceneController.popupsCurtainTop = Camera/UISceneController/PopupsCurtainTop\n";
+		"UISceneController.popupsCurtainTop = Camera/UISceneController/PopupsCurtainTop\n" +
+		"UISceneController.speechPlayerMission = Camera/UISceneController/speechPlayerMission\n" +
+		"SpeechPlayerMission.tapCollider = Camera/UISceneController/speechPlayerMission/tapCollider\n" +
+		"Camera/UISceneController/speechPlayerMission/tapCollider: UIButton.onClick = SpeechPlayerMission.OnTap\n";
 
 	const string CityCamera =
 		": Camera, CityCamera\n" +
@@ -27,11 +34,14 @@ public static class Scenes
 		"tavernButton: SSButtonScene, BoxCollider\n" +
 		"hangarButton: SSButtonScene, BoxCollider\n" +
 		"arenaButton: SSButtonScene, BoxCollider\n" +
+		"noButtonCollider: BoxCollider, UIButton\n" +
 		"CityUI.mapButton = mapButton\n" +
 		"CityUI.tavernButton = tavernButton\n" +
 		"CityUI.hangarButton = hangarButton\n" +
 		"CityUI.arenaButton = arenaButton\n" +
 		"CityUI.mainButtons = mapButton, tavernButton, hangarButton, arenaButton\n" +
+		"CityUI.noButtonCollider = noButtonCollider\n" +
+		"noButtonCollider: UIButton.onClick = CityUI.OnNoBtn\n" +
 		"CityUI.mapAndNavigationPrefab = Prefabs/UI/WorldMap/WorldMapAndNavigation\n";
 
 	const string MainCamera =
@@ -104,7 +114,9 @@ public static class Scenes
 		"ExternalViewUI.enemyBarsUpdated = HUD/ExternalViewUI/EnemyBars\n" +
 		"ExternalViewUI.retreatBtn = HUD/ExternalViewUI/Retreat\n" +
 		"ExternalViewUI.pauseButtonRoot = HUD/ExternalViewUI/PauseRoot\n" +
-		"ExternalViewUI.pauseBtn = HUD/ExternalViewUI/PauseRoot/Pause\n";
+		"ExternalViewUI.pauseBtn = HUD/ExternalViewUI/PauseRoot/Pause\n" +
+		"HUD/ExternalViewUI/Retreat: UIButton.onClick = ExternalViewUI.OnRetreatBtnClicked\n" +
+		"HUD/ExternalViewUI/PauseRoot/Pause: UIButton.onClick = ExternalViewUI.OnPauseBtnClicked\n";
 
 	// The arena's loading scene: the VS popup in loading mode, then the fight's scene.
 	const string PvPLoading =
@@ -143,7 +155,10 @@ public static class Scenes
 		"PopupMessage.text = Popup/Text\n" +
 		"PopupMessage.yesButton = Popup/Yes\n" +
 		"PopupMessage.noButton = Popup/No\n" +
-		"PopupMessage.closeButton = Popup/Close\n";
+		"PopupMessage.closeButton = Popup/Close\n" +
+		"Popup/Yes: UIButton.onClick = PopupMessage.OnYes\n" +
+		"Popup/No: UIButton.onClick = PopupMessage.OnNo\n" +
+		"Popup/Close: UIButton.onClick = PopupMessage.OnClose\n";
 
 	const string SpeechMissionSceneTest =
 		": SpeechMissionSceneTest\n";
@@ -184,11 +199,16 @@ public static class Scenes
 		"HUD.shipControl = null\n" +
 		"HUD.panels = 1\n";
 
+	// The city's changes to the hangar it instantiates: its back button also leads the city out of
+	// the hangar view (CityUI's handler first, as the city's scene lists it).
+	const string CityHangar =
+		"Back: UIButton.onClick = CityUI.OnBackFronHangarBtn, NewHangarUI.OnBackFronHangarBtn\n";
+
 	static readonly Dictionary<string, string[]> table = new Dictionary<string, string[]>();
 
 	static Scenes()
 	{
-		string[] city = { "Main Camera", CityCamera, "UI Root", UIRoot, "Prefabs/UI/TopUI", null, "CityUI", City, "Prefabs/UI/Hangar/HangarUI", null };
+		string[] city = { "Main Camera", CityCamera, "UI Root", UIRoot, "Prefabs/UI/TopUI", null, "CityUI", City, "Prefabs/UI/Hangar/HangarUI", CityHangar };
 		table["LoadingScene"] = new string[] { "UI Root", UIRoot };
 		table["Butchers_01"] = city;
 		table["Scavengers_01"] = city;
@@ -227,10 +247,14 @@ public static class Scenes
 		}
 		for(int i = 0; i < roots.Length; i += 2)
 		{
-			if(roots[i + 1] == null)
+			if(roots[i].IndexOf('/') >= 0)
 			{
 				GameObject prefab = Resources.Load(roots[i]) as GameObject;
-				if(prefab != null)
+				if(prefab != null && roots[i + 1] != null)
+				{
+					Engine.ApplyPrefabLines((GameObject)Object.Instantiate(prefab), roots[i + 1]);
+				}
+				else if(prefab != null)
 				{
 					Object.Instantiate(prefab);
 				}

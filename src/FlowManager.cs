@@ -537,7 +537,8 @@ public class FlowManager : EventListener
 
 	/// <summary>
 	/// Back does nothing while the game loads, while a scene loads, in the PvP loading scene and
-	/// while a tutorial runs; otherwise the scene handles it.
+	/// while a tutorial runs. In the hangar with nothing over it, back is a tap on the hangar's back
+	/// button when that takes taps. Otherwise the scene handles it.
 	/// </summary>
 	public EProcessBackButtonResult ProcessBackButtonResult()
 	{
@@ -553,6 +554,14 @@ public class FlowManager : EventListener
 			|| IsATutorialRunning())
 		{
 			result = EProcessBackButtonResult.DO_NOTHING;
+		}
+		else if(IsInHangar && !UISceneController.Instance.NeedsToProcessBack())
+		{
+			NewHangarUI hangarUI = UnityEngine.Object.FindObjectOfType<NewHangarUI>();
+			if(hangarUI != null && UICamera.Notify(hangarUI.backToCityBtn.gameObject, "OnClick", null))
+			{
+				result = EProcessBackButtonResult.DO_NOTHING;
+			}
 		}
 
 		return result;

@@ -103,6 +103,15 @@ public class SpeechBodyView : MonoBehaviour
 	}
 
 	/// <summary>
+	/// A tap on the reward itself (the speech's tap collider is off while a body shows) is a tap on
+	/// the speech that shows it.
+	/// </summary>
+	public void OnRewardTap()
+	{
+		GetComponentInParent<SpeechPlayer>().OnTap();
+	}
+
+	/// <summary>
 	/// Back on the options answers as the speech's back behaviour (option -1).
 	/// </summary>
 	public void OnBack()

@@ -141,6 +141,12 @@ namespace UnityEngine
 			return root;
 		}
 
+		/// <summary>Applies prefab field lines to an object tree of the scene (see PrefabFile).</summary>
+		public static void ApplyPrefabLines(GameObject root, string text)
+		{
+			PrefabFile.ApplyFields(root.name, root, text);
+		}
+
 		// ---- Registry (used by the other stand-ins) ----
 
 		internal static void RegisterObject(GameObject go)

@@ -12,8 +12,13 @@
 // number), "a, b" gives array items, true/false, an enum name, "x, y[, z[, w]]" for vectors and
 // colours, text for strings (quotes optional), "null" leaves a reference unset (the filling skips
 // it). For a Unity object reference it is the path of an object of this prefab ("." = the root) or
-// a Resources path.
+// a Resources path. For an EventDelegate list (the handlers the editor wires: UIButton.onClick,
+// UIToggle.onChange, UIEventTrigger.onClick, a tween's onFinished) each item is
+// "[path:] Comp.Method[(arg)]": the method of the first Comp of the file, root first (or of the one
+// at path), called with the object at arg, e.g. "Yes: UIButton.onClick = PopupMessage.OnYes".
 // "GameObject.active = false", "GameObject.tag = T" and "GameObject.layer = 8" set the object itself.
+// The host's scene table uses the same lines; its field lines for a prefab it instantiates apply to
+// the copy, where a handler's Comp that the copy lacks is the scene's first.
 // Then the filling: every saved field (public or [SerializeField]; not [HideInInspector],
 // [NonSerialized], static, const or readonly) that is still unset gets what a saved prefab holds: a
 // GameObject or component field a blank child named after the field (array items "field0", …), an
@@ -55,26 +60,12 @@ namespace UnityEngine
 				string line = raw.Trim();
 				if (line.Length == 0 || line.StartsWith("#") || line.StartsWith("//"))
 					continue;
-				int eq = line.IndexOf('=');
 				int colon = line.IndexOf(':');
-				if (eq >= 0)
+				if (line.IndexOf('=') >= 0)
 				{
-					string left = line.Substring(0, eq).Trim();
-					string value = line.Substring(eq + 1).Trim();
-					string path = null;
-					int c = left.IndexOf(':');
-					if (c >= 0)
-					{
-						path = left.Substring(0, c).Trim();
-						left = left.Substring(c + 1).Trim();
-					}
-					int dot = left.LastIndexOf('.');
-					if (dot <= 0)
-					{
-						Debug.LogWarning("Prefab " + name + " line " + lineNumber + ": expected Component.field = value");
-						continue;
-					}
-					fieldLines.Add(new string[] { path, left.Substring(0, dot).Trim(), left.Substring(dot + 1).Trim(), value, lineNumber.ToString() });
+					string[] f = FieldLine(name, line, lineNumber);
+					if (f != null)
+						fieldLines.Add(f);
 				}
 				else if (colon >= 0)
 				{
@@ -107,6 +98,47 @@ namespace UnityEngine
 			if (buildDepth == 0)
 				keptNull.Clear();
 			return root;
+		}
+
+		/// <summary>Applies the field lines of text to a tree in the scene (the scene table's changes to a prefab it instantiates).</summary>
+		internal static void ApplyFields(string name, GameObject root, string text)
+		{
+			List<GameObject> order = Engine.Subtree(root);
+			int lineNumber = 0;
+			foreach (string raw in (text ?? "").Split('\n'))
+			{
+				lineNumber++;
+				string line = raw.Trim();
+				if (line.Length == 0 || line.StartsWith("#") || line.StartsWith("//"))
+					continue;
+				string[] f = line.IndexOf('=') >= 0 ? FieldLine(name, line, lineNumber) : null;
+				if (f != null)
+					ApplyField(name, root, order, f[0], f[1], f[2], f[3], f[4]);
+				else
+					Debug.LogWarning("Prefab " + name + " line " + lineNumber + ": expected [path:] Component.field = value");
+			}
+		}
+
+		/// <summary>"[path:] Comp.field = value" as { path or null, Comp, field, value, line number }.</summary>
+		static string[] FieldLine(string name, string line, int lineNumber)
+		{
+			int eq = line.IndexOf('=');
+			string left = line.Substring(0, eq).Trim();
+			string value = line.Substring(eq + 1).Trim();
+			string path = null;
+			int c = left.IndexOf(':');
+			if (c >= 0)
+			{
+				path = left.Substring(0, c).Trim();
+				left = left.Substring(c + 1).Trim();
+			}
+			int dot = left.LastIndexOf('.');
+			if (dot <= 0)
+			{
+				Debug.LogWarning("Prefab " + name + " line " + lineNumber + ": expected Component.field = value");
+				return null;
+			}
+			return new string[] { path, left.Substring(0, dot).Trim(), left.Substring(dot + 1).Trim(), value, lineNumber.ToString() };
 		}
 
 		static GameObject MakePath(GameObject root, string path, List<GameObject> order)
@@ -180,35 +212,18 @@ namespace UnityEngine
 		static void ApplyField(string prefab, GameObject root, List<GameObject> order, string path, string componentName, string member, string value, string line)
 		{
 			string where = "Prefab " + prefab + " line " + line + ": ";
-			GameObject go = null;
-			object target = null;
-			if (path != null)
+			GameObject go = path == null ? null : PathObject(root, path);
+			if (path != null && go == null)
 			{
-				go = path.Length == 0 || path == "." ? root : (root.transform.Find(path) == null ? null : root.transform.Find(path).gameObject);
-				if (go == null)
-				{
-					Debug.LogWarning(where + "no object '" + path + "'");
-					return;
-				}
+				Debug.LogWarning(where + "no object '" + path + "'");
+				return;
 			}
 			if (componentName == "GameObject")
 			{
 				SetGameObjectValue(go ?? root, member, value, where);
 				return;
 			}
-			foreach (GameObject candidate in go == null ? order : new List<GameObject> { go })
-			{
-				foreach (Component c in candidate.engineComponents)
-				{
-					if (IsOfTypeNamed(c.GetType(), componentName))
-					{
-						target = c;
-						break;
-					}
-				}
-				if (target != null)
-					break;
-			}
+			object target = FindComponent(go == null ? order : new List<GameObject> { go }, componentName);
 			if (target == null)
 			{
 				Debug.LogWarning(where + "no component '" + componentName + "'");
@@ -225,7 +240,7 @@ namespace UnityEngine
 			object parsed;
 			try
 			{
-				parsed = ParseValue(value, memberType, root, where);
+				parsed = ParseValue(value, memberType, order, where);
 			}
 			catch (Exception e)
 			{
@@ -240,6 +255,26 @@ namespace UnityEngine
 			}
 			else
 				property.SetValue(target, parsed);
+		}
+
+		static GameObject PathObject(GameObject root, string path)
+		{
+			Transform t = path.Length == 0 || path == "." ? root.transform : root.transform.Find(path);
+			return t == null ? null : t.gameObject;
+		}
+
+		/// <summary>The first component of that type name (or a subclass) on the objects, in order.</summary>
+		static Component FindComponent(List<GameObject> objects, string componentName)
+		{
+			foreach (GameObject candidate in objects)
+			{
+				foreach (Component c in candidate.engineComponents)
+				{
+					if (IsOfTypeNamed(c.GetType(), componentName))
+						return c;
+				}
+			}
+			return null;
 		}
 
 		static bool IsOfTypeNamed(Type type, string name)
@@ -287,8 +322,9 @@ namespace UnityEngine
 			return null;
 		}
 
-		static object ParseValue(string value, Type type, GameObject root, string where)
+		static object ParseValue(string value, Type type, List<GameObject> order, string where)
 		{
+			GameObject root = order[0];
 			if (value.Length >= 2 && value.StartsWith("\"") && value.EndsWith("\""))
 			{
 				string inner = value.Substring(1, value.Length - 2);
@@ -313,7 +349,7 @@ namespace UnityEngine
 				else
 				{
 					foreach (string part in value.Split(','))
-						items.Add(ParseValue(part.Trim(), element, root, where));
+						items.Add(ParseValue(part.Trim(), element, order, where));
 				}
 				if (type.IsArray)
 				{
@@ -349,6 +385,8 @@ namespace UnityEngine
 					return Quaternion.Euler(f[0], f[1], f[2]);
 				return new Color(f[0], f[1], f[2], parts.Length > 3 ? f[3] : 1f);
 			}
+			if (type == typeof(EventDelegate))
+				return Delegate(value, order, where);
 			if (typeof(Object).IsAssignableFrom(type))
 				return Reference(value, type, root, where);
 			throw new FormatException("no reading for type " + type.Name);
@@ -363,6 +401,43 @@ namespace UnityEngine
 			if (Cloning.IsSerializableType(element))
 				return Cloning.NewInstance(element);
 			return null;
+		}
+
+		/// <summary>
+		/// "[path:] Comp.Method[(arg)]": the method of the first Comp of the file (root first), or of
+		/// the one at path, given the object of the file at arg; in the scene, a Comp that the tree
+		/// lacks is the scene's first.
+		/// </summary>
+		static EventDelegate Delegate(string value, List<GameObject> order, string where)
+		{
+			GameObject root = order[0];
+			string arg = null;
+			int paren = value.IndexOf('(');
+			if (paren >= 0)
+			{
+				arg = value.Substring(paren + 1).TrimEnd(')').Trim();
+				value = value.Substring(0, paren).Trim();
+			}
+			List<GameObject> objects = order;
+			int colon = value.IndexOf(':');
+			if (colon >= 0)
+			{
+				GameObject go = PathObject(root, value.Substring(0, colon).Trim());
+				objects = go == null ? new List<GameObject>() : new List<GameObject> { go };
+				value = value.Substring(colon + 1).Trim();
+			}
+			int dot = value.LastIndexOf('.');
+			string componentName = value.Substring(0, Math.Max(dot, 0));
+			Component target = FindComponent(objects, componentName);
+			Type type = FindComponentType(componentName);
+			if (target == null && colon < 0 && !root.engineIsAsset && type != null)
+				target = Object.FindObjectOfType(type) as Component;
+			EventDelegate del = new EventDelegate(target as MonoBehaviour, value.Substring(dot + 1));
+			if (!del.isValid)
+				throw new FormatException("no " + componentName + " with that method");
+			if (arg != null)
+				del.parameters[0] = new EventDelegate.Parameter(Reference(arg, typeof(GameObject), root, where), null);
+			return del;
 		}
 
 		/// <summary>An object of this prefab by path, else an asset loaded through Resources.</summary>

@@ -52,7 +52,7 @@ public class BattleJobsTests
 		RankingsPopup rankings = WaitForPopup<RankingsPopup>(3);
 		UICamera.Notify(rankings.topPlayerTab, "OnClick", null);
 		Assert.True(GameRun.Until(() => rankings.leaderboardBody.gameObject.activeInHierarchy, 3));
-		GameRun.Click(rankings.leaderboardBody.fightBtn.gameObject, rankings, "OnFightBtn");
+		GameRun.Click(rankings.leaderboardBody.fightBtn.gameObject);
 		GameRun.Frames(0.2f);
 
 		ArenaVSPopup searching = Object.FindObjectOfType<ArenaVSPopup>();
@@ -82,7 +82,8 @@ public class BattleJobsTests
 		{
 			GameRun.StartInCity();
 			Assert.True(InstanceManager.RequestNetwork.IsOnline());
-			Object.FindObjectOfType<CityUI>().OnFightBtn();
+			PassMissionSpeech();
+			GameRun.ClickArenaFight();
 			PvPFightManager fight = WaitForFight();
 			Assert.False(InstanceManager.PvPFlowManager.IsFakePvP);
 			Assert.Equal(server::GameServer.BOT_ID, fight.GetEnemyShip(InstanceManager.RequestNetwork.i_uid).GetOwner());
@@ -93,10 +94,10 @@ public class BattleJobsTests
 			// The retreat button, then the confirmation.
 			ExternalViewUI hud = fight.GetHud();
 			Assert.True(hud.retreatBtn.activeInHierarchy);
-			GameRun.Click(hud.retreatBtn, hud, "OnRetreatBtnClicked");
+			GameRun.Click(hud.retreatBtn);
 			GameRun.Frames(0.5f);
 			PopupMessage confirm = InstanceManager.PopupManager.GetLastPopup() as PopupMessage;
-			GameRun.Click(confirm.yesButton.gameObject, confirm, "OnYes");
+			GameRun.Click(confirm.yesButton);
 			EndFight end = WaitForEnd(10);
 			Assert.Equal(2, end.reason);
 			Assert.Equal(server::GameServer.BOT_ID, end.winner);
@@ -125,7 +126,8 @@ public class BattleJobsTests
 		{
 			GameRun.StartInCity();
 			UserData user = InstanceManager.MyUserData;
-			Object.FindObjectOfType<CityUI>().OnFightBtn();
+			PassMissionSpeech();
+			GameRun.ClickArenaFight();
 			PvPFightManager fight = WaitForFight();
 			long me = InstanceManager.RequestNetwork.i_uid;
 
@@ -161,7 +163,7 @@ public class BattleJobsTests
 			GameObject background = results.transform.Find("Background").gameObject;
 			Assert.True(GameRun.Until(delegate()
 			{
-				GameRun.Click(background, results, "OnTap");
+				GameRun.Click(background);
 				return user.softCurrency != sc;
 			}, 10));
 			Assert.Equal(sc + 100, user.softCurrency);

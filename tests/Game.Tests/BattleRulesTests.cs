@@ -177,13 +177,15 @@ public class BattleRulesTests
 		EventManager.Instance.AddEventListener(EventManager.EventName.EndFight, new GameRun.Listener(e => end = e as EndFight));
 		ExternalViewUI hud = fight.GetHud();
 		Assert.True(hud.pauseBtn.activeInHierarchy);
-		GameRun.Click(hud.pauseBtn, hud, "OnPauseBtnClicked");
+		GameRun.Click(hud.pauseBtn);
 		SettingsUI pause = null;
 		Assert.True(GameRun.Until(() => (pause = InstanceManager.PopupManager.GetLastPopup() as SettingsUI) != null, 2));
-		GameRun.Click(pause.surrenderButton, pause, "OnSurrender");
+		Assert.True(pause.isPauseMenu);
+		Assert.Equal(0f, Time.timeScale);
+		GameRun.Click(pause.surrenderButton);
 		GameRun.Frames(0.5f);
 		PopupMessage confirm = InstanceManager.PopupManager.GetLastPopup() as PopupMessage;
-		GameRun.Click(confirm.yesButton.gameObject, confirm, "OnYes");
+		GameRun.Click(confirm.yesButton);
 		Assert.True(GameRun.Until(() => end != null, 2));
 		Assert.Equal(Enemy(fight).GetOwner(), end.winner);
 		Assert.Equal(2, end.reason);

@@ -63,7 +63,7 @@ public class FlowJobsTests
 		Assert.Equal("Exit", exit.title.text);
 		Assert.Equal(0f, Time.timeScale);
 
-		GameRun.Click(exit.yesButton, exit, "OnYes");
+		GameRun.Click(exit.yesButton);
 		Assert.True(Engine.QuitRequested);
 	}
 
@@ -74,7 +74,7 @@ public class FlowJobsTests
 		TopUI top = Object.FindObjectOfType<TopUI>();
 
 		// An open popup takes the back button: it closes, and no exit confirmation comes.
-		top.OnSettingsButton();
+		GameRun.Click(top.settingsBtn);
 		GameRun.Frames(0.5f);
 		Input.SetKeyDown(KeyCode.Escape);
 		GameRun.Frames(0.5f);
@@ -93,7 +93,7 @@ public class FlowJobsTests
 	}
 
 	[Fact]
-	public void A4TopHudFollowsTransactionsAndPausesTheGame()
+	public void A4TopHudFollowsTransactionsAndOpensTheSettingsAndTheProfile()
 	{
 		GameRun.StartInQuietCity();
 		TopUI top = Object.FindObjectOfType<TopUI>();
@@ -104,23 +104,16 @@ public class FlowJobsTests
 		Assert.Equal("1250", top.softCurrencyLabel.text);
 		Assert.Equal("45", top.premiumCurrencyLabel.text);
 
-		top.OpenPause();
-		GameRun.Frames(0.5f);
-		SettingsUI pause = InstanceManager.PopupManager.GetLastPopup() as SettingsUI;
-		Assert.True(pause.isPauseMenu);
-		Assert.Equal(0f, Time.timeScale);
-		GameRun.Click(pause.closeButton, pause, "OnClosePopup");
-		GameRun.Frames(0.5f);
-		Assert.Equal(1f, Time.timeScale);
-		Assert.Equal(0, InstanceManager.PopupManager.GetPopupsCount());
+		// (Its pause button shows in fights only: BattleRulesTests pauses a fight.)
+		Assert.False(top.pauseBtn.activeInHierarchy);
 
-		GameRun.Click(top.settingsBtn, top, "OnSettingsButton");
+		GameRun.Click(top.settingsBtn);
 		GameRun.Frames(0.5f);
 		Assert.False(((SettingsUI)InstanceManager.PopupManager.GetLastPopup()).isPauseMenu);
 		InstanceManager.PopupManager.GetLastPopup().Close();
 		GameRun.Frames(0.5f);
 
-		GameRun.Click(top.profileButton, top, "OnProfileButton");
+		GameRun.Click(top.profileButton);
 		GameRun.Frames(0.5f);
 		Assert.IsType<PopupProfile>(InstanceManager.PopupManager.GetLastPopup());
 	}
@@ -152,7 +145,7 @@ public class FlowJobsTests
 		PopupWelcomeUI welcome = (PopupWelcomeUI)InstanceManager.PopupManager.GetLastPopup();
 		Assert.Equal("Welcome back", welcome.titleLabel.text);
 		Assert.Equal("Take it", welcome.acceptLabel.text);
-		welcome.OnAcceptButton();
+		GameRun.Click(welcome.acceptLabel.transform.parent.gameObject);
 		GameRun.Frames(0.5f);
 		Assert.Equal(60, InstanceManager.MyUserData.premiumCurrency);
 

@@ -62,29 +62,48 @@ public static class GameRun
 	public static void TapSpeech(bool lastOption)
 	{
 		SpeechOption[] options = UnityEngine.Object.FindObjectsOfType<SpeechOption>();
-		SpeechPlayerMission player = UnityEngine.Object.FindObjectOfType<SpeechPlayerMission>();
 		if(options.Length > 0)
 		{
 			UICamera.Notify(options[lastOption ? options.Length - 1 : 0].gameObject, "OnClick", null);
 		}
-		else if(player != null)
+		else
 		{
-			player.OnTap();
+			TapSpeechPlayer();
 		}
 	}
 
-	/// <summary>
-	/// Clicks a button whose handler the Unity editor wired (its onClick list is in no file): the
-	/// handler is added first if the list is empty, as the saved scene would have it.
-	/// </summary>
-	public static bool Click(GameObject button, MonoBehaviour target, string handler)
+	/// <summary>A tap on the mission speech playing: its tap collider, or the reward it shows.</summary>
+	public static void TapSpeechPlayer()
 	{
-		UIButton uiButton = button.GetComponent<UIButton>();
-		if(uiButton.onClick.Count == 0)
+		SpeechPlayerMission player = UnityEngine.Object.FindObjectOfType<SpeechPlayerMission>();
+		if(player != null && !Click(player.tapCollider))
 		{
-			uiButton.onClick.Add(new EventDelegate(target, handler));
+			foreach(SpeechBodyView body in UnityEngine.Object.FindObjectsOfType<SpeechBodyView>())
+			{
+				Transform tap = body.transform.Find("Tap");
+				if(tap != null)
+				{
+					Click(tap.gameObject);
+				}
+			}
 		}
+	}
+
+	/// <summary>A tap on the object: it runs what its prefab or scene wires; false when the tap is refused.</summary>
+	public static bool Click(GameObject button)
+	{
 		return UICamera.Notify(button, "OnClick", null);
+	}
+
+	/// <summary>From the city, the arena's fight: its button, the players tab, then the tab's fight button.</summary>
+	public static void ClickArenaFight()
+	{
+		RankingsPopup rankings = null;
+		Click(UnityEngine.Object.FindObjectOfType<CityUI>().arenaButton.gameObject);
+		Until(() => (rankings = UnityEngine.Object.FindObjectOfType<RankingsPopup>()) != null, 3);
+		Click(rankings.topPlayerTab);
+		Until(() => rankings.leaderboardBody.gameObject.activeInHierarchy, 3);
+		Click(rankings.leaderboardBody.fightBtn.gameObject);
 	}
 
 	/// <summary>The game actions the network answers from now on, in order.</summary>

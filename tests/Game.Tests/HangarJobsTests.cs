@@ -21,7 +21,9 @@ public class HangarJobsTests
 		Assert.True(hangar.backToCityBtn.GetIsVisible());
 		Assert.Equal(hangar.hangarShipPosition.position, hangar.shipBase.position);
 
-		LeaveHangar();
+		// Back (Escape) is the hangar's back button, as its tap is.
+		Input.SetKeyDown(KeyCode.Escape);
+		GameRun.Frames(2.5f);
 		Assert.False(InstanceManager.FlowManager.IsInHangar);
 		Assert.True(city.hangarButton.GetIsVisible() && city.hangarButton.IsEnabled);
 		Assert.Equal(InstanceManager.FlowManager.IsButtonUnlocked(UIMonoBehaviour.EButtonSceneId.Tavern), city.tavernButton.IsEnabled);
@@ -37,7 +39,7 @@ public class HangarJobsTests
 		NewHangarUI hangar = Object.FindObjectOfType<NewHangarUI>();
 
 		EnterHangar();
-		GameRun.Click(hangar.rightArrow, hangar, "OnNextShip");
+		GameRun.Click(hangar.rightArrow);
 		GameRun.Frames(1);
 		Assert.Equal("ship_support_001", hangar.GetShipSelectedSku());
 		Assert.Equal("ship_support_001", Object.FindObjectOfType<ShipView>().model.shipData.sku);
@@ -69,14 +71,14 @@ public class HangarJobsTests
 		GameRun.Frames(0.5f);
 		PopupRepairShip repair = Object.FindObjectOfType<PopupRepairShip>();
 		Assert.Equal("43", repair.priceLabel.text);
-		GameRun.Click(repair.cancelLabel.transform.parent.gameObject, repair, "OnNoClicked");
+		GameRun.Click(repair.cancelLabel.transform.parent.gameObject);
 		GameRun.Frames(2.5f);
 		Assert.True(InstanceManager.FlowManager.IsInHangar);
 
 		// The speed-up pays the missing HP in SC (repairPrice for a whole hull, rounded up).
 		ShipOptionButtons options = hangar.infoPanel.shipOptions;
 		Assert.Equal("43", options.speedUpBtn.textLabel.text);
-		GameRun.Click(options.speedUpBtn.gameObject, hangar, "OnSpeedUp");
+		GameRun.Click(options.speedUpBtn.gameObject);
 		GameRun.Frames(0.5f);
 		Assert.Equal(957, user.softCurrency);
 		Assert.Equal(100, ship.currentHP);
@@ -100,14 +102,14 @@ public class HangarJobsTests
 		OpenUpgradePanel(hangar);
 		Assert.Equal("500", panel.startUpgradeBtn.textLabel.text);
 		Assert.Equal(" +40", Object.FindObjectOfType<CompareShipPanel>().healthSection.transform.Find("next_value_label").GetComponent<UILabel>().text);
-		GameRun.Click(panel.startUpgradeBtn.gameObject, panel, "OnStartUpgrade");
+		GameRun.Click(panel.startUpgradeBtn.gameObject);
 		GameRun.Frames(1);
 		Assert.Equal(500, user.softCurrency);
 		Assert.Equal(ShipData.EState.UPGRADING, ship.CurrentState);
 		Assert.InRange(ship.GetTimeToChageState(), 1790, 1800);
 
 		// Cancel: half the cost back (refundPercentage).
-		GameRun.Click(options.cancelBtn, hangar, "OnCancel");
+		GameRun.Click(options.cancelBtn);
 		Confirm();
 		Assert.Equal(750, user.softCurrency);
 		Assert.Equal(ShipData.EState.IDLE, ship.CurrentState);
@@ -115,9 +117,9 @@ public class HangarJobsTests
 
 		// Again, then speed up: the seconds left in PC (timeToPCRate 60).
 		OpenUpgradePanel(hangar);
-		GameRun.Click(panel.startUpgradeBtn.gameObject, panel, "OnStartUpgrade");
+		GameRun.Click(panel.startUpgradeBtn.gameObject);
 		GameRun.Frames(1);
-		GameRun.Click(options.speedUpBtn.gameObject, hangar, "OnSpeedUp");
+		GameRun.Click(options.speedUpBtn.gameObject);
 		GameRun.Frames(0.5f);
 		Assert.Equal(250, user.softCurrency);
 		Assert.Equal(20, user.premiumCurrency);
@@ -127,7 +129,7 @@ public class HangarJobsTests
 		// Instant to level 3: its cost and time in PC.
 		OpenUpgradePanel(hangar);
 		Assert.Equal("20", panel.instantUpgradeBtn.textLabel.text);
-		GameRun.Click(panel.instantUpgradeBtn.gameObject, panel, "OnInstantUpgrade");
+		GameRun.Click(panel.instantUpgradeBtn.gameObject);
 		GameRun.Frames(0.5f);
 		Assert.Equal(0, user.premiumCurrency);
 		Assert.Equal(3, ship.level);
@@ -147,9 +149,9 @@ public class HangarJobsTests
 		ShipData ship = user.currentShip;
 		EnterHangar();
 
-		GameRun.Click(hangar.infoPanel.shipOptions.editBtn, hangar, "OnEditShip");
+		GameRun.Click(hangar.infoPanel.shipOptions.editBtn);
 		GameRun.Frames(1.5f);
-		Tab(edit.roomInventory.attackTab, edit.roomInventory, "CategoryTab");
+		Tab(edit.roomInventory.attackTab);
 		RoomButton fromInventory = edit.roomInventory.GetRoomButtons().First(b => b.gameObject.activeInHierarchy && b.data.sku == "laser_001");
 		RoomButton emptySlot = edit.currentLoadedRoomsRoot.GetComponentsInChildren<RoomButton>().First(b => b.data.IsEmpty() && b.data.category == RoomData.ERoomCategory.ATTACK);
 
@@ -163,14 +165,14 @@ public class HangarJobsTests
 		UICamera.Notify(presentation.acceptButton, "OnClick", null);
 		GameRun.Frames(0.5f);
 
-		GameRun.Click(edit.acceptBtn, edit, "OnAcceptButton");
+		GameRun.Click(edit.acceptBtn);
 		GameRun.Frames(1);
 		Assert.Contains("ship/edit", sent);
 		Assert.False(edit.anchor.activeSelf);
 	}
 
 	[Fact]
-	public void B6UnboltSellAndUpgradeRoomsFromTheEditorShortcuts()
+	public void B6UnboltAndUpgradeRoomsFromTheEditorShortcuts()
 	{
 		GameRun.StartInQuietCity();
 		UserData user = InstanceManager.MyUserData;
@@ -179,44 +181,34 @@ public class HangarJobsTests
 		EditShipUI edit = hangar.editShipUI;
 		ShipData ship = user.currentShip;
 		EnterHangar();
-		GameRun.Click(hangar.infoPanel.shipOptions.editBtn, hangar, "OnEditShip");
+		GameRun.Click(hangar.infoPanel.shipOptions.editBtn);
 		GameRun.Frames(1.5f);
 
 		// Unbolt the shield of the inventory: its unboltR1 (the last copy asks first).
-		Tab(edit.roomInventory.defenseTab, edit.roomInventory, "CategoryTab");
+		Tab(edit.roomInventory.defenseTab);
 		RoomButton shield = edit.roomInventory.GetRoomButtons().First(b => b.gameObject.activeInHierarchy && b.data.sku == "shield_001");
-		Shortcut(shield, "Recycle", "OnRoomShotCut_Recycle");
+		Shortcut(shield, "Recycle");
 		Confirm();
 		PopupMessage unbolted = (PopupMessage)InstanceManager.PopupManager.GetLastPopup();
 		Assert.Equal("+2", unbolted.resourcesAnchorGO.GetComponentsInChildren<UILabel>()[0].text);
-		GameRun.Click(unbolted.yesButton, unbolted, "OnYes");
+		GameRun.Click(unbolted.yesButton);
 		GameRun.Frames(0.5f);
 		Assert.Equal(2, user.R1);
 		Assert.Equal(0, user.inventoryData.GetAmount(InventoryData.EItemType.ROOM, "shield_001"));
 
-		// Sell the laser fitted on the ship: its item's sellingPriceSC.
-		Tab(edit.roomInventory.attackTab, edit.roomInventory, "CategoryTab");
+		// Upgrade the fitted laser: the next roomOrder of its name, paid with its upgradePrice*. (A
+		// room's info offers no sell outside the shop: its sell button is the shop's buy button.)
+		Tab(edit.roomInventory.attackTab);
 		RoomButton fitted = edit.currentLoadedRoomsRoot.GetComponentsInChildren<RoomButton>().First(b => b.data.sku == "laser_001");
-		Shortcut(fitted, "Info", "OnRoomShotCut_ShowInfo");
+		Shortcut(fitted, "Upgrade");
 		PopInfoRoom info = Object.FindObjectOfType<PopInfoRoom>();
-		// Its sell handler, as the editor wires it (no sell control of the file outside the shop).
-		new EventDelegate(info, "OnSellRoom").Execute();
-		Confirm();
-		GameRun.Frames(1);
-		Assert.Equal(1050, user.softCurrency);
-		Assert.Equal(0, user.inventoryData.GetAmount(InventoryData.EItemType.ROOM, "laser_001"));
-		ClosePopups();
-
-		// Upgrade the fitted laser: the next roomOrder of its name, paid with its upgradePrice*.
-		Shortcut(fitted, "Upgrade", "OnRoomShotCut_Upgrade");
-		info = Object.FindObjectOfType<PopInfoRoom>();
 		Assert.Equal("100", info.upgradeResourcesPriceAnchorGO[3].GetComponent<UILabel>().text);
-		GameRun.Click(info.upgrade2ButtonGO, info, "OnUpgradeButton");
+		GameRun.Click(info.upgrade2ButtonGO);
 		GameRun.Frames(0.5f);
 		Assert.Equal(0, user.R1);
-		Assert.Equal(950, user.softCurrency);
+		Assert.Equal(900, user.softCurrency);
 		Assert.Equal("laser_002", ship.rooms[1].sku);
-		Assert.Equal(new[] { "room/unbolt", "room/sell", "room/upgrade" }, sent.Where(a => a.StartsWith("room/")));
+		Assert.Equal(new[] { "room/unbolt", "room/upgrade" }, sent.Where(a => a.StartsWith("room/")));
 	}
 
 	[Fact]
@@ -232,26 +224,26 @@ public class HangarJobsTests
 
 		// Tuning opens from level 2: an instant upgrade first.
 		OpenUpgradePanel(hangar);
-		GameRun.Click(hangar.upgradePanel.instantUpgradeBtn.gameObject, hangar.upgradePanel, "OnInstantUpgrade");
+		GameRun.Click(hangar.upgradePanel.instantUpgradeBtn.gameObject);
 		GameRun.Frames(0.5f);
-		GameRun.Click(hangar.upgradePanel.backBtn.gameObject, hangar, "OnBackFromUpgrade");
+		GameRun.Click(hangar.upgradePanel.backBtn.gameObject);
 		GameRun.Frames(1);
 		Assert.Equal(2, ship.level);
 
-		GameRun.Click(hangar.infoPanel.shipOptions.tunningBtn, hangar, "OnTunningButtonClicked");
+		GameRun.Click(hangar.infoPanel.shipOptions.tunningBtn);
 		GameRun.Frames(1.5f);
-		GameRun.Click(customization.buttonSkins.gameObject, customization, "OnButtonSkinsClicked");
+		GameRun.Click(customization.buttonSkins.gameObject);
 		GameRun.Frames(1);
 		CustomizationItemBox skin = customization.GetComponentsInChildren<CustomizationItemBox>().First(b => b.GetSku() == "skin_raven_001");
 		Assert.Equal("150", skin.priceValue.text);
 		UICamera.Notify(skin.gameObject, "OnClick", null);
 		GameRun.Frames(0.5f);
-		GameRun.Click(customization.buttonBuy.gameObject, customization, "OnButtonBuyClicked");
+		GameRun.Click(customization.buttonBuy.gameObject);
 		ConfirmPay();
 		Assert.Equal(850, user.softCurrency);
 		Assert.Equal(1, user.inventoryData.GetAmount(InventoryData.EItemType.TUNING, "skin_raven_001"));
 
-		GameRun.Click(customization.buttonOk.gameObject, customization, "OnButtonOkClicked");
+		GameRun.Click(customization.buttonOk.gameObject);
 		GameRun.Frames(1);
 		Assert.Equal("skin_raven_001", ship.GetSkin());
 		Assert.Equal(new[] { "purchase/tuning", "ship/tuning" }, sent.Where(a => a.Contains("tuning")));
@@ -275,7 +267,7 @@ public class HangarJobsTests
 		Assert.True(hangar.FleetManagementCancelButtonGO.activeSelf);
 
 		// Call it back from the hangar.
-		GameRun.Click(hangar.FleetManagementCancelButtonGO, hangar, "OnFleetManagementCancelButtonClicked");
+		GameRun.Click(hangar.FleetManagementCancelButtonGO);
 		GameRun.Frames(0.5f);
 		UICamera.Notify(Object.FindObjectOfType<FleetCancelConfirmationPopup>().yesButton, "OnClick", null);
 		GameRun.Frames(1);
@@ -306,47 +298,43 @@ public class HangarJobsTests
 		GameRun.Frames(2.5f);
 	}
 
-	/// <summary>The hangar's back button: it leads the user to the city (HangarLeadUserToCity).</summary>
+	/// <summary>The hangar's back button: it leads the user to the city.</summary>
 	private static void LeaveHangar()
 	{
-		EventManager.Instance.DispatchEvent(EventManager.EventName.HangarLeadUserToCity);
+		Assert.True(GameRun.Click(Object.FindObjectOfType<NewHangarUI>().backToCityBtn.gameObject));
 		GameRun.Frames(2.5f);
 	}
 
 	private static void OpenUpgradePanel(NewHangarUI hangar)
 	{
-		GameRun.Click(hangar.infoPanel.shipOptions.upgradeBtn, hangar, "OnUpgradeShip");
+		GameRun.Click(hangar.infoPanel.shipOptions.upgradeBtn);
 		GameRun.Frames(1);
 		Assert.True(hangar.upgradePanel.gameObject.activeInHierarchy);
 	}
 
-	/// <summary>Presses yes on the open confirmation (its button wired to PopupMessage.OnYes).</summary>
+	/// <summary>Presses yes on the open confirmation.</summary>
 	private static void Confirm()
 	{
 		GameRun.Frames(0.5f);
 		PopupMessage popup = (PopupMessage)InstanceManager.PopupManager.GetLastPopup();
-		GameRun.Click(popup.yesButton, popup, "OnYes");
+		GameRun.Click(popup.yesButton);
 		GameRun.Frames(0.5f);
 	}
 
-	/// <summary>Taps a tab whose UIToggle.onChange the editor wired to a handler (wired here when the file cannot say it).</summary>
-	private static void Tab(UIToggle tab, MonoBehaviour target, string handler)
+	/// <summary>Taps a tab of the room inventory.</summary>
+	private static void Tab(UIToggle tab)
 	{
-		if(tab.onChange.Count == 0)
-		{
-			tab.onChange.Add(new EventDelegate(target, handler));
-		}
 		Assert.True(UICamera.Notify(tab.gameObject, "OnClick", null));
 		GameRun.Frames(0.5f);
 	}
 
-	/// <summary>Taps a room button of the editor, then the shortcut of that name (wired to the RoomButton handler).</summary>
-	private static void Shortcut(RoomButton room, string name, string handler)
+	/// <summary>Taps a room button of the editor, then the shortcut of that name.</summary>
+	private static void Shortcut(RoomButton room, string name)
 	{
 		UICamera.Notify(room.gameObject, "OnClick", null);
 		GameRun.Frames(0.5f);
 		Transform anchor = room.shortcutDownAnchorGO.activeSelf ? room.shortcutDownAnchorGO.transform : room.shortcutUpAnchorGO.transform;
-		GameRun.Click(anchor.Find(name).gameObject, room, handler);
+		GameRun.Click(anchor.Find(name).gameObject);
 		GameRun.Frames(0.5f);
 	}
 
@@ -376,17 +364,17 @@ public class HangarJobsTests
 	private static FleetExploreWidget OpenFleet(NewHangarUI hangar)
 	{
 		ClosePopups();
-		GameRun.Click(hangar.FleetManagementButtonGO, hangar, "OnFleetManagementButtonClicked");
+		GameRun.Click(hangar.FleetManagementButtonGO);
 		GameRun.Frames(1);
 		return Object.FindObjectOfType<FleetUI>().GetComponentsInChildren<FleetExploreWidget>()[0];
 	}
 
-	/// <summary>Presses the pay button of the open purchase confirmation (wired to PopupMessage.OnYes).</summary>
+	/// <summary>Presses the pay button of the open purchase confirmation.</summary>
 	private static void ConfirmPay()
 	{
 		GameRun.Frames(0.5f);
 		PopupMessage popup = (PopupMessage)InstanceManager.PopupManager.GetLastPopup();
-		GameRun.Click(popup.pcButton, popup, "OnYes");
+		GameRun.Click(popup.pcButton);
 		GameRun.Frames(0.5f);
 	}
 }

@@ -100,9 +100,9 @@ public class MetaJobsTests : IDisposable
 		InstanceManager.PopupManager.EnqueuePopup(popup);
 		GameRun.Frames(1);
 		Assert.Equal("An epic battle! Share the video.", popup.text.text);
-		Click(popup.transform.Find("Share").gameObject, popup, "OnShare");
+		Click(popup.transform.Find("Share").gameObject);
 		Assert.DoesNotContain("ShowSharingModal", log.ToString());
-		Click(popup.transform.Find("Close").gameObject, popup, "OnCloseClicked");
+		Click(popup.transform.Find("Close").gameObject);
 		Assert.Same(popup, closed);
 	}
 
@@ -189,7 +189,7 @@ public class MetaJobsTests : IDisposable
 		// Keep local: the account is linked to this game in place of the other.
 		List<string> social = new List<string>();
 		InstanceManager.RequestNetwork.onSocialResponse += (action, answer) => social.Add(action);
-		Click(popup.transform.Find("KeepLocal").gameObject, popup, "OnKeepLocalButtonClick");
+		Click(popup.transform.Find("KeepLocal").gameObject);
 		Assert.Equal(new[] { RequestNetwork.ACTION_SOCIAL_ADD }, social.ToArray());
 
 		// Keep cloud: this device plays the other game and loads again.
@@ -197,7 +197,7 @@ public class MetaJobsTests : IDisposable
 		GameRun.Frames(1);
 		popup = (PopupMergingAccounts)InstanceManager.PopupManager.GetLastPopup();
 		UISceneController city = UISceneController.Instance;
-		Click(popup.transform.Find("KeepCloud").gameObject, popup, "OnKeepCloudButtonClick");
+		Click(popup.transform.Find("KeepCloud").gameObject);
 		Assert.Equal("cloud-device", login.DeviceId);
 		Assert.Equal("cloud-device", PlayerPrefs.GetString("LoginManager.DeviceId"));
 		WaitForANewCity(city);
@@ -223,10 +223,10 @@ public class MetaJobsTests : IDisposable
 		return (Dictionary<string, double>)field.GetValue(InstanceManager.ScoreManager);
 	}
 
-	/// <summary>Clicks a button whose UIButton.onClick the editor wired to a handler of the popup.</summary>
-	private static void Click(GameObject button, MonoBehaviour target, string handler)
+	/// <summary>Clicks a button of the popup.</summary>
+	private static void Click(GameObject button)
 	{
-		GameRun.Click(button, target, handler);
+		Assert.True(GameRun.Click(button));
 		GameRun.Frames(0.5f);
 	}
 }

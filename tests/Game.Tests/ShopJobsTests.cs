@@ -77,7 +77,7 @@ public class ShopJobsTests
 		GameRun.Frames(4);
 		Assert.Equal("TID_ROOM_LASER_NAME", rewards.roomName.Tid);
 		Assert.True(rewards.closeButton.activeSelf);
-		Click(rewards.closeButton, rewards, "OnClosePopup");
+		Click(rewards.closeButton);
 		Assert.Null(Object.FindObjectOfType<PopupRewardsPack>());
 
 		// Until the free pack is due again, the paid pack is sold with the time left.
@@ -99,7 +99,7 @@ public class ShopJobsTests
 		PopupMessage failure = (PopupMessage)InstanceManager.PopupManager.GetLastPopup();
 		Assert.Equal(Localization.Get("TID_SHOP_UNABLE_TO_PC_PURCHASE"), failure.text.text);
 		Assert.Equal(50, user.premiumCurrency);
-		Click(failure.closeButton, failure, "OnClose");
+		Click(failure.closeButton);
 
 		// Paid (a test's own mark): the server verifies it, then hands the PC over as pending.
 		Prime31.GoogleIAB.TestMarkNextPurchasePaid();
@@ -114,10 +114,10 @@ public class ShopJobsTests
 		InstanceManager.Config.PopulateRewritableParamsFromServer(SimpleJSON.JSON.Parse("{\"useStarterPack\":\"true\"}"));
 		GameRun.Frames(1);
 		StarterPackButton button = Object.FindObjectOfType<StarterPackButton>();
-		Click(button.gameObject, button, "OnOpenStarterPack");
+		Click(button.gameObject);
 		PopupStarterPack offers = Object.FindObjectOfType<PopupStarterPack>();
 		Prime31.GoogleIAB.TestMarkNextPurchasePaid();
-		Click(offers.m_LeftOffer, offers, "OnLeftOffer");
+		Click(offers.m_LeftOffer);
 		GameRun.Frames(1);
 		Assert.Equal(250, user.premiumCurrency);
 		Assert.Equal(3000, user.softCurrency);
@@ -140,7 +140,7 @@ public class ShopJobsTests
 		PopupBuySC buySC = Object.FindObjectOfType<PopupBuySC>();
 		Assert.Equal("4", buySC.m_buyButtonLabel.text);
 		Assert.Equal("400", buySC.m_packSCAmount.text);
-		Click(buySC.transform.FindChild("Buy").gameObject, buySC, "OnBuy");
+		Click(buySC.transform.FindChild("Buy").gameObject);
 		Confirm();
 		Assert.NotNull(user.GetAvailableShipByType("tank"));
 		Assert.Equal(0, user.softCurrency);
@@ -155,7 +155,7 @@ public class ShopJobsTests
 		PopupBuyPC buyPC = Object.FindObjectOfType<PopupBuyPC>();
 		Assert.Equal("x100", buyPC.m_packPCAmount.text);
 		Prime31.GoogleIAB.TestMarkNextPurchasePaid();
-		Click(buyPC.transform.FindChild("Buy").gameObject, buyPC, "OnBuy");
+		Click(buyPC.transform.FindChild("Buy").gameObject);
 		GameRun.Frames(1);
 		Assert.Equal(105, user.premiumCurrency);
 		UICamera.Notify(ItemBox(shop, "it_sc_pack_001"), "OnClick", null);
@@ -209,11 +209,10 @@ public class ShopJobsTests
 		return InstanceManager.PopupManager.GetShopOpened();
 	}
 
-	/// <summary>Clicks the tab of that name, its toggle wired to ShopUI.CategoryTab as the prefab's editor wiring is.</summary>
+	/// <summary>Clicks the tab of that name.</summary>
 	private static void OpenTab(ShopUI shop, string tidName)
 	{
 		UIToggle tab = shop.GetComponentsInChildren<UIToggle>().First(t => t.GetComponentInChildren<UILocalize>().Key == tidName);
-		EventDelegate.Add(tab.onChange, shop.CategoryTab);
 		UICamera.Notify(tab.gameObject, "OnClick", null);
 		GameRun.Frames(0.5f);
 	}
@@ -251,12 +250,12 @@ public class ShopJobsTests
 		return null;
 	}
 
-	/// <summary>Presses the pay button of the open confirmation (wired to PopupMessage.OnYes in its prefab's editor wiring).</summary>
+	/// <summary>Presses the pay button of the open confirmation.</summary>
 	private static void Confirm()
 	{
 		GameRun.Frames(0.5f);
 		PopupMessage popup = (PopupMessage)InstanceManager.PopupManager.GetLastPopup();
-		Click(popup.pcButton, popup, "OnYes");
+		Click(popup.pcButton);
 	}
 
 	private static void PressBack()
@@ -265,10 +264,10 @@ public class ShopJobsTests
 		GameRun.Frames(1);
 	}
 
-	/// <summary>Clicks a button whose UIButton.onClick the editor wired to a handler of the popup.</summary>
-	private static void Click(GameObject button, MonoBehaviour target, string handler)
+	/// <summary>Clicks a button of the popup.</summary>
+	private static void Click(GameObject button)
 	{
-		GameRun.Click(button, target, handler);
+		Assert.True(GameRun.Click(button));
 		GameRun.Frames(0.5f);
 	}
 }

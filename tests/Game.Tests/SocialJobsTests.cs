@@ -20,9 +20,7 @@ public class SocialJobsTests
 		Click(popup.topPlayerTab);
 		Assert.True(GameRun.Until(() => popup.leaderboardBody.gameObject.activeSelf, 2));
 		UIToggle global = SubTab(popup, "globalTab");
-		EventDelegate.Add(global.onChange, popup.leaderboardBody.OnGlobalTab);
 		UIToggle region = SubTab(popup, "regionTab");
-		EventDelegate.Add(region.onChange, popup.leaderboardBody.OnRegionTab);
 
 		UICamera.Notify(global.gameObject, "OnClick", null);
 		Assert.Equal("--", popup.leaderboardBody.rankValue.text);
@@ -153,6 +151,8 @@ public class SocialJobsTests
 		Assert.Equal(premium + 5, InstanceManager.MyUserData.premiumCurrency);
 		Assert.True(win.tick.activeSelf);
 		Assert.Equal(DailyMission.EState.rewarded, controller.GetDailyMissions().Find(m => m.sku == "dm_pvp_win_001").state);
+		// Collected, its button takes no tap: a second one pays nothing.
+		Assert.False(GameRun.Click(win.gameObject));
 
 		// The server's board of yesterday: past its 24 hours, so the controller reports the
 		// expiry and the board offers a renewal.
@@ -164,7 +164,6 @@ public class SocialJobsTests
 		Assert.True(body.renewButton.activeSelf);
 		Assert.Equal("Expired", Widgets(body)[0].stateText.text);
 
-		EventDelegate.Add(body.renewButton.GetComponent<UIButton>().onClick, body.OnRenewButton);
 		Click(body.renewButton);
 		Assert.True(GameRun.Until(() => controller.GetStatus() == DailyMissionsEngine.EStatus.running && Widgets(body).Length == 2, 2));
 		Assert.Equal("0/3", Widgets(body)[0].progressAmount.text);
@@ -176,13 +175,10 @@ public class SocialJobsTests
 	{
 		GameRun.StartInCity();
 		PassMissionSpeech();
-		Object.FindObjectOfType<TopUI>().OnSettingsButton();
+		Click(Object.FindObjectOfType<TopUI>().settingsBtn);
 		SettingsUI settings = Opened<SettingsUI>();
 		SettingsManager manager = InstanceManager.SettingsManager;
 		Assert.True(settings.musicSwitch.value && settings.soundSwitch.value && settings.autofireSwitch.value);
-		EventDelegate.Add(settings.musicSwitch.onChange, settings.OnChangeMusic);
-		EventDelegate.Add(settings.soundSwitch.onChange, settings.OnChangeSound);
-		EventDelegate.Add(settings.autofireSwitch.onChange, settings.OnChangeAutofire);
 
 		Click(settings.musicSwitch.gameObject);
 		Click(settings.soundSwitch.gameObject);
@@ -198,7 +194,7 @@ public class SocialJobsTests
 		List<string> sent = new List<string>();
 		InstanceManager.RequestNetwork.onGameResponse += (action, response) => sent.Add(action);
 		Assert.Equal("English", settings.languageLabel.text);
-		settings.OnLanguage();
+		Click(settings.transform.Find("root/languageButton").gameObject);
 		LanguagesUI languages = Opened<LanguagesUI>();
 		UIEventTrigger[] flags = languages.languagesTable.GetComponentsInChildren<UIEventTrigger>();
 		Assert.Equal(new[] { "English", "Español" }, flags.Select(f => f.GetComponentInChildren<UILabel>().text).ToArray());
@@ -208,7 +204,7 @@ public class SocialJobsTests
 			Assert.Equal("lang_spanish", manager.GetCurrentLanguage());
 			Assert.Equal("Sí", Localization.Get("TID_GEN_YES"));
 			Assert.DoesNotContain(RequestNetwork.ACTION_LANGUAGE, sent);
-			languages.OnClosePopup();
+			Click(languages.transform.Find("Close").gameObject);
 			Assert.True(GameRun.Until(() => sent.Contains(RequestNetwork.ACTION_LANGUAGE), 2));
 			Assert.True(GameRun.Until(() => settings.languageLabel.text == "Español", 2));
 		}
@@ -223,30 +219,30 @@ public class SocialJobsTests
 	{
 		GameRun.StartInCity();
 		PassMissionSpeech();
-		Object.FindObjectOfType<TopUI>().OnSettingsButton();
+		Click(Object.FindObjectOfType<TopUI>().settingsBtn);
 		SettingsUI settings = Opened<SettingsUI>();
 
-		settings.OnNotifications();
+		Click(settings.transform.Find("root/notificationsButton").gameObject);
 		NotificationsUI notifications = Opened<NotificationsUI>();
 		Assert.Equal(new[] { "Ship repaired", "Ship upgraded" }, notifications.notificationsGrid.GetComponentsInChildren<NotificationItem>().Select(i => i.GetComponentInChildren<UILabel>().text).ToArray());
-		notifications.OnClosePopup();
+		Click(notifications.transform.Find("root/Close").gameObject);
 
-		settings.OnCreditsClicked();
+		Click(settings.transform.Find("root/creditsButton").gameObject);
 		PopupCredits credits = Opened<PopupCredits>();
 		Assert.True(GameRun.Until(() => credits.labelsParent.GetComponentsInChildren<UILabel>().Length > 0, 2));
-		credits.OnClose();
+		Click(credits.closeButton);
 
-		settings.OnCommuntyClicked();
-		Opened<PopupCommunity>().OnClosePopup();
+		Click(settings.transform.Find("root/communityButton").gameObject);
+		Click(Opened<PopupCommunity>().closeButton);
 
-		settings.OnLinkDevices();
-		Opened<LinkDevicesUI>().OnClosePopup();
+		Click(settings.transform.Find("root/linkDevicesButton").gameObject);
+		Click(Opened<LinkDevicesUI>().transform.Find("root/Close").gameObject);
 		Assert.True(GameRun.Until(() => settings == null, 2));
 
 		Assert.True(InstanceManager.SettingsManager.HasToShowNewPolicy());
 		PopupPolicy policy = InstanceManager.PopupFactory.GetPolicyPopup();
 		InstanceManager.PopupManager.EnqueuePopup(policy);
-		Opened<PopupPolicy>().OnAccept();
+		Click(Opened<PopupPolicy>().transform.Find("Accept").gameObject);
 		Assert.False(InstanceManager.SettingsManager.HasToShowNewPolicy());
 	}
 
@@ -255,7 +251,7 @@ public class SocialJobsTests
 	{
 		GameRun.StartInCity();
 		PassMissionSpeech();
-		Object.FindObjectOfType<TopUI>().OnProfileButton();
+		Click(Object.FindObjectOfType<TopUI>().profileButton);
 		PopupProfile profile = Opened<PopupProfile>();
 		Assert.Equal("Captain", profile.playerName.text);
 		Assert.Equal("Raven", profile.ridingShipName.text);
@@ -266,13 +262,13 @@ public class SocialJobsTests
 		int friendsUpdates = 0;
 		InstanceManager.FriendsManager.onFriendsUpdated += () => friendsUpdates++;
 		FacebookManager facebook = InstanceManager.FacebookManager;
-		profile.OnPictureClicked();
+		Click(profile.playerFace.gameObject);
 		Assert.True(GameRun.Until(() => facebook.IsLoggedIn(), 2));
 		Assert.Equal(Facebook.Unity.FB.LOCAL_USER_NAME, facebook.userName);
 		Assert.True(GameRun.Until(() => friendsUpdates > 0, 2));
 		Assert.Equal(new[] { RequestNetwork.ACTION_SOCIAL_ADD, RequestNetwork.ACTION_SOCIAL_MAPPINGS }, social.ToArray());
 		Assert.Equal(0, InstanceManager.FriendsManager.GetFriendsPlayingAmount());
-		profile.OnClose();
+		Click(profile.transform.Find("Close").gameObject);
 
 		using(LogCapture log = new LogCapture())
 		{
@@ -308,11 +304,10 @@ public class SocialJobsTests
 		notifications.SetNotificationEnabled(NotificationsManager.NOTIFICATION_TYPE_INACTIVITY, false);
 		Assert.True(notifications.IsNotificationEnabled(NotificationsManager.NOTIFICATION_TYPE_INACTIVITY));
 
-		Object.FindObjectOfType<TopUI>().OnSettingsButton();
-		Opened<SettingsUI>().OnNotifications();
+		Click(Object.FindObjectOfType<TopUI>().settingsBtn);
+		Click(Opened<SettingsUI>().transform.Find("root/notificationsButton").gameObject);
 		NotificationItem repair = Opened<NotificationsUI>().notificationsGrid.GetComponentsInChildren<NotificationItem>()
 			.Single(i => i.notificationKey == NotificationsManager.NOTIFICATION_TYPE_SHIP_REPAIR);
-		EventDelegate.Add(repair.notificationSwitch.onChange, repair.OnChange);
 		Click(repair.notificationSwitch.gameObject);
 		Assert.False(notifications.IsNotificationEnabled(NotificationsManager.NOTIFICATION_TYPE_SHIP_REPAIR));
 		ShipData ship = InstanceManager.MyUserData.currentShip;

@@ -33,7 +33,7 @@ public class TutorialTests
 		Assert.False(options.upgradeBtn.GetComponent<VALLARAButton>().isEnabled);
 		funnel.WaittingForStep = 12;
 		Assert.Equal("02.04_click_edit", funnel.GetWaittingForStep());
-		GameRun.Click(options.editBtn, hangar, "OnEditShip");
+		GameRun.Click(options.editBtn);
 		GameRun.Frames(1.5f);
 		Assert.Equal("02.05_drag_room", funnel.GetWaittingForStep());
 
@@ -52,15 +52,14 @@ public class TutorialTests
 		// Then accepting, which keeps it as played; once the ship is back the back button is
 		// taught, and it ends the tutorial.
 		Assert.True(UISceneController.Instance.TutorialArrowIsActive);
-		GameRun.Click(edit.acceptBtn, edit, "OnAcceptButton");
+		GameRun.Click(edit.acceptBtn);
 		GameRun.Frames(0.5f);
 		Assert.False(UISceneController.Instance.TutorialArrowIsActive);
 		Assert.Equal("02.07_city", funnel.GetWaittingForStep());
 		Assert.True(flow.HasTutorialTypeBeenPlayed(FlowManager.ETutorialType.EditShip));
 		Assert.True(GameRun.Until(() => UISceneController.Instance.TutorialArrowIsActive, 5));
 		Assert.Equal(FlowManager.ETutorialType.EditShip, flow.CurrentTutorialType);
-		// (the hangar's back button leads the user to the city)
-		EventManager.Instance.DispatchEvent(EventManager.EventName.HangarLeadUserToCity);
+		Assert.True(GameRun.Click(hangar.backToCityBtn.gameObject));
 		GameRun.Frames(2.5f);
 		Assert.Equal(FlowManager.ETutorialType.None, flow.CurrentTutorialType);
 		Assert.Equal("true", user.FlagsData.GetFlagAsString("tutorial", "tutorial_EditShip"));
@@ -113,7 +112,7 @@ public class TutorialTests
 
 		// The purchase confirmed, the funnel moves on.
 		PopupMessage confirmation = (PopupMessage)InstanceManager.PopupManager.GetLastPopup();
-		GameRun.Click(confirmation.pcButton, confirmation, "OnYes");
+		GameRun.Click(confirmation.pcButton);
 		GameRun.Frames(0.5f);
 		Assert.Equal(2, user.inventoryData.GetAmount(InventoryData.EItemType.ROOM, "laser_001"));
 		Assert.Equal("10.08_city", funnel.GetWaittingForStep());
@@ -133,7 +132,7 @@ public class TutorialTests
 		user.FlagsData.SetFlagAsBool("tutorial", "tutorial_BattleEnergyAndShoot", false);
 		funnel.WaittingForStep = 2;
 		Assert.Equal("01.03_waited_for_energy", funnel.GetWaittingForStep());
-		Object.FindObjectOfType<CityUI>().OnFightBtn();
+		GameRun.ClickArenaFight();
 		Assert.True(GameRun.Until(() => flow.CurrentTutorialType == FlowManager.ETutorialType.BattleEnergyAndShoot, 20));
 		PvPFightManager fight = Object.FindObjectOfType<PvPFightManager>();
 		Assert.True(InstanceManager.PvPFlowManager.IsFakePvP);
@@ -155,10 +154,10 @@ public class TutorialTests
 		// However the fight ends (here the player retreats), the tutorial ends with it, saved as
 		// played.
 		ExternalViewUI hud = fight.GetHud();
-		GameRun.Click(hud.retreatBtn, hud, "OnRetreatBtnClicked");
+		GameRun.Click(hud.retreatBtn);
 		GameRun.Frames(0.5f);
 		PopupMessage confirm = (PopupMessage)InstanceManager.PopupManager.GetLastPopup();
-		GameRun.Click(confirm.yesButton.gameObject, confirm, "OnYes");
+		GameRun.Click(confirm.yesButton);
 		Assert.True(GameRun.Until(() => fight.state == PvPFightManager.EFightState.END, 10));
 		WaitForFeedback("Well fought, captain!");
 		Assert.Equal(FlowManager.ETutorialType.None, flow.CurrentTutorialType);

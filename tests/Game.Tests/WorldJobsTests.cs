@@ -200,11 +200,7 @@ public class WorldJobsTests
 
 	private static void Tap()
 	{
-		SpeechPlayerMission player = Object.FindObjectOfType<SpeechPlayerMission>();
-		if(player != null)
-		{
-			player.OnTap();
-		}
+		GameRun.TapSpeechPlayer();
 	}
 
 	/// <summary>Waits until the speech shows the whole line.</summary>
