@@ -334,7 +334,8 @@ public class GameServer
 
 	/// <summary>
 	/// Opens the real-time socket of a match against the bot, which flies a copy of the player's
-	/// ship at full hull: {battlesDisabled, host, port, ticket}.
+	/// ship at full hull; the player's ship fights with the hull the game sends (hp): {battlesDisabled,
+	/// host, port, ticket}.
 	/// </summary>
 	private JsonNode OpenMatch(Player _player, JsonObject _data)
 	{
@@ -352,7 +353,12 @@ public class GameServer
 		botShip.Remove("upgradeStart");
 		botShip.Remove("upgradeEnd");
 
-		MatchSession match = new MatchSession(this, _player, botShip.ToJsonString());
+		JsonObject playerShip = ship != null ? (JsonObject)ship.DeepClone() : new JsonObject();
+		if(_data["hp"] != null)
+		{
+			playerShip["hp"] = Player.GetText(_data, "hp");
+		}
+		MatchSession match = new MatchSession(this, _player, playerShip, botShip);
 		match.Start();
 		matches.Add(match);
 

@@ -1,12 +1,18 @@
 // Stand-in for the game server's real-time PvP socket (the one RealTimeNetwork talks to): a TCP
 // socket on 127.0.0.1 where every message is a protobuf GameMessage.Message (the game's own contract
 // file, compiled in) behind a 4-byte big-endian length. The server plays the opponent as a bot whose
-// rooms the game's own AI fires; the server grants every activation and does not play the fight out.
+// rooms the game's own AI fires. It keeps the master copies of both ships with the game's own
+// ShipModel (ModelMode.MasterServer), as OfflineAuthorizationService does in an offline fight: it
+// grants or refuses each activation, sends what it changed and the shots that follow, and ends the
+// fight when a ship is down.
 
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
 using ProtoBuf;
@@ -19,10 +25,17 @@ public class MatchSession
 {
 	private const int ACCEPT_TIMEOUT_SECONDS = 60;
 	private const int CLOSE_TIMEOUT_SECONDS = 30;
+	private const int TICK_MS = 50;
+
+	/// <summary>
+	/// The game's models share static pools and randoms: one match at a time works on them.
+	/// </summary>
+	private static readonly object models = new object();
 
 	private GameServer server;
 	private Player player;
-	private string botShip;
+	private JsonObject playerShip;
+	private JsonObject botShip;
 	private string ticket = Guid.NewGuid().ToString("N");
 	private TcpListener listener;
 	private TcpClient client;
@@ -30,15 +43,21 @@ public class MatchSession
 	private Thread thread;
 	private readonly object sendLock = new object();
 	private bool started = false;
+	private bool fighting = false;
 	private bool ended = false;
+	private Dictionary<long, ShipModel> ships = new Dictionary<long, ShipModel>();
+	private Dictionary<long, int> nextDroneId = new Dictionary<long, int>();
+	private List<DeltaState> deltas = new List<DeltaState>();
 
 	/// <summary>
-	/// _botShip is the bot's ship entry as ShipData.LoadData reads it (JSON text).
+	/// The ships are profile ship entries ({sku, hp, rooms}): the player's, with the hull it brings,
+	/// and the bot's.
 	/// </summary>
-	public MatchSession(GameServer _server, Player _player, string _botShip)
+	public MatchSession(GameServer _server, Player _player, JsonObject _playerShip, JsonObject _botShip)
 	{
 		server = _server;
 		player = _player;
+		playerShip = _playerShip;
 		botShip = _botShip;
 	}
 
@@ -102,6 +121,12 @@ public class MatchSession
 			client = accepting.Result;
 			listener.Stop();
 			stream = client.GetStream();
+			lock(models)
+			{
+				UnityEngine.Engine.ResourcesPath = server.ResourcesPath;
+				AddShip(player.uid, playerShip);
+				AddShip(GameServer.BOT_ID, botShip);
+			}
 
 			while(true)
 			{
@@ -114,7 +139,10 @@ public class MatchSession
 				{
 					break;
 				}
-				Answer(message);
+				lock(models)
+				{
+					Answer(message);
+				}
 			}
 		}
 		catch(Exception e)
@@ -126,12 +154,15 @@ public class MatchSession
 		}
 		finally
 		{
-			if(started && !ended)
+			lock(models)
 			{
-				// The player left the fight.
-				ended = true;
-				GameMessage.EndBattle.RankingOutcome playerOutcome, botOutcome;
-				server.FinishMatch(this, false, out playerOutcome, out botOutcome);
+				if(started && !ended)
+				{
+					// The player left the fight.
+					ended = true;
+					GameMessage.EndBattle.RankingOutcome playerOutcome, botOutcome;
+					server.FinishMatch(this, false, out playerOutcome, out botOutcome);
+				}
 			}
 			Close();
 			server.ForgetMatch(this);
@@ -159,7 +190,7 @@ public class MatchSession
 				info.vs = new GameMessage.Vs();
 				info.vs.name = GameServer.BOT_NAME;
 				info.vs.fbid = string.Empty;
-				info.vs.shipConfig = botShip;
+				info.vs.shipConfig = botShip.ToJsonString();
 				info.vs.bot = true;
 				Send(info);
 				break;
@@ -173,23 +204,23 @@ public class MatchSession
 					start.type = GameMessage.Message.MessageType.START_FIGHT;
 					start.userId = player.uid;
 					Send(start);
+
+					Thread fight = new Thread(Fight);
+					fight.IsBackground = true;
+					fight.Start(RulesManager.Instance.settings.GetAsFloat("inicialCountdown", 1));
 				}
 				break;
 
 			case GameMessage.Message.MessageType.ACTIVATE_ROOM:
 			case GameMessage.Message.MessageType.ACTIVATE_ROOM_ON:
-				Send(Grant(_message));
+				Activate(_message);
 				break;
 
 			case GameMessage.Message.MessageType.END_BATTLE:
-				// A retreat: the one who sent it (userId) loses. Otherwise the game names the winner.
+				// A retreat: the one who sent it (userId) loses. Who wins a fight is the server's to say.
 				if(_message.endBattle != null && _message.endBattle.endBattleState == GameMessage.EndBattle.BattleStateType.RETREAT)
 				{
 					End(_message.userId == player.uid ? GameServer.BOT_ID : player.uid, GameMessage.EndBattle.BattleStateType.RETREAT);
-				}
-				else if(_message.endBattle != null)
-				{
-					End(_message.endBattle.winnerId, _message.endBattle.endBattleState);
 				}
 				break;
 
@@ -212,40 +243,312 @@ public class MatchSession
 	}
 
 	/// <summary>
-	/// The answer to an activation: the same type, subject and target with RESP_OK while the fight
-	/// runs (RESP_ERR_NO_ENERGY before it starts or after it ends, so the game refunds the energy),
-	/// for the same owner (the player or the bot), with an empty deltaState: the server works out no
-	/// effects.
+	/// The ship's master copy, as OfflineAuthorizationService keeps it: the ship entry read with the
+	/// game's ShipData, its rooms laid out as the game's ShipView lays them out (ids by slot).
 	/// </summary>
-	private GameMessage.Message Grant(GameMessage.Message _request)
+	private void AddShip(long _owner, JsonObject _entry)
 	{
-		GameMessage.ActionResponseCode status = (started && !ended) ? GameMessage.ActionResponseCode.RESP_OK : GameMessage.ActionResponseCode.RESP_ERR_NO_ENERGY;
+		JsonArray rooms = _entry["rooms"] as JsonArray;
+		ShipData data = new ShipData();
+		data.LoadDataFromSku(Player.GetText(_entry, "sku"), rooms == null);
+		if(rooms != null)
+		{
+			List<string> skus = new List<string>();
+			foreach(JsonNode room in rooms)
+			{
+				skus.Add(Player.Text(room));
+			}
+			data.LoadDistribution(string.Join(",", skus));
+		}
+		if(_entry["hp"] != null)
+		{
+			data.currentHP = Math.Clamp((int)Player.ToLong(_entry["hp"]), 0, data.maxHP);
+		}
+
+		ShipModel ship = new ShipModel(data);
+		for(int i = 0; i < data.rooms.Count; i++)
+		{
+			ship.rooms.Add(new RoomModel(data.rooms[i] != null ? data.rooms[i] : RoomData.CreateRoomData(RoomData.EmptyRoomSKUAttack)));
+		}
+		ship.FillRoomsWithEmpties();
+		for(int i = 0; i < ship.rooms.Count; i++)
+		{
+			ship.rooms[i].roomId = i;
+			ship.rooms[i].parentShip = ship;
+			ship.rooms[i].owner = _owner;
+		}
+		ship.owner = _owner;
+		ship.SetWorkingMode(ModelMode.MasterServer);
+		ship.calculateDamagesForShieldAndFlaresPercent();
+		OfflineAuthorizationService.EnsureSpecialData(ship);
+		ship.criticalChangeRandom.setSeed(DateTime.Now.Ticks + _owner);
+		ship.flaresRandom.setSeed(DateTime.Now.Ticks - _owner);
+		ships[_owner] = ship;
+		nextDroneId[_owner] = ship.rooms.Count;
+	}
+
+	private long GetEnemy(long _owner)
+	{
+		return _owner == player.uid ? GameServer.BOT_ID : player.uid;
+	}
+
+	/// <summary>
+	/// After the countdown, runs the ships' time on the server's clock until the match ends.
+	/// </summary>
+	private void Fight(object _countdown)
+	{
+		try
+		{
+			Thread.Sleep(TimeSpan.FromSeconds((float)_countdown));
+			Stopwatch clock = Stopwatch.StartNew();
+			while(true)
+			{
+				lock(models)
+				{
+					if(ended)
+					{
+						return;
+					}
+					fighting = true;
+					float seconds = (float)clock.Elapsed.TotalSeconds;
+					clock.Restart();
+					Advance(seconds);
+				}
+				Thread.Sleep(TICK_MS);
+			}
+		}
+		catch(Exception e)
+		{
+			if(!(e is IOException || e is ObjectDisposedException))
+			{
+				Console.WriteLine("[GameServer] Match of " + player.uid + ": " + e);
+			}
+		}
+	}
+
+	/// <summary>
+	/// Each ship's energy, rooms and drones move on; every shot goes to the game as DELAYED_ACTION
+	/// (a special's bomb aimed at the enemy hull), then a ship that is down loses.
+	/// </summary>
+	private void Advance(float _seconds)
+	{
+		foreach(KeyValuePair<long, ShipModel> pair in ships)
+		{
+			ShipModel enemy = ships[GetEnemy(pair.Key)];
+			pair.Value.AdvanceTime(_seconds, enemy, deltas);
+			foreach(DeltaState ds in deltas)
+			{
+				if(ds.origin == GameMessage.Delayed.DelayedOrigin.SPECIAL_BOMB)
+				{
+					ds.targetUserId = enemy.owner;
+					ds.targetId = -1;
+				}
+				if(ships.ContainsKey(ds.owner))
+				{
+					GameMessage.Message shot = new GameMessage.Message();
+					shot.type = GameMessage.Message.MessageType.DELAYED_ACTION;
+					shot.userId = ds.owner;
+					shot.delayed = new GameMessage.Delayed();
+					shot.delayed.subjectId = ds.subjectId;
+					shot.delayed.targetUserId = (int)ds.targetUserId;
+					shot.delayed.targetId = ds.targetId;
+					shot.delayed.origin = ds.origin;
+					shot.deltaState = ToMessage(ds);
+					Send(shot);
+				}
+				ds.Reset();
+				DeltaState.pool.ReturnToPool(ds);
+			}
+			deltas.Clear();
+		}
+		CheckEnd();
+	}
+
+	/// <summary>
+	/// A ship with no hull or no living room left loses.
+	/// </summary>
+	private void CheckEnd()
+	{
+		foreach(KeyValuePair<long, ShipModel> pair in ships)
+		{
+			if(pair.Value.currentHP <= 0 || !pair.Value.HasRoomsAlive())
+			{
+				End(GetEnemy(pair.Key), GameMessage.EndBattle.BattleStateType.SERVER);
+				return;
+			}
+		}
+	}
+
+	/// <summary>
+	/// Answers an activation of the player or the bot with the same type, subject and target, as
+	/// OfflineAuthorizationService decides it: the room must be there, alive, not stunned and ready
+	/// (energy, or the special's loading) while the fight runs, and the target must suit the room. A
+	/// granted activation runs on the master copy and its changes go back in deltaState. A drone
+	/// asking to shoot gets no answer: drones fire on their own.
+	/// </summary>
+	private void Activate(GameMessage.Message _request)
+	{
+		bool targeted = _request.type == GameMessage.Message.MessageType.ACTIVATE_ROOM_ON;
+		GameMessage.TargetedAction target = _request.targeted ?? new GameMessage.TargetedAction();
+		int index = targeted ? target.subjectId : (_request.action != null ? _request.action.subjectId : 0);
+		ShipModel ship;
+		ships.TryGetValue(_request.userId, out ship);
+		if(ship != null && index >= ship.rooms.Count)
+		{
+			return;
+		}
+
+		GameMessage.ActionResponseCode status = GameMessage.ActionResponseCode.RESP_OK;
+		RoomModel room = (ship != null && index >= 0) ? ship.GetRoomById(index) : null;
+		RoomModel.ETargetType targetType = RoomModel.ETargetType.UNDEFINED;
+		int targetId = -1;
+		if(room == null || room.roomData.IsEmpty())
+		{
+			status = GameMessage.ActionResponseCode.RESP_ERR_INVALID_BODY;
+		}
+		else if(room.currentHP <= 0)
+		{
+			status = GameMessage.ActionResponseCode.RESP_ERR_BODY_DESTROYED;
+		}
+		else if(room.IsStunned())
+		{
+			status = GameMessage.ActionResponseCode.RESP_ERR_STUNNED;
+		}
+		else if(!fighting || ended || !ship.IsRoomReady(room))
+		{
+			status = GameMessage.ActionResponseCode.RESP_ERR_NO_ENERGY;
+		}
+		else if(!ResolveTarget(room, ship, ships[GetEnemy(ship.owner)], targeted, target.targetUserId, target.targetId, out targetType, out targetId))
+		{
+			status = GameMessage.ActionResponseCode.RESP_ERR_INVALID_TARGET;
+		}
 
 		GameMessage.Message reply = new GameMessage.Message();
 		reply.type = _request.type;
 		reply.userId = _request.userId;
-		if(_request.type == GameMessage.Message.MessageType.ACTIVATE_ROOM)
+		if(targeted)
 		{
-			reply.action = new GameMessage.Action();
-			reply.action.subjectId = _request.action != null ? _request.action.subjectId : 0;
-			reply.action.status = status;
+			reply.targeted = new GameMessage.TargetedAction();
+			reply.targeted.subjectId = index;
+			reply.targeted.targetUserId = target.targetUserId;
+			reply.targeted.targetId = target.targetId;
+			reply.targeted.status = status;
 		}
 		else
 		{
-			reply.targeted = new GameMessage.TargetedAction();
-			if(_request.targeted != null)
-			{
-				reply.targeted.subjectId = _request.targeted.subjectId;
-				reply.targeted.targetUserId = _request.targeted.targetUserId;
-				reply.targeted.targetId = _request.targeted.targetId;
-			}
-			reply.targeted.status = status;
+			reply.action = new GameMessage.Action();
+			reply.action.subjectId = index;
+			reply.action.status = status;
 		}
 		if(status == GameMessage.ActionResponseCode.RESP_OK)
 		{
-			reply.deltaState = new GameMessage.DeltaState();
+			DeltaState ds = DeltaState.pool.GetFromPool();
+			int droneId = nextDroneId[ship.owner];
+			if(room.ExecuteActivation(ships[GetEnemy(ship.owner)], targetType, targetId, droneId, ds) != null)
+			{
+				nextDroneId[ship.owner] = droneId + 1;
+			}
+			reply.deltaState = ToMessage(ds);
+			ds.Reset();
+			DeltaState.pool.ReturnToPool(ds);
 		}
-		return reply;
+		Send(reply);
+
+		if(status == GameMessage.ActionResponseCode.RESP_OK)
+		{
+			CheckEnd();
+		}
+	}
+
+	/// <summary>
+	/// What the activation aims at, from the room's targeting, as OfflineAuthorizationService works it
+	/// out: rooms aimed at the enemy take a living, non-special enemy room or a living drone (a random
+	/// living room when none was given); a repair room takes one of its own rooms (the most damaged
+	/// when none was given); hull rooms take a ship.
+	/// </summary>
+	private bool ResolveTarget(RoomModel _room, ShipModel _ship, ShipModel _enemy, bool _targeted, long _otherOwner, int _otherIndex, out RoomModel.ETargetType _type, out int _id)
+	{
+		_type = RoomModel.ETargetType.UNDEFINED;
+		_id = -1;
+		switch(_room.roomData.targeting)
+		{
+			case RoomData.ETargetingType.OPPONENT_HULL:
+			case RoomData.ETargetingType.OPPONENT_SHIP:
+			case RoomData.ETargetingType.PLAYER_SHIP:
+				_type = RoomModel.ETargetType.SHIP;
+				return true;
+
+			case RoomData.ETargetingType.PLAYER_ROOM:
+			{
+				RoomModel own = !_targeted ? RoomModel.GetMostDamagedRoom(_ship, false) : (_otherOwner == _ship.owner ? _ship.GetRoomById(_otherIndex) : null);
+				if(_targeted && (own == null || own.roomData.IsEmpty() || own.IsSpecial()))
+				{
+					return false;
+				}
+				_type = RoomModel.ETargetType.ROOM;
+				_id = own != null ? own.roomId : -1;
+				return true;
+			}
+
+			case RoomData.ETargetingType.OPPONENT_ALL:
+			case RoomData.ETargetingType.OPPONENT_GROUP:
+			case RoomData.ETargetingType.OPPONENT_ROOM:
+			{
+				if(!_targeted)
+				{
+					List<RoomModel> alive = _enemy.GetRoomsAlive();
+					_type = alive.Count > 0 ? RoomModel.ETargetType.ROOM : RoomModel.ETargetType.SHIP;
+					if(alive.Count > 0)
+					{
+						_id = alive[ShipModel.weaponTargetRandom.Next(0, alive.Count)].roomId;
+					}
+					return true;
+				}
+				if(_otherOwner != _enemy.owner)
+				{
+					return false;
+				}
+				if(_otherIndex >= 0 && _otherIndex < _enemy.rooms.Count)
+				{
+					RoomModel other = _enemy.rooms[_otherIndex];
+					_type = RoomModel.ETargetType.ROOM;
+					_id = other.roomId;
+					return !other.roomData.IsEmpty() && !other.IsSpecial() && other.currentHP > 0;
+				}
+				DroneModel drone = _enemy.GetDroneById(_otherIndex);
+				_type = RoomModel.ETargetType.DRONE;
+				_id = _otherIndex;
+				return drone != null && drone.currentHP > 0;
+			}
+		}
+		return true;
+	}
+
+	/// <summary>
+	/// A change of the game's models as the socket carries it: per user, the ship's hull, shield and
+	/// flares, and the HP of rooms and drones by id.
+	/// </summary>
+	private static GameMessage.DeltaState ToMessage(DeltaState _ds)
+	{
+		GameMessage.DeltaState message = new GameMessage.DeltaState();
+		foreach(KeyValuePair<long, UserDelta> pair in _ds.usersDelta)
+		{
+			GameMessage.UserDelta user = new GameMessage.UserDelta();
+			user.userId = pair.Key;
+			user.shipHP = pair.Value.shipHP;
+			user.shield = pair.Value.shield;
+			user.flare = pair.Value.flare;
+			foreach(KeyValuePair<int, int> body in pair.Value.roomsHP)
+			{
+				user.roomsHP.Add(new GameMessage.BodyDelta { id = body.Key, hp = body.Value });
+			}
+			foreach(KeyValuePair<int, int> body in pair.Value.dronesHP)
+			{
+				user.dronesHP.Add(new GameMessage.BodyDelta { id = body.Key, hp = body.Value });
+			}
+			message.usersDelta.Add(user);
+		}
+		return message;
 	}
 
 	/// <summary>
@@ -259,6 +562,7 @@ public class MatchSession
 			return;
 		}
 		ended = true;
+		fighting = false;
 
 		bool playerWon = _winnerId == player.uid;
 		GameMessage.EndBattle.RankingOutcome playerOutcome, botOutcome;

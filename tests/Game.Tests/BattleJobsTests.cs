@@ -73,7 +73,7 @@ public class BattleJobsTests
 	}
 
 	[Fact]
-	public void D3OnlineTheServersBotIsFoughtUntilThePlayerRetreats()
+	public void D3OnlineTheServerPlaysTheFightAgainstItsBotToTheEnd()
 	{
 		server::GameServer gameServer = new server::GameServer(GameRun.ServerPort());
 		gameServer.Start();
@@ -83,12 +83,62 @@ public class BattleJobsTests
 			GameRun.StartInCity();
 			Assert.True(InstanceManager.RequestNetwork.IsOnline());
 			Object.FindObjectOfType<CityUI>().OnFightBtn();
+			// The server's clock runs the fight: from here frames run in real time, as the host
+			// runs them.
+			GameRun.FrameSleepMs = 33;
 			PvPFightManager fight = WaitForFight();
+			long me = InstanceManager.RequestNetwork.i_uid;
 			Assert.False(InstanceManager.PvPFlowManager.IsFakePvP);
-			Assert.Equal(server::GameServer.BOT_ID, fight.GetEnemyShip(InstanceManager.RequestNetwork.i_uid).GetOwner());
+			Assert.Equal(server::GameServer.BOT_ID, fight.GetEnemyShip(me).GetOwner());
 			// Connected where the match reply said: the server's loopback listener.
 			Assert.True(RealTimeNetwork.Instance.IsConnected());
 			Assert.Equal("127.0.0.1", RealTimeNetwork.Instance.Host);
+
+			// The player fires the laser at the bot's rooms, the shield first as in D1, until a ship
+			// is down: the server's master copies decide who, and the ELO follows.
+			EndFight end = null;
+			EventManager.Instance.AddEventListener(EventManager.EventName.EndFight, new GameRun.Listener(e => end = e as EndFight));
+			RoomButton laser = Object.FindObjectsOfType<RoomButton>().Single(b => b.transform.parent.name == "Pos_0");
+			Assert.True(GameRun.Until(delegate()
+			{
+				ContextHUD target = Object.FindObjectsOfType<ContextHUD>().Where(m => m.room != null && m.room.model.owner == server::GameServer.BOT_ID && m.room.model.currentHP > 0)
+					.OrderBy(m => m.room.model.roomData.sku != "shield_001").FirstOrDefault();
+				if(ShipControl.savedTarget == null && target != null)
+				{
+					UICamera.Notify(laser.gameObject, "OnClick", null);
+					UICamera.Notify(target.gameObject, "OnClick", null);
+				}
+				return end != null;
+			}, 120), "The fight did not end");
+			Assert.Equal(0, end.reason);
+			ShipModel loser = fight.GetEnemyShip(end.winner).model;
+			Assert.True(loser.currentHP <= 0 || !loser.HasRoomsAlive());
+			int elo = end.winner == me ? 1020 : 980;
+			Assert.Equal(elo, gameServer.FindPlayer(me).Elo);
+			Assert.Equal(elo, InstanceManager.MyUserData.elo);
+
+			PopupPvPBattleResults results = WaitForPopup<PopupPvPBattleResults>(10);
+			Assert.Equal(end.winner == me, results.IsVictory);
+			Assert.Equal(elo.ToString(), results.player1.score.text);
+		}
+		finally
+		{
+			GameRun.FrameSleepMs = 0;
+			gameServer.Stop();
+		}
+	}
+
+	[Fact]
+	public void D4OnlineThePlayerWhoRetreatsLosesTheMatch()
+	{
+		server::GameServer gameServer = new server::GameServer(GameRun.ServerPort());
+		gameServer.Start();
+		GameRun.FrameSleepMs = 5;
+		try
+		{
+			GameRun.StartInCity();
+			Object.FindObjectOfType<CityUI>().OnFightBtn();
+			PvPFightManager fight = WaitForFight();
 
 			// The retreat button, then the confirmation.
 			ExternalViewUI hud = fight.GetHud();
