@@ -244,7 +244,8 @@ public class MatchSession
 
 	/// <summary>
 	/// The ship's master copy, as OfflineAuthorizationService keeps it: the ship entry read with the
-	/// game's ShipData, its rooms laid out as the game's ShipView lays them out (ids by slot).
+	/// game's ShipData (by sku and room list; ShipData.LoadData would ask the game's network for the
+	/// time), its rooms laid out as the game's ShipView lays them out (ids by slot).
 	/// </summary>
 	private void AddShip(long _owner, JsonObject _entry)
 	{
