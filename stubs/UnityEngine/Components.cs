@@ -1,10 +1,12 @@
 // Stand-in for UnityEngine's built-in components (Unity engine): Camera, Renderer, SpriteRenderer,
 // LineRenderer, Light, Collider, BoxCollider, Animator, AudioSource and ParticleSystem. Nothing is drawn, simulated or heard; they keep the values callers set, and Camera
-// maps between world and screen with a plain orthographic projection.
+// maps between world and screen with a plain orthographic projection. An Animator fires the animation
+// events its prefab declares for the states it is set to.
 
 namespace UnityEngine
 {
 	using System;
+	using System.Collections.Generic;
 
 	public sealed class Camera : Behaviour
 	{
@@ -218,12 +220,69 @@ namespace UnityEngine
 		}
 	}
 
+	/// <summary>
+	/// Plays no clip; a state played or a bool parameter set true fires the animation events its
+	/// clip has, as the prefab declares them: entries "Name seconds: Function Function" (seconds,
+	/// the clip's length, may be left out), whose functions are sent to this object's scripts
+	/// (SendMessage) once the clip has played that long.
+	/// </summary>
 	public sealed class Animator : Behaviour
 	{
+		sealed class PendingEvent
+		{
+			internal Animator animator;
+			internal string function;
+			internal float dueTime;
+		}
+
+		static readonly List<PendingEvent> pending = new List<PendingEvent>();
+
+		[SerializeField]
+		string[] events = new string[0];
+
 		public void Play(string stateName) { Play(stateName, -1, 0f); }
 		public void Play(string stateName, int layer) { Play(stateName, layer, 0f); }
-		public void Play(string stateName, int layer, float normalizedTime) { }
-		public void SetBool(string name, bool value) { }
+		public void Play(string stateName, int layer, float normalizedTime) { StartClip(stateName); }
+
+		public void SetBool(string name, bool value)
+		{
+			if (value)
+				StartClip(name);
+		}
+
+		void StartClip(string name)
+		{
+			foreach (string entry in events)
+			{
+				int colon = entry.IndexOf(':');
+				string[] head = entry.Substring(0, Math.Max(0, colon)).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+				if (head.Length == 0 || head[0] != name)
+					continue;
+				float seconds = head.Length > 1 ? float.Parse(head[1], System.Globalization.CultureInfo.InvariantCulture) : 0f;
+				foreach (string function in entry.Substring(colon + 1).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
+					pending.Add(new PendingEvent { animator = this, function = function, dueTime = Time.time + seconds });
+			}
+		}
+
+		/// <summary>The engine's animation pass: sends the events that are due, in order.</summary>
+		internal static void RunEvents()
+		{
+			foreach (PendingEvent e in pending.ToArray())
+			{
+				if (e.animator.EngineIsDead())
+					pending.Remove(e);
+				else if (Time.time >= e.dueTime && e.animator.isActiveAndEnabled)
+				{
+					pending.Remove(e);
+					e.animator.gameObject.SendMessage(e.function, SendMessageOptions.DontRequireReceiver);
+				}
+			}
+		}
+
+		internal static void Reset()
+		{
+			pending.Clear();
+		}
 	}
 
 	public sealed class AudioSource : Behaviour

@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine's player loop (Unity engine): the one entry for the host and the tests.
-// RunFrame runs one frame (time, Start, Update, Invoke, coroutines, LateUpdate, end-of-frame destroys
-// and a pending level load); the rest of the class keeps the scene's objects for the other stand-ins.
+// RunFrame runs one frame (time, Start, Update, Invoke, coroutines, animation events, LateUpdate,
+// end-of-frame destroys and a pending level load); the rest of the class keeps the scene's objects for
+// the other stand-ins.
 
 namespace UnityEngine
 {
@@ -88,6 +89,7 @@ namespace UnityEngine
 			}
 			Coroutines.RunInvokes();
 			Coroutines.RunFrame();
+			Animator.RunEvents();
 			foreach (MonoBehaviour mb in snapshot)
 			{
 				if (mb.engineStarted && IsRunning(mb))
@@ -122,6 +124,7 @@ namespace UnityEngine
 			behaviours.Clear();
 			destroyQueue.Clear();
 			Coroutines.Reset();
+			Animator.Reset();
 			Resources.ClearCache();
 			PlayerPrefs.ClearCache();
 			Input.Reset();

@@ -66,12 +66,13 @@ public class ShopJobsTests
 		Assert.Equal(2, user.inventoryData.GetAmount(InventoryData.EItemType.ROOM, "laser_001"));
 		Assert.Equal(2, user.inventoryData.GetAmount(InventoryData.EItemType.ROOM, "shield_001"));
 
-		// The box opens (back twice: open it, then skip to its end) and shows the pack's rooms.
+		// Touched (back), the box plays its opening: its animation's events burst it and show the
+		// pack's rooms.
 		Assert.NotNull(Object.FindObjectOfType<PopupOpenPack>());
 		PressBack();
-		PressBack();
+		Assert.True(GameRun.Until(() => Object.FindObjectOfType<PopupOpenPack>() == null, 2));
+		GameRun.Frames(0.5f);
 		PopupRewardsPack rewards = Object.FindObjectOfType<PopupRewardsPack>();
-		Assert.Null(Object.FindObjectOfType<PopupOpenPack>());
 		Assert.Equal(2, rewards.GetComponentsInChildren<RoomButton>(true).Length);
 		Assert.Equal("TID_ROOM_SHIELD_NAME", rewards.roomName.Tid);
 		GameRun.Frames(4);
