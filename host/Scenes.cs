@@ -157,13 +157,13 @@ public static class Scenes
 		"SpeechViewAnchors.anchorBottomLeft = SpeechPlayer/BottomLeft\n" +
 		"SpeechBattleFeedbackSceneTest.speechPlayer = SpeechPlayer\n";
 
-	// Sails, then meets a wreck and leaves it (the wreck script).
+	// The navigation scene with the test script on it: it sails, meets an enemy (the battle
+	// script) and starts the fight.
 	const string NavigationControllerTest =
+		Navigation +
 		": NavigationControllerTest\n" +
-		"Navigation: NavigationController\n" +
-		"NavigationControllerTest.controller = Navigation\n" +
-		"NavigationController.fightManager = null\n" +
-		"NavigationControllerTest.eventTest = WRECK\n";
+		"NavigationControllerTest.controller = .\n" +
+		"NavigationControllerTest.enemySku = enm_carrier_001\n";
 
 	const string MapCamera =
 		": Camera\n" +
@@ -177,12 +177,23 @@ public static class Scenes
 		"MapControl.touchController = .\n" +
 		"MapControl.ship = Ship\n";
 
+	// One panel in the screen's corner: a tap on its tab (a collider on the HUD layer) slides it in
+	// or out.
 	const string HUD =
 		": HUD\n" +
 		"HudCamera: Camera\n" +
+		"Panel\n" +
+		"Panel/Tab: BoxCollider\n" +
+		"Panel/Tab: GameObject.layer = HUD\n" +
 		"HUD.hudCamera = HudCamera\n" +
 		"HUD.shipControl = null\n" +
-		"HUD.panels = 1\n";
+		"HUD.panels = 1\n" +
+		"HUD.panels[0].panel = Panel\n" +
+		"HUD.panels[0].outMove = 0, -2, 0\n";
+
+	// The profiler's scene: from it SSProfiler tours the build's scenes and comes back.
+	const string Profiler =
+		": ProfilerScene\n";
 
 	static readonly Dictionary<string, string[]> table = new Dictionary<string, string[]>();
 
@@ -192,6 +203,11 @@ public static class Scenes
 		table["LoadingScene"] = new string[] { "UI Root", UIRoot };
 		table["Butchers_01"] = city;
 		table["Scavengers_01"] = city;
+		// The cities' variants (CustomSettings gives them their own shadows).
+		foreach(string variant in new string[] { "Butchers_City_Var_02", "Butchers_City_Var_03", "Butchers_City_Var_04", "Scavengers_City_Var_02", "Scavengers_City_Var_03", "Scavengers_City_Var_04" })
+		{
+			table[variant] = city;
+		}
 		string[] tavern = { "Main Camera", TavernCamera, "UI Root", Tavern };
 		table["Tavern_butcher"] = tavern;
 		table["Tavern_scavenger"] = tavern;
@@ -201,12 +217,16 @@ public static class Scenes
 		table["Tyrants_01"] = navigation;
 		table["PvPLoading"] = new string[] { "Main Camera", MainCamera, "UI Root", UIRoot, "PvPLoading", PvPLoading };
 		table["Empty"] = new string[0];
+		// Scenes of the build that hold no script of the game's.
+		table["LoginScene"] = new string[0];
+		table["MoviePlayer"] = new string[0];
+		table["Profiler"] = new string[] { "Profiler", Profiler };
 
 		table["RoomsTest"] = new string[] { "RoomsTest", RoomsTest };
 		table["PopupSceneTest"] = new string[] { "UI Root", UIRoot, "PopupSceneTest", PopupSceneTest };
 		table["SpeechMissionSceneTest"] = new string[] { "UI Root", UIRoot, "SpeechMissionSceneTest", SpeechMissionSceneTest };
 		table["SpeechBattleFeedbackSceneTest"] = new string[] { "UI Root", UIRoot, "SpeechBattleFeedbackSceneTest", SpeechBattleFeedbackSceneTest };
-		table["NavigationControllerTest"] = new string[] { "NavigationControllerTest", NavigationControllerTest };
+		table["NavigationControllerTest"] = new string[] { "Main Camera", MainCamera, "UI Root", UIRoot, "Navigation", NavigationControllerTest };
 		table["MapControl"] = new string[] { "Main Camera", MapCamera, "MapControl", MapControl };
 		table["HUD"] = new string[] { "HUD", HUD };
 	}

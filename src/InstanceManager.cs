@@ -953,6 +953,17 @@ public class InstanceManager : MonoBehaviour
 		
 		Reset(true);
 	}
+
+	/// <summary>
+	/// The profiler's tour of the build's scenes goes on once each scene it loads is up.
+	/// </summary>
+	void OnLevelWasLoaded()
+	{
+		if(ssProfiler != null)
+		{
+			ssProfiler.NotifyLevelWasLoaded();
+		}
+	}
 	
 	
 	public void CreateRequestNetwork(bool online)

@@ -195,7 +195,8 @@ public class SSProfiler
 
 	public void NotifyProfilerSceneLoaded()
 	{
-
+		// The tour comes back to this scene when it is over.
+		this.profilerSceneName = Application.loadedLevelName;
 	}
 
 	public void NotifyProfilerSceneDestroyed()

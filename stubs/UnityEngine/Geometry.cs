@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine's Rect, Bounds, Ray, RaycastHit, Plane and Physics (Unity engine): the
-// plain geometry types; Physics has no colliders to hit, so every raycast misses.
+// plain geometry types; Physics casts rays against the colliders' boxes.
 
 namespace UnityEngine
 {
@@ -101,8 +101,8 @@ namespace UnityEngine
 
 	public struct Ray
 	{
-		Vector3 rayOrigin;
-		Vector3 rayDirection;
+		internal Vector3 rayOrigin;
+		internal Vector3 rayDirection;
 
 		public Ray(Vector3 origin, Vector3 direction)
 		{
@@ -126,26 +126,63 @@ namespace UnityEngine
 		public Collider collider { get; set; }
 	}
 
-	/// <summary>No physics world: nothing is ever hit.</summary>
+	/// <summary>
+	/// No physics world: a ray hits the nearest box (Collider.bounds) of an enabled collider on a
+	/// live object of the mask's layers.
+	/// </summary>
 	public static class Physics
 	{
+		const int DefaultRaycastLayers = ~(1 << 2);
 
 		public static bool Raycast(Ray ray, out RaycastHit hitInfo)
 		{
-			hitInfo = new RaycastHit();
-			return false;
+			return Raycast(ray, out hitInfo, float.PositiveInfinity, DefaultRaycastLayers);
 		}
 
 		public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
 		{
-			hitInfo = new RaycastHit();
-			return false;
+			return Raycast(ray, out hitInfo, maxDistance, DefaultRaycastLayers);
 		}
 
 		public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask)
 		{
 			hitInfo = new RaycastHit();
-			return false;
+			float nearest = maxDistance;
+			foreach (Object o in Engine.FindLive(typeof(Collider), false))
+			{
+				Collider c = (Collider)o;
+				float distance;
+				if (c.enabled && (layerMask & (1 << c.gameObject.layer)) != 0 && Enters(ray, c.bounds, out distance) && distance <= nearest)
+				{
+					nearest = distance;
+					hitInfo.collider = c;
+				}
+			}
+			return hitInfo.collider != null;
+		}
+
+		/// <summary>Where the ray enters the box, if it does (the slab test).</summary>
+		static bool Enters(Ray ray, Bounds box, out float distance)
+		{
+			float near = 0f;
+			float far = float.PositiveInfinity;
+			for (int i = 0; i < 3; i++)
+			{
+				float origin = ray.rayOrigin[i];
+				float direction = ray.rayDirection[i];
+				if (Math.Abs(direction) < 1e-6f)
+				{
+					if (origin < box.min[i] || origin > box.max[i])
+						far = -1f;
+					continue;
+				}
+				float t1 = (box.min[i] - origin) / direction;
+				float t2 = (box.max[i] - origin) / direction;
+				near = Math.Max(near, Math.Min(t1, t2));
+				far = Math.Min(far, Math.Max(t1, t2));
+			}
+			distance = near;
+			return near <= far;
 		}
 	}
 }

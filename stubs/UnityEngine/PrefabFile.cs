@@ -6,7 +6,7 @@
 //   path: Comp1, Comp2          an object (empty path = the root; "A/B" makes B under A) and the
 //                               components added to it, in order; a bare "path" makes the object
 //   Comp.field = value          a field (or property) of the first Comp (or subclass of Comp) in the
-//                               file, root first
+//                               file, root first; "Comp.list[0].field" reaches into saved classes
 //   path: Comp.field = value    the same on the object at path
 // A value is read by the member's type: a number gives an array's or list's length (or is the
 // number), "a, b" gives array items, true/false, an enum name, "x, y[, z[, w]]" for vectors and
@@ -68,7 +68,7 @@ namespace UnityEngine
 						path = left.Substring(0, c).Trim();
 						left = left.Substring(c + 1).Trim();
 					}
-					int dot = left.LastIndexOf('.');
+					int dot = left.IndexOf('.');
 					if (dot <= 0)
 					{
 						Debug.LogWarning("Prefab " + name + " line " + lineNumber + ": expected Component.field = value");
@@ -214,6 +214,15 @@ namespace UnityEngine
 				Debug.LogWarning(where + "no component '" + componentName + "'");
 				return;
 			}
+			string[] steps = member.Split('.');
+			for (int i = 0; i < steps.Length - 1 && target != null; i++)
+				target = Step(target, steps[i]);
+			member = steps[steps.Length - 1];
+			if (target == null)
+			{
+				Debug.LogWarning(where + componentName + " has nothing at '" + string.Join(".", steps) + "'");
+				return;
+			}
 			FieldInfo field = FindField(target.GetType(), member);
 			PropertyInfo property = field == null ? target.GetType().GetProperty(member, AnyInstance) : null;
 			Type memberType = field != null ? field.FieldType : property != null && property.CanWrite ? property.PropertyType : null;
@@ -240,6 +249,21 @@ namespace UnityEngine
 			}
 			else
 				property.SetValue(target, parsed);
+		}
+
+		/// <summary>The value of a field ("name"), or an item of a list or array field ("name[2]").</summary>
+		static object Step(object owner, string step)
+		{
+			int bracket = step.IndexOf('[');
+			FieldInfo f = FindField(owner.GetType(), bracket < 0 ? step : step.Substring(0, bracket));
+			object value = f == null ? null : f.GetValue(owner);
+			IList list = value as IList;
+			if (bracket >= 0)
+			{
+				int index = int.Parse(step.Substring(bracket + 1).TrimEnd(']'), CultureInfo.InvariantCulture);
+				value = list != null && index < list.Count ? list[index] : null;
+			}
+			return value;
 		}
 
 		static bool IsOfTypeNamed(Type type, string name)

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -271,11 +272,11 @@ public class FlowJobsTests
 			Assert.True(GameRun.Until(() => log.ToString().Contains("Sequence is Done"), 10));
 
 			Heard heard = new Heard();
-			EventManager.Instance.AddEventListener(EventManager.EventName.PrepareWreck, heard);
-			EventManager.Instance.AddEventListener(EventManager.EventName.DismissWreck, heard);
+			EventManager.Instance.AddEventListener(EventManager.EventName.PrepareEncounter, heard);
 			LoadDebugScene("NavigationControllerTest");
-			Assert.True(GameRun.Until(() => heard.names.Contains(EventManager.EventName.DismissWreck), 20));
-			Assert.Equal(new List<EventManager.EventName> { EventManager.EventName.PrepareWreck, EventManager.EventName.DismissWreck }, heard.names);
+			PvPFightManager fight = Object.FindObjectOfType<PvPFightManager>();
+			Assert.True(GameRun.Until(() => fight.state == PvPFightManager.EFightState.FIGHT, 20));
+			Assert.Equal(new List<EventManager.EventName> { EventManager.EventName.PrepareEncounter }, heard.names);
 			EventManager.Instance.RemoveEventListeners(heard);
 
 			LoadDebugScene("MapControl");
@@ -291,10 +292,31 @@ public class FlowJobsTests
 			HUD hud = Object.FindObjectOfType<HUD>();
 			Vector3 corner = hud.hudCamera.ScreenToWorldPoint(new Vector3(0, 0, hud.hudCamera.nearClipPlane + 1));
 			Assert.Equal(corner, hud.panels[0].panel.transform.position);
+			// Taps on the panel's tab: the first slides it in (where it is), the second out.
+			Input.SetMousePosition(Vector3.zero);
 			Input.SetMouseButtonDown(0);
 			GameRun.Frames(0.1f);
+			Assert.True(hud.panels[0].isIn);
+			Input.SetMouseButtonDown(0);
+			GameRun.Frames(0.5f);
+			Assert.Equal(corner + hud.panels[0].outMove, hud.panels[0].panel.transform.position);
 
 			Assert.DoesNotContain("Exception: ", log.ToString());
+
+			// The profiler tours the build's scenes, one a frame, and comes back to its own (PvPLoading,
+			// with no match set up, fails there as it would in the editor).
+			LoadDebugScene("Profiler");
+			Object.FindObjectOfType<ProfilerScene>().build = true;
+			List<string> toured = new List<string>();
+			Assert.True(GameRun.Until(delegate()
+			{
+				if(toured.Count == 0 || toured[toured.Count - 1] != Application.loadedLevelName)
+				{
+					toured.Add(Application.loadedLevelName);
+				}
+				return toured.Count > 2 && Application.loadedLevelName == "Profiler";
+			}, 5));
+			Assert.Equal(BuildSettings.scenes.Select(BuildSettings.GetSceneNameFromFullPath).Where(n => n != "Profiler").Prepend("Profiler").Append("Profiler"), toured);
 		}
 		finally
 		{
@@ -309,8 +331,7 @@ public class FlowJobsTests
 		List<string> sent = new List<string>();
 		InstanceManager.RequestNetwork.onGameResponse += (action, response) => sent.Add(action);
 		profiler.SendReport();
-		GameRun.Frames(0.1f);
-		Assert.Contains(RequestNetwork.ACTION_DEBUG_MEMORY, sent);
+		Assert.True(GameRun.Until(() => sent.Contains(RequestNetwork.ACTION_DEBUG_MEMORY), 5));
 	}
 
 	/// <summary>Notes the events it hears.</summary>
