@@ -37,6 +37,20 @@ public class SocialJobsTests
 		Assert.Equal("1", popup.leaderboardBody.rankValue.text);
 		Assert.Equal(new[] { "/api/leaderboard/global", "/api/leaderboard/local" }, answered.ToArray());
 
+		// What a server answers for six players: every row in the list's view shows.
+		JSONArray players = new JSONArray();
+		for(int i = 0; i < 6; i++)
+		{
+			players.Add(JSON.Parse("{\"uid\":\"" + (InstanceManager.RequestNetwork.i_uid + i) + "\",\"name\":\"P" + i + "\",\"score\":\"" + (1000 - i) + "\",\"mostUsedShip\":\"dps\"}"));
+		}
+		JSONClass reply = new JSONClass();
+		reply["current"] = players;
+		reply["starting"] = players;
+		InstanceManager.RequestNetwork.onLeaderboardResponse("/api/leaderboard/local", reply);
+		GameRun.Frames(0.1f);
+		Assert.Equal(6, popup.playersGrid.GetComponentsInChildren<RankingLineWidget>().Length);
+		int replies = answered.Count;
+
 		// Friends need the platform's sign-in, which no game service here gives: the tab asks to
 		// sign in and requests nothing.
 		Click(popup.friendsTab);
@@ -44,7 +58,7 @@ public class SocialJobsTests
 		Assert.True(popup.friendsBody.gamecenterMessage.activeSelf);
 		Assert.False(popup.IsLoadingOn());
 		GameRun.Frames(0.2f);
-		Assert.Equal(2, answered.Count);
+		Assert.Equal(replies, answered.Count);
 	}
 
 	[Fact]
