@@ -1,7 +1,8 @@
 // Stand-in for UnityEngine's Resources (Unity engine): loads from the folder Engine.ResourcesPath.
 // A ".prefab" file is a prefab (see PrefabFile), text files are TextAssets, image and sound files are
-// blank placeholders. Art asked for by type is a blank placeholder even with no file; anything else
-// that is not there is null. Loaded assets are cached per path; lookups ignore case as a fallback.
+// blank placeholders. Art asked for by type, or untyped under Textures/, is a blank placeholder even
+// with no file; anything else that is not there is null. Loaded assets are cached per path; lookups
+// ignore case as a fallback.
 
 namespace UnityEngine
 {
@@ -49,6 +50,9 @@ namespace UnityEngine
 				return prefab.GetComponent(type);
 			if (IsArtType(type))
 				return CachedPlaceholder(path, type);
+			// Untyped, what a missing path of the textures folder holds is a texture.
+			if (type == typeof(Object) && path.StartsWith("Textures/", StringComparison.OrdinalIgnoreCase))
+				return CachedPlaceholder(path, typeof(Texture2D));
 			return null;
 		}
 

@@ -210,6 +210,10 @@ public class BattleJobsTests
 		PopupBattleResult summary = WaitForPopup<PopupBattleResult>(10);
 		Assert.Equal("Defeat", summary.title.text);
 		Assert.Equal("10", summary.softLabel.text);
+		// Both sides' most used rooms show their icons: the rooms' own, and the specials' textures.
+		Assert.NotEmpty(summary.mostUsedRoot.GetComponentsInChildren<UISprite>());
+		Assert.NotEmpty(summary.enemyMostUsedRoot.GetComponentsInChildren<UISprite>());
+		Assert.All(summary.enemyMostUsedRoot.GetComponentsInChildren<UITexture>(), t => Assert.NotNull(t.mainTexture));
 		UICamera.Notify(summary.okBtn, "OnClick", null);
 		Assert.True(GameRun.Until(() => PassSpeeches() && Application.loadedLevelName == GameRun.City && Object.FindObjectOfType<CityUI>() != null, 30));
 	}

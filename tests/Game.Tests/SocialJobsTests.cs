@@ -31,6 +31,7 @@ public class SocialJobsTests
 		Assert.Equal("Captain", line.nickName.text);
 		Assert.Equal("1000", line.eloLabel.text);
 		Assert.Equal(InstanceManager.RequestNetwork.i_uid, line.uid);
+		Assert.NotNull(line.shipIcon.mainTexture);
 
 		Click(region.gameObject);
 		Assert.True(GameRun.Until(() => answered.Contains("/api/leaderboard/local"), 2));
@@ -104,6 +105,7 @@ public class SocialJobsTests
 		LeagueWidgetInfo[] infoLines = info.leaguesGrid.GetComponentsInChildren<LeagueWidgetInfo>();
 		Assert.Equal(new[] { "Bronze league", "Silver league", "Gold league" }, infoLines.Select(l => l.leagueName.text).ToArray());
 		Assert.Equal(new[] { "50", "100", "200" }, infoLines.Select(l => l.leagueBonusValue.text).ToArray());
+		Assert.Equal(new[] { "icon_league_bronze", "icon_league_silver", "icon_league_gold" }, infoLines.Select(l => l.leagueIconGO.GetComponent<UISprite>().spriteName).ToArray());
 	}
 
 	[Fact]
