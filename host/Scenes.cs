@@ -120,6 +120,10 @@ public static class Scenes
 		"ArenaVSPopup/Player1: PlayerInfoView.rooms = 0\n" +
 		"ArenaVSPopup/Player2: PlayerInfoView.rooms = 0\n";
 
+	// The profiler's scene: from it SSProfiler tours the build's scenes and comes back.
+	const string Profiler =
+		": ProfilerScene\n";
+
 	// Debug scenes of the project (not in BuildSettings.scenes): each runs one script with the
 	// services of a game already started.
 	const string RoomsTest =
@@ -191,10 +195,6 @@ public static class Scenes
 		"HUD.panels[0].panel = Panel\n" +
 		"HUD.panels[0].outMove = 0, -2, 0\n";
 
-	// The profiler's scene: from it SSProfiler tours the build's scenes and comes back.
-	const string Profiler =
-		": ProfilerScene\n";
-
 	static readonly Dictionary<string, string[]> table = new Dictionary<string, string[]>();
 
 	static Scenes()
@@ -217,10 +217,10 @@ public static class Scenes
 		table["Tyrants_01"] = navigation;
 		table["PvPLoading"] = new string[] { "Main Camera", MainCamera, "UI Root", UIRoot, "PvPLoading", PvPLoading };
 		table["Empty"] = new string[0];
+		table["Profiler"] = new string[] { "Profiler", Profiler };
 		// Scenes of the build that hold no script of the game's.
 		table["LoginScene"] = new string[0];
 		table["MoviePlayer"] = new string[0];
-		table["Profiler"] = new string[] { "Profiler", Profiler };
 
 		table["RoomsTest"] = new string[] { "RoomsTest", RoomsTest };
 		table["PopupSceneTest"] = new string[] { "UI Root", UIRoot, "PopupSceneTest", PopupSceneTest };
