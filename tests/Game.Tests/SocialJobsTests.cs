@@ -29,11 +29,26 @@ public class SocialJobsTests
 		Assert.Equal("Captain", line.nickName.text);
 		Assert.Equal("1000", line.eloLabel.text);
 		Assert.Equal(InstanceManager.RequestNetwork.i_uid, line.uid);
+		Assert.NotNull(line.shipIcon.mainTexture);
 
 		Click(region.gameObject);
 		Assert.True(GameRun.Until(() => answered.Contains("/api/leaderboard/local"), 2));
 		Assert.Equal("1", popup.leaderboardBody.rankValue.text);
 		Assert.Equal(new[] { "/api/leaderboard/global", "/api/leaderboard/local" }, answered.ToArray());
+
+		// What a server answers for six players: every row in the list's view shows.
+		JSONArray players = new JSONArray();
+		for(int i = 0; i < 6; i++)
+		{
+			players.Add(JSON.Parse("{\"uid\":\"" + (InstanceManager.RequestNetwork.i_uid + i) + "\",\"name\":\"P" + i + "\",\"score\":\"" + (1000 - i) + "\",\"mostUsedShip\":\"dps\"}"));
+		}
+		JSONClass reply = new JSONClass();
+		reply["current"] = players;
+		reply["starting"] = players;
+		InstanceManager.RequestNetwork.onLeaderboardResponse("/api/leaderboard/local", reply);
+		GameRun.Frames(0.1f);
+		Assert.Equal(6, popup.playersGrid.GetComponentsInChildren<RankingLineWidget>().Length);
+		int replies = answered.Count;
 
 		// Friends need the platform's sign-in, which no game service here gives: the tab asks to
 		// sign in and requests nothing.
@@ -42,7 +57,7 @@ public class SocialJobsTests
 		Assert.True(popup.friendsBody.gamecenterMessage.activeSelf);
 		Assert.False(popup.IsLoadingOn());
 		GameRun.Frames(0.2f);
-		Assert.Equal(2, answered.Count);
+		Assert.Equal(replies, answered.Count);
 	}
 
 	[Fact]
@@ -88,6 +103,7 @@ public class SocialJobsTests
 		LeagueWidgetInfo[] infoLines = info.leaguesGrid.GetComponentsInChildren<LeagueWidgetInfo>();
 		Assert.Equal(new[] { "Bronze league", "Silver league", "Gold league" }, infoLines.Select(l => l.leagueName.text).ToArray());
 		Assert.Equal(new[] { "50", "100", "200" }, infoLines.Select(l => l.leagueBonusValue.text).ToArray());
+		Assert.Equal(new[] { "icon_league_bronze", "icon_league_silver", "icon_league_gold" }, infoLines.Select(l => l.leagueIconGO.GetComponent<UISprite>().spriteName).ToArray());
 	}
 
 	[Fact]
