@@ -689,7 +689,7 @@ public class FlowManager : EventListener
 			break;
 
 			case EFlowTask.WelcomePopups:
-				pending = InstanceManager.WelcomePopupsManager.HasWelcomePopupsPending();
+				pending = InstanceManager.WelcomePopupsManager.HasWelcomePopupsPending() || InstanceManager.SettingsManager.HasToShowNewPolicy();
 				break;
 
 			case EFlowTask.TeaserPopup:
@@ -746,7 +746,8 @@ public class FlowManager : EventListener
 			break;
 
 			case EFlowTask.WelcomePopups:
-				task = InstanceManager.WelcomePopupsManager.GetWelcomePopupTask();
+				// A policy due comes first; accepting it closes it.
+				task = InstanceManager.SettingsManager.HasToShowNewPolicy() ? taskManager.GetOpenPopupTask(InstanceManager.PopupFactory.GetPolicyPopup()) : InstanceManager.WelcomePopupsManager.GetWelcomePopupTask();
 				break;
 
 			case EFlowTask.TeaserPopup:

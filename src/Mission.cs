@@ -283,9 +283,9 @@ public class Mission
 	}
 
 	/// <summary>
-	/// A new pooled event the running mission brings on that jump, or null: the event of its
-	/// current step on a jump towards its destination. A side mission's event fires by its
-	/// eventChance, except on the last jump, which always brings one so the mission can end.
+	/// A new pooled event the running mission brings on that jump, or null: the event of the leg
+	/// sailed on a jump towards its destination. A side mission's event fires by its eventChance,
+	/// except on the last jump, which always brings one so the mission can end.
 	/// </summary>
 	public WorldMapEventType GetWorldMapEventTypeForEdge(string _nodeFromSku, string _nodeToSku)
 	{
@@ -298,8 +298,7 @@ public class Mission
 		WorldMapEventType eventType = null;
 		if(stepEventSkus.Count > 0)
 		{
-			int index = (stepsDone < stepEventSkus.Count) ? stepsDone : stepEventSkus.Count - 1;
-			eventType = WorldMapEventType.GetEventTypeFromSku(stepEventSkus[index], id);
+			eventType = WorldMapEventType.GetEventTypeFromSku(stepEventSkus[(int)GetStepForEdge(_nodeToSku) - 1], id);
 		}
 
 		if(eventType == null && isLastJump)
@@ -313,6 +312,16 @@ public class Mission
 			eventType.Weight = (type == EType.Side && !isLastJump) ? eventChance : 100;
 		}
 		return eventType;
+	}
+
+	/// <summary>
+	/// The step of the leg that ends at _nodeToSku: the step events are those of the last legs into
+	/// the destination, the legs before them all have the first one.
+	/// </summary>
+	public EStep GetStepForEdge(string _nodeToSku)
+	{
+		int step = stepEventSkus.Count - InstanceManager.WorldMapManager.GetGraphWholeMap().GetDistance(_nodeToSku, nodeDestinationSku, true);
+		return (EStep)((step < 1) ? 1 : step);
 	}
 
 	/// <summary>

@@ -80,11 +80,11 @@ public class NavigationController : MonoBehaviour
 
 	/// <summary>
 	/// Starts the prepared fight; startFlowTutorial lets it start the battle tutorial the flow has
-	/// pending, as the arena's fights do.
+	/// pending for this battle, the one of the main mission's step it is at included.
 	/// </summary>
-	public void StartBattle(bool specialRoomUnlocked, bool showExtraPlunder, bool showExtraPlunderTutorial, bool showRetreatBtn, bool startFlowTutorial = false)
+	public void StartBattle(bool specialRoomUnlocked, bool showExtraPlunder, bool showExtraPlunderTutorial, bool showRetreatBtn, bool startFlowTutorial = false, Mission.EStep missionStep = Mission.EStep.None)
 	{
-		GetFightManager().StartOfflineFight(specialRoomUnlocked, showExtraPlunder, showExtraPlunderTutorial, showRetreatBtn, PvPFightManager.ETutorialType.None, startFlowTutorial);
+		GetFightManager().StartOfflineFight(specialRoomUnlocked, showExtraPlunder, showExtraPlunderTutorial, showRetreatBtn, PvPFightManager.ETutorialType.None, startFlowTutorial, missionStep);
 	}
 
 	public void PrepareToWreck(float time)

@@ -179,7 +179,7 @@ public class PvPFightManager : SceneManager
     /// hints outside PvP. It then sets sceneStarted so Update can report the scene ready.
     /// </summary>
     public void StartOfflineFight(bool _specialRoomUnlocked = true, bool _showExtraPlunder = true, bool _showExtraPlunderTutorial = false, bool _showRetreatBtn = true, ETutorialType _tutorialType = ETutorialType.None,
-                                  bool _startFlowTutorial = false) {
+                                  bool _startFlowTutorial = false, Mission.EStep _missionStep = Mission.EStep.None) {
         if (hud != null && !_specialRoomUnlocked) {
             ShipControl player1Control = player1.GetComponent<ShipControl>();
             if (player1Control != null)
@@ -190,7 +190,7 @@ public class PvPFightManager : SceneManager
 
         if (_startFlowTutorial)
         {
-            FlowManager.ETutorialType flowTutorialType = InstanceManager.FlowManager.GetBattleTutorialTypeToStart(false, Mission.EStep.None, true);
+            FlowManager.ETutorialType flowTutorialType = InstanceManager.FlowManager.GetBattleTutorialTypeToStart(InstanceManager.MyUserData.GetFlowSite() != UserData.EFlowSite.PVP, _missionStep, true);
             StartFlowManagerTutorial(flowTutorialType);
         }
         else

@@ -1099,7 +1099,8 @@ public class UISceneController : MonoBehaviour, EventListener
 	
 	public void SetFlowTaskIsEnabled(bool _value)
 	{
-		flowTaskIsEnabled = _value;
+		// Once the scene is being left (FlowStartGoingToScene) they stay stopped, whoever asks.
+		flowTaskIsEnabled = _value && flowSceneTo == FlowManager.EScene.None;
 		
 		if(flowTaskIsEnabled)
 		{

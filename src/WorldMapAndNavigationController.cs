@@ -809,11 +809,16 @@ public class WorldMapAndNavigationController : MonoBehaviour, EventListener
 		navigation.PrepareToEncounter(true, shipSku, aiSku, encounterTime, true, hazardSku ?? string.Empty);
 	}
 
+	/// <summary>
+	/// The battle starts the battle tutorial pending for it, at the main mission's step of this leg
+	/// when the main mission brought it.
+	/// </summary>
 	private void OnEncounterReady()
 	{
 		NavigationController navigation = GetNavigationController();
 		navigation.onStepDone = null;
-		navigation.StartBattle(true, true, false, InstanceManager.FlowManager.IsRetreatButtonEnabled());
+		Mission mission = jumpEvent.WasGeneratedByMainMission() ? InstanceManager.MyUserData.missionData.GetMainMission() : null;
+		navigation.StartBattle(true, true, false, InstanceManager.FlowManager.IsRetreatButtonEnabled(), true, (mission == null) ? Mission.EStep.None : mission.GetStepForEdge(jumpEvent.NodeToSku));
 	}
 
 	//------------------------------------------------------------------------------------

@@ -19,18 +19,40 @@ public static class GameRun
 	/// </summary>
 	public static int FrameSleepMs = 0;
 
-	/// <summary>Starts the game and runs it until the city scene is up; fails after a minute of game time.</summary>
-	public static void StartInCity()
+	/// <summary>
+	/// Starts the game and runs it until the city scene is up; fails after a minute of game time.
+	/// The profile is a new player's: unless _newPlayer, each time it is loaded, before the city's
+	/// flow reads it, the player is made one past the start (PassTheStart).
+	/// </summary>
+	public static void StartInCity(bool _newPlayer = false)
 	{
 		EndPreviousRun();
 		Engine.DataPath = Path.Combine(Path.GetTempPath(), "GameTests", Guid.NewGuid().ToString("N"));
 		Scenes.Install();
+		if(!_newPlayer)
+		{
+			EventManager.Instance.AddEventListener(EventManager.EventName.OnUniverseLoaded, new Listener(e => PassTheStart()));
+		}
 		Application.LoadLevel(BuildSettings.GetSceneByIndex(0));
 		if(!Until(() => Application.loadedLevelName == City && InstanceManager.MyUserData != null && UISceneController.Instance != null, 60))
 		{
 			throw new Exception("The game did not reach the city; it is in " + Application.loadedLevelName);
 		}
 		Frames(1);
+	}
+
+	/// <summary>
+	/// The tutorials played (those of the content, and the hangar's upgrade and fleet ones, which it
+	/// reads though the content has none) and the policy accepted.
+	/// </summary>
+	private static void PassTheStart()
+	{
+		List<string> tutorials = new List<string>(DefinitionsManager.Instance.GetDefinitions("tutorials").Keys) { "tutorial_UpgradeShip", "tutorial_TeachFleet" };
+		foreach(string sku in tutorials)
+		{
+			InstanceManager.MyUserData.FlagsData.SetFlagAsBool(UserData.TUTORIAL_CATEGORY, sku, true);
+		}
+		InstanceManager.SettingsManager.PolicyAccepted(RulesManager.Instance.GetPolicyVersion());
 	}
 
 	/// <summary>

@@ -222,7 +222,12 @@ public class SocialJobsTests
 	public void SettingsOpenNotificationsCreditsCommunityLinkDevicesAndThePolicy()
 	{
 		GameRun.StartInCity();
+		// The policy accepted is older than the rules' one: the city shows it with its start
+		// popups, after the briefing.
+		InstanceManager.SettingsManager.PolicyAccepted(0);
 		PassMissionSpeech();
+		Opened<PopupPolicy>().OnAccept();
+		Assert.False(InstanceManager.SettingsManager.HasToShowNewPolicy());
 		Object.FindObjectOfType<TopUI>().OnSettingsButton();
 		SettingsUI settings = Opened<SettingsUI>();
 
@@ -242,12 +247,6 @@ public class SocialJobsTests
 		settings.OnLinkDevices();
 		Opened<LinkDevicesUI>().OnClosePopup();
 		Assert.True(GameRun.Until(() => settings == null, 2));
-
-		Assert.True(InstanceManager.SettingsManager.HasToShowNewPolicy());
-		PopupPolicy policy = InstanceManager.PopupFactory.GetPolicyPopup();
-		InstanceManager.PopupManager.EnqueuePopup(policy);
-		Opened<PopupPolicy>().OnAccept();
-		Assert.False(InstanceManager.SettingsManager.HasToShowNewPolicy());
 	}
 
 	[Fact]

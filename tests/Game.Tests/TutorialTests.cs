@@ -120,23 +120,32 @@ public class TutorialTests
 	}
 
 	[Fact]
-	public void E4TheArenasFakeFightPlaysTheEnergyAndShootTutorialAndSavesItWhenTheFightEnds()
+	public void E4ANewPlayerIsTaughtTheMapThenTheFirstMissionsBattleTeachesEnergyAndShootSavedWhenItEnds()
 	{
-		GameRun.StartInQuietCity();
+		GameRun.StartInCity(true);
 		FlowManager flow = InstanceManager.FlowManager;
 		UserData user = InstanceManager.MyUserData;
 		TutorialFunnel funnel = InstanceManager.MetricsManager.tutorialFunnel;
 		long me = InstanceManager.RequestNetwork.i_uid;
 
-		// A player not taught to fight: offline, the arena's fight is the fake match, which starts
-		// the battle tutorial pending.
-		user.FlagsData.SetFlagAsBool("tutorial", "tutorial_BattleEnergyAndShoot", false);
-		funnel.WaittingForStep = 2;
-		Assert.Equal("01.03_waited_for_energy", funnel.GetWaittingForStep());
-		Object.FindObjectOfType<CityUI>().OnFightBtn();
-		Assert.True(GameRun.Until(() => flow.CurrentTutorialType == FlowManager.ETutorialType.BattleEnergyAndShoot, 20));
+		// A new player: the first mission's briefing, then, the mission taken, the map tutorial,
+		// which ends on setting sail.
+		PlayUntilTutorial(FlowManager.ETutorialType.TeachMap);
+		Assert.False(flow.HasTutorialTypeBeenPlayed(FlowManager.ETutorialType.BattleEnergyAndShoot));
+		PlayUntil(() => UISceneController.Instance.TutorialArrowIsActive);
+		Sail("node_oasis");
+		Assert.True(flow.HasTutorialTypeBeenPlayed(FlowManager.ETutorialType.TeachMap));
+
+		// The first leg explores and lands in the oasis' tavern; the second leg is the mission's
+		// battle, where the battle tutorial of that step (tutorials.xml) starts.
+		PlayUntil(() => Object.FindObjectOfType<TavernUI>() != null);
+		GameRun.Frames(1);
+		funnel.WaittingForStep = 1;
+		Assert.Equal("01.02_click_speech_battle1", funnel.GetWaittingForStep());
+		Sail("node_scavengers");
+		PlayUntilTutorial(FlowManager.ETutorialType.BattleEnergyAndShoot);
 		PvPFightManager fight = Object.FindObjectOfType<PvPFightManager>();
-		Assert.True(InstanceManager.PvPFlowManager.IsFakePvP);
+		Assert.Equal(UserData.EFlowSite.MAP, user.GetFlowSite());
 
 		// The crew explains the energy, then teaches to pick a weapon and a target.
 		WaitForFeedback("Our rooms run on energy, captain. Watch the bar fill up.");
@@ -152,44 +161,107 @@ public class TutorialTests
 		Assert.Equal("01.06_kill_target_1", funnel.GetWaittingForStep());
 		Assert.Equal(FlowManager.ETutorialType.BattleEnergyAndShoot, flow.CurrentTutorialType);
 
-		// However the fight ends (here the player retreats), the tutorial ends with it, saved as
-		// played.
-		ExternalViewUI hud = fight.GetHud();
-		GameRun.Click(hud.retreatBtn, hud, "OnRetreatBtnClicked");
-		GameRun.Frames(0.5f);
-		PopupMessage confirm = (PopupMessage)InstanceManager.PopupManager.GetLastPopup();
-		GameRun.Click(confirm.yesButton.gameObject, confirm, "OnYes");
-		Assert.True(GameRun.Until(() => fight.state == PvPFightManager.EFightState.END, 10));
+		// Each room taken down, the crew asks for another target, until the fight is won; the
+		// tutorial ends with it, saved as played.
+		Assert.True(GameRun.Until(delegate()
+		{
+			if(FeedbackIs("Pick another room of the enemy."))
+			{
+				UICamera.Notify(Object.FindObjectsOfType<ContextHUD>().First(m => m.room != null && m.room.model.owner != me && m.room.model.currentHP > 0).gameObject, "OnClick", null);
+			}
+			return fight.state == PvPFightManager.EFightState.END;
+		}, 120));
 		WaitForFeedback("Well fought, captain!");
 		Assert.Equal(FlowManager.ETutorialType.None, flow.CurrentTutorialType);
 		Assert.Equal("true", user.FlagsData.GetFlagAsString("tutorial", "tutorial_BattleEnergyAndShoot"));
 	}
 
+	[Fact]
+	public void E4TheBattleAfterTheFirstTutorialTeachesTheSpecialRoomSavedWhenTheFightEnds()
+	{
+		GameRun.StartInCity();
+		FlowManager flow = InstanceManager.FlowManager;
+		long me = InstanceManager.RequestNetwork.i_uid;
+
+		// A player taught to fight but not the special room: the next battle, the first mission's
+		// boss, teaches it.
+		InstanceManager.MyUserData.FlagsData.SetFlagAsBool("tutorial", "tutorial_BattleSpecialRoom", false);
+		PlayUntil(() => !UISceneController.Instance.IsASpeechMissionBeingPlayed() && !UISceneController.Instance.IsThereFlowTasksPending());
+		Sail("node_oasis");
+		PlayUntil(() => Object.FindObjectOfType<TavernUI>() != null);
+		GameRun.Frames(1);
+		Sail("node_scavengers");
+		PlayUntilTutorial(FlowManager.ETutorialType.BattleSpecialRoom);
+		PvPFightManager fight = Object.FindObjectOfType<PvPFightManager>();
+
+		// The special room stays off while the crew points at the laser and the player aims it at
+		// the enemy's rooms; the energy it spends loads the special room, which the crew presents,
+		// and using it is praised.
+		Assert.True(GameRun.Until(() => UISceneController.Instance.TutorialArrowIsActive, 10));
+		UICamera.Notify(Object.FindObjectsOfType<RoomButton>().Single(b => b.transform.parent.name == "Pos_0").gameObject, "OnClick", null);
+		GameRun.Frames(0.5f);
+		ContextHUD target = null;
+		Assert.True(GameRun.Until(delegate()
+		{
+			if(target == null || target.room.model.currentHP <= 0)
+			{
+				target = Object.FindObjectsOfType<ContextHUD>().First(m => m.room != null && m.room.model.owner != me && m.room.model.currentHP > 0);
+				UICamera.Notify(target.gameObject, "OnClick", null);
+			}
+			return FeedbackIs("The special room is loaded, captain. Use it!");
+		}, 30));
+		UICamera.Notify(Object.FindObjectOfType<RoomButtonSpecial>().gameObject, "OnClick", null);
+		WaitForFeedback("Well done! The special room works on its own.");
+
+		// It is kept as played when the fight ends.
+		Assert.True(GameRun.Until(() => fight.state == PvPFightManager.EFightState.END, 150));
+		Assert.Equal(FlowManager.ETutorialType.None, flow.CurrentTutorialType);
+		Assert.Equal("true", InstanceManager.MyUserData.FlagsData.GetFlagAsString("tutorial", "tutorial_BattleSpecialRoom"));
+	}
+
 	// ---- helpers ----
 
-	/// <summary>Plays the speeches the city opens with, first options, until the flow starts the tutorial.</summary>
+	/// <summary>Plays the speeches, first options, until the flow starts the tutorial.</summary>
 	private static void PlayUntilTutorial(FlowManager.ETutorialType _type)
+	{
+		PlayUntil(() => InstanceManager.FlowManager.CurrentTutorialType == _type);
+	}
+
+	private static void PlayUntil(System.Func<bool> _done)
 	{
 		Assert.True(GameRun.Until(delegate()
 		{
-			if(InstanceManager.FlowManager.CurrentTutorialType == _type)
+			if(_done())
 			{
 				return true;
 			}
 			GameRun.TapSpeech(false);
 			GameRun.Frames(0.5f);
 			return false;
-		}, 30), "The tutorial " + _type + " did not start");
+		}, 30));
+	}
+
+	/// <summary>Opens the map from the city or the tavern and sets sail for the node.</summary>
+	private static void Sail(string _nodeSku)
+	{
+		CityUI city = Object.FindObjectOfType<CityUI>();
+		UICamera.Notify(city != null ? city.mapButton.gameObject : Object.FindObjectOfType<TavernUI>().runningLogBtn.gameObject, "OnClick", null);
+		GameRun.Frames(0.5f);
+		WorldMapAndNavigationController map = Object.FindObjectOfType<WorldMapAndNavigationController>();
+		Assert.True(UICamera.Notify(map.nodesRoot.Find(_nodeSku).gameObject, "OnClick", null));
+		Assert.True(UICamera.Notify(map.sailBtn.gameObject, "OnClick", null));
 	}
 
 	/// <summary>Waits until the crew's battle feedback shows the line.</summary>
 	private static void WaitForFeedback(string _text)
 	{
-		Assert.True(GameRun.Until(delegate()
-		{
-			SpeechView view = UISceneController.Instance.speechPlayerBattleFeedback.GetComponentInChildren<SpeechView>();
-			return view != null && view.textLabel.text == _text;
-		}, 20), "No feedback: " + _text);
+		Assert.True(GameRun.Until(() => FeedbackIs(_text), 20), "No feedback: " + _text);
+	}
+
+	private static bool FeedbackIs(string _text)
+	{
+		SpeechView view = UISceneController.Instance.speechPlayerBattleFeedback.GetComponentInChildren<SpeechView>();
+		return view != null && view.textLabel.text == _text;
 	}
 
 	/// <summary>Drags a button of the room inventory and drops it over another button.</summary>

@@ -33,8 +33,11 @@ public class WorldJobsTests
 		Assert.Equal(1, mission.StepsDone);
 		Assert.Equal(UserData.EFlowSite.SETTLEMENT, user.GetFlowSite());
 
-		// On to Scavengers' Port from the tavern's map: the mission's second step is its boss.
+		// On to Scavengers' Port from the tavern's map: the mission's second step is its boss, in
+		// the edge's sandstorm (hazards.xml), which shows and wears the rooms down.
 		GameRun.Frames(1);
+		List<SceneManager.HazardCommand> hazard = new List<SceneManager.HazardCommand>();
+		EventManager.Instance.AddEventListener(EventManager.EventName.HazardEvent, new GameRun.Listener(e => hazard.Add(((HazardEvent)e).command)));
 		Click(Object.FindObjectOfType<TavernUI>().runningLogBtn);
 		Sail("node_scavengers");
 		PvPFightManager fight = null;
@@ -43,6 +46,22 @@ public class WorldJobsTests
 		Assert.Equal("ship_dps_001", fight.GetEnemyShip(InstanceManager.RequestNetwork.i_uid).model.shipData.sku);
 		Assert.Equal(UserData.EFlowSite.MAP, user.GetFlowSite());
 		Assert.Equal("node_oasis", worldMap.GetShipCurrentNodeSku());
+		Assert.Contains(Object.FindObjectsOfType<MainFeedbackText>(), t => t.messageLabel.text == "Sandstorm");
+		Assert.True(GameRun.Until(() => hazard.Contains(SceneManager.HazardCommand.ACTIVITY), 11));
+
+		// The boss fight lost (the player does nothing), the ship is back at its hangar; the first
+		// leg, sailed again, brings its own exploration, not the boss.
+		PopupBattleResult summary = null;
+		Assert.True(GameRun.Until(() => (summary = Object.FindObjectOfType<PopupBattleResult>()) != null, 150));
+		UICamera.Notify(summary.okBtn, "OnClick", null);
+		Assert.True(PlayUntil(() => Application.loadedLevelName == GameRun.City && Object.FindObjectOfType<CityUI>() != null, 30));
+		Assert.Equal("node_butchers", worldMap.GetShipCurrentNodeSku());
+		sc = user.softCurrency;
+		GameRun.Frames(3);
+		Click(Object.FindObjectOfType<CityUI>().mapButton);
+		Sail("node_oasis");
+		Assert.True(PlayUntil(() => Application.loadedLevelName == "Tavern_scavenger" && Object.FindObjectOfType<TavernUI>() != null, 20));
+		Assert.Equal(sc + 50, user.softCurrency);
 	}
 
 	[Fact]

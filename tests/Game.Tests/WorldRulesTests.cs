@@ -107,7 +107,8 @@ public class WorldRulesTests
 		List<Mission> completed = new List<Mission>();
 		EventManager.Instance.AddEventListener(EventManager.EventName.MissionCompleted, new Listener(e => completed.Add(((MissionEvent)e).mission)));
 
-		// Only a jump towards the destination is a step, and it brings the next step's event.
+		// Only a jump towards the destination is a step; each leg brings its own step's event,
+		// whatever the steps done (back at the start after a lost boss fight, the first leg's).
 		Mission main = missions.GetMainMission();
 		missions.AcceptMainMission(main.Id, false);
 		Assert.False(missions.NeedsToMarkJumpStepAsCompleted(main.Id, "node_oasis", "node_butchers"));
@@ -115,6 +116,7 @@ public class WorldRulesTests
 		missions.CompleteJumpStepMission(main.Id, "node_butchers", "node_oasis");
 		Assert.Equal(1, main.StepsDone);
 		Assert.Equal("wme_mm_001_battle", main.GetWorldMapEventTypeForEdge("node_oasis", "node_scavengers").Sku);
+		Assert.Equal("wme_mm_001_explore", main.GetWorldMapEventTypeForEdge("node_butchers", "node_oasis").Sku);
 		Assert.True(missions.IsThisNodeDestinationForABossMission("node_scavengers"));
 
 		// Arriving ends every mission bound there and pays them; the next main mission is offered.
