@@ -42,12 +42,12 @@ public static class GameRun
 	}
 
 	/// <summary>
-	/// The tutorials played (those of the content, and the hangar's upgrade and fleet ones, which it
-	/// reads though the content has none) and the policy accepted.
+	/// The tutorials played (those of the content, and the hangar's fleet one, which it teaches
+	/// though the content does not define it) and the policy accepted.
 	/// </summary>
 	private static void PassTheStart()
 	{
-		List<string> tutorials = new List<string>(DefinitionsManager.Instance.GetDefinitions("tutorials").Keys) { "tutorial_UpgradeShip", "tutorial_TeachFleet" };
+		List<string> tutorials = new List<string>(DefinitionsManager.Instance.GetDefinitions("tutorials").Keys) { "tutorial_TeachFleet" };
 		foreach(string sku in tutorials)
 		{
 			InstanceManager.MyUserData.FlagsData.SetFlagAsBool(UserData.TUTORIAL_CATEGORY, sku, true);

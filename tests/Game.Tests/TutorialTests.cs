@@ -120,6 +120,41 @@ public class TutorialTests
 	}
 
 	[Fact]
+	public void E4TheFirstMissionDoneTheHangarTeachesToUpgradeAndSpeedUpThenTheFleet()
+	{
+		GameRun.StartInCity();
+		FlowManager flow = InstanceManager.FlowManager;
+		UserData user = InstanceManager.MyUserData;
+
+		// A player past the first mission, not taught to upgrade nor the fleet: the city's flow
+		// takes the ship to the hangar, where only the upgrade button works.
+		user.FlagsData.SetFlagAsBool("tutorial", "tutorial_UpgradeShip", false);
+		user.FlagsData.SetFlagAsBool("tutorial", "tutorial_TeachFleet", false);
+		user.missionData.LoadData(SimpleJSON.JSON.Parse("{\"lastMainMissionCompleted\":\"mm_001\"}"));
+		PlayUntilTutorial(FlowManager.ETutorialType.UpgradeShip);
+		NewHangarUI hangar = Object.FindObjectOfType<NewHangarUI>();
+		ShipOptionButtons options = hangar.infoPanel.shipOptions;
+		Assert.True(GameRun.Until(() => options.upgradeBtn.GetComponent<VALLARAButton>().isEnabled, 5));
+		Assert.False(options.editBtn.GetComponent<VALLARAButton>().isEnabled);
+
+		// Starting the upgrade keeps it as played; the crew then teaches to finish it with PC.
+		GameRun.Click(options.upgradeBtn, hangar, "OnUpgradeShip");
+		GameRun.Frames(0.5f);
+		GameRun.Click(hangar.upgradePanel.startUpgradeBtn.gameObject, hangar.upgradePanel, "OnStartUpgrade");
+		Assert.True(GameRun.Until(() => flow.HasTutorialTypeBeenPlayed(FlowManager.ETutorialType.UpgradeShip), 2));
+		PlayUntil(() => options.speedUpBtn.GetComponent<VALLARAButton>().isEnabled);
+		GameRun.Click(options.speedUpBtn.gameObject, hangar, "OnSpeedUp");
+		Assert.Equal(2, user.currentShip.level);
+
+		// Then, with nothing else to teach, the hangar presents the fleet and points at it.
+		PlayUntilTutorial(FlowManager.ETutorialType.TeachFleet);
+		PlayUntil(() => UISceneController.Instance.TutorialArrowIsActive);
+		hangar.OnFleetManagementButtonClicked();
+		PlayUntil(() => flow.HasTutorialTypeBeenPlayed(FlowManager.ETutorialType.TeachFleet));
+		Assert.Equal(FlowManager.ETutorialType.None, flow.CurrentTutorialType);
+	}
+
+	[Fact]
 	public void E4ANewPlayerIsTaughtTheMapThenTheFirstMissionsBattleTeachesEnergyAndShootSavedWhenItEnds()
 	{
 		GameRun.StartInCity(true);
