@@ -234,7 +234,12 @@ public class SocialJobsTests
 	public void SettingsOpenNotificationsCreditsCommunityLinkDevicesAndThePolicy()
 	{
 		GameRun.StartInCity();
+		// The policy accepted is older than the rules' one: the city shows it with its start
+		// popups, after the briefing.
+		InstanceManager.SettingsManager.PolicyAccepted(0);
 		PassMissionSpeech();
+		Click(Opened<PopupPolicy>().transform.Find("Accept").gameObject);
+		Assert.False(InstanceManager.SettingsManager.HasToShowNewPolicy());
 		Click(Object.FindObjectOfType<TopUI>().settingsBtn);
 		SettingsUI settings = Opened<SettingsUI>();
 
@@ -254,12 +259,6 @@ public class SocialJobsTests
 		Click(settings.transform.Find("root/linkDevicesButton").gameObject);
 		Click(Opened<LinkDevicesUI>().transform.Find("root/Close").gameObject);
 		Assert.True(GameRun.Until(() => settings == null, 2));
-
-		Assert.True(InstanceManager.SettingsManager.HasToShowNewPolicy());
-		PopupPolicy policy = InstanceManager.PopupFactory.GetPolicyPopup();
-		InstanceManager.PopupManager.EnqueuePopup(policy);
-		Click(Opened<PopupPolicy>().transform.Find("Accept").gameObject);
-		Assert.False(InstanceManager.SettingsManager.HasToShowNewPolicy());
 	}
 
 	[Fact]
