@@ -827,7 +827,7 @@ public abstract class RequestNetwork : MonoBehaviour
 			return;
 		}
 
-		if(_request.channel == EChannel.Leaderboard)
+		if(IsCached(_request))
 		{
 			JSONNode cached = leaderboardCache.Get(GetCacheKey(_request));
 			if(cached != null)
@@ -911,7 +911,7 @@ public abstract class RequestNetwork : MonoBehaviour
 				break;
 
 			case EChannel.Leaderboard:
-				if(leaderboardCache.ShouldISave(GetCacheKey(_request), _response))
+				if(IsCached(_request) && leaderboardCache.ShouldISave(GetCacheKey(_request), _response))
 				{
 					leaderboardCache.Save(GetCacheKey(_request), _response);
 				}
@@ -1095,6 +1095,15 @@ public abstract class RequestNetwork : MonoBehaviour
 			_request.data["transaction"] = _transaction.ToJSON();
 			_request.data["raw"] = _transaction.GetOriginalRaw();
 		}
+	}
+
+	/// <summary>
+	/// Leaderboards are kept a while; the league info is not, as LeaguesManager asks for it again
+	/// only when it has changed (a battle finished).
+	/// </summary>
+	private bool IsCached(Request _request)
+	{
+		return _request.channel == EChannel.Leaderboard && _request.action != ACTION_LEAGUE_INFO;
 	}
 
 	private string GetCacheKey(Request _request)

@@ -16,6 +16,7 @@ public class RequestNetworkOffline : RequestNetwork
 	private const string PROFILE_LAST_FREE_PACK		= "lastFreeRoomPack";
 	private const string PACK_ELEMENTS_CATEGORY		= "roomPackElementDefinitions";
 	private const string STARTER_PACKS_CATEGORY		= "starterPacks";
+	private const string SEASONS_CATEGORY			= "seasons";
 	private const int DAILY_MISSIONS_AMOUNT			= 3;
 
 	private JSONNode universe;
@@ -349,17 +350,7 @@ public class RequestNetworkOffline : RequestNetwork
 		UserData userData = GetLoadedUserData();
 		if(userData != null)
 		{
-			JSONClass me = new JSONClass();
-			me["uid"] = uid;
-			me["name"] = userData.userName;
-			me["score"] = userData.elo.ToString(CultureInfo.InvariantCulture);
-			me["mostUsedShip"] = userData.currentShip != null ? userData.currentShip.type : string.Empty;
-			me["shipPower"] = userData.currentShip != null ? userData.currentShip.GetShipPower().ToString() : "0";
-			me["totalWin"] = userData.totalWins.ToString(CultureInfo.InvariantCulture);
-			me["totalLoss"] = userData.totalLosses.ToString(CultureInfo.InvariantCulture);
-			me["countryCode"] = string.IsNullOrEmpty(userData.country) ? Country : userData.country;
-			me["fbid"] = string.Empty;
-			players.Add(me);
+			players.Add(GetLeaderboardEntry(userData));
 		}
 
 		JSONClass reply = new JSONClass();
@@ -369,14 +360,96 @@ public class RequestNetworkOffline : RequestNetwork
 		return reply;
 	}
 
+	private JSONClass GetLeaderboardEntry(UserData _userData)
+	{
+		JSONClass me = new JSONClass();
+		me["uid"] = uid;
+		me["name"] = _userData.userName;
+		me["score"] = _userData.elo.ToString(CultureInfo.InvariantCulture);
+		me["mostUsedShip"] = _userData.currentShip != null ? _userData.currentShip.type : string.Empty;
+		me["shipPower"] = _userData.currentShip != null ? _userData.currentShip.GetShipPower().ToString() : "0";
+		me["totalWin"] = _userData.totalWins.ToString(CultureInfo.InvariantCulture);
+		me["totalLoss"] = _userData.totalLosses.ToString(CultureInfo.InvariantCulture);
+		me["countryCode"] = string.IsNullOrEmpty(_userData.country) ? Country : _userData.country;
+		me["fbid"] = string.Empty;
+		return me;
+	}
+
 	/// <summary>
-	/// Leagues need other players: offline they are under maintenance.
+	/// The season running now and the player's league in it: none before the first arena battle,
+	/// then the highest league whose minScore the ELO reaches, where the local player is the only
+	/// one ranked. Without seasons the leagues are under maintenance.
 	/// </summary>
 	private JSONNode GetLeagueInfo()
 	{
 		JSONClass reply = new JSONClass();
-		reply["state"] = "MAINTENANCE";
+		double timeOver;
+		DefinitionNode season = GetCurrentSeason(out timeOver);
+		if(season == null)
+		{
+			reply["state"] = "MAINTENANCE";
+			return reply;
+		}
+		reply["seasonSku"] = season.sku;
+		reply["timeOver"] = ((long)timeOver).ToString(CultureInfo.InvariantCulture);
+
+		UserData userData = GetLoadedUserData();
+		DefinitionNode league = null;
+		if(userData != null && userData.totalWins + userData.totalLosses > 0)
+		{
+			foreach(DefinitionNode definition in DefinitionsManager.Instance.GetDefinitions(LeaguesManager.LEAGUES_CATEGORY).Values)
+			{
+				int minScore = definition.GetAsInt("minScore", 0);
+				if(minScore <= userData.elo && (league == null || minScore > league.GetAsInt("minScore", 0)))
+				{
+					league = definition;
+				}
+			}
+		}
+		if(league == null)
+		{
+			reply["state"] = "YOU_NEED_TO_FIGHT_PVP";
+			return reply;
+		}
+
+		JSONClass me = GetLeaderboardEntry(userData);
+		me["position"] = "1";
+		JSONArray ranking = new JSONArray();
+		ranking.Add(me);
+		reply["state"] = "FIGHTING_IN_A_LEAGUE";
+		reply["leagueSku"] = league.sku;
+		reply["score"] = (string)me["score"];
+		reply["position"] = "1";
+		reply["ranking"] = ranking;
 		return reply;
+	}
+
+	/// <summary>
+	/// The "seasons" definitions follow one another in file order, each lasting its duration
+	/// (seconds), over and over since 1970; _timeOver is the server time the current one ends.
+	/// </summary>
+	private DefinitionNode GetCurrentSeason(out double _timeOver)
+	{
+		List<DefinitionNode> seasons = new List<DefinitionNode>(DefinitionsManager.Instance.GetDefinitions(SEASONS_CATEGORY).Values);
+		long cycle = 0;
+		foreach(DefinitionNode season in seasons)
+		{
+			cycle += season.GetAsLong("duration", 0);
+		}
+		double now = GetServerTime();
+		double elapsed = cycle > 0 ? now % cycle : 0;
+		foreach(DefinitionNode season in seasons)
+		{
+			long duration = season.GetAsLong("duration", 0);
+			if(elapsed < duration)
+			{
+				_timeOver = now - elapsed + duration;
+				return season;
+			}
+			elapsed -= duration;
+		}
+		_timeOver = 0;
+		return null;
 	}
 
 	/// <summary>

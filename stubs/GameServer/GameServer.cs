@@ -274,10 +274,7 @@ public class GameServer
 				return GetLeaderboard(player, _action, _data);
 
 			case "api/league/info":
-				// The server runs no league seasons.
-				JsonObject league = new JsonObject();
-				league["state"] = "MAINTENANCE";
-				return league;
+				return GetLeagueInfo(player);
 
 			case "api/social/mappings":
 				return GetSocialMappings(_data);
@@ -689,6 +686,100 @@ public class GameServer
 		entry["countryCode"] = _player.country;
 		entry["fbid"] = fbid ?? string.Empty;
 		return entry;
+	}
+
+	/// <summary>
+	/// {state, seasonSku, timeOver, leagueSku, score, position, ranking}: the season running now and
+	/// the player's league in it, none before the first arena battle (YOU_NEED_TO_FIGHT_PVP); the
+	/// ranking lists the players of that league, best ELO first. Without seasons, MAINTENANCE.
+	/// </summary>
+	private JsonNode GetLeagueInfo(Player _player)
+	{
+		JsonObject reply = new JsonObject();
+		double timeOver;
+		ServerRules.Definition season = GetCurrentSeason(out timeOver);
+		if(season == null)
+		{
+			reply["state"] = "MAINTENANCE";
+			return reply;
+		}
+		reply["seasonSku"] = season.Sku;
+		reply["timeOver"] = ((long)timeOver).ToString(CultureInfo.InvariantCulture);
+
+		ServerRules.Definition league = GetLeague(_player);
+		if(league == null)
+		{
+			reply["state"] = "YOU_NEED_TO_FIGHT_PVP";
+			return reply;
+		}
+
+		JsonArray ranking = new JsonArray();
+		foreach(Player listed in GetSortedPlayers())
+		{
+			if(GetLeague(listed) == league)
+			{
+				JsonObject entry = GetLeaderboardEntry(listed);
+				entry["position"] = (ranking.Count + 1).ToString(CultureInfo.InvariantCulture);
+				ranking.Add(entry);
+				if(listed == _player)
+				{
+					reply["position"] = Player.GetText(entry, "position");
+				}
+			}
+		}
+		reply["state"] = "FIGHTING_IN_A_LEAGUE";
+		reply["leagueSku"] = league.Sku;
+		reply["score"] = _player.Elo.ToString(CultureInfo.InvariantCulture);
+		reply["ranking"] = ranking;
+		return reply;
+	}
+
+	/// <summary>
+	/// The "seasons" definitions follow one another in file order, each lasting its duration
+	/// (seconds), over and over since 1970; _timeOver is the time the current one ends.
+	/// </summary>
+	private ServerRules.Definition GetCurrentSeason(out double _timeOver)
+	{
+		List<ServerRules.Definition> seasons = rules.GetDefinitions("seasons");
+		long cycle = 0;
+		foreach(ServerRules.Definition season in seasons)
+		{
+			cycle += season.GetInt("duration", 0);
+		}
+		double now = Now();
+		double elapsed = cycle > 0 ? now % cycle : 0;
+		foreach(ServerRules.Definition season in seasons)
+		{
+			int duration = season.GetInt("duration", 0);
+			if(elapsed < duration)
+			{
+				_timeOver = now - elapsed + duration;
+				return season;
+			}
+			elapsed -= duration;
+		}
+		_timeOver = 0;
+		return null;
+	}
+
+	/// <summary>
+	/// The highest league whose minScore the player's ELO reaches; null before any arena battle.
+	/// </summary>
+	private ServerRules.Definition GetLeague(Player _player)
+	{
+		ServerRules.Definition league = null;
+		if(_player.GetLong("totalWins") + _player.GetLong("totalLosses") > 0)
+		{
+			foreach(ServerRules.Definition definition in rules.GetDefinitions("leagues"))
+			{
+				int minScore = definition.GetInt("minScore", 0);
+				if(minScore <= _player.Elo && (league == null || minScore > league.GetInt("minScore", 0)))
+				{
+					league = definition;
+				}
+			}
+		}
+		return league;
 	}
 
 	/// <summary>

@@ -8,8 +8,8 @@ using System.IO;
 using System.Xml.Linq;
 
 /// <summary>
-/// The definitions the server reads (credits, daily missions, items, room packs, rooms, ships),
-/// one category file at a time, loaded on first use.
+/// The definitions the server reads (credits, daily missions, items, leagues, room packs, rooms,
+/// seasons, ships), one category file at a time, loaded on first use.
 /// </summary>
 public class ServerRules
 {

@@ -2,7 +2,6 @@ extern alias server;
 
 using System;
 using System.Linq;
-using SimpleJSON;
 using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
@@ -125,13 +124,26 @@ public class BattleJobsTests
 		{
 			GameRun.StartInCity();
 			UserData user = InstanceManager.MyUserData;
-			Object.FindObjectOfType<CityUI>().OnFightBtn();
-			PvPFightManager fight = WaitForFight();
 			long me = InstanceManager.RequestNetwork.i_uid;
 
-			// What a server answers for a player of the silver league (the stand-in runs none).
-			InstanceManager.RequestNetwork.onLeaderboardResponse("/api/league/info", JSON.Parse(
-				"{\"state\":\"FIGHTING_IN_A_LEAGUE\",\"seasonSku\":\"season_001\",\"leagueSku\":\"league_silver\",\"score\":\"1250\",\"position\":\"2\"}"));
+			// A first arena battle, left by retreat, puts the player in a league: back in the city
+			// the arena shows the bronze league's ranking, and its fight button starts a match.
+			Object.FindObjectOfType<CityUI>().OnFightBtn();
+			ExternalViewUI hud = WaitForFight().GetHud();
+			GameRun.Click(hud.retreatBtn, hud, "OnRetreatBtnClicked");
+			GameRun.Frames(0.5f);
+			PopupMessage confirm = InstanceManager.PopupManager.GetLastPopup() as PopupMessage;
+			GameRun.Click(confirm.yesButton.gameObject, confirm, "OnYes");
+			PopupPvPBattleResults lost = WaitForPopup<PopupPvPBattleResults>(10);
+			GameObject tapped = lost.transform.Find("Background").gameObject;
+			Assert.True(GameRun.Until(() => lost.IsClosed() || (GameRun.Click(tapped, lost, "OnTap") && false), 10));
+			RankingsPopup rankings = null;
+			Assert.True(GameRun.Until(() => (rankings = Object.FindObjectOfType<RankingsPopup>()) != null && Application.loadedLevelName == GameRun.City, 30));
+			PopupLeagues leagues = null;
+			Assert.True(GameRun.Until(() => (leagues = rankings.leaguesBody.GetComponentInChildren<PopupLeagues>()) != null && leagues.rankingLeagueWidget.leagueName.text == "Bronze league", 10));
+			UICamera.Notify(leagues.fightButton.gameObject, "OnClick", null);
+			WaitForFight();
+
 			// The stand-in plays no fight out: the end a server sends when the bot's ship is down
 			// arrives on the socket's queue.
 			GameMessage.Message won = new GameMessage.Message();
@@ -140,9 +152,9 @@ public class BattleJobsTests
 			won.endBattle.endBattleState = GameMessage.EndBattle.BattleStateType.SERVER;
 			won.endBattle.winnerId = me;
 			won.endBattle.winnerOutcome = new GameMessage.EndBattle.RankingOutcome();
-			won.endBattle.winnerOutcome.currentELO = 1020;
+			won.endBattle.winnerOutcome.currentELO = 1000;
 			won.endBattle.winnerOutcome.deltaELO = 20;
-			won.endBattle.winnerOutcome.currentLeague = "league_silver";
+			won.endBattle.winnerOutcome.currentLeague = "league_bronze";
 			won.endBattle.loserOutcome = new GameMessage.EndBattle.RankingOutcome();
 			lock(RealTimeNetwork.Instance.recieveMutex)
 			{
@@ -151,12 +163,12 @@ public class BattleJobsTests
 			EndFight end = WaitForEnd(10);
 			Assert.Equal(me, end.winner);
 			Assert.Equal(0, end.reason);
-			Assert.Equal(1020, user.elo);
+			Assert.Equal(1000, user.elo);
 
 			PopupPvPBattleResults results = WaitForPopup<PopupPvPBattleResults>(10);
 			Assert.True(results.IsVictory);
 			Assert.Equal("Victory", results.title.text);
-			Assert.Equal("100", results.bonusRewardAmount.text);
+			Assert.Equal("50", results.bonusRewardAmount.text);
 			long sc = user.softCurrency;
 			GameObject background = results.transform.Find("Background").gameObject;
 			Assert.True(GameRun.Until(delegate()
@@ -164,7 +176,7 @@ public class BattleJobsTests
 				GameRun.Click(background, results, "OnTap");
 				return user.softCurrency != sc;
 			}, 10));
-			Assert.Equal(sc + 100, user.softCurrency);
+			Assert.Equal(sc + 50, user.softCurrency);
 			Assert.True(GameRun.Until(() => results.IsClosed(), 3));
 			WaitForPopup<PopupPlunder>(3);
 		}

@@ -48,40 +48,44 @@ public class SocialJobsTests
 	}
 
 	[Fact]
-	public void LeaguesShowMaintenanceOfflineThenALeagueRankingAndItsBonusFromTheServersReply()
+	public void LeaguesAskForAnArenaBattleFirstThenRankThePlayerInTheLeagueOfItsScore()
 	{
 		GameRun.StartInCity();
 		RankingsPopup popup = OpenRankings();
-		LeaguesManager manager = InstanceManager.LeaguesManager;
-
 		PopupLeagues leagues = ShownLeagues(popup);
-		Assert.True(leagues.maintenancePage.activeSelf);
-		Assert.False(leagues.fightButton.gameObject.activeSelf);
-		manager.ApplyBonusWhenBattleWon();
-		Assert.Null(manager.GetBonusRawTransactionOfEndOfBattleWon());
+		// Before any arena battle: the leagues' info, with the time left of the season.
+		Assert.True(leagues.infoPage.activeSelf);
+		Assert.NotEqual(string.Empty, leagues.timeLeftLabel.text);
 
-		// What a server answers for a player fighting in the silver league.
-		string me = InstanceManager.RequestNetwork.uid;
-		double timeOver = InstanceManager.RequestNetwork.GetServerTime() + 7200;
-		InstanceManager.RequestNetwork.onLeaderboardResponse("/api/league/info", JSON.Parse(
-			"{\"state\":\"FIGHTING_IN_A_LEAGUE\",\"seasonSku\":\"season_001\",\"leagueSku\":\"league_silver\",\"score\":\"1250\"," +
-			"\"position\":\"2\",\"timeOver\":\"" + (long)timeOver + "\",\"ranking\":[" +
-			"{\"uid\":\"7\",\"name\":\"Rival\",\"position\":\"1\",\"previousPosition\":\"2\",\"score\":\"1300\",\"totalWin\":\"3\",\"totalLoss\":\"1\"}," +
-			"{\"uid\":\"" + me + "\",\"name\":\"Captain\",\"position\":\"2\",\"previousPosition\":\"1\",\"score\":\"1250\"}]}"));
-		Click(popup.topPlayerTab);
-		Click(popup.leaguesTab);
+		// Its fight button: offline, a match against the computer, from which the player retreats.
+		Click(leagues.fightButton.gameObject);
+		PvPFightManager fight = null;
+		Assert.True(GameRun.Until(() => (fight = Object.FindObjectOfType<PvPFightManager>()) != null && fight.state == PvPFightManager.EFightState.FIGHT, 20));
+		ExternalViewUI hud = fight.GetHud();
+		GameRun.Click(hud.retreatBtn, hud, "OnRetreatBtnClicked");
+		GameRun.Frames(0.5f);
+		PopupMessage confirm = InstanceManager.PopupManager.GetLastPopup() as PopupMessage;
+		GameRun.Click(confirm.yesButton.gameObject, confirm, "OnYes");
+		PopupPvPBattleResults results = null;
+		Assert.True(GameRun.Until(() => (results = Object.FindObjectOfType<PopupPvPBattleResults>()) != null, 10));
+		GameObject background = results.transform.Find("Background").gameObject;
+		Assert.True(GameRun.Until(() => results.IsClosed() || (GameRun.Click(background, results, "OnTap") && false), 10));
 
+		// Back in the city the arena opens again: the battle counts, the player joins the league of
+		// its score.
+		Assert.True(GameRun.Until(() => (popup = Object.FindObjectOfType<RankingsPopup>()) != null && Application.loadedLevelName == GameRun.City, 30));
 		leagues = ShownLeagues(popup);
+		Assert.True(leagues.joinPage.activeSelf);
+		Assert.Equal("Bronze league", leagues.joinLeagueWidget.leagueName.text);
+		Assert.Equal("1000", leagues.joinScoreLabel.text);
+		Click(leagues.continueButton);
+		GameRun.Frames(0.2f);
 		Assert.True(leagues.rankingPage.activeSelf);
-		Assert.True(leagues.fightButton.gameObject.activeSelf);
-		Assert.Equal("Silver league", leagues.rankingLeagueWidget.leagueName.text);
-		Assert.Equal("100", leagues.rankingLeagueWidget.leagueBonusValue.text);
-		Assert.Equal("2", leagues.myPositionLabel.text);
-		LeaguesLineWidget[] lines = leagues.rankingGrid.GetComponentsInChildren<LeaguesLineWidget>();
-		Assert.Equal(new[] { "Rival", "Captain" }, lines.Select(l => l.nameLabel.text).ToArray());
-		Assert.Equal("75%", lines[0].battleWinsRatioLabel.text);
-		manager.ApplyBonusWhenBattleWon();
-		Assert.Equal("sc:100", manager.GetBonusRawTransactionOfEndOfBattleWon());
+		Assert.Equal("50", leagues.rankingLeagueWidget.leagueBonusValue.text);
+		Assert.Equal("1", leagues.myPositionLabel.text);
+		LeaguesLineWidget line = leagues.rankingGrid.GetComponentsInChildren<LeaguesLineWidget>().Single();
+		Assert.Equal("Captain", line.nameLabel.text);
+		Assert.Equal("0%", line.battleWinsRatioLabel.text);
 
 		Click(leagues.infoButton);
 		PopupInfoLeagues info = null;
@@ -103,9 +107,13 @@ public class SocialJobsTests
 			"{\"state\":\"FIGHTING_IN_A_LEAGUE\",\"seasonSku\":\"season_001\",\"leagueSku\":\"league_gold\",\"score\":\"1510\"," +
 			"\"position\":\"9\",\"change\":\"PROMOTED\",\"timeOver\":\"" + (long)timeOver + "\",\"ranking\":[]}"));
 
+		// The player, who had not fought yet, is first told its league; then the promotion shows.
 		Click(popup.topPlayerTab);
 		Click(popup.leaguesTab);
 		PopupLeagues leagues = ShownLeagues(popup);
+		Assert.True(leagues.joinPage.activeSelf);
+		Click(leagues.continueButton);
+		GameRun.Frames(0.2f);
 		Assert.True(leagues.promotionPage.activeSelf);
 		Assert.Equal("Promoted!", leagues.promotionTitleLabel.text);
 		Assert.Equal("Gold league", leagues.promotionLeagueWidget.leagueName.text);
