@@ -102,6 +102,7 @@ public class LoginManager
 		}
 
 		authenticated = true;
+		InstanceManager.MetricsManager.LoadingFunnel(MetricsManager.ELoadingFunnelStep.AUTH);
 	}
 
 	public bool isAuthenticated()

@@ -872,6 +872,7 @@ public abstract class RequestNetwork : MonoBehaviour
 
 		logged = true;
 		Debug.Log("[RequestNetwork] Logged in " + (IsOnline() ? "online" : "offline") + " as " + uid);
+		InstanceManager.MetricsManager.LoadingFunnel(MetricsManager.ELoadingFunnelStep.LOGIN_OK);
 
 		InstanceManager.Config.PopulateRewritableParamsFromServer(_response["config"]);
 

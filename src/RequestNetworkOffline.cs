@@ -14,6 +14,8 @@ public class RequestNetworkOffline : RequestNetwork
 	private const string ASSETS_LUT_RESOURCE		= "assetsLUT";
 	private const string PROFILE_DAILY_MISSIONS		= "dailyMissions";
 	private const string PROFILE_LAST_FREE_PACK		= "lastFreeRoomPack";
+	private const string PROFILE_DEVICE_SETTINGS	= "deviceSettings";
+	private const string PROFILE_LANGUAGE			= "language";
 	private const string PACK_ELEMENTS_CATEGORY		= "roomPackElementDefinitions";
 	private const string STARTER_PACKS_CATEGORY		= "starterPacks";
 	private const string SEASONS_CATEGORY			= "seasons";
@@ -36,6 +38,7 @@ public class RequestNetworkOffline : RequestNetwork
 	protected override void Login()
 	{
 		LoginManager.Instance.Authenticate();
+		InstanceManager.MetricsManager.LoadingFunnel(MetricsManager.ELoadingFunnelStep.LOGIN);
 		LoadProfile();
 
 		JSONClass profile = GetProfile();
@@ -133,6 +136,16 @@ public class RequestNetworkOffline : RequestNetwork
 				JSONClass pending = new JSONClass();
 				pending["transactions"] = transactions;
 				Answer(_request, pending);
+				break;
+
+			case ACTION_DEVICE_SETTINGS:
+				// The profile's "deviceSettings" hold the settings a server would send for this device.
+				Answer(_request, JSON.Parse(((profile[PROFILE_DEVICE_SETTINGS] as JSONClass) ?? new JSONClass()).ToString()));
+				break;
+
+			case ACTION_LANGUAGE:
+				profile[PROFILE_LANGUAGE] = (string)_request.data["language"];
+				Answer(_request, new JSONClass());
 				break;
 
 			case ACTION_STARTER_PACK_TIME:

@@ -57,6 +57,7 @@ public class RequestNetworkOnline : RequestNetwork
 		request.data["clientVersion"] = ClientVersion;
 		request.data["country"] = Country;
 		request.data["model"] = SystemInfo.deviceModel;
+		InstanceManager.MetricsManager.LoadingFunnel(MetricsManager.ELoadingFunnelStep.LOGIN);
 		SendToServer(request);
 	}
 

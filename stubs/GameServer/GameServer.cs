@@ -236,6 +236,13 @@ public class GameServer
 			case "dailymissions/expired":
 				return ApplyDailyMissionsAction(player, _action, _data);
 
+			case "settings/device":
+				return player.profile["deviceSettings"] != null ? player.profile["deviceSettings"].DeepClone() : new JsonObject();
+
+			case "settings/language":
+				player.profile["language"] = Player.GetText(_data, "language");
+				return new JsonObject();
+
 			case "purchase/verify":
 				return VerifyPurchase(player, _data, ref _status);
 
@@ -290,8 +297,8 @@ public class GameServer
 	}
 
 	/// <summary>
-	/// {uid, token, isNewUser, serverTime, randomSeed, country, config}; a device seen before logs
-	/// in as the same player.
+	/// {uid, token, isNewUser, serverTime, randomSeed, country, config}, config being the profile's
+	/// Config parameters; a device seen before logs in as the same player.
 	/// </summary>
 	private JsonNode Login(JsonObject _data)
 	{
@@ -321,7 +328,7 @@ public class GameServer
 		reply["serverTime"] = Now();
 		reply["randomSeed"] = (player.uid % int.MaxValue).ToString(CultureInfo.InvariantCulture);
 		reply["country"] = player.country;
-		reply["config"] = new JsonObject();
+		reply["config"] = player.profile["config"] != null ? player.profile["config"].DeepClone() : new JsonObject();
 		return reply;
 	}
 
