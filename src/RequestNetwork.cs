@@ -851,8 +851,9 @@ public abstract class RequestNetwork : MonoBehaviour
 	}
 
 	/// <summary>
-	/// The login answer: {uid, token, isNewUser, serverTime, randomSeed, country, config}. Config
-	/// holds the server's Config parameters.
+	/// The login answer: {uid, token, isNewUser, serverTime, randomSeed, country, config,
+	/// customizer}. Config holds the server's Config parameters; a customizer, when there is one,
+	/// patches definitions and queues welcome popups (CustomizerManager).
 	/// </summary>
 	protected void OnLogged(JSONNode _response)
 	{
@@ -875,6 +876,10 @@ public abstract class RequestNetwork : MonoBehaviour
 		InstanceManager.MetricsManager.LoadingFunnel(MetricsManager.ELoadingFunnelStep.LOGIN_OK);
 
 		InstanceManager.Config.PopulateRewritableParamsFromServer(_response["config"]);
+		if(_response["customizer"] != null)
+		{
+			InstanceManager.CustomizerManager.processCustomizer(_response["customizer"]);
+		}
 
 		if(onAuthKey != null)
 		{

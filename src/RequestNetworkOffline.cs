@@ -55,8 +55,13 @@ public class RequestNetworkOffline : RequestNetwork
 		reply["isNewUser"] = LoginManager.Instance.IsNewDevice() ? "true" : "false";
 		reply["randomSeed"] = (userId % int.MaxValue).ToString(CultureInfo.InvariantCulture);
 		reply["country"] = string.IsNullOrEmpty((string)profile["country"]) ? GetDeviceCountry() : (string)profile["country"];
-		// The profile's "config" holds the Config parameters a server would send for this player.
+		// The profile's "config" holds the Config parameters a server would send for this player, and
+		// its "customizer" the customizer, if any.
 		reply["config"] = (profile["config"] as JSONClass) ?? new JSONClass();
+		if(profile["customizer"] != null)
+		{
+			reply["customizer"] = profile["customizer"];
+		}
 		OnLogged(reply);
 	}
 

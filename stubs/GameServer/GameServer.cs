@@ -297,8 +297,8 @@ public class GameServer
 	}
 
 	/// <summary>
-	/// {uid, token, isNewUser, serverTime, randomSeed, country, config}, config being the profile's
-	/// Config parameters; a device seen before logs in as the same player.
+	/// {uid, token, isNewUser, serverTime, randomSeed, country, config, customizer}: the profile's
+	/// Config parameters and customizer, if any; a device seen before logs in as the same player.
 	/// </summary>
 	private JsonNode Login(JsonObject _data)
 	{
@@ -329,6 +329,10 @@ public class GameServer
 		reply["randomSeed"] = (player.uid % int.MaxValue).ToString(CultureInfo.InvariantCulture);
 		reply["country"] = player.country;
 		reply["config"] = player.profile["config"] != null ? player.profile["config"].DeepClone() : new JsonObject();
+		if(player.profile["customizer"] != null)
+		{
+			reply["customizer"] = player.profile["customizer"].DeepClone();
+		}
 		return reply;
 	}
 

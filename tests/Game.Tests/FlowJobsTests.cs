@@ -1,3 +1,5 @@
+extern alias server;
+
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -6,7 +8,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
-using SimpleJSON;
+using System.Text.Json.Nodes;
 using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
@@ -128,39 +130,48 @@ public class FlowJobsTests
 	[Fact]
 	public void A5DeviceSettingsConfigAndCustomizerChangeTheGame()
 	{
-		GameRun.StartInQuietCity();
+		server::GameServer gameServer = new server::GameServer(GameRun.ServerPort());
+		gameServer.Start();
+		GameRun.FrameSleepMs = 5;
+		try
+		{
+			GameRun.StartInCity();
+			// What the server holds for the player from now on: the settings of its device, a Config
+			// parameter and a customizer, which its answers carry when the player comes back.
+			JsonObject profile = gameServer.FindPlayer(InstanceManager.RequestNetwork.i_uid).profile;
+			profile["deviceSettings"] = JsonNode.Parse("{\"FPS\":\"60\",\"antiAliasing\":\"4x\",\"sharing\":\"false\"}");
+			profile["config"]["showProfileButton"] = "false";
+			profile["customizer"] = JsonNode.Parse(
+				"{\"experiment\":{\"code\":\"7\",\"content\":{" +
+				"\"rules\":{\"ships\":{\"ship_dps_001\":{\"tidName\":\"TID_SHIP_CUSTOMIZED\"}}}," +
+				"\"popups\":{\"default\":{\"texts\":{\"title\":\"Welcome back\",\"message\":\"A gift\",\"button\":\"Take it\"}," +
+				"\"buttons\":{\"button\":{\"action\":\"reward\",\"param\":\"gift\"}},\"params\":{\"gift\":\"pc:10\"}}}}}}");
+			GameRun.StartInCity(true);
+			Assert.Equal(60, Application.targetFrameRate);
+			Assert.Equal(4, InstanceManager.CustomSettings.AntialiasingFactor);
+			Assert.False(InstanceManager.CustomSettings.SharingEnabled);
+			Assert.False(Object.FindObjectOfType<TopUI>().profileButton.activeSelf);
+			Assert.Equal("TID_SHIP_CUSTOMIZED", DefinitionsManager.Instance.GetDefinitionFromCategory("ships", "ship_dps_001").Get("tidName"));
 
-		// The server's answers, as the network passes them on (deviceSettings, the login's config,
-		// the customizer's payload).
-		InstanceManager.CustomSettings.LoadSettings(JSON.Parse("{\"FPS\":\"60\",\"antiAliasing\":\"4x\",\"sharing\":\"false\"}"));
-		InstanceManager.Config.PopulateRewritableParamsFromServer(JSON.Parse("{\"showProfileButton\":\"false\"}"));
-		InstanceManager.CustomizerManager.processCustomizer(JSON.Parse(
-			"{\"experiment\":{\"code\":\"7\",\"content\":{" +
-			"\"rules\":{\"ships\":{\"ship_dps_001\":{\"tidName\":\"TID_SHIP_CUSTOMIZED\"}}}," +
-			"\"popups\":{\"default\":{\"texts\":{\"title\":\"Welcome back\",\"message\":\"A gift\",\"button\":\"Take it\"}," +
-			"\"buttons\":{\"button\":{\"action\":\"reward\",\"param\":\"gift\"}},\"params\":{\"gift\":\"pc:10\"}}}}}}"));
-		GameRun.Frames(0.1f);
-
-		Assert.Equal(60, Application.targetFrameRate);
-		Assert.Equal(4, InstanceManager.CustomSettings.AntialiasingFactor);
-		Assert.False(InstanceManager.CustomSettings.SharingEnabled);
-		Assert.Equal("TID_SHIP_CUSTOMIZED", DefinitionsManager.Instance.GetDefinitionFromCategory("ships", "ship_dps_001").Get("tidName"));
-
-		// The tavern's flow shows the queued welcome popup; its button gives the reward.
-		UICamera.Notify(Object.FindObjectOfType<CityUI>().tavernButton.gameObject, "OnClick", null);
-		Assert.True(GameRun.Until(() => InstanceManager.PopupManager.GetLastPopup() is PopupWelcomeUI, 5));
-		PopupWelcomeUI welcome = (PopupWelcomeUI)InstanceManager.PopupManager.GetLastPopup();
-		Assert.Equal("Welcome back", welcome.titleLabel.text);
-		Assert.Equal("Take it", welcome.acceptLabel.text);
-		welcome.OnAcceptButton();
-		GameRun.Frames(0.5f);
-		Assert.Equal(60, InstanceManager.MyUserData.premiumCurrency);
-
-		// Back in the city, its top HUD has no profile button any more.
-		UICamera.Notify(Object.FindObjectOfType<TavernUI>().exitBtn.gameObject, "OnClick", null);
-		Assert.True(GameRun.Until(() => Object.FindObjectOfType<CityUI>() != null, 3));
-		GameRun.Frames(0.5f);
-		Assert.False(Object.FindObjectOfType<TopUI>().profileButton.activeSelf);
+			// After the mission's briefing the city's flow shows the customizer's welcome popup; its
+			// button gives the reward.
+			Assert.True(GameRun.Until(delegate()
+			{
+				GameRun.TapSpeech(false);
+				return InstanceManager.PopupManager.GetLastPopup() is PopupWelcomeUI;
+			}, 30));
+			PopupWelcomeUI welcome = (PopupWelcomeUI)InstanceManager.PopupManager.GetLastPopup();
+			Assert.Equal("Welcome back", welcome.titleLabel.text);
+			Assert.Equal("Take it", welcome.acceptLabel.text);
+			welcome.OnAcceptButton();
+			GameRun.Frames(0.5f);
+			Assert.Equal(60, InstanceManager.MyUserData.premiumCurrency);
+		}
+		finally
+		{
+			GameRun.FrameSleepMs = 0;
+			gameServer.Stop();
+		}
 	}
 
 	[Fact]

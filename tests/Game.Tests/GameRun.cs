@@ -19,11 +19,17 @@ public static class GameRun
 	/// </summary>
 	public static int FrameSleepMs = 0;
 
-	/// <summary>Starts the game and runs it until the city scene is up; fails after a minute of game time.</summary>
-	public static void StartInCity()
+	/// <summary>
+	/// Starts the game and runs it until the city scene is up; fails after a minute of game time. A
+	/// new device unless _sameDevice: then the last run's data folder (the device id) is kept.
+	/// </summary>
+	public static void StartInCity(bool _sameDevice = false)
 	{
 		EndPreviousRun();
-		Engine.DataPath = Path.Combine(Path.GetTempPath(), "GameTests", Guid.NewGuid().ToString("N"));
+		if(!_sameDevice)
+		{
+			Engine.DataPath = Path.Combine(Path.GetTempPath(), "GameTests", Guid.NewGuid().ToString("N"));
+		}
 		Scenes.Install();
 		Application.LoadLevel(BuildSettings.GetSceneByIndex(0));
 		if(!Until(() => Application.loadedLevelName == City && InstanceManager.MyUserData != null && UISceneController.Instance != null, 60))
@@ -38,9 +44,9 @@ public static class GameRun
 	/// first mission's briefing), answering each with its first option, so the city's buttons are
 	/// free.
 	/// </summary>
-	public static void StartInQuietCity()
+	public static void StartInQuietCity(bool _sameDevice = false)
 	{
-		StartInCity();
+		StartInCity(_sameDevice);
 		Frames(3);
 		PlaySpeeches();
 	}
