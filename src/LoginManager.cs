@@ -17,7 +17,6 @@ public class LoginManager
 
 	private const string PLATFORM_ANONYMOUS			= "anonymous";
 	private const string PREFS_DEVICE_ID			= "LoginManager.DeviceId";
-	private const string EXTERNAL_LOCAL_USER_ID		= "local_player";
 
 	private static LoginManager instance;
 
@@ -149,9 +148,9 @@ public class LoginManager
 	}
 
 	/// <summary>
-	/// Signs the local player in on the external platform (it must be initialized first) and asks
-	/// the game server to merge that account with this one; RequestNetwork reports the answer
-	/// through OnExternalMerged.
+	/// Signs the local player in on the external platform (it must be initialized first); once
+	/// signed in, asks the game server to merge that account with this one, and RequestNetwork
+	/// reports the answer through OnExternalMerged.
 	/// </summary>
 	public void AuthenticateExternal()
 	{
@@ -160,12 +159,17 @@ public class LoginManager
 			return;
 		}
 
-		externalAuthenticated = true;
+		Social.localUser.Authenticate(OnExternalAuthenticated);
+	}
+
+	private void OnExternalAuthenticated(bool _success)
+	{
+		externalAuthenticated = _success;
 
 		RequestNetwork rn = InstanceManager.RequestNetwork;
-		if(rn != null)
+		if(_success && rn != null)
 		{
-			rn.AddSocialApi(SocialPlatform, EXTERNAL_LOCAL_USER_ID, gcSignature);
+			rn.AddSocialApi(SocialPlatform, Social.localUser.id, gcSignature);
 		}
 
 		NotifySocialStatus();
@@ -250,7 +254,7 @@ public class LoginManager
 		RequestNetwork rn = InstanceManager.RequestNetwork;
 		if(rn != null)
 		{
-			rn.AddSocialApi(SocialPlatform, EXTERNAL_LOCAL_USER_ID, gcSignature, true);
+			rn.AddSocialApi(SocialPlatform, Social.localUser.id, gcSignature, true);
 		}
 	}
 

@@ -114,7 +114,8 @@ public class RequestNetworkOnline : RequestNetwork
 			return;
 		}
 
-		if(errorCode == OUT_OF_SYNC_STATUS)
+		// To a game action it means the data is out of sync; to a link it is the merge refusal.
+		if(errorCode == OUT_OF_SYNC_STATUS && request.channel == EChannel.Game)
 		{
 			NotifyNetError(json["errorCode"].AsInt, (string)json["errorDesc"], true);
 		}

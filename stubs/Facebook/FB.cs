@@ -15,8 +15,9 @@ namespace Facebook.Unity
 
 	/// <summary>
 	/// The SDK entry point. LogInWithReadPermissions logs in the local test user (LOCAL_USER_ID /
-	/// LOCAL_USER_NAME) with a token made here; API answers "/me" from that user and any user's
-	/// "/{id}/picture" as a picture with no image address.
+	/// LOCAL_USER_NAME) with a token made here; API answers "/me" from that user (its friends are
+	/// those FacebookSettings names) and any user's "/{id}/picture" as a picture with no image
+	/// address.
 	/// </summary>
 	public static class FB
 	{
@@ -205,7 +206,7 @@ namespace Facebook.Unity
 					break;
 				case "friends":
 					JSONClass friends = new JSONClass();
-					friends["data"] = new JSONArray();
+					friends["data"] = FacebookSettings.TestUserFriends;
 					profile["friends"] = friends;
 					break;
 				}

@@ -287,8 +287,7 @@ public class GameServer
 				return GetSocialMappings(_data);
 
 			case "api/social/add":
-				player.socialIds[Player.GetText(_data, "platform")] = Player.GetText(_data, "userId");
-				return new JsonObject();
+				return AddSocialId(player, _data, ref _status);
 
 			default:
 				player.ApplyAction(_action, _data, rules, Now());
@@ -795,34 +794,94 @@ public class GameServer
 
 	/// <summary>
 	/// {platforms: {platform: [ids]}} in, {gamecenter, facebook, googleplay: [uids]} back: the
-	/// players who linked those platform ids (api/social/add).
+	/// players who linked those platform ids (api/social/add). The game names its own platform's
+	/// friends by its login platform ("ios", "android"), whose key is gamecenter or googleplay.
 	/// </summary>
 	private JsonNode GetSocialMappings(JsonObject _data)
 	{
-		JsonObject platforms = _data["platforms"] as JsonObject;
 		JsonObject reply = new JsonObject();
 		foreach(string platform in new string[] { "gamecenter", "facebook", "googleplay" })
 		{
-			JsonArray uids = new JsonArray();
-			JsonArray ids = platforms != null ? platforms[platform] as JsonArray : null;
-			if(ids != null)
+			reply[platform] = new JsonArray();
+		}
+		JsonObject platforms = _data["platforms"] as JsonObject;
+		if(platforms == null)
+		{
+			return reply;
+		}
+		foreach(KeyValuePair<string, JsonNode> pair in platforms)
+		{
+			string platform = pair.Key == "ios" ? "gamecenter" : pair.Key == "android" ? "googleplay" : pair.Key;
+			JsonArray uids = reply[platform] as JsonArray;
+			JsonArray ids = pair.Value as JsonArray;
+			if(uids == null || ids == null)
 			{
-				foreach(JsonNode id in ids)
+				continue;
+			}
+			foreach(JsonNode id in ids)
+			{
+				Player linked = FindLinked(platform, Player.Text(id));
+				if(linked != null)
 				{
-					string socialId = Player.Text(id);
-					foreach(Player player in players)
-					{
-						string linked;
-						if(player.socialIds.TryGetValue(platform, out linked) && linked == socialId)
-						{
-							uids.Add(player.uid.ToString(CultureInfo.InvariantCulture));
-						}
-					}
+					uids.Add(linked.uid.ToString(CultureInfo.InvariantCulture));
 				}
 			}
-			reply[platform] = uids;
 		}
 		return reply;
+	}
+
+	/// <summary>
+	/// Links a platform id (userId) to the player. An id already linked to another player's game is
+	/// refused, 409 with that game as "cloud": {deviceId, playtime (seconds since it was made), ship
+	/// (its highest level ship)}, unless the link is to be overwritten: then it moves here.
+	/// </summary>
+	private JsonNode AddSocialId(Player _player, JsonObject _data, ref int _status)
+	{
+		string platform = Player.GetText(_data, "platform");
+		Player linked = FindLinked(platform, Player.GetText(_data, "userId"));
+		if(linked != null && linked != _player)
+		{
+			if(Player.GetText(_data, "overwrite") != "true")
+			{
+				_status = 409;
+				JsonObject cloud = new JsonObject();
+				cloud["deviceId"] = linked.deviceId;
+				cloud["playtime"] = ((long)(Now() - linked.created)).ToString(CultureInfo.InvariantCulture);
+				cloud["ship"] = GetBestShipSku(linked);
+				JsonObject refusal = NewError(409, "The account holds another game");
+				refusal["cloud"] = cloud;
+				return refusal;
+			}
+			linked.socialIds.Remove(platform);
+		}
+		_player.socialIds[platform] = Player.GetText(_data, "userId");
+		return new JsonObject();
+	}
+
+	private Player FindLinked(string _platform, string _socialId)
+	{
+		string linked;
+		return players.Find(p => p.socialIds.TryGetValue(_platform, out linked) && linked == _socialId);
+	}
+
+	private string GetBestShipSku(Player _player)
+	{
+		string best = string.Empty;
+		int bestLevel = -1;
+		JsonArray ships = _player.profile["ships"] as JsonArray;
+		if(ships != null)
+		{
+			foreach(JsonNode ship in ships)
+			{
+				ServerRules.Definition definition = rules.GetDefinition("ships", Player.GetText(ship, "sku"));
+				if(definition != null && definition.GetInt("levelId", 0) > bestLevel)
+				{
+					bestLevel = definition.GetInt("levelId", 0);
+					best = definition.Sku;
+				}
+			}
+		}
+		return best;
 	}
 
 	private List<Player> GetSortedPlayers()

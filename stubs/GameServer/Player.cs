@@ -18,6 +18,10 @@ public class Player
 	public string deviceId;
 	public string country;
 	public JsonObject profile;
+	/// <summary>
+	/// When the player's game was made (GameServer.Now).
+	/// </summary>
+	public double created = GameServer.Now();
 	public List<string> pendingTransactions = new List<string>();
 	/// <summary>
 	/// Social platform ("facebook", "googleplay", "gamecenter") → the player's id there.

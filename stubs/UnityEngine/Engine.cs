@@ -129,6 +129,7 @@ namespace UnityEngine
 			Screen.Reset();
 			fixedTimeAccumulated = 0f;
 			Application.Reset();
+			Social.Reset();
 			Random.InitState(Random.DefaultSeed);
 			QuitRequested = false;
 		}

@@ -1,5 +1,7 @@
-// Stand-in for UnityEngine's Social API and UnityEngine.SocialPlatforms (Unity engine): no game
-// service is here, so the local user is never signed in and authenticating reports failure.
+// Stand-in for UnityEngine's Social API and UnityEngine.SocialPlatforms (Unity engine): the game
+// service's local user is a local test user, signed in when Authenticate is called (as the Facebook
+// stand-in logs in its test user); it has no friends there. Scores and achievements are not
+// reported.
 using System;
 
 namespace UnityEngine.SocialPlatforms
@@ -19,15 +21,18 @@ namespace UnityEngine.SocialPlatforms
 
 	internal sealed class LocalUser : ILocalUser
 	{
-		public string userName { get { return "Player"; } }
-		public string id { get { return "0"; } }
+		bool signedIn;
+
+		public string userName { get { return "Local Player"; } }
+		public string id { get { return "local_player"; } }
 		public IUserProfile[] friends { get { return new IUserProfile[0]; } }
-		public bool authenticated { get { return false; } }
+		public bool authenticated { get { return signedIn; } }
 
 		public void Authenticate(Action<bool> callback)
 		{
+			signedIn = true;
 			if (callback != null)
-				callback(false);
+				callback(true);
 		}
 	}
 }
@@ -38,11 +43,17 @@ namespace UnityEngine
 
 	public static class Social
 	{
-		static readonly ILocalUser user = new LocalUser();
+		static ILocalUser user = new LocalUser();
 
 		public static ILocalUser localUser
 		{
 			get { return user; }
+		}
+
+		/// <summary>A new run of the app starts signed out (Engine.Reset).</summary>
+		internal static void Reset()
+		{
+			user = new LocalUser();
 		}
 
 		public static void ReportScore(long score, string board, Action<bool> callback)

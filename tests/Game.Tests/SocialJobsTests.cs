@@ -1,3 +1,5 @@
+extern alias server;
+
 using System.Collections.Generic;
 using System.Linq;
 using SimpleJSON;
@@ -6,45 +8,62 @@ using Xunit;
 
 /// <summary>
 /// Jobs F1-F6: rankings, leagues, daily missions, settings, profile and Facebook, local
-/// notifications; offline, through the city's buttons and the popups' prefab files.
+/// notifications, through the city's buttons and the popups' prefab files; offline, but for the
+/// rankings of the players the stand-in server knows.
 /// </summary>
 public class SocialJobsTests
 {
 	[Fact]
-	public void RankingsFillTheGlobalAndRegionLeaderboardsFromTheOfflineReplies()
+	public void RankingsListThePlayersTheServerKnowsAndTheFriendsWhoPlay()
 	{
-		GameRun.StartInCity();
-		RankingsPopup popup = OpenRankings();
-		List<string> answered = RecordLeaderboardReplies();
+		server::GameServer gameServer = new server::GameServer(GameRun.ServerPort());
+		gameServer.Start();
+		GameRun.FrameSleepMs = 5;
+		try
+		{
+			// A friend of the Facebook test user (Resources/FacebookSettings) plays on another device.
+			GameRun.StartInCity();
+			long friend = InstanceManager.RequestNetwork.i_uid;
+			gameServer.FindPlayer(friend).socialIds["facebook"] = "100000000000002";
 
-		Click(popup.topPlayerTab);
-		Assert.True(GameRun.Until(() => popup.leaderboardBody.gameObject.activeSelf, 2));
-		UIToggle global = SubTab(popup, "globalTab");
-		EventDelegate.Add(global.onChange, popup.leaderboardBody.OnGlobalTab);
-		UIToggle region = SubTab(popup, "regionTab");
-		EventDelegate.Add(region.onChange, popup.leaderboardBody.OnRegionTab);
+			GameRun.StartInCity();
+			long me = InstanceManager.RequestNetwork.i_uid;
+			RankingsPopup popup = OpenRankings();
+			List<string> answered = RecordLeaderboardReplies();
+			Click(popup.topPlayerTab);
+			Assert.True(GameRun.Until(() => popup.leaderboardBody.gameObject.activeSelf, 2));
+			UIToggle global = SubTab(popup, "globalTab");
+			EventDelegate.Add(global.onChange, popup.leaderboardBody.OnGlobalTab);
+			UIToggle region = SubTab(popup, "regionTab");
+			EventDelegate.Add(region.onChange, popup.leaderboardBody.OnRegionTab);
 
-		UICamera.Notify(global.gameObject, "OnClick", null);
-		Assert.Equal("--", popup.leaderboardBody.rankValue.text);
-		Assert.True(GameRun.Until(() => popup.leaderboardBody.rankValue.text == "1", 2));
-		RankingLineWidget line = popup.playersGrid.GetComponentsInChildren<RankingLineWidget>().Single();
-		Assert.Equal("Captain", line.nickName.text);
-		Assert.Equal("1000", line.eloLabel.text);
-		Assert.Equal(InstanceManager.RequestNetwork.i_uid, line.uid);
+			UICamera.Notify(global.gameObject, "OnClick", null);
+			Assert.Equal("--", popup.leaderboardBody.rankValue.text);
+			Assert.True(GameRun.Until(() => popup.leaderboardBody.rankValue.text == "2", 2));
+			Assert.Equal(new[] { friend, me }, Lines(popup).Select(l => l.uid).ToArray());
+			Assert.Equal("1000", Lines(popup)[1].eloLabel.text);
+			Click(region.gameObject);
+			Assert.True(GameRun.Until(() => answered.Contains("/api/leaderboard/local"), 2));
+			Assert.Equal(2, Lines(popup).Length);
 
-		Click(region.gameObject);
-		Assert.True(GameRun.Until(() => answered.Contains("/api/leaderboard/local"), 2));
-		Assert.Equal("1", popup.leaderboardBody.rankValue.text);
-		Assert.Equal(new[] { "/api/leaderboard/global", "/api/leaderboard/local" }, answered.ToArray());
-
-		// Friends need the platform's sign-in, which no game service here gives: the tab asks to
-		// sign in and requests nothing.
-		Click(popup.friendsTab);
-		Assert.True(GameRun.Until(() => popup.friendsBody.gameObject.activeSelf, 2));
-		Assert.True(popup.friendsBody.gamecenterMessage.activeSelf);
-		Assert.False(popup.IsLoadingOn());
-		GameRun.Frames(0.2f);
-		Assert.Equal(2, answered.Count);
+			// Friends need the platform's sign-in: then the friends the server maps are asked for,
+			// none yet, and the player's own line shows. With Facebook the friend who plays joins.
+			Click(popup.friendsTab);
+			FriendsBody friends = popup.friendsBody;
+			Assert.True(GameRun.Until(() => friends.gameObject.activeSelf, 2));
+			Assert.True(friends.gamecenterMessage.activeSelf);
+			GameRun.Click(friends.gameCenterLoginBtn, friends, "OnSocialButton");
+			Assert.True(GameRun.Until(() => answered.Contains("/api/leaderboard/friends"), 2));
+			Assert.Equal(new[] { me }, Lines(popup).Select(l => l.uid).ToArray());
+			GameRun.Click(friends.facebookLoginBtn, friends, "OnFacebookButton");
+			Assert.True(GameRun.Until(() => Lines(popup).Length == 2, 3));
+			Assert.Equal(new[] { friend, me }, Lines(popup).Select(l => l.uid).ToArray());
+		}
+		finally
+		{
+			GameRun.FrameSleepMs = 0;
+			gameServer.Stop();
+		}
 	}
 
 	[Fact]
@@ -434,6 +453,11 @@ public class SocialJobsTests
 	private static UIToggle SubTab(RankingsPopup _popup, string _name)
 	{
 		return _popup.leaderboardBody.topPlayerOptions.transform.Find(_name).GetComponent<UIToggle>();
+	}
+
+	private static RankingLineWidget[] Lines(RankingsPopup _popup)
+	{
+		return _popup.playersGrid.GetComponentsInChildren<RankingLineWidget>();
 	}
 
 	private static List<string> RecordLeaderboardReplies()
