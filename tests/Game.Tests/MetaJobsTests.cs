@@ -1,3 +1,5 @@
+extern alias server;
+
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -171,36 +173,62 @@ public class MetaJobsTests : IDisposable
 	[Fact]
 	public void F12TheMergePopupKeepsTheLocalOrTheCloudGame()
 	{
-		GameRun.StartInCity();
-		LoginManager login = LoginManager.Instance;
-		login.InitializeExternalPlatform();
-		string reply = "{\"errorCode\":\"409\",\"cloud\":{\"deviceId\":\"cloud-device\",\"playtime\":\"7200\",\"ship\":\"ship_dps_003\"}}";
+		server::GameServer gameServer = new server::GameServer(GameRun.ServerPort());
+		gameServer.Start();
+		GameRun.FrameSleepMs = 5;
+		try
+		{
+			// A first device signs in on the platform (Google Play): the account holds its game.
+			GameRun.StartInCity();
+			SignInOnThePlatform();
+			Assert.True(GameRun.Until(() => LoginManager.Instance.hasMergedWithExternal(), 2));
 
-		// The server refuses the link: the platform account holds another game.
-		InstanceManager.RequestNetwork.onMergeResponseError(JSON.Parse(reply));
-		GameRun.Frames(1);
-		PopupMergingAccounts popup = (PopupMergingAccounts)InstanceManager.PopupManager.GetLastPopup();
-		Assert.Equal("2h", popup.cloudGameplayTime.text);
-		Assert.Equal("Raven", popup.cloudHighestTierShipName.text);
-		Assert.Equal("3", popup.cloudHighestTierShipValue.text);
-		Assert.Equal("1", popup.localHighestTierShipValue.text);
-		Assert.Equal("Load the Google Play game", popup.cloudButtonLabel.text);
+			// A second device signs in with the same account: the server refuses, the player picks.
+			GameRun.StartInCity();
+			SignInOnThePlatform();
+			PopupMergingAccounts popup = MergePopup();
+			Assert.Equal("Raven", popup.cloudHighestTierShipName.text);
+			Assert.Equal("1", popup.cloudHighestTierShipValue.text);
+			Assert.Equal("1", popup.localHighestTierShipValue.text);
+			Assert.Equal("Load the Google Play game", popup.cloudButtonLabel.text);
+			// Keep local: the account is linked to this game in place of the other.
+			Click(popup.transform.Find("KeepLocal").gameObject, popup, "OnKeepLocalButtonClick");
+			Assert.True(GameRun.Until(() => LoginManager.Instance.hasMergedWithExternal(), 2));
+			string secondDevice = LoginManager.Instance.DeviceId;
+			long secondGame = InstanceManager.RequestNetwork.i_uid;
 
-		// Keep local: the account is linked to this game in place of the other.
-		List<string> social = new List<string>();
-		InstanceManager.RequestNetwork.onSocialResponse += (action, answer) => social.Add(action);
-		Click(popup.transform.Find("KeepLocal").gameObject, popup, "OnKeepLocalButtonClick");
-		Assert.Equal(new[] { RequestNetwork.ACTION_SOCIAL_ADD }, social.ToArray());
+			// A third device keeps the cloud game: it plays the second device's game, loaded again.
+			GameRun.StartInCity();
+			SignInOnThePlatform();
+			popup = MergePopup();
+			UISceneController city = UISceneController.Instance;
+			Click(popup.transform.Find("KeepCloud").gameObject, popup, "OnKeepCloudButtonClick");
+			Assert.Equal(secondDevice, LoginManager.Instance.DeviceId);
+			Assert.Equal(secondDevice, PlayerPrefs.GetString("LoginManager.DeviceId"));
+			WaitForANewCity(city);
+			Assert.Equal(secondGame, InstanceManager.RequestNetwork.i_uid);
+		}
+		finally
+		{
+			GameRun.FrameSleepMs = 0;
+			gameServer.Stop();
+		}
+	}
 
-		// Keep cloud: this device plays the other game and loads again.
-		InstanceManager.RequestNetwork.onMergeResponseError(JSON.Parse(reply));
-		GameRun.Frames(1);
-		popup = (PopupMergingAccounts)InstanceManager.PopupManager.GetLastPopup();
-		UISceneController city = UISceneController.Instance;
-		Click(popup.transform.Find("KeepCloud").gameObject, popup, "OnKeepCloudButtonClick");
-		Assert.Equal("cloud-device", login.DeviceId);
-		Assert.Equal("cloud-device", PlayerPrefs.GetString("LoginManager.DeviceId"));
-		WaitForANewCity(city);
+	/// <summary>The settings' platform button, as the player taps it.</summary>
+	private static void SignInOnThePlatform()
+	{
+		UnityEngine.Object.FindObjectOfType<TopUI>().OnSettingsButton();
+		GameRun.Frames(0.5f);
+		((SettingsUI)InstanceManager.PopupManager.GetLastPopup()).OnGameCenter();
+	}
+
+	private static PopupMergingAccounts MergePopup()
+	{
+		PopupMergingAccounts popup = null;
+		Assert.True(GameRun.Until(() => (popup = InstanceManager.PopupManager.GetLastPopup() as PopupMergingAccounts) != null, 5));
+		GameRun.Frames(0.5f);
+		return popup;
 	}
 
 	/// <summary>Loads the game again, as its reload does, back to the city.</summary>
