@@ -7,6 +7,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.IO.Compression;
 using System.Net;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -28,10 +29,12 @@ public class GameServer
 	private const long FIRST_UID = 100001;
 	private const int DAILY_MISSIONS_AMOUNT = 3;
 	private const string LOADING_STEP = "api/loading/step";
+	private const string ASSETS_FOLDER = "assets/";
 
 	private readonly object sync = new object();
 	private int port;
 	private string resourcesPath;
+	private string assetsPath;
 	private ServerRules rules;
 	private string universeText;
 	private HttpListener listener;
@@ -43,12 +46,14 @@ public class GameServer
 
 	/// <summary>
 	/// _resourcesPath is the game's Resources folder; by default it is looked for from the program's
-	/// folder and from the current folder upwards.
+	/// folder and from the current folder upwards. _assetsPath holds the files the game may download,
+	/// each as <version>/<path> (e.g. 2/rules/items.xml); none without it.
 	/// </summary>
-	public GameServer(int _port = DEFAULT_PORT, string _resourcesPath = null)
+	public GameServer(int _port = DEFAULT_PORT, string _resourcesPath = null, string _assetsPath = null)
 	{
 		port = _port;
 		resourcesPath = _resourcesPath ?? FindResources();
+		assetsPath = _assetsPath;
 		rules = new ServerRules(resourcesPath);
 	}
 
@@ -144,6 +149,11 @@ public class GameServer
 	private void Handle(HttpListenerContext _context)
 	{
 		string action = _context.Request.Url.AbsolutePath.Trim('/');
+		if(_context.Request.HttpMethod == "GET" && action.StartsWith(ASSETS_FOLDER))
+		{
+			ServeAsset(_context, action.Substring(ASSETS_FOLDER.Length));
+			return;
+		}
 		int status = 200;
 		JsonNode reply;
 		try
@@ -272,8 +282,7 @@ public class GameServer
 				return new JsonObject();
 
 			case "assets/lut":
-				// The game's own LUT: everything is up to date.
-				return JsonNode.Parse(File.ReadAllText(Path.Combine(resourcesPath, "assetsLUT.json")));
+				return GetAssetsLut();
 
 			case "api/leaderboard/global":
 			case "api/leaderboard/local":
@@ -600,6 +609,76 @@ public class GameServer
 			}
 		}
 		return candidates.Count > 0 ? candidates[random.Next(candidates.Count)] : null;
+	}
+
+	////////////
+	// ASSETS //
+	////////////
+
+	/// <summary>
+	/// {"http://127.0.0.1:port/assets/": {path: version}}: the files the server serves, each at the
+	/// highest version the assets folder holds it.
+	/// </summary>
+	private JsonNode GetAssetsLut()
+	{
+		JsonObject files = new JsonObject();
+		if(assetsPath != null && Directory.Exists(assetsPath))
+		{
+			foreach(string folder in Directory.GetDirectories(assetsPath))
+			{
+				int version;
+				if(!int.TryParse(Path.GetFileName(folder), NumberStyles.Integer, CultureInfo.InvariantCulture, out version))
+				{
+					continue;
+				}
+				foreach(string file in Directory.GetFiles(folder, "*", SearchOption.AllDirectories))
+				{
+					string path = Path.GetRelativePath(folder, file).Replace('\\', '/');
+					if(Player.ToLong(files[path]) < version)
+					{
+						files[path] = version;
+					}
+				}
+			}
+		}
+		JsonObject lut = new JsonObject();
+		lut["http://" + HOST + ":" + port + "/" + ASSETS_FOLDER] = files;
+		return lut;
+	}
+
+	/// <summary>
+	/// GET assets/<version>/<path>: the file of the assets folder, gzipped when <path>.gz is asked
+	/// for (as ResourceLoader first does); 404 when there is none.
+	/// </summary>
+	private void ServeAsset(HttpListenerContext _context, string _file)
+	{
+		bool gzip = _file.EndsWith(".gz");
+		string path = assetsPath != null ? Path.Combine(assetsPath, gzip ? _file.Substring(0, _file.Length - 3) : _file) : null;
+		byte[] body = path != null && File.Exists(path) ? File.ReadAllBytes(path) : null;
+		if(body != null && gzip)
+		{
+			MemoryStream zipped = new MemoryStream();
+			using(GZipStream zip = new GZipStream(zipped, CompressionMode.Compress))
+			{
+				zip.Write(body, 0, body.Length);
+			}
+			body = zipped.ToArray();
+		}
+
+		Console.WriteLine("[GameServer] GET " + ASSETS_FOLDER + _file + " " + (body != null ? 200 : 404));
+		try
+		{
+			_context.Response.StatusCode = body != null ? 200 : 404;
+			if(body != null)
+			{
+				_context.Response.OutputStream.Write(body, 0, body.Length);
+			}
+			_context.Response.Close();
+		}
+		catch(Exception e)
+		{
+			Console.WriteLine("[GameServer] Could not answer " + _file + ": " + e.Message);
+		}
 	}
 
 	/////////////////////////////

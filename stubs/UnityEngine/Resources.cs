@@ -114,6 +114,12 @@ namespace UnityEngine
 			return result.ToArray();
 		}
 
+		/// <summary>The asset of a file outside Resources, as Load reads its kind (AssetBundle).</summary>
+		internal static Object LoadBundleFile(string file)
+		{
+			return LoadFile(file, file, typeof(Object));
+		}
+
 		public static AsyncOperation UnloadUnusedAssets()
 		{
 			AsyncOperation op = new AsyncOperation();

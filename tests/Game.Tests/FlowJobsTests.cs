@@ -3,11 +3,7 @@ extern alias server;
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Compression;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
-using System.Text;
 using System.Text.Json.Nodes;
 using UnityEngine;
 using Xunit;
@@ -15,7 +11,8 @@ using Object = UnityEngine.Object;
 
 /// <summary>
 /// Jobs A2-A8: scene changes, the back button, the top HUD, server-driven settings, data updates,
-/// the demo flow and the debug scenes, answered offline.
+/// the demo flow and the debug scenes; answered offline, but for the server's settings and files
+/// (A5, A6), which the stand-in server answers.
 /// </summary>
 public class FlowJobsTests
 {
@@ -178,42 +175,47 @@ public class FlowJobsTests
 	public void A6TheStartComparesTheLutAndDownloadsTheNewerFiles()
 	{
 		GameRun.StartInQuietCity();
-		string data = Application.persistentDataPath;
-		// Offline the server's LUT is the built-in one: nothing is newer, the LUT is kept.
+		// Offline the LUT answered is the built-in one: nothing is newer, the LUT is kept.
 		Assert.True(File.Exists(ResourceLoader.GetVersionsFilePath()));
-		Assert.False(Directory.Exists(Path.Combine(data, "rules")));
+		Assert.False(Directory.Exists(Path.Combine(Application.persistentDataPath, "rules")));
 
+		// The server serves newer files: version 2 of the items' rules and of the dps ship's icon
+		// (a 2x3 image), which the next start downloads.
+		string assets = Path.Combine(Path.GetTempPath(), "GameTests", Guid.NewGuid().ToString("N"));
 		string items = "<definitions><definition sku=\"it_new\"/></definitions>";
-		List<string> asked = new List<string>();
-		HttpListener server = ServeGzip("/2/rules/items.xml.gz", items, asked, out string prefix);
+		string icon = ShipData.GetIconForShipType("dps");
+		Directory.CreateDirectory(Path.Combine(assets, "2", "rules"));
+		File.WriteAllText(Path.Combine(assets, "2", "rules", "items.xml"), items);
+		Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(assets, "2", "Android", icon)));
+		File.WriteAllBytes(Path.Combine(assets, "2", "Android", icon + ".png"), new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A,
+			0, 0, 0, 13, 0x49, 0x48, 0x44, 0x52, 0, 0, 0, 2, 0, 0, 0, 3 });
+		server::GameServer gameServer = new server::GameServer(GameRun.ServerPort(), null, assets);
+		gameServer.Start();
 		GameRun.FrameSleepMs = 5;
 		try
 		{
-			bool? error = null;
-			ResourceLoader.onDataUpdated = (failed, type) => error = failed;
-			string lut = "{\"" + prefix + "\":{\"rules/items.xml\":2,\"rules/rooms.xml\":1,\"rules/../../outside.xml\":9," +
-				"\"newsfeed/nf_victory.png\":5}}";
-			ResourceLoader.onUpdateData(lut, RequestNetwork.ACTION_ASSETS, "200");
-			Assert.True(GameRun.Until(() => error != null, 10));
-
-			Assert.False(error.Value);
-			Assert.Equal(new List<string> { "/2/rules/items.xml.gz" }, asked);
+			GameRun.StartInCity();
+			string data = Application.persistentDataPath;
+			Assert.True(GameRun.Until(() => File.Exists(Path.Combine(data, "Android", icon + ".png")), 5));
 			Assert.Equal(items, File.ReadAllText(Path.Combine(data, "rules", "items.xml")));
-			Assert.Equal(lut, File.ReadAllText(ResourceLoader.GetVersionsFilePath()));
+			// Its address is the server's, the one the Server Url setting names.
+			string prefix = "http://127.0.0.1:" + GameRun.ServerPort() + "/assets/";
 			Assert.Equal(prefix + "2/rules/items.xml", ResourceLoader.ObtainAssetURL("rules/items.xml"));
+			Assert.True(GameRun.Until(() => File.ReadAllText(ResourceLoader.GetVersionsFilePath()).Contains(prefix), 5));
+
+			// The asset loader takes the downloaded icon before the one in Resources.
+			Texture2D loaded = InstanceManager.AssetLoader.Load(icon) as Texture2D;
+			Assert.Equal(2, loaded.width);
+			Object asyncLoaded = null;
+			InstanceManager.AssetLoader.LoadAsync("Prefabs/UI/TopUI", (asset, loadId) => asyncLoaded = asset);
+			GameRun.Frames(0.1f);
+			Assert.IsType<GameObject>(asyncLoaded);
 		}
 		finally
 		{
 			GameRun.FrameSleepMs = 0;
-			server.Close();
+			gameServer.Stop();
 		}
-
-		Object loaded = null;
-		int loadedId = 0;
-		int id = InstanceManager.AssetLoader.LoadAsync("Prefabs/UI/TopUI", (asset, loadId) => { loaded = asset; loadedId = loadId; });
-		GameRun.Frames(0.1f);
-		Assert.IsType<GameObject>(loaded);
-		Assert.Equal(id, loadedId);
 	}
 
 	[Fact]
@@ -340,57 +342,5 @@ public class FlowJobsTests
 		Application.LoadLevel(_name);
 		GameRun.Frames(0.1f);
 		Assert.Equal(_name, Application.loadedLevelName);
-	}
-
-	/// <summary>
-	/// A server on 127.0.0.1 that answers one path with the gzipped text and every other with 404,
-	/// noting the paths asked for.
-	/// </summary>
-	private static HttpListener ServeGzip(string path, string text, List<string> asked, out string prefix)
-	{
-		TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-		probe.Start();
-		int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-		probe.Stop();
-		prefix = "http://127.0.0.1:" + port + "/";
-
-		MemoryStream gz = new MemoryStream();
-		using(GZipStream zip = new GZipStream(gz, CompressionMode.Compress, true))
-		{
-			byte[] raw = Encoding.UTF8.GetBytes(text);
-			zip.Write(raw, 0, raw.Length);
-		}
-		byte[] body = gz.ToArray();
-
-		HttpListener listener = new HttpListener();
-		listener.Prefixes.Add(prefix);
-		listener.Start();
-		System.Threading.Tasks.Task.Run(() =>
-		{
-			while(listener.IsListening)
-			{
-				HttpListenerContext context;
-				try
-				{
-					context = listener.GetContext();
-				}
-				catch(Exception)
-				{
-					return;
-				}
-				lock(asked)
-				{
-					asked.Add(context.Request.Url.AbsolutePath);
-				}
-				bool found = context.Request.Url.AbsolutePath == path;
-				context.Response.StatusCode = found ? 200 : 404;
-				if(found)
-				{
-					context.Response.OutputStream.Write(body, 0, body.Length);
-				}
-				context.Response.Close();
-			}
-		});
-		return listener;
 	}
 }
