@@ -827,7 +827,7 @@ public abstract class RequestNetwork : MonoBehaviour
 			return;
 		}
 
-		if(_request.channel == EChannel.Leaderboard)
+		if(IsCached(_request))
 		{
 			JSONNode cached = leaderboardCache.Get(GetCacheKey(_request));
 			if(cached != null)
@@ -851,8 +851,9 @@ public abstract class RequestNetwork : MonoBehaviour
 	}
 
 	/// <summary>
-	/// The login answer: {uid, token, isNewUser, serverTime, randomSeed, country, config}. Config
-	/// holds the server's Config parameters.
+	/// The login answer: {uid, token, isNewUser, serverTime, randomSeed, country, config,
+	/// customizer}. Config holds the server's Config parameters; a customizer, when there is one,
+	/// patches definitions and queues welcome popups (CustomizerManager).
 	/// </summary>
 	protected void OnLogged(JSONNode _response)
 	{
@@ -872,8 +873,13 @@ public abstract class RequestNetwork : MonoBehaviour
 
 		logged = true;
 		Debug.Log("[RequestNetwork] Logged in " + (IsOnline() ? "online" : "offline") + " as " + uid);
+		InstanceManager.MetricsManager.LoadingFunnel(MetricsManager.ELoadingFunnelStep.LOGIN_OK);
 
 		InstanceManager.Config.PopulateRewritableParamsFromServer(_response["config"]);
+		if(_response["customizer"] != null)
+		{
+			InstanceManager.CustomizerManager.processCustomizer(_response["customizer"]);
+		}
 
 		if(onAuthKey != null)
 		{
@@ -911,7 +917,7 @@ public abstract class RequestNetwork : MonoBehaviour
 				break;
 
 			case EChannel.Leaderboard:
-				if(leaderboardCache.ShouldISave(GetCacheKey(_request), _response))
+				if(IsCached(_request) && leaderboardCache.ShouldISave(GetCacheKey(_request), _response))
 				{
 					leaderboardCache.Save(GetCacheKey(_request), _response);
 				}
@@ -1095,6 +1101,15 @@ public abstract class RequestNetwork : MonoBehaviour
 			_request.data["transaction"] = _transaction.ToJSON();
 			_request.data["raw"] = _transaction.GetOriginalRaw();
 		}
+	}
+
+	/// <summary>
+	/// Leaderboards are kept a while; the league info is not, as LeaguesManager asks for it again
+	/// only when it has changed (a battle finished).
+	/// </summary>
+	private bool IsCached(Request _request)
+	{
+		return _request.channel == EChannel.Leaderboard && _request.action != ACTION_LEAGUE_INFO;
 	}
 
 	private string GetCacheKey(Request _request)

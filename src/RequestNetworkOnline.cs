@@ -57,6 +57,7 @@ public class RequestNetworkOnline : RequestNetwork
 		request.data["clientVersion"] = ClientVersion;
 		request.data["country"] = Country;
 		request.data["model"] = SystemInfo.deviceModel;
+		InstanceManager.MetricsManager.LoadingFunnel(MetricsManager.ELoadingFunnelStep.LOGIN);
 		SendToServer(request);
 	}
 
@@ -113,7 +114,8 @@ public class RequestNetworkOnline : RequestNetwork
 			return;
 		}
 
-		if(errorCode == OUT_OF_SYNC_STATUS)
+		// To a game action it means the data is out of sync; to a link it is the merge refusal.
+		if(errorCode == OUT_OF_SYNC_STATUS && request.channel == EChannel.Game)
 		{
 			NotifyNetError(json["errorCode"].AsInt, (string)json["errorDesc"], true);
 		}

@@ -7,6 +7,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.IO.Compression;
 using System.Net;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -28,10 +29,12 @@ public class GameServer
 	private const long FIRST_UID = 100001;
 	private const int DAILY_MISSIONS_AMOUNT = 3;
 	private const string LOADING_STEP = "api/loading/step";
+	private const string ASSETS_FOLDER = "assets/";
 
 	private readonly object sync = new object();
 	private int port;
 	private string resourcesPath;
+	private string assetsPath;
 	private ServerRules rules;
 	private string universeText;
 	private HttpListener listener;
@@ -43,12 +46,14 @@ public class GameServer
 
 	/// <summary>
 	/// _resourcesPath is the game's Resources folder; by default it is looked for from the program's
-	/// folder and from the current folder upwards.
+	/// folder and from the current folder upwards. _assetsPath holds the files the game may download,
+	/// each as <version>/<path> (e.g. 2/rules/items.xml); none without it.
 	/// </summary>
-	public GameServer(int _port = DEFAULT_PORT, string _resourcesPath = null)
+	public GameServer(int _port = DEFAULT_PORT, string _resourcesPath = null, string _assetsPath = null)
 	{
 		port = _port;
 		resourcesPath = _resourcesPath ?? FindResources();
+		assetsPath = _assetsPath;
 		rules = new ServerRules(resourcesPath);
 	}
 
@@ -144,6 +149,11 @@ public class GameServer
 	private void Handle(HttpListenerContext _context)
 	{
 		string action = _context.Request.Url.AbsolutePath.Trim('/');
+		if(_context.Request.HttpMethod == "GET" && action.StartsWith(ASSETS_FOLDER))
+		{
+			ServeAsset(_context, action.Substring(ASSETS_FOLDER.Length));
+			return;
+		}
 		int status = 200;
 		JsonNode reply;
 		try
@@ -236,6 +246,13 @@ public class GameServer
 			case "dailymissions/expired":
 				return ApplyDailyMissionsAction(player, _action, _data);
 
+			case "settings/device":
+				return player.profile["deviceSettings"] != null ? player.profile["deviceSettings"].DeepClone() : new JsonObject();
+
+			case "settings/language":
+				player.profile["language"] = Player.GetText(_data, "language");
+				return new JsonObject();
+
 			case "purchase/verify":
 				return VerifyPurchase(player, _data, ref _status);
 
@@ -265,8 +282,7 @@ public class GameServer
 				return new JsonObject();
 
 			case "assets/lut":
-				// The game's own LUT: everything is up to date.
-				return JsonNode.Parse(File.ReadAllText(Path.Combine(resourcesPath, "assetsLUT.json")));
+				return GetAssetsLut();
 
 			case "api/leaderboard/global":
 			case "api/leaderboard/local":
@@ -274,17 +290,13 @@ public class GameServer
 				return GetLeaderboard(player, _action, _data);
 
 			case "api/league/info":
-				// The server runs no league seasons.
-				JsonObject league = new JsonObject();
-				league["state"] = "MAINTENANCE";
-				return league;
+				return GetLeagueInfo(player);
 
 			case "api/social/mappings":
 				return GetSocialMappings(_data);
 
 			case "api/social/add":
-				player.socialIds[Player.GetText(_data, "platform")] = Player.GetText(_data, "userId");
-				return new JsonObject();
+				return AddSocialId(player, _data, ref _status);
 
 			default:
 				player.ApplyAction(_action, _data, rules, Now());
@@ -293,8 +305,8 @@ public class GameServer
 	}
 
 	/// <summary>
-	/// {uid, token, isNewUser, serverTime, randomSeed, country, config}; a device seen before logs
-	/// in as the same player.
+	/// {uid, token, isNewUser, serverTime, randomSeed, country, config, customizer}: the profile's
+	/// Config parameters and customizer, if any; a device seen before logs in as the same player.
 	/// </summary>
 	private JsonNode Login(JsonObject _data)
 	{
@@ -324,7 +336,11 @@ public class GameServer
 		reply["serverTime"] = Now();
 		reply["randomSeed"] = (player.uid % int.MaxValue).ToString(CultureInfo.InvariantCulture);
 		reply["country"] = player.country;
-		reply["config"] = new JsonObject();
+		reply["config"] = player.profile["config"] != null ? player.profile["config"].DeepClone() : new JsonObject();
+		if(player.profile["customizer"] != null)
+		{
+			reply["customizer"] = player.profile["customizer"].DeepClone();
+		}
 		return reply;
 	}
 
@@ -601,6 +617,76 @@ public class GameServer
 		return candidates.Count > 0 ? candidates[random.Next(candidates.Count)] : null;
 	}
 
+	////////////
+	// ASSETS //
+	////////////
+
+	/// <summary>
+	/// {"http://127.0.0.1:port/assets/": {path: version}}: the files the server serves, each at the
+	/// highest version the assets folder holds it.
+	/// </summary>
+	private JsonNode GetAssetsLut()
+	{
+		JsonObject files = new JsonObject();
+		if(assetsPath != null && Directory.Exists(assetsPath))
+		{
+			foreach(string folder in Directory.GetDirectories(assetsPath))
+			{
+				int version;
+				if(!int.TryParse(Path.GetFileName(folder), NumberStyles.Integer, CultureInfo.InvariantCulture, out version))
+				{
+					continue;
+				}
+				foreach(string file in Directory.GetFiles(folder, "*", SearchOption.AllDirectories))
+				{
+					string path = Path.GetRelativePath(folder, file).Replace('\\', '/');
+					if(Player.ToLong(files[path]) < version)
+					{
+						files[path] = version;
+					}
+				}
+			}
+		}
+		JsonObject lut = new JsonObject();
+		lut["http://" + HOST + ":" + port + "/" + ASSETS_FOLDER] = files;
+		return lut;
+	}
+
+	/// <summary>
+	/// GET assets/<version>/<path>: the file of the assets folder, gzipped when <path>.gz is asked
+	/// for (as ResourceLoader first does); 404 when there is none.
+	/// </summary>
+	private void ServeAsset(HttpListenerContext _context, string _file)
+	{
+		bool gzip = _file.EndsWith(".gz");
+		string path = assetsPath != null ? Path.Combine(assetsPath, gzip ? _file.Substring(0, _file.Length - 3) : _file) : null;
+		byte[] body = path != null && File.Exists(path) ? File.ReadAllBytes(path) : null;
+		if(body != null && gzip)
+		{
+			MemoryStream zipped = new MemoryStream();
+			using(GZipStream zip = new GZipStream(zipped, CompressionMode.Compress))
+			{
+				zip.Write(body, 0, body.Length);
+			}
+			body = zipped.ToArray();
+		}
+
+		Console.WriteLine("[GameServer] GET " + ASSETS_FOLDER + _file + " " + (body != null ? 200 : 404));
+		try
+		{
+			_context.Response.StatusCode = body != null ? 200 : 404;
+			if(body != null)
+			{
+				_context.Response.OutputStream.Write(body, 0, body.Length);
+			}
+			_context.Response.Close();
+		}
+		catch(Exception e)
+		{
+			Console.WriteLine("[GameServer] Could not answer " + _file + ": " + e.Message);
+		}
+	}
+
 	/////////////////////////////
 	// LEADERBOARDS AND SOCIAL //
 	/////////////////////////////
@@ -698,35 +784,189 @@ public class GameServer
 	}
 
 	/// <summary>
+	/// {state, seasonSku, timeOver, leagueSku, score, position, ranking}: the season running now and
+	/// the player's league in it, none before the first arena battle (YOU_NEED_TO_FIGHT_PVP); the
+	/// ranking lists the players of that league, best ELO first. Without seasons, MAINTENANCE.
+	/// </summary>
+	private JsonNode GetLeagueInfo(Player _player)
+	{
+		JsonObject reply = new JsonObject();
+		double timeOver;
+		ServerRules.Definition season = GetCurrentSeason(out timeOver);
+		if(season == null)
+		{
+			reply["state"] = "MAINTENANCE";
+			return reply;
+		}
+		reply["seasonSku"] = season.Sku;
+		reply["timeOver"] = ((long)timeOver).ToString(CultureInfo.InvariantCulture);
+
+		ServerRules.Definition league = GetLeague(_player);
+		if(league == null)
+		{
+			reply["state"] = "YOU_NEED_TO_FIGHT_PVP";
+			return reply;
+		}
+
+		JsonArray ranking = new JsonArray();
+		foreach(Player listed in GetSortedPlayers())
+		{
+			if(GetLeague(listed) == league)
+			{
+				JsonObject entry = GetLeaderboardEntry(listed);
+				entry["position"] = (ranking.Count + 1).ToString(CultureInfo.InvariantCulture);
+				ranking.Add(entry);
+				if(listed == _player)
+				{
+					reply["position"] = Player.GetText(entry, "position");
+				}
+			}
+		}
+		reply["state"] = "FIGHTING_IN_A_LEAGUE";
+		reply["leagueSku"] = league.Sku;
+		reply["score"] = _player.Elo.ToString(CultureInfo.InvariantCulture);
+		reply["ranking"] = ranking;
+		return reply;
+	}
+
+	/// <summary>
+	/// The "seasons" definitions follow one another in file order, each lasting its duration
+	/// (seconds), over and over since 1970; _timeOver is the time the current one ends.
+	/// </summary>
+	private ServerRules.Definition GetCurrentSeason(out double _timeOver)
+	{
+		List<ServerRules.Definition> seasons = rules.GetDefinitions("seasons");
+		long cycle = 0;
+		foreach(ServerRules.Definition season in seasons)
+		{
+			cycle += season.GetInt("duration", 0);
+		}
+		double now = Now();
+		double elapsed = cycle > 0 ? now % cycle : 0;
+		foreach(ServerRules.Definition season in seasons)
+		{
+			int duration = season.GetInt("duration", 0);
+			if(elapsed < duration)
+			{
+				_timeOver = now - elapsed + duration;
+				return season;
+			}
+			elapsed -= duration;
+		}
+		_timeOver = 0;
+		return null;
+	}
+
+	/// <summary>
+	/// The highest league whose minScore the player's ELO reaches; null before any arena battle.
+	/// </summary>
+	private ServerRules.Definition GetLeague(Player _player)
+	{
+		ServerRules.Definition league = null;
+		if(_player.GetLong("totalWins") + _player.GetLong("totalLosses") > 0)
+		{
+			foreach(ServerRules.Definition definition in rules.GetDefinitions("leagues"))
+			{
+				int minScore = definition.GetInt("minScore", 0);
+				if(minScore <= _player.Elo && (league == null || minScore > league.GetInt("minScore", 0)))
+				{
+					league = definition;
+				}
+			}
+		}
+		return league;
+	}
+
+	/// <summary>
 	/// {platforms: {platform: [ids]}} in, {gamecenter, facebook, googleplay: [uids]} back: the
-	/// players who linked those platform ids (api/social/add).
+	/// players who linked those platform ids (api/social/add). The game names its own platform's
+	/// friends by its login platform ("ios", "android"), whose key is gamecenter or googleplay.
 	/// </summary>
 	private JsonNode GetSocialMappings(JsonObject _data)
 	{
-		JsonObject platforms = _data["platforms"] as JsonObject;
 		JsonObject reply = new JsonObject();
 		foreach(string platform in new string[] { "gamecenter", "facebook", "googleplay" })
 		{
-			JsonArray uids = new JsonArray();
-			JsonArray ids = platforms != null ? platforms[platform] as JsonArray : null;
-			if(ids != null)
+			reply[platform] = new JsonArray();
+		}
+		JsonObject platforms = _data["platforms"] as JsonObject;
+		if(platforms == null)
+		{
+			return reply;
+		}
+		foreach(KeyValuePair<string, JsonNode> pair in platforms)
+		{
+			string platform = pair.Key == "ios" ? "gamecenter" : pair.Key == "android" ? "googleplay" : pair.Key;
+			JsonArray uids = reply[platform] as JsonArray;
+			JsonArray ids = pair.Value as JsonArray;
+			if(uids == null || ids == null)
 			{
-				foreach(JsonNode id in ids)
+				continue;
+			}
+			foreach(JsonNode id in ids)
+			{
+				Player linked = FindLinked(platform, Player.Text(id));
+				if(linked != null)
 				{
-					string socialId = Player.Text(id);
-					foreach(Player player in players)
-					{
-						string linked;
-						if(player.socialIds.TryGetValue(platform, out linked) && linked == socialId)
-						{
-							uids.Add(player.uid.ToString(CultureInfo.InvariantCulture));
-						}
-					}
+					uids.Add(linked.uid.ToString(CultureInfo.InvariantCulture));
 				}
 			}
-			reply[platform] = uids;
 		}
 		return reply;
+	}
+
+	/// <summary>
+	/// Links a platform id (userId) to the player. An id already linked to another player's game is
+	/// refused, 409 with that game as "cloud": {deviceId, playtime (seconds since it was made), ship
+	/// (its highest level ship)}, unless the link is to be overwritten: then it moves here.
+	/// </summary>
+	private JsonNode AddSocialId(Player _player, JsonObject _data, ref int _status)
+	{
+		string platform = Player.GetText(_data, "platform");
+		Player linked = FindLinked(platform, Player.GetText(_data, "userId"));
+		if(linked != null && linked != _player)
+		{
+			if(Player.GetText(_data, "overwrite") != "true")
+			{
+				_status = 409;
+				JsonObject cloud = new JsonObject();
+				cloud["deviceId"] = linked.deviceId;
+				cloud["playtime"] = ((long)(Now() - linked.created)).ToString(CultureInfo.InvariantCulture);
+				cloud["ship"] = GetBestShipSku(linked);
+				JsonObject refusal = NewError(409, "The account holds another game");
+				refusal["cloud"] = cloud;
+				return refusal;
+			}
+			linked.socialIds.Remove(platform);
+		}
+		_player.socialIds[platform] = Player.GetText(_data, "userId");
+		return new JsonObject();
+	}
+
+	private Player FindLinked(string _platform, string _socialId)
+	{
+		string linked;
+		return players.Find(p => p.socialIds.TryGetValue(_platform, out linked) && linked == _socialId);
+	}
+
+	private string GetBestShipSku(Player _player)
+	{
+		string best = string.Empty;
+		int bestLevel = -1;
+		JsonArray ships = _player.profile["ships"] as JsonArray;
+		if(ships != null)
+		{
+			foreach(JsonNode ship in ships)
+			{
+				ServerRules.Definition definition = rules.GetDefinition("ships", Player.GetText(ship, "sku"));
+				if(definition != null && definition.GetInt("levelId", 0) > bestLevel)
+				{
+					bestLevel = definition.GetInt("levelId", 0);
+					best = definition.Sku;
+				}
+			}
+		}
+		return best;
 	}
 
 	private List<Player> GetSortedPlayers()

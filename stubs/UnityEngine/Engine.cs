@@ -132,6 +132,7 @@ namespace UnityEngine
 			Screen.Reset();
 			fixedTimeAccumulated = 0f;
 			Application.Reset();
+			Social.Reset();
 			Random.InitState(Random.DefaultSeed);
 			QuitRequested = false;
 		}

@@ -118,6 +118,12 @@ namespace UnityEngine
 			return result.ToArray();
 		}
 
+		/// <summary>The asset of a file outside Resources, as Load reads its kind (AssetBundle).</summary>
+		internal static Object LoadBundleFile(string file)
+		{
+			return LoadFile(file, file, typeof(Object));
+		}
+
 		public static AsyncOperation UnloadUnusedAssets()
 		{
 			AsyncOperation op = new AsyncOperation();

@@ -22,12 +22,16 @@ public static class GameRun
 	/// <summary>
 	/// Starts the game and runs it until the city scene is up; fails after a minute of game time.
 	/// The profile is a new player's: unless _newPlayer, each time it is loaded, before the city's
-	/// flow reads it, the player is made one past the start (PassTheStart).
+	/// flow reads it, the player is made one past the start (PassTheStart). A new device unless
+	/// _sameDevice: then the last run's data folder (the device id) is kept.
 	/// </summary>
-	public static void StartInCity(bool _newPlayer = false)
+	public static void StartInCity(bool _newPlayer = false, bool _sameDevice = false)
 	{
 		EndPreviousRun();
-		Engine.DataPath = Path.Combine(Path.GetTempPath(), "GameTests", Guid.NewGuid().ToString("N"));
+		if(!_sameDevice)
+		{
+			Engine.DataPath = Path.Combine(Path.GetTempPath(), "GameTests", Guid.NewGuid().ToString("N"));
+		}
 		Scenes.Install();
 		if(!_newPlayer)
 		{
@@ -60,9 +64,9 @@ public static class GameRun
 	/// first mission's briefing), answering each with its first option, so the city's buttons are
 	/// free.
 	/// </summary>
-	public static void StartInQuietCity()
+	public static void StartInQuietCity(bool _sameDevice = false)
 	{
-		StartInCity();
+		StartInCity(_sameDevice);
 		Frames(3);
 		PlaySpeeches();
 	}

@@ -1,3 +1,5 @@
+extern alias server;
+
 using System.Collections.Generic;
 using System.Linq;
 using SimpleJSON;
@@ -6,95 +8,106 @@ using Xunit;
 
 /// <summary>
 /// Jobs F1-F6: rankings, leagues, daily missions, settings, profile and Facebook, local
-/// notifications; offline, through the city's buttons and the popups' prefab files.
+/// notifications, through the city's buttons and the popups' prefab files; offline, but for the
+/// rankings of the players the stand-in server knows.
 /// </summary>
 public class SocialJobsTests
 {
 	[Fact]
-	public void RankingsFillTheGlobalAndRegionLeaderboardsFromTheOfflineReplies()
+	public void RankingsListThePlayersTheServerKnowsAndTheFriendsWhoPlay()
 	{
-		GameRun.StartInCity();
-		RankingsPopup popup = OpenRankings();
-		List<string> answered = RecordLeaderboardReplies();
-
-		Click(popup.topPlayerTab);
-		Assert.True(GameRun.Until(() => popup.leaderboardBody.gameObject.activeSelf, 2));
-		UIToggle global = SubTab(popup, "globalTab");
-		UIToggle region = SubTab(popup, "regionTab");
-
-		UICamera.Notify(global.gameObject, "OnClick", null);
-		Assert.Equal("--", popup.leaderboardBody.rankValue.text);
-		Assert.True(GameRun.Until(() => popup.leaderboardBody.rankValue.text == "1", 2));
-		RankingLineWidget line = popup.playersGrid.GetComponentsInChildren<RankingLineWidget>().Single();
-		Assert.Equal("Captain", line.nickName.text);
-		Assert.Equal("1000", line.eloLabel.text);
-		Assert.Equal(InstanceManager.RequestNetwork.i_uid, line.uid);
-		Assert.NotNull(line.shipIcon.mainTexture);
-
-		Click(region.gameObject);
-		Assert.True(GameRun.Until(() => answered.Contains("/api/leaderboard/local"), 2));
-		Assert.Equal("1", popup.leaderboardBody.rankValue.text);
-		Assert.Equal(new[] { "/api/leaderboard/global", "/api/leaderboard/local" }, answered.ToArray());
-
-		// What a server answers for six players: every row in the list's view shows.
-		JSONArray players = new JSONArray();
-		for(int i = 0; i < 6; i++)
+		server::GameServer gameServer = new server::GameServer(GameRun.ServerPort());
+		gameServer.Start();
+		GameRun.FrameSleepMs = 5;
+		try
 		{
-			players.Add(JSON.Parse("{\"uid\":\"" + (InstanceManager.RequestNetwork.i_uid + i) + "\",\"name\":\"P" + i + "\",\"score\":\"" + (1000 - i) + "\",\"mostUsedShip\":\"dps\"}"));
-		}
-		JSONClass reply = new JSONClass();
-		reply["current"] = players;
-		reply["starting"] = players;
-		InstanceManager.RequestNetwork.onLeaderboardResponse("/api/leaderboard/local", reply);
-		GameRun.Frames(0.1f);
-		Assert.Equal(6, popup.playersGrid.GetComponentsInChildren<RankingLineWidget>().Length);
-		int replies = answered.Count;
+			// A friend of the Facebook test user (Resources/FacebookSettings) plays on another device.
+			GameRun.StartInCity();
+			long friend = InstanceManager.RequestNetwork.i_uid;
+			gameServer.FindPlayer(friend).socialIds["facebook"] = "100000000000002";
+			// Another player, who is no friend.
+			GameRun.StartInCity();
+			long other = InstanceManager.RequestNetwork.i_uid;
 
-		// Friends need the platform's sign-in, which no game service here gives: the tab asks to
-		// sign in and requests nothing.
-		Click(popup.friendsTab);
-		Assert.True(GameRun.Until(() => popup.friendsBody.gameObject.activeSelf, 2));
-		Assert.True(popup.friendsBody.gamecenterMessage.activeSelf);
-		Assert.False(popup.IsLoadingOn());
-		GameRun.Frames(0.2f);
-		Assert.Equal(replies, answered.Count);
+			GameRun.StartInCity();
+			long me = InstanceManager.RequestNetwork.i_uid;
+			RankingsPopup popup = OpenRankings();
+			List<string> answered = RecordLeaderboardReplies();
+			Click(popup.topPlayerTab);
+			Assert.True(GameRun.Until(() => popup.leaderboardBody.gameObject.activeSelf, 2));
+			UIToggle global = SubTab(popup, "globalTab");
+			UIToggle region = SubTab(popup, "regionTab");
+
+			UICamera.Notify(global.gameObject, "OnClick", null);
+			Assert.Equal("--", popup.leaderboardBody.rankValue.text);
+			Assert.True(GameRun.Until(() => popup.leaderboardBody.rankValue.text == "3", 2));
+			// Every row in the list's view shows, with its ship's icon.
+			Assert.Equal(new[] { friend, other, me }, Lines(popup).Select(l => l.uid).ToArray());
+			Assert.Equal("1000", Lines(popup)[2].eloLabel.text);
+			Assert.NotNull(Lines(popup)[2].shipIcon.mainTexture);
+			Click(region.gameObject);
+			Assert.True(GameRun.Until(() => answered.Contains("/api/leaderboard/local"), 2));
+			Assert.Equal(3, Lines(popup).Length);
+
+			// Friends need the platform's sign-in: then the friends the server maps are asked for,
+			// none yet, and the player's own line shows. With Facebook the friend who plays joins.
+			Click(popup.friendsTab);
+			FriendsBody friends = popup.friendsBody;
+			Assert.True(GameRun.Until(() => friends.gameObject.activeSelf, 2));
+			Assert.True(friends.gamecenterMessage.activeSelf);
+			GameRun.Click(friends.gameCenterLoginBtn);
+			Assert.True(GameRun.Until(() => answered.Contains("/api/leaderboard/friends"), 2));
+			Assert.Equal(new[] { me }, Lines(popup).Select(l => l.uid).ToArray());
+			GameRun.Click(friends.facebookLoginBtn);
+			Assert.True(GameRun.Until(() => Lines(popup).Length == 2, 3));
+			Assert.Equal(new[] { friend, me }, Lines(popup).Select(l => l.uid).ToArray());
+		}
+		finally
+		{
+			GameRun.FrameSleepMs = 0;
+			gameServer.Stop();
+		}
 	}
 
 	[Fact]
-	public void LeaguesShowMaintenanceOfflineThenALeagueRankingAndItsBonusFromTheServersReply()
+	public void LeaguesAskForAnArenaBattleFirstThenRankThePlayerInTheLeagueOfItsScore()
 	{
 		GameRun.StartInCity();
 		RankingsPopup popup = OpenRankings();
-		LeaguesManager manager = InstanceManager.LeaguesManager;
-
 		PopupLeagues leagues = ShownLeagues(popup);
-		Assert.True(leagues.maintenancePage.activeSelf);
-		Assert.False(leagues.fightButton.gameObject.activeSelf);
-		manager.ApplyBonusWhenBattleWon();
-		Assert.Null(manager.GetBonusRawTransactionOfEndOfBattleWon());
+		// Before any arena battle: the leagues' info, with the time left of the season.
+		Assert.True(leagues.infoPage.activeSelf);
+		Assert.NotEqual(string.Empty, leagues.timeLeftLabel.text);
 
-		// What a server answers for a player fighting in the silver league.
-		string me = InstanceManager.RequestNetwork.uid;
-		double timeOver = InstanceManager.RequestNetwork.GetServerTime() + 7200;
-		InstanceManager.RequestNetwork.onLeaderboardResponse("/api/league/info", JSON.Parse(
-			"{\"state\":\"FIGHTING_IN_A_LEAGUE\",\"seasonSku\":\"season_001\",\"leagueSku\":\"league_silver\",\"score\":\"1250\"," +
-			"\"position\":\"2\",\"timeOver\":\"" + (long)timeOver + "\",\"ranking\":[" +
-			"{\"uid\":\"7\",\"name\":\"Rival\",\"position\":\"1\",\"previousPosition\":\"2\",\"score\":\"1300\",\"totalWin\":\"3\",\"totalLoss\":\"1\"}," +
-			"{\"uid\":\"" + me + "\",\"name\":\"Captain\",\"position\":\"2\",\"previousPosition\":\"1\",\"score\":\"1250\"}]}"));
-		Click(popup.topPlayerTab);
-		Click(popup.leaguesTab);
+		// Its fight button: offline, a match against the computer, from which the player retreats.
+		Click(leagues.fightButton.gameObject);
+		PvPFightManager fight = null;
+		Assert.True(GameRun.Until(() => (fight = Object.FindObjectOfType<PvPFightManager>()) != null && fight.state == PvPFightManager.EFightState.FIGHT, 20));
+		ExternalViewUI hud = fight.GetHud();
+		GameRun.Click(hud.retreatBtn);
+		GameRun.Frames(0.5f);
+		PopupMessage confirm = InstanceManager.PopupManager.GetLastPopup() as PopupMessage;
+		GameRun.Click(confirm.yesButton);
+		PopupPvPBattleResults results = null;
+		Assert.True(GameRun.Until(() => (results = Object.FindObjectOfType<PopupPvPBattleResults>()) != null, 10));
+		GameObject background = results.transform.Find("Background").gameObject;
+		Assert.True(GameRun.Until(() => results.IsClosed() || (GameRun.Click(background) && false), 10));
 
+		// Back in the city the arena opens again: the battle counts, the player joins the league of
+		// its score.
+		Assert.True(GameRun.Until(() => (popup = Object.FindObjectOfType<RankingsPopup>()) != null && Application.loadedLevelName == GameRun.City, 30));
 		leagues = ShownLeagues(popup);
+		Assert.True(leagues.joinPage.activeSelf);
+		Assert.Equal("Bronze league", leagues.joinLeagueWidget.leagueName.text);
+		Assert.Equal("1000", leagues.joinScoreLabel.text);
+		Click(leagues.continueButton);
+		GameRun.Frames(0.2f);
 		Assert.True(leagues.rankingPage.activeSelf);
-		Assert.True(leagues.fightButton.gameObject.activeSelf);
-		Assert.Equal("Silver league", leagues.rankingLeagueWidget.leagueName.text);
-		Assert.Equal("100", leagues.rankingLeagueWidget.leagueBonusValue.text);
-		Assert.Equal("2", leagues.myPositionLabel.text);
-		LeaguesLineWidget[] lines = leagues.rankingGrid.GetComponentsInChildren<LeaguesLineWidget>();
-		Assert.Equal(new[] { "Rival", "Captain" }, lines.Select(l => l.nameLabel.text).ToArray());
-		Assert.Equal("75%", lines[0].battleWinsRatioLabel.text);
-		manager.ApplyBonusWhenBattleWon();
-		Assert.Equal("sc:100", manager.GetBonusRawTransactionOfEndOfBattleWon());
+		Assert.Equal("50", leagues.rankingLeagueWidget.leagueBonusValue.text);
+		Assert.Equal("1", leagues.myPositionLabel.text);
+		LeaguesLineWidget line = leagues.rankingGrid.GetComponentsInChildren<LeaguesLineWidget>().Single();
+		Assert.Equal("Captain", line.nameLabel.text);
+		Assert.Equal("0%", line.battleWinsRatioLabel.text);
 
 		Click(leagues.infoButton);
 		PopupInfoLeagues info = null;
@@ -117,9 +130,13 @@ public class SocialJobsTests
 			"{\"state\":\"FIGHTING_IN_A_LEAGUE\",\"seasonSku\":\"season_001\",\"leagueSku\":\"league_gold\",\"score\":\"1510\"," +
 			"\"position\":\"9\",\"change\":\"PROMOTED\",\"timeOver\":\"" + (long)timeOver + "\",\"ranking\":[]}"));
 
+		// The player, who had not fought yet, is first told its league; then the promotion shows.
 		Click(popup.topPlayerTab);
 		Click(popup.leaguesTab);
 		PopupLeagues leagues = ShownLeagues(popup);
+		Assert.True(leagues.joinPage.activeSelf);
+		Click(leagues.continueButton);
+		GameRun.Frames(0.2f);
 		Assert.True(leagues.promotionPage.activeSelf);
 		Assert.Equal("Promoted!", leagues.promotionTitleLabel.text);
 		Assert.Equal("Gold league", leagues.promotionLeagueWidget.leagueName.text);
@@ -421,6 +438,11 @@ public class SocialJobsTests
 	private static UIToggle SubTab(RankingsPopup _popup, string _name)
 	{
 		return _popup.leaderboardBody.topPlayerOptions.transform.Find(_name).GetComponent<UIToggle>();
+	}
+
+	private static RankingLineWidget[] Lines(RankingsPopup _popup)
+	{
+		return _popup.playersGrid.GetComponentsInChildren<RankingLineWidget>();
 	}
 
 	private static List<string> RecordLeaderboardReplies()
