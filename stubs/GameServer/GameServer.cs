@@ -349,9 +349,9 @@ public class GameServer
 	///////////
 
 	/// <summary>
-	/// Opens the real-time socket of a match against the bot, which flies a copy of the player's
-	/// ship at full hull; the player's ship fights with the hull the game sends (hp): {battlesDisabled,
-	/// host, port, ticket}.
+	/// Opens the real-time socket of a match against the bot, which flies the stock ship of the
+	/// player's ship type (its first level, with its default rooms) at full hull; the player's ship
+	/// fights with the hull the game sends (hp): {battlesDisabled, host, port, ticket}.
 	/// </summary>
 	private JsonNode OpenMatch(Player _player, JsonObject _data)
 	{
@@ -362,14 +362,12 @@ public class GameServer
 		}
 
 		JsonObject ship = _player.GetShip((int)Player.ToLong(_data["sid"])) ?? _player.GetCurrentShip();
-		JsonObject botShip = ship != null ? (JsonObject)ship.DeepClone() : new JsonObject();
+		string type = rules.GetDefinition("ships", Player.GetText(ship, "sku")).Get("type");
+		JsonObject botShip = new JsonObject();
 		botShip["sid"] = "1";
-		botShip.Remove("hp");
-		botShip.Remove("upgradeSku");
-		botShip.Remove("upgradeStart");
-		botShip.Remove("upgradeEnd");
+		botShip["sku"] = rules.FindAll("ships", "type", type).Find(d => d.Get("levelId") == "1").Sku;
 
-		JsonObject playerShip = ship != null ? (JsonObject)ship.DeepClone() : new JsonObject();
+		JsonObject playerShip = (JsonObject)ship.DeepClone();
 		if(_data["hp"] != null)
 		{
 			playerShip["hp"] = Player.GetText(_data, "hp");

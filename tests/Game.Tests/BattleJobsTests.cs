@@ -94,22 +94,9 @@ public class BattleJobsTests
 			Assert.True(RealTimeNetwork.Instance.IsConnected());
 			Assert.Equal("127.0.0.1", RealTimeNetwork.Instance.Host);
 
-			// The player fires the laser at the bot's rooms, the shield first as in D1, until a ship
-			// is down: the server's master copies decide who, and the ELO follows.
-			EndFight end = null;
-			EventManager.Instance.AddEventListener(EventManager.EventName.EndFight, new GameRun.Listener(e => end = e as EndFight));
-			RoomButton laser = Object.FindObjectsOfType<RoomButton>().Single(b => b.transform.parent.name == "Pos_0");
-			Assert.True(GameRun.Until(delegate()
-			{
-				ContextHUD target = Object.FindObjectsOfType<ContextHUD>().Where(m => m.room != null && m.room.model.owner == server::GameServer.BOT_ID && m.room.model.currentHP > 0)
-					.OrderBy(m => m.room.model.roomData.sku != "shield_001").FirstOrDefault();
-				if(ShipControl.savedTarget == null && target != null)
-				{
-					UICamera.Notify(laser.gameObject, "OnClick", null);
-					UICamera.Notify(target.gameObject, "OnClick", null);
-				}
-				return end != null;
-			}, 120), "The fight did not end");
+			// The player fires the laser at the bot's rooms until a ship is down: the server's master
+			// copies decide who, and the ELO follows.
+			EndFight end = FightToTheEnd();
 			Assert.Equal(0, end.reason);
 			ShipModel loser = fight.GetEnemyShip(end.winner).model;
 			Assert.True(loser.currentHP <= 0 || !loser.HasRoomsAlive());
@@ -179,6 +166,20 @@ public class BattleJobsTests
 			PassMissionSpeech();
 			long me = InstanceManager.RequestNetwork.i_uid;
 
+			// The player's Raven is made level 2 at once (PC): it outclasses the bot's stock Raven.
+			GameRun.Click(Object.FindObjectOfType<CityUI>().hangarButton.gameObject);
+			GameRun.Frames(2.5f);
+			NewHangarUI hangar = Object.FindObjectOfType<NewHangarUI>();
+			GameRun.Click(hangar.infoPanel.shipOptions.upgradeBtn);
+			GameRun.Frames(1);
+			GameRun.Click(hangar.upgradePanel.instantUpgradeBtn.gameObject);
+			GameRun.Frames(0.5f);
+			GameRun.Click(hangar.upgradePanel.backBtn.gameObject);
+			GameRun.Frames(1);
+			GameRun.Click(hangar.backToCityBtn.gameObject);
+			GameRun.Frames(2.5f);
+			Assert.Equal("ship_dps_002", server::Player.GetText(gameServer.FindPlayer(me).GetCurrentShip(), "sku"));
+
 			// A first arena battle, left by retreat, puts the player in a league: back in the city
 			// the arena shows the bronze league's ranking, and its fight button starts a match.
 			GameRun.ClickArenaFight();
@@ -197,23 +198,10 @@ public class BattleJobsTests
 			UICamera.Notify(leagues.fightButton.gameObject, "OnClick", null);
 			WaitForFight();
 
-			// The stand-in plays no fight out: the end a server sends when the bot's ship is down
-			// arrives on the socket's queue.
-			GameMessage.Message won = new GameMessage.Message();
-			won.type = GameMessage.Message.MessageType.END_BATTLE;
-			won.endBattle = new GameMessage.EndBattle();
-			won.endBattle.endBattleState = GameMessage.EndBattle.BattleStateType.SERVER;
-			won.endBattle.winnerId = me;
-			won.endBattle.winnerOutcome = new GameMessage.EndBattle.RankingOutcome();
-			won.endBattle.winnerOutcome.currentELO = 1000;
-			won.endBattle.winnerOutcome.deltaELO = 20;
-			won.endBattle.winnerOutcome.currentLeague = "league_bronze";
-			won.endBattle.loserOutcome = new GameMessage.EndBattle.RankingOutcome();
-			lock(RealTimeNetwork.Instance.recieveMutex)
-			{
-				RealTimeNetwork.Instance.messagesToProcess.Enqueue(won);
-			}
-			EndFight end = WaitForEnd(10);
+			// The league's match, won against the bot's ship on the server's clock.
+			GameRun.FrameSleepMs = 33;
+			EndFight end = FightToTheEnd();
+			GameRun.FrameSleepMs = 5;
 			Assert.Equal(me, end.winner);
 			Assert.Equal(0, end.reason);
 			Assert.Equal(1000, user.elo);
@@ -244,8 +232,7 @@ public class BattleJobsTests
 	public void D4BALostBattleOnTheMapShowsItsSummaryAfterTheCrewsAdviceAndTheShipGoesBack()
 	{
 		GameRun.StartInCity();
-		// The player has had the special room's tutorial: the battle reminds of the special room.
-		InstanceManager.FlowManager.PersistFinishTutorial(FlowManager.ETutorialType.BattleSpecialRoom);
+		// The player has had the special room's tutorial (GameRun): the battle reminds of it.
 		SailTo("node_oasis");
 		Assert.True(GameRun.Until(() => PassSpeeches() && Object.FindObjectOfType<TavernUI>() != null, 30));
 		SailTo("node_scavengers");
@@ -284,6 +271,29 @@ public class BattleJobsTests
 	}
 
 	// ---- helpers ----
+
+	/// <summary>
+	/// Fires the player's laser at the enemy's rooms, its laser first, until the fight ends.
+	/// </summary>
+	private static EndFight FightToTheEnd()
+	{
+		EndFight end = null;
+		EventManager.Instance.AddEventListener(EventManager.EventName.EndFight, new GameRun.Listener(e => end = e as EndFight));
+		long me = InstanceManager.RequestNetwork.i_uid;
+		RoomButton laser = Object.FindObjectsOfType<RoomButton>().Single(b => b.transform.parent.name == "Pos_0");
+		Assert.True(GameRun.Until(delegate()
+		{
+			ContextHUD target = Object.FindObjectsOfType<ContextHUD>().Where(m => m.room != null && m.room.model.owner != me && m.room.model.currentHP > 0)
+				.OrderBy(m => m.room.model.roomData.sku != "laser_001").FirstOrDefault();
+			if(ShipControl.savedTarget == null && target != null)
+			{
+				UICamera.Notify(laser.gameObject, "OnClick", null);
+				UICamera.Notify(target.gameObject, "OnClick", null);
+			}
+			return end != null;
+		}, 120), "The fight did not end");
+		return end;
+	}
 
 	private static PvPFightManager WaitForFight()
 	{
