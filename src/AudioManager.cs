@@ -216,7 +216,7 @@ public class AudioManager : MonoBehaviour
 		AudioClip clip = null;
 		if(!string.IsNullOrEmpty(_path) && !clipsCache.TryGetValue(_path, out clip))
 		{
-			clip = Resources.Load(_path) as AudioClip;
+			clip = Resources.Load(_path, typeof(AudioClip)) as AudioClip;
 			if(clip != null)
 			{
 				clipsCache.Add(_path, clip);

@@ -244,7 +244,9 @@ public class HangarJobsTests
 		GameRun.Click(hangar.infoPanel.shipOptions.tunningBtn);
 		GameRun.Frames(1.5f);
 		Tab(customization.piecesPage.tabButtons[1]);
-		Assert.Equal("part_raven_engine_001", customization.scrollView.selectedBox.GetComponent<CustomizationItemBox>().GetSku());
+		CustomizationItemBox fitted = customization.scrollView.selectedBox.GetComponent<CustomizationItemBox>();
+		Assert.Equal("part_raven_engine_001", fitted.GetSku());
+		Assert.NotNull(fitted.itemIcon.mainTexture);
 		BuyItem(customization, "part_raven_engine_002", "100");
 		Assert.Equal(900, user.softCurrency);
 

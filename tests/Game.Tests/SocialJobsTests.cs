@@ -104,6 +104,7 @@ public class SocialJobsTests
 		GameRun.Frames(0.2f);
 		Assert.True(leagues.rankingPage.activeSelf);
 		Assert.Equal("50", leagues.rankingLeagueWidget.leagueBonusValue.text);
+		Assert.Equal("icon_league_bronze", leagues.rankingLeagueWidget.leagueIconGO.GetComponent<UISprite>().spriteName);
 		Assert.Equal("1", leagues.myPositionLabel.text);
 		LeaguesLineWidget line = leagues.rankingGrid.GetComponentsInChildren<LeaguesLineWidget>().Single();
 		Assert.Equal("Captain", line.nameLabel.text);
