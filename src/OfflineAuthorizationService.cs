@@ -406,45 +406,12 @@ public class OfflineAuthorizationService : AuthorizationService, EventListener
 			return;
 		}
 
-		bool failed = false;
-		SceneManager.ErrorCode error = SceneManager.ErrorCode.INVALID_SUBJECT;
-		RoomModel room = null;
-		if (ship == null || r.index < 0)
-		{
-			failed = true;
-		}
-		else
-		{
-			room = ship.GetRoomById(r.index);
-			if (room == null || room.roomData.IsEmpty())
-			{
-				failed = true;
-			}
-			else if (room.currentHP <= 0)
-			{
-				failed = true;
-				error = SceneManager.ErrorCode.DESTROYED;
-			}
-			else if (room.IsStunned())
-			{
-				failed = true;
-				error = SceneManager.ErrorCode.STUNNED;
-			}
-			else if (!fighting || ended || !ship.IsRoomReady(room))
-			{
-				failed = true;
-				error = SceneManager.ErrorCode.NO_ENERGY;
-			}
-		}
-
 		ShipModel enemy = GetShip(GetEnemyOwner(r.owner));
-		RoomModel.ETargetType targetType = RoomModel.ETargetType.UNDEFINED;
-		int targetId = -1;
-		if (!failed && !ResolveTarget(r, room, ship, enemy, out targetType, out targetId))
-		{
-			failed = true;
-			error = SceneManager.ErrorCode.INVALID_TARGET;
-		}
+		RoomModel room;
+		SceneManager.ErrorCode error;
+		RoomModel.ETargetType targetType;
+		int targetId;
+		bool failed = !CheckActivation(ship, enemy, r.index, fighting && !ended, r.targeted, r.otherOwner, r.otherIndex, out room, out error, out targetType, out targetId);
 
 		DeltaState ds = DeltaState.pool.GetFromPool();
 		if (failed)
@@ -484,12 +451,46 @@ public class OfflineAuthorizationService : AuthorizationService, EventListener
 	}
 
 	/// <summary>
+	/// Whether the room at index of the ship may run now: it must be there, alive, not stunned and
+	/// ready (energy, or the special's loading) while the fight runs, and the target must suit it;
+	/// otherwise the error. The stand-in server's master copies decide by it too.
+	/// </summary>
+	public static bool CheckActivation(ShipModel ship, ShipModel enemy, int index, bool fighting, bool targeted, long otherOwner, int otherIndex, out RoomModel room, out SceneManager.ErrorCode error, out RoomModel.ETargetType type, out int id)
+	{
+		room = (ship == null || index < 0) ? null : ship.GetRoomById(index);
+		error = SceneManager.ErrorCode.INVALID_SUBJECT;
+		type = RoomModel.ETargetType.UNDEFINED;
+		id = -1;
+		if (room == null || room.roomData.IsEmpty())
+		{
+			return false;
+		}
+		if (room.currentHP <= 0)
+		{
+			error = SceneManager.ErrorCode.DESTROYED;
+			return false;
+		}
+		if (room.IsStunned())
+		{
+			error = SceneManager.ErrorCode.STUNNED;
+			return false;
+		}
+		if (!fighting || !ship.IsRoomReady(room))
+		{
+			error = SceneManager.ErrorCode.NO_ENERGY;
+			return false;
+		}
+		error = SceneManager.ErrorCode.INVALID_TARGET;
+		return ResolveTarget(room, ship, enemy, targeted, otherOwner, otherIndex, out type, out id);
+	}
+
+	/// <summary>
 	/// Works out what the activation aims at from the room's targeting. Rooms aimed at the enemy
 	/// take a living, non-special enemy room or a living drone (a random living room when none was
 	/// given); a repair room takes one of its own rooms (the most damaged when none was given);
 	/// hull rooms take a ship.
 	/// </summary>
-	private bool ResolveTarget(Request r, RoomModel room, ShipModel ship, ShipModel enemy, out RoomModel.ETargetType type, out int id)
+	private static bool ResolveTarget(RoomModel room, ShipModel ship, ShipModel enemy, bool targeted, long otherOwner, int otherIndex, out RoomModel.ETargetType type, out int id)
 	{
 		type = RoomModel.ETargetType.UNDEFINED;
 		id = -1;
@@ -504,13 +505,13 @@ public class OfflineAuthorizationService : AuthorizationService, EventListener
 			case RoomData.ETargetingType.PLAYER_ROOM:
 			{
 				RoomModel target = null;
-				if (r.targeted)
+				if (targeted)
 				{
-					if (r.otherOwner != r.owner)
+					if (otherOwner != ship.owner)
 					{
 						return false;
 					}
-					target = ship.GetRoomById(r.otherIndex);
+					target = ship.GetRoomById(otherIndex);
 					if (target == null || target.roomData.IsEmpty() || target.IsSpecial())
 					{
 						return false;
@@ -533,7 +534,7 @@ public class OfflineAuthorizationService : AuthorizationService, EventListener
 				{
 					return false;
 				}
-				if (!r.targeted)
+				if (!targeted)
 				{
 					List<RoomModel> alive = enemy.GetRoomsAlive();
 					if (alive.Count > 0)
@@ -547,13 +548,13 @@ public class OfflineAuthorizationService : AuthorizationService, EventListener
 					}
 					return true;
 				}
-				if (r.otherOwner == r.owner || r.otherOwner != enemy.owner)
+				if (otherOwner == ship.owner || otherOwner != enemy.owner)
 				{
 					return false;
 				}
-				if (r.otherIndex >= 0 && r.otherIndex < enemy.rooms.Count)
+				if (otherIndex >= 0 && otherIndex < enemy.rooms.Count)
 				{
-					RoomModel target = enemy.rooms[r.otherIndex];
+					RoomModel target = enemy.rooms[otherIndex];
 					if (target.roomData.IsEmpty() || target.IsSpecial() || target.currentHP <= 0)
 					{
 						return false;
@@ -562,7 +563,7 @@ public class OfflineAuthorizationService : AuthorizationService, EventListener
 					id = target.roomId;
 					return true;
 				}
-				DroneModel drone = enemy.GetDroneById(r.otherIndex);
+				DroneModel drone = enemy.GetDroneById(otherIndex);
 				if (drone == null || drone.currentHP <= 0)
 				{
 					return false;

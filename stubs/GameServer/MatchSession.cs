@@ -382,10 +382,9 @@ public class MatchSession
 
 	/// <summary>
 	/// Answers an activation of the player or the bot with the same type, subject and target, as
-	/// OfflineAuthorizationService decides it: the room must be there, alive, not stunned and ready
-	/// (energy, or the special's loading) while the fight runs, and the target must suit the room. A
-	/// granted activation runs on the master copy and its changes go back in deltaState. A drone
-	/// asking to shoot gets no answer: drones fire on their own.
+	/// OfflineAuthorizationService.CheckActivation decides it. A granted activation runs on the
+	/// master copy and its changes go back in deltaState. A drone asking to shoot gets no answer:
+	/// drones fire on their own.
 	/// </summary>
 	private void Activate(GameMessage.Message _request)
 	{
@@ -399,29 +398,15 @@ public class MatchSession
 			return;
 		}
 
+		ShipModel enemy = ship != null ? ships[GetEnemy(ship.owner)] : null;
+		RoomModel room;
+		SceneManager.ErrorCode error;
+		RoomModel.ETargetType targetType;
+		int targetId;
 		GameMessage.ActionResponseCode status = GameMessage.ActionResponseCode.RESP_OK;
-		RoomModel room = (ship != null && index >= 0) ? ship.GetRoomById(index) : null;
-		RoomModel.ETargetType targetType = RoomModel.ETargetType.UNDEFINED;
-		int targetId = -1;
-		if(room == null || room.roomData.IsEmpty())
+		if(!OfflineAuthorizationService.CheckActivation(ship, enemy, index, fighting && !ended, targeted, target.targetUserId, target.targetId, out room, out error, out targetType, out targetId))
 		{
-			status = GameMessage.ActionResponseCode.RESP_ERR_INVALID_BODY;
-		}
-		else if(room.currentHP <= 0)
-		{
-			status = GameMessage.ActionResponseCode.RESP_ERR_BODY_DESTROYED;
-		}
-		else if(room.IsStunned())
-		{
-			status = GameMessage.ActionResponseCode.RESP_ERR_STUNNED;
-		}
-		else if(!fighting || ended || !ship.IsRoomReady(room))
-		{
-			status = GameMessage.ActionResponseCode.RESP_ERR_NO_ENERGY;
-		}
-		else if(!ResolveTarget(room, ship, ships[GetEnemy(ship.owner)], targeted, target.targetUserId, target.targetId, out targetType, out targetId))
-		{
-			status = GameMessage.ActionResponseCode.RESP_ERR_INVALID_TARGET;
+			status = ToResponseCode(error);
 		}
 
 		GameMessage.Message reply = new GameMessage.Message();
@@ -445,7 +430,7 @@ public class MatchSession
 		{
 			DeltaState ds = DeltaState.pool.GetFromPool();
 			int droneId = nextDroneId[ship.owner];
-			if(room.ExecuteActivation(ships[GetEnemy(ship.owner)], targetType, targetId, droneId, ds) != null)
+			if(room.ExecuteActivation(enemy, targetType, targetId, droneId, ds) != null)
 			{
 				nextDroneId[ship.owner] = droneId + 1;
 			}
@@ -461,68 +446,16 @@ public class MatchSession
 		}
 	}
 
-	/// <summary>
-	/// What the activation aims at, from the room's targeting, as OfflineAuthorizationService works it
-	/// out: rooms aimed at the enemy take a living, non-special enemy room or a living drone (a random
-	/// living room when none was given); a repair room takes one of its own rooms (the most damaged
-	/// when none was given); hull rooms take a ship.
-	/// </summary>
-	private bool ResolveTarget(RoomModel _room, ShipModel _ship, ShipModel _enemy, bool _targeted, long _otherOwner, int _otherIndex, out RoomModel.ETargetType _type, out int _id)
+	private static GameMessage.ActionResponseCode ToResponseCode(SceneManager.ErrorCode _error)
 	{
-		_type = RoomModel.ETargetType.UNDEFINED;
-		_id = -1;
-		switch(_room.roomData.targeting)
+		switch(_error)
 		{
-			case RoomData.ETargetingType.OPPONENT_HULL:
-			case RoomData.ETargetingType.OPPONENT_SHIP:
-			case RoomData.ETargetingType.PLAYER_SHIP:
-				_type = RoomModel.ETargetType.SHIP;
-				return true;
-
-			case RoomData.ETargetingType.PLAYER_ROOM:
-			{
-				RoomModel own = !_targeted ? RoomModel.GetMostDamagedRoom(_ship, false) : (_otherOwner == _ship.owner ? _ship.GetRoomById(_otherIndex) : null);
-				if(_targeted && (own == null || own.roomData.IsEmpty() || own.IsSpecial()))
-				{
-					return false;
-				}
-				_type = RoomModel.ETargetType.ROOM;
-				_id = own != null ? own.roomId : -1;
-				return true;
-			}
-
-			case RoomData.ETargetingType.OPPONENT_ALL:
-			case RoomData.ETargetingType.OPPONENT_GROUP:
-			case RoomData.ETargetingType.OPPONENT_ROOM:
-			{
-				if(!_targeted)
-				{
-					List<RoomModel> alive = _enemy.GetRoomsAlive();
-					_type = alive.Count > 0 ? RoomModel.ETargetType.ROOM : RoomModel.ETargetType.SHIP;
-					if(alive.Count > 0)
-					{
-						_id = alive[ShipModel.weaponTargetRandom.Next(0, alive.Count)].roomId;
-					}
-					return true;
-				}
-				if(_otherOwner != _enemy.owner)
-				{
-					return false;
-				}
-				if(_otherIndex >= 0 && _otherIndex < _enemy.rooms.Count)
-				{
-					RoomModel other = _enemy.rooms[_otherIndex];
-					_type = RoomModel.ETargetType.ROOM;
-					_id = other.roomId;
-					return !other.roomData.IsEmpty() && !other.IsSpecial() && other.currentHP > 0;
-				}
-				DroneModel drone = _enemy.GetDroneById(_otherIndex);
-				_type = RoomModel.ETargetType.DRONE;
-				_id = _otherIndex;
-				return drone != null && drone.currentHP > 0;
-			}
+			case SceneManager.ErrorCode.DESTROYED: return GameMessage.ActionResponseCode.RESP_ERR_BODY_DESTROYED;
+			case SceneManager.ErrorCode.INVALID_SUBJECT: return GameMessage.ActionResponseCode.RESP_ERR_INVALID_BODY;
+			case SceneManager.ErrorCode.INVALID_TARGET: return GameMessage.ActionResponseCode.RESP_ERR_INVALID_TARGET;
+			case SceneManager.ErrorCode.STUNNED: return GameMessage.ActionResponseCode.RESP_ERR_STUNNED;
+			default: return GameMessage.ActionResponseCode.RESP_ERR_NO_ENERGY;
 		}
-		return true;
 	}
 
 	/// <summary>
