@@ -74,10 +74,7 @@ public class BattleJobsTests
 	[Fact]
 	public void D3OnlineTheServerPlaysTheFightAgainstItsBotToTheEnd()
 	{
-		server::GameServer gameServer = new server::GameServer(GameRun.ServerPort());
-		gameServer.Start();
-		GameRun.FrameSleepMs = 5;
-		try
+		GameRun.WithServer(delegate(server::GameServer gameServer)
 		{
 			GameRun.StartInCity();
 			Assert.True(InstanceManager.RequestNetwork.IsOnline());
@@ -107,21 +104,13 @@ public class BattleJobsTests
 			PopupPvPBattleResults results = WaitForPopup<PopupPvPBattleResults>(10);
 			Assert.Equal(end.winner == me, results.IsVictory);
 			Assert.Equal(elo.ToString(), results.player1.score.text);
-		}
-		finally
-		{
-			GameRun.FrameSleepMs = 0;
-			gameServer.Stop();
-		}
+		});
 	}
 
 	[Fact]
 	public void D4OnlineThePlayerWhoRetreatsLosesTheMatch()
 	{
-		server::GameServer gameServer = new server::GameServer(GameRun.ServerPort());
-		gameServer.Start();
-		GameRun.FrameSleepMs = 5;
-		try
+		GameRun.WithServer(delegate(server::GameServer gameServer)
 		{
 			GameRun.StartInCity();
 			PassMissionSpeech();
@@ -145,21 +134,13 @@ public class BattleJobsTests
 			Assert.False(results.IsVictory);
 			Assert.Equal("980", results.player1.score.text);
 			Assert.Equal("Surrendered", results.player1.stampLabel.text);
-		}
-		finally
-		{
-			GameRun.FrameSleepMs = 0;
-			gameServer.Stop();
-		}
+		});
 	}
 
 	[Fact]
 	public void D4AWonLeagueFightGivesTheLeagueChestOnTheFirstTap()
 	{
-		server::GameServer gameServer = new server::GameServer(GameRun.ServerPort());
-		gameServer.Start();
-		GameRun.FrameSleepMs = 5;
-		try
+		GameRun.WithServer(delegate(server::GameServer gameServer)
 		{
 			GameRun.StartInCity();
 			UserData user = InstanceManager.MyUserData;
@@ -220,12 +201,7 @@ public class BattleJobsTests
 			Assert.Equal(sc + 50, user.softCurrency);
 			Assert.True(GameRun.Until(() => results.IsClosed(), 3));
 			WaitForPopup<PopupPlunder>(3);
-		}
-		finally
-		{
-			GameRun.FrameSleepMs = 0;
-			gameServer.Stop();
-		}
+		});
 	}
 
 	[Fact]

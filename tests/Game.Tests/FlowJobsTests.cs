@@ -124,10 +124,7 @@ public class FlowJobsTests
 	[Fact]
 	public void A5DeviceSettingsConfigAndCustomizerChangeTheGame()
 	{
-		server::GameServer gameServer = new server::GameServer(GameRun.ServerPort());
-		gameServer.Start();
-		GameRun.FrameSleepMs = 5;
-		try
+		GameRun.WithServer(delegate(server::GameServer gameServer)
 		{
 			GameRun.StartInCity();
 			// What the server holds for the player from now on: the settings of its device, a Config
@@ -160,12 +157,7 @@ public class FlowJobsTests
 			GameRun.Click(welcome.acceptLabel.transform.parent.gameObject);
 			GameRun.Frames(0.5f);
 			Assert.Equal(60, InstanceManager.MyUserData.premiumCurrency);
-		}
-		finally
-		{
-			GameRun.FrameSleepMs = 0;
-			gameServer.Stop();
-		}
+		});
 	}
 
 	[Fact]
@@ -186,10 +178,7 @@ public class FlowJobsTests
 		Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(assets, "2", "Android", icon)));
 		File.WriteAllBytes(Path.Combine(assets, "2", "Android", icon + ".png"), new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A,
 			0, 0, 0, 13, 0x49, 0x48, 0x44, 0x52, 0, 0, 0, 2, 0, 0, 0, 3 });
-		server::GameServer gameServer = new server::GameServer(GameRun.ServerPort(), null, assets);
-		gameServer.Start();
-		GameRun.FrameSleepMs = 5;
-		try
+		GameRun.WithServer(delegate(server::GameServer gameServer)
 		{
 			GameRun.StartInCity();
 			string data = Application.persistentDataPath;
@@ -207,12 +196,7 @@ public class FlowJobsTests
 			InstanceManager.AssetLoader.LoadAsync("Prefabs/UI/TopUI", (asset, loadId) => asyncLoaded = asset);
 			GameRun.Frames(0.1f);
 			Assert.IsType<GameObject>(asyncLoaded);
-		}
-		finally
-		{
-			GameRun.FrameSleepMs = 0;
-			gameServer.Stop();
-		}
+		}, assets);
 	}
 
 	[Fact]

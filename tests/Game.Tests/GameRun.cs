@@ -1,3 +1,5 @@
+extern alias server;
+
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -132,12 +134,45 @@ public static class GameRun
 		Click(rankings.leaderboardBody.fightBtn.gameObject);
 	}
 
+	/// <summary>Drags a button (of the room inventory) and drops it over another button.</summary>
+	public static void Drag(GameObject _from, GameObject _over)
+	{
+		Camera uiCamera = NGUITools.FindCameraForLayer(_from.layer);
+		Input.SetMousePosition(uiCamera.WorldToViewportPoint(_over.transform.position));
+		UICamera.Notify(_from, "OnPress", true);
+		UICamera.Notify(_from, "OnDrag", new Vector2(0f, 10f));
+		Frames(0.2f);
+		UICamera.Notify(_from, "OnPress", false);
+		Frames(0.5f);
+	}
+
 	/// <summary>The game actions the network answers from now on, in order.</summary>
 	public static List<string> RecordGameActions()
 	{
 		List<string> actions = new List<string>();
 		InstanceManager.RequestNetwork.onGameResponse += (action, response) => actions.Add(action);
 		return actions;
+	}
+
+	/// <summary>
+	/// Runs the body against the stand-in server on the Server Url port (serving the assets folder,
+	/// if given), with frames a few real milliseconds apart so its answers, which come on other
+	/// threads, arrive between them; then stops it.
+	/// </summary>
+	public static void WithServer(Action<server::GameServer> _body, string _assets = null)
+	{
+		server::GameServer gameServer = new server::GameServer(ServerPort(), null, _assets);
+		gameServer.Start();
+		FrameSleepMs = 5;
+		try
+		{
+			_body(gameServer);
+		}
+		finally
+		{
+			FrameSleepMs = 0;
+			gameServer.Stop();
+		}
 	}
 
 	/// <summary>The port of the game's server setting (the "Server Url" line of debug_config).</summary>

@@ -165,7 +165,7 @@ public class HangarJobsTests
 		RoomButton fromInventory = edit.roomInventory.GetRoomButtons().First(b => b.gameObject.activeInHierarchy && b.data.sku == "laser_001");
 		RoomButton emptySlot = edit.currentLoadedRoomsRoot.GetComponentsInChildren<RoomButton>().First(b => b.data.IsEmpty() && b.data.category == RoomData.ERoomCategory.ATTACK);
 
-		Drag(fromInventory.gameObject, emptySlot.gameObject);
+		GameRun.Drag(fromInventory.gameObject, emptySlot.gameObject);
 		Assert.Equal(new[] { "special_kamikaze_001", "laser_001", "laser_001", "shield_001" }, ship.rooms.Select(r => r.sku));
 		Assert.Equal(0, user.inventoryData.GetAmount(InventoryData.EItemType.ROOM, "laser_001"));
 
@@ -349,18 +349,6 @@ public class HangarJobsTests
 		GameRun.Frames(0.5f);
 		Transform anchor = room.shortcutDownAnchorGO.activeSelf ? room.shortcutDownAnchorGO.transform : room.shortcutUpAnchorGO.transform;
 		GameRun.Click(anchor.Find(name).gameObject);
-		GameRun.Frames(0.5f);
-	}
-
-	/// <summary>Drags a button of the room inventory and drops it over another button.</summary>
-	private static void Drag(GameObject from, GameObject over)
-	{
-		Camera uiCamera = NGUITools.FindCameraForLayer(from.layer);
-		Input.SetMousePosition(uiCamera.WorldToViewportPoint(over.transform.position));
-		UICamera.Notify(from, "OnPress", true);
-		UICamera.Notify(from, "OnDrag", new Vector2(0f, 10f));
-		GameRun.Frames(0.2f);
-		UICamera.Notify(from, "OnPress", false);
 		GameRun.Frames(0.5f);
 	}
 

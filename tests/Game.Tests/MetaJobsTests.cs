@@ -182,10 +182,7 @@ public class MetaJobsTests : IDisposable
 	[Fact]
 	public void F12TheMergePopupKeepsTheLocalOrTheCloudGame()
 	{
-		server::GameServer gameServer = new server::GameServer(GameRun.ServerPort());
-		gameServer.Start();
-		GameRun.FrameSleepMs = 5;
-		try
+		GameRun.WithServer(delegate(server::GameServer gameServer)
 		{
 			// A first device signs in on the platform (Google Play): the account holds its game.
 			GameRun.StartInCity();
@@ -216,12 +213,7 @@ public class MetaJobsTests : IDisposable
 			Assert.Equal(secondDevice, PlayerPrefs.GetString("LoginManager.DeviceId"));
 			WaitForANewCity(city);
 			Assert.Equal(secondGame, InstanceManager.RequestNetwork.i_uid);
-		}
-		finally
-		{
-			GameRun.FrameSleepMs = 0;
-			gameServer.Stop();
-		}
+		});
 	}
 
 	/// <summary>The settings' platform button, as the player taps it.</summary>

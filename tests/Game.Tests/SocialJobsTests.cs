@@ -16,10 +16,7 @@ public class SocialJobsTests
 	[Fact]
 	public void RankingsListThePlayersTheServerKnowsAndTheFriendsWhoPlay()
 	{
-		server::GameServer gameServer = new server::GameServer(GameRun.ServerPort());
-		gameServer.Start();
-		GameRun.FrameSleepMs = 5;
-		try
+		GameRun.WithServer(delegate(server::GameServer gameServer)
 		{
 			// A friend of the Facebook test user (Resources/FacebookSettings) plays on another device.
 			GameRun.StartInCity();
@@ -61,12 +58,7 @@ public class SocialJobsTests
 			GameRun.Click(friends.facebookLoginBtn);
 			Assert.True(GameRun.Until(() => Lines(popup).Length == 2, 3));
 			Assert.Equal(new[] { friend, me }, Lines(popup).Select(l => l.uid).ToArray());
-		}
-		finally
-		{
-			GameRun.FrameSleepMs = 0;
-			gameServer.Stop();
-		}
+		});
 	}
 
 	[Fact]

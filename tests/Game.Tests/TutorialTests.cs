@@ -42,7 +42,7 @@ public class TutorialTests
 		RoomButton taught = edit.roomInventory.GetRoomButtons().Single(b => b.gameObject.activeInHierarchy && b.currentViewMode == RoomButton.EButtonViewMode.EDIT_NORMAL);
 		Assert.Equal("laser_001", taught.data.sku);
 		RoomButton emptySlot = edit.currentLoadedRoomsRoot.GetComponentsInChildren<RoomButton>().Single(b => b.currentViewMode == RoomButton.EButtonViewMode.EDIT_NORMAL);
-		Drag(taught.gameObject, emptySlot.gameObject);
+		GameRun.Drag(taught.gameObject, emptySlot.gameObject);
 		Assert.Equal("laser_001", user.currentShip.rooms[2].sku);
 		Assert.Equal("02.06_install_room", funnel.GetWaittingForStep());
 		PopupItemPresentation presentation = Object.FindObjectOfType<PopupItemPresentation>();
@@ -296,17 +296,5 @@ public class TutorialTests
 	{
 		SpeechView view = UISceneController.Instance.speechPlayerBattleFeedback.GetComponentInChildren<SpeechView>();
 		return view != null && view.textLabel.text == _text;
-	}
-
-	/// <summary>Drags a button of the room inventory and drops it over another button.</summary>
-	private static void Drag(GameObject _from, GameObject _over)
-	{
-		Camera uiCamera = NGUITools.FindCameraForLayer(_from.layer);
-		Input.SetMousePosition(uiCamera.WorldToViewportPoint(_over.transform.position));
-		UICamera.Notify(_from, "OnPress", true);
-		UICamera.Notify(_from, "OnDrag", new Vector2(0f, 10f));
-		GameRun.Frames(0.2f);
-		UICamera.Notify(_from, "OnPress", false);
-		GameRun.Frames(0.5f);
 	}
 }
