@@ -200,9 +200,10 @@ public class FlowJobsTests
 	}
 
 	[Fact]
-	public void A7TheDemoFlowPresentsRestartsOnItsMissionAndTeachesTheMap()
+	public void A7TheDemoFlowPresentsRestartsOnItsMissionTeachesTheMapAndPlaysItsThreeJumps()
 	{
-		GameRun.StartInQuietCity();
+		// A new player, not taught to fight.
+		GameRun.StartInCity(true);
 
 		// A demo build: InstanceManager makes a DemoFlowManager, and the game loads again with it.
 		FieldInfo field = typeof(InstanceManager).GetField("flowManager", BindingFlags.Instance | BindingFlags.NonPublic);
@@ -220,6 +221,9 @@ public class FlowJobsTests
 		Assert.Equal("mm_demo", mission.Sku);
 		Assert.Equal(Mission.EState.Offered, mission.State);
 
+		// (a new player accepts the policy first)
+		GameRun.Click(Object.FindObjectOfType<PopupPolicy>().transform.Find("Accept").gameObject);
+		GameRun.Frames(1);
 		TableButton table = Object.FindObjectOfType<TableButton>();
 		Assert.True(UICamera.Notify(table.button.gameObject, "OnClick", null));
 		Assert.True(GameRun.Until(() => Object.FindObjectOfType<SpeechOption>() != null, 5));
@@ -227,6 +231,58 @@ public class FlowJobsTests
 		Assert.Equal(Mission.EState.Running, mission.State);
 		Assert.Equal("TeachingMap", InstanceManager.MyUserData.FlagsData.GetFlagAsString("demo", "step"));
 		Assert.Equal(FlowManager.ETutorialType.TeachMap, demo.CurrentTutorialType);
+
+		// The first jump is the mission's battle, which teaches energy and shooting; once it is
+		// played the retreat button may show.
+		TutorialTests.Sail("node_oasis");
+		TutorialTests.PlayUntilTutorial(FlowManager.ETutorialType.BattleEnergyAndShoot);
+		PvPFightManager fight = Object.FindObjectOfType<PvPFightManager>();
+		TutorialTests.WaitForFeedback("We have energy. Pick a weapon room.");
+		UICamera.Notify(Object.FindObjectsOfType<RoomButton>().Single(b => b.transform.parent.name == "Pos_0").gameObject, "OnClick", null);
+		long me = InstanceManager.RequestNetwork.i_uid;
+		Assert.True(GameRun.Until(delegate()
+		{
+			if(TutorialTests.FeedbackIs("Now pick a room of the enemy to aim at.") || TutorialTests.FeedbackIs("Pick another room of the enemy."))
+			{
+				UICamera.Notify(Object.FindObjectsOfType<ContextHUD>().First(m => m.room != null && m.room.model.owner != me && m.room.model.currentHP > 0).gameObject, "OnClick", null);
+			}
+			return fight.state == PvPFightManager.EFightState.END;
+		}, 120));
+		UserData user = InstanceManager.MyUserData;
+		Assert.Equal("true", user.FlagsData.GetFlagAsString("tutorial", "tutorial_BattleEnergyAndShoot"));
+		Assert.True(demo.IsRetreatButtonEnabled());
+
+		// The plunder taken, the ship lands in the oasis; the second jump is the demo's explore,
+		// with its speech and its power cells.
+		PopupPlunder plunder = null;
+		Assert.True(GameRun.Until(() => (plunder = Object.FindObjectOfType<PopupPlunder>()) != null, 10));
+		GameRun.Click(plunder.GetComponentsInChildren<PlunderBox>()[0].gameObject);
+		Assert.True(GameRun.Until(() => plunder.tapToContinue.activeSelf, 10));
+		GameRun.Click(plunder.gameObject);
+		TutorialTests.PlayUntil(() => Object.FindObjectOfType<TavernUI>() != null);
+		GameRun.Frames(1);
+		long pc = user.premiumCurrency;
+		TutorialTests.Sail("node_scavengers");
+		WorldJobsTests.WaitForText("A lost crate of power cells, captain! They are ours now.");
+
+		// In the port's city a new player is taught the shop; then the third jump, the mission's
+		// last leg, ends it with its reward.
+		TutorialTests.PlayUntil(() => UISceneController.Instance.TutorialArrowIsActive && demo.CurrentTutorialType == FlowManager.ETutorialType.TeachShop);
+		Assert.Equal(pc + 25, user.premiumCurrency);
+		GameRun.Click(Object.FindObjectOfType<TopUI>().shopBtn);
+		Assert.True(GameRun.Until(() => UISceneController.Instance.TutorialArrowIsActive && Object.FindObjectOfType<RoomShopButton>() != null, 5));
+		GameRun.Click(Object.FindObjectOfType<RoomShopButton>().gameObject);
+		GameRun.Frames(1);
+		GameRun.Click(Object.FindObjectOfType<PopInfoRoom>().sellButton.gameObject);
+		Assert.True(GameRun.Until(() => InstanceManager.PopupManager.GetShopOpened() == null, 5));
+		GameRun.Click(((PopupMessage)InstanceManager.PopupManager.GetLastPopup()).pcButton);
+		GameRun.Frames(1);
+		long sc = user.softCurrency;
+		TutorialTests.Sail("node_refinery");
+		WorldJobsTests.WaitForText("Good work, captain.");
+		Assert.Equal(Mission.EState.Completed, mission.State);
+		Assert.Equal(sc + 200, user.softCurrency);
+		TutorialTests.PlayUntil(() => user.FlagsData.GetFlagAsString("demo", "step") == "TeachingEditShip");
 	}
 
 	[Fact]

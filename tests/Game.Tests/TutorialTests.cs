@@ -256,12 +256,12 @@ public class TutorialTests
 	// ---- helpers ----
 
 	/// <summary>Plays the speeches, first options, until the flow starts the tutorial.</summary>
-	private static void PlayUntilTutorial(FlowManager.ETutorialType _type)
+	internal static void PlayUntilTutorial(FlowManager.ETutorialType _type)
 	{
 		PlayUntil(() => InstanceManager.FlowManager.CurrentTutorialType == _type);
 	}
 
-	private static void PlayUntil(System.Func<bool> _done)
+	internal static void PlayUntil(System.Func<bool> _done)
 	{
 		Assert.True(GameRun.Until(delegate()
 		{
@@ -276,7 +276,7 @@ public class TutorialTests
 	}
 
 	/// <summary>Opens the map from the city or the tavern and sets sail for the node.</summary>
-	private static void Sail(string _nodeSku)
+	internal static void Sail(string _nodeSku)
 	{
 		CityUI city = Object.FindObjectOfType<CityUI>();
 		UICamera.Notify(city != null ? city.mapButton.gameObject : Object.FindObjectOfType<TavernUI>().runningLogBtn.gameObject, "OnClick", null);
@@ -287,12 +287,12 @@ public class TutorialTests
 	}
 
 	/// <summary>Waits until the crew's battle feedback shows the line.</summary>
-	private static void WaitForFeedback(string _text)
+	internal static void WaitForFeedback(string _text)
 	{
 		Assert.True(GameRun.Until(() => FeedbackIs(_text), 20), "No feedback: " + _text);
 	}
 
-	private static bool FeedbackIs(string _text)
+	internal static bool FeedbackIs(string _text)
 	{
 		SpeechView view = UISceneController.Instance.speechPlayerBattleFeedback.GetComponentInChildren<SpeechView>();
 		return view != null && view.textLabel.text == _text;

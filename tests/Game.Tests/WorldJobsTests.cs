@@ -223,7 +223,7 @@ public class WorldJobsTests
 	}
 
 	/// <summary>Waits until the speech shows the whole line.</summary>
-	private static void WaitForText(string _text)
+	internal static void WaitForText(string _text)
 	{
 		Assert.True(GameRun.Until(() => Object.FindObjectsOfType<SpeechView>().Any(v => v.textLabel.text == _text), 10), "No speech line: " + _text);
 	}
