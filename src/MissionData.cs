@@ -765,7 +765,10 @@ public class MissionData
 			}
 		}
 
-		mission.StepsDone++;
+		// The legs of the way done, up to this leg's end (a main mission's way is that of its step events,
+		// a side mission's its steps): a leg sailed again after a lost fight is no new one.
+		int legsDone = (mission.Type == Mission.EType.Main) ? (int)mission.GetStepForEdge(_nodeToSku) : mission.StepsTotal - InstanceManager.WorldMapManager.GetGraphWholeMap().GetDistance(_nodeToSku, mission.NodeDestinationSku, true);
+		mission.StepsDone = Math.Max(mission.StepsDone, legsDone);
 		for(int i = 0; i < arriving.Count; i++)
 		{
 			Mission arrived = arriving[i];

@@ -374,6 +374,22 @@ public class WorldMapAndNavigationController : MonoBehaviour, EventListener
 			NGUITools.SetParentToChild(go, goal);
 			UIEventListener.Get(go).onClick = OnNodeObjectClicked;
 			nodeObjects.Add(nodeSku, go);
+
+			// A hazardous leg to a node already made shows its hazard's sign halfway; a tap presents the hazard.
+			List<string> linked = graph.GetNodeSkusDirectlyLinked(nodeSku, true);
+			for(int j = 0; j < linked.Count; j++)
+			{
+				string hazardSku = nodeObjects.ContainsKey(linked[j]) ? wmm.GetEdgeHazardSku(nodeSku, linked[j]) : null;
+				GameObject signal = (hazardSku == null) ? null : InstanceManager.ResourcesCatalog.CreateWorldMapHazardSignal(hazardSku, true, false, delegate(WorldMapSignal _signal)
+				{
+					InstanceManager.PopupManager.EnqueuePopup(InstanceManager.PopupFactory.GetPopupHazardPresentation(hazardSku));
+				});
+				if(signal != null)
+				{
+					NGUITools.SetParentToChild(go, signal);
+					signal.transform.localPosition = (nodeObjects[linked[j]].transform.localPosition - go.transform.localPosition) / 2f;
+				}
+			}
 		}
 	}
 

@@ -39,6 +39,16 @@ public class WorldJobsTests
 		List<SceneManager.HazardCommand> hazard = new List<SceneManager.HazardCommand>();
 		EventManager.Instance.AddEventListener(EventManager.EventName.HazardEvent, new GameRun.Listener(e => hazard.Add(((HazardEvent)e).command)));
 		Click(Object.FindObjectOfType<TavernUI>().runningLogBtn);
+
+		// The map shows the sandstorm's sign halfway along that leg; a tap on it presents the hazard.
+		Transform nodes = Object.FindObjectOfType<WorldMapAndNavigationController>().nodesRoot;
+		WorldMapSignal sandstorm = nodes.GetComponentsInChildren<WorldMapSignal>().Single();
+		Assert.True(sandstorm.transform.position == (nodes.Find("node_oasis").position + nodes.Find("node_scavengers").position) / 2f);
+		Assert.True(GameRun.Click(sandstorm.gameObject));
+		PopupItemPresentation presentation = Object.FindObjectOfType<PopupItemPresentation>();
+		Assert.Equal("The sand wears down the rooms of both ships.", presentation.descriptionLabel.text);
+		Assert.Equal("icon_hazard_sandstorm", presentation.itemAnchor.GetComponentInChildren<WorldMapSignal>().icon.spriteName);
+		Assert.True(GameRun.Click(presentation.acceptButton));
 		Sail("node_scavengers");
 		PvPFightManager fight = null;
 		Assert.True(PlayUntil(() => (fight = Object.FindObjectOfType<PvPFightManager>()) != null && fight.state == PvPFightManager.EFightState.FIGHT, 20));
@@ -50,7 +60,7 @@ public class WorldJobsTests
 		Assert.True(GameRun.Until(() => hazard.Contains(SceneManager.HazardCommand.ACTIVITY), 11));
 
 		// The boss fight lost (the player does nothing), the ship is back at its hangar; the first
-		// leg, sailed again, brings its own exploration, not the boss.
+		// leg, sailed again, brings its own exploration, not the boss, and is no new step.
 		PopupBattleResult summary = null;
 		Assert.True(GameRun.Until(() => (summary = Object.FindObjectOfType<PopupBattleResult>()) != null, 150));
 		UICamera.Notify(summary.okBtn, "OnClick", null);
@@ -62,6 +72,7 @@ public class WorldJobsTests
 		Sail("node_oasis");
 		Assert.True(PlayUntil(() => Application.loadedLevelName == "Tavern_scavenger" && Object.FindObjectOfType<TavernUI>() != null, 20));
 		Assert.Equal(sc + 50, user.softCurrency);
+		Assert.Equal(1, mission.StepsDone);
 	}
 
 	[Fact]
