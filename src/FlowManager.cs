@@ -474,6 +474,7 @@ public class FlowManager : EventListener
 		currentScene = _scene;
 		sceneNameLoading = _sceneName;
 		missionsPresentedInScene.Clear();
+		InstanceManager.MetricsManager.tutorialFunnel.Notify(TutorialFunnel.ESteps.Loading);
 
 		if(_async)
 		{

@@ -170,12 +170,12 @@ public class TutorialTests
 		Sail("node_oasis");
 		Assert.True(flow.HasTutorialTypeBeenPlayed(FlowManager.ETutorialType.TeachMap));
 
-		// The first leg explores and lands in the oasis' tavern; the second leg is the mission's
-		// battle, where the battle tutorial of that step (tutorials.xml) starts.
+		// The first leg explores and lands in the oasis' tavern (the funnel has its start and the
+		// first event presented); the second leg is the mission's battle, where the battle tutorial
+		// of that step (tutorials.xml) starts.
 		PlayUntil(() => Object.FindObjectOfType<TavernUI>() != null);
 		GameRun.Frames(1);
-		funnel.WaittingForStep = 1;
-		Assert.Equal("01.02_click_speech_battle1", funnel.GetWaittingForStep());
+		Assert.Equal("01.03_waited_for_energy", funnel.GetWaittingForStep());
 		Sail("node_scavengers");
 		PlayUntilTutorial(FlowManager.ETutorialType.BattleEnergyAndShoot);
 		PvPFightManager fight = Object.FindObjectOfType<PvPFightManager>();
@@ -208,6 +208,76 @@ public class TutorialTests
 		WaitForFeedback("Well fought, captain!");
 		Assert.Equal(FlowManager.ETutorialType.None, flow.CurrentTutorialType);
 		Assert.Equal("true", user.FlagsData.GetFlagAsString("tutorial", "tutorial_BattleEnergyAndShoot"));
+		Assert.Equal("01.09_click_plunder", funnel.GetWaittingForStep());
+
+		// The funnel follows the player on: the plunder taken, the game loads the city the mission
+		// ends in (02.01_loading), whose flow teaches the shop, then the edit in the hangar
+		// (02.02_hangar), the ship repaired first, then the upgrade, whose crew's speech is answered.
+		PopupPlunder plunder = null;
+		Assert.True(GameRun.Until(() => (plunder = Object.FindObjectOfType<PopupPlunder>()) != null, 10));
+		GameRun.Click(plunder.GetComponentsInChildren<PlunderBox>()[0].gameObject);
+		Assert.Equal("02.01_loading", funnel.GetWaittingForStep());
+		Assert.True(GameRun.Until(delegate()
+		{
+			GameRun.Click(plunder.gameObject);
+			return Object.FindObjectOfType<CityUI>() != null;
+		}, 10));
+		Assert.Equal("02.02_hangar", funnel.GetWaittingForStep());
+		PlayUntilTutorial(FlowManager.ETutorialType.TeachShop);
+		PlayUntil(() => UISceneController.Instance.TutorialArrowIsActive);
+		GameRun.Click(Object.FindObjectOfType<TopUI>().shopBtn);
+		GameRun.Frames(0.5f);
+		Assert.True(GameRun.Until(() => UISceneController.Instance.TutorialArrowIsActive, 3));
+		GameRun.Click(Object.FindObjectOfType<RoomShopButton>().gameObject);
+		GameRun.Frames(1);
+		GameRun.Click(Object.FindObjectOfType<PopInfoRoom>().sellButton.gameObject);
+		Assert.True(GameRun.Until(() => InstanceManager.PopupManager.GetShopOpened() == null, 5));
+		GameRun.Click(((PopupMessage)InstanceManager.PopupManager.GetLastPopup()).pcButton);
+
+		PlayUntilTutorial(FlowManager.ETutorialType.EditShip);
+		PlayUntil(() => UISceneController.Instance.TutorialArrowIsActive);
+		GameRun.Click(Object.FindObjectOfType<CityUI>().hangarButton.gameObject);
+		NewHangarUI hangar = Object.FindObjectOfType<NewHangarUI>();
+		ShipOptionButtons options = hangar.infoPanel.shipOptions;
+		PlayUntil(() => options.speedUpBtn.GetComponent<VALLARAButton>().isEnabled);
+		Assert.Equal("02.03_click_speech_edit", funnel.GetWaittingForStep());
+		GameRun.Click(options.speedUpBtn.gameObject);
+		PlayUntil(() => options.editBtn.GetComponent<VALLARAButton>().isEnabled);
+		GameRun.Click(options.editBtn);
+		GameRun.Frames(1.5f);
+		EditShipUI edit = hangar.editShipUI;
+		GameRun.Drag(edit.roomInventory.GetRoomButtons().Single(b => b.gameObject.activeInHierarchy && b.currentViewMode == RoomButton.EButtonViewMode.EDIT_NORMAL).gameObject,
+			edit.currentLoadedRoomsRoot.GetComponentsInChildren<RoomButton>().Single(b => b.currentViewMode == RoomButton.EButtonViewMode.EDIT_NORMAL).gameObject);
+		GameRun.Click(Object.FindObjectOfType<PopupItemPresentation>().acceptButton);
+		GameRun.Frames(0.5f);
+		GameRun.Click(edit.acceptBtn);
+		PlayUntil(() => UISceneController.Instance.TutorialArrowIsActive);
+		GameRun.Click(hangar.backToCityBtn.gameObject);
+
+		PlayUntilTutorial(FlowManager.ETutorialType.UpgradeShip);
+		PlayUntil(() => options.upgradeBtn.GetComponent<VALLARAButton>().isEnabled);
+		GameRun.Click(options.upgradeBtn);
+		GameRun.Frames(0.5f);
+		GameRun.Click(hangar.upgradePanel.startUpgradeBtn.gameObject);
+		PlayUntil(() => options.speedUpBtn.GetComponent<VALLARAButton>().isEnabled);
+		GameRun.Click(options.speedUpBtn.gameObject);
+		Assert.Equal("02.04_click_edit", funnel.GetWaittingForStep());
+
+		// Then the policy, the fleet, and the second mission's first leg, a battle: the funnel
+		// still waits for the edit button's click, which the hangar notifies (E4's edit tutorial).
+		PopupPolicy policy = null;
+		PlayUntil(() => (policy = Object.FindObjectOfType<PopupPolicy>()) != null);
+		GameRun.Click(policy.transform.Find("Accept").gameObject);
+		PlayUntil(() => UISceneController.Instance.TutorialArrowIsActive);
+		GameRun.Click(hangar.FleetManagementButtonGO);
+		PlayUntil(() => flow.HasTutorialTypeBeenPlayed(FlowManager.ETutorialType.TeachFleet));
+		GameRun.Click(hangar.backToCityBtn.gameObject);
+		GameRun.Frames(2.5f);
+		PlayUntil(() => !UISceneController.Instance.IsASpeechMissionBeingPlayed() && !UISceneController.Instance.IsThereFlowTasksPending());
+		Sail("node_oasis");
+		PlayUntilTutorial(FlowManager.ETutorialType.BattleSpecialRoom);
+		Assert.Equal("mm_002", user.missionData.GetMainMission().Sku);
+		Assert.Equal("02.04_click_edit", funnel.GetWaittingForStep());
 	}
 
 	[Fact]
