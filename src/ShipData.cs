@@ -498,6 +498,10 @@ public class ShipData
 				currentHP = maxHP;
 				repairedFraction = 0;
 				currentState = EState.IDLE;
+				if(IsOwned())
+				{
+					NotificationsManager.Instance.ClearNotification(NotificationsManager.NOTIFICATION_TYPE_SHIP_REPAIR, sku);
+				}
 			}
 		}
 		lastRepairTime = now;
@@ -528,6 +532,11 @@ public class ShipData
 			repairedFraction = 0;
 			currentState = EState.IDLE;
 			lastRepairTime = GetServerTime();
+			// Whole before the repair's time too (a speed-up): its notification goes.
+			if(IsOwned())
+			{
+				NotificationsManager.Instance.ClearNotification(NotificationsManager.NOTIFICATION_TYPE_SHIP_REPAIR, sku);
+			}
 		}
 		else if(currentState == EState.IDLE)
 		{

@@ -334,6 +334,19 @@ public class SocialJobsTests
 		Click(repair.notificationSwitch.gameObject);
 		ship.SetHP(40);
 		Assert.Equal(new[] { ship.sku }, Scheduled(NotificationsManager.NOTIFICATION_TYPE_SHIP_REPAIR));
+
+		// The repair sped up in the hangar, the ship is whole before its time: no notification is
+		// left for it, after a pause either.
+		Click(Opened<NotificationsUI>().transform.Find("root/Close").gameObject);
+		Click(Opened<SettingsUI>().closeButton);
+		GameRun.Frames(1);
+		Click(Object.FindObjectOfType<CityUI>().hangarButton.gameObject);
+		GameRun.Frames(2.5f);
+		Click(Object.FindObjectOfType<NewHangarUI>().infoPanel.shipOptions.speedUpBtn.gameObject);
+		Assert.Equal(ShipData.EState.IDLE, ship.CurrentState);
+		Pause(true);
+		Pause(false);
+		Assert.Empty(Scheduled(NotificationsManager.NOTIFICATION_TYPE_SHIP_REPAIR));
 	}
 
 	// ---- helpers ----
