@@ -124,7 +124,8 @@ public class FleetManager
 	}
 
 	/// <summary>
-	/// Gives the loot of a completed exploration (soft currency and R1-R3) and frees the slot.
+	/// Gives the loot of a completed exploration (soft currency and R1-R3), tells the server and frees
+	/// the slot.
 	/// </summary>
 	public void CollectExplorationReward(int _index)
 	{
@@ -154,6 +155,7 @@ public class FleetManager
 			tr.JoinRaw(raw);
 		}
 		tr.Perform();
+		InstanceManager.RequestNetwork.CollectFleetReward(data.rewardSku, tr);
 
 		data.state = EExplorationState.READY;
 		explorationsUpdated = true;

@@ -80,6 +80,7 @@ public abstract class RequestNetwork : MonoBehaviour
 	public const string ACTION_SHIP_UPGRADE_CANCEL			= "ship/upgrade/cancel";
 	public const string ACTION_SHIP_EDIT					= "ship/edit";
 	public const string ACTION_SHIP_TUNING					= "ship/tuning";
+	public const string ACTION_FLEET_COLLECT				= "fleet/collect";
 	public const string ACTION_ROOM_UNBOLT					= "room/unbolt";
 	public const string ACTION_ROOM_UPGRADE					= "room/upgrade";
 	public const string ACTION_ROOM_SELL					= "room/sell";
@@ -101,6 +102,7 @@ public abstract class RequestNetwork : MonoBehaviour
 	public const string ACTION_LANGUAGE						= "settings/language";
 	public const string ACTION_STARTER_PACK_TIME			= "user/starterpack";
 	public const string ACTION_FLAG							= "user/flag";
+	public const string ACTION_CUSTOMIZER_REWARD			= "customizer/reward";
 	public const string ACTION_DEVICE_TOKEN					= "user/devicetoken";
 	public const string ACTION_ASSETS						= "assets/lut";
 	public const string ACTION_CHEAT						= "cheat";
@@ -302,6 +304,19 @@ public abstract class RequestNetwork : MonoBehaviour
 		Send(request);
 	}
 
+	/// <summary>
+	/// The reward of a customizer's welcome popup, taken: that popup (its customization code and
+	/// type) is not offered again.
+	/// </summary>
+	public void CustomizerReward(long _customizationCode, string _popupType, Transaction _transaction)
+	{
+		Request request = NewRequest(ACTION_CUSTOMIZER_REWARD);
+		request.data["code"] = _customizationCode.ToString();
+		request.data["type"] = _popupType ?? string.Empty;
+		AddTransaction(request, _transaction);
+		Send(request);
+	}
+
 	public void SendDeviceTokenForRemoteNotifications(string _deviceToken)
 	{
 		Request request = NewRequest(ACTION_DEVICE_TOKEN);
@@ -476,6 +491,17 @@ public abstract class RequestNetwork : MonoBehaviour
 	public void SaveTuningShip(ShipData _ship)
 	{
 		Send(NewShipRequest(ACTION_SHIP_TUNING, _ship));
+	}
+
+	/// <summary>
+	/// The loot of a fleet exploration of that reward tier, collected.
+	/// </summary>
+	public void CollectFleetReward(string _rewardSku, Transaction _transaction)
+	{
+		Request request = NewRequest(ACTION_FLEET_COLLECT);
+		request.data["reward"] = _rewardSku ?? string.Empty;
+		AddTransaction(request, _transaction);
+		Send(request);
 	}
 
 	///////////

@@ -163,6 +163,21 @@ public class RequestNetworkOffline : RequestNetwork
 				Answer(_request, new JSONClass());
 				break;
 
+			case ACTION_CUSTOMIZER_REWARD:
+				// The profile's customizer no longer holds the popup whose reward was taken.
+				List<JSONNode> customizations = new List<JSONNode>(profile["customizer"]["customizations"].Childs);
+				customizations.Add(profile["customizer"]["experiment"]);
+				foreach(JSONNode customization in customizations)
+				{
+					JSONClass popups = customization["content"]["popups"] as JSONClass;
+					if(popups != null && customization["code"].AsLong == _request.data["code"].AsLong)
+					{
+						popups.m_Dict.Remove((string)_request.data["type"]);
+					}
+				}
+				Answer(_request, new JSONClass());
+				break;
+
 			case ACTION_DAILY_MISSIONS_GET:
 			case ACTION_DAILY_MISSIONS_RENEW:
 			case ACTION_DAILY_MISSIONS_SYNC:

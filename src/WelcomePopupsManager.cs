@@ -118,7 +118,8 @@ public class WelcomePopupsManager
 	}
 
 	/// <summary>
-	/// Does what the pressed button says: open the shop or a page, or give the reward.
+	/// Does what the pressed button says: open the shop or a page, or give the reward and tell the
+	/// server.
 	/// </summary>
 	public static void PerformButtonAction(ButtonAction _buttonAction)
 	{
@@ -146,6 +147,7 @@ public class WelcomePopupsManager
 					Transaction transaction = Transaction.GetTransaction();
 					transaction.JoinRaw(_buttonAction.paramValue, false);
 					transaction.Perform();
+					InstanceManager.RequestNetwork.CustomizerReward(_buttonAction.customizationCode, _buttonAction.popupType, transaction);
 				}
 				break;
 		}

@@ -249,6 +249,28 @@ public class Player
 				GetOrAddObject(flags, GetText(_data, "group"))[GetText(_data, "key")] = GetText(_data, "value");
 				break;
 
+			case "customizer/reward":
+				// The profile's customizer no longer holds the popup whose reward was taken.
+				JsonObject customizer = profile["customizer"] as JsonObject;
+				List<JsonNode> customizations = new List<JsonNode>();
+				if(customizer != null)
+				{
+					customizations.Add(customizer["experiment"]);
+					if(customizer["customizations"] is JsonArray)
+					{
+						customizations.AddRange((JsonArray)customizer["customizations"]);
+					}
+				}
+				foreach(JsonNode customization in customizations)
+				{
+					JsonObject content = customization is JsonObject ? customization["content"] as JsonObject : null;
+					if(content != null && content["popups"] is JsonObject && ToLong(customization["code"]) == ToLong(_data["code"]))
+					{
+						((JsonObject)content["popups"]).Remove(GetText(_data, "type"));
+					}
+				}
+				break;
+
 			case "user/starterpack":
 				profile["starterPackTime"] = GetText(_data, "time");
 				break;

@@ -157,6 +157,11 @@ public class FlowJobsTests
 			GameRun.Click(welcome.acceptLabel.transform.parent.gameObject);
 			GameRun.Frames(0.5f);
 			Assert.Equal(60, InstanceManager.MyUserData.premiumCurrency);
+
+			// The reward reached the server: the next start keeps it and offers the popup no more.
+			GameRun.StartInCity(_sameDevice: true);
+			Assert.Equal(60, InstanceManager.MyUserData.premiumCurrency);
+			Assert.False(InstanceManager.WelcomePopupsManager.HasWelcomePopupsPending());
 		});
 	}
 

@@ -1,10 +1,13 @@
+extern alias server;
+
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using Xunit;
 
 /// <summary>
-/// Jobs B1-B8: the city's hangar, its ships, rooms, looks and fleet, answered offline.
+/// Jobs B1-B8: the city's hangar, its ships, rooms, looks and fleet, answered offline, but for the
+/// fleet's loot (B8), which the stand-in server keeps.
 /// </summary>
 public class HangarJobsTests
 {
@@ -266,41 +269,49 @@ public class HangarJobsTests
 	[Fact]
 	public void B8AShipSentExploringCanBeCalledBackOrBringsItsRewardWhenDone()
 	{
-		GameRun.StartInQuietCity();
-		UserData user = InstanceManager.MyUserData;
-		NewHangarUI hangar = Object.FindObjectOfType<NewHangarUI>();
-		FleetManager fleet = InstanceManager.FleetManager;
-		EnterHangar();
+		GameRun.WithServer(delegate(server::GameServer gameServer)
+		{
+			GameRun.StartInQuietCity();
+			UserData user = InstanceManager.MyUserData;
+			NewHangarUI hangar = Object.FindObjectOfType<NewHangarUI>();
+			FleetManager fleet = InstanceManager.FleetManager;
+			EnterHangar();
 
-		// Send the current ship: the reward tier of its power (fleet_reward_001).
-		FleetExploreWidget slot = OpenFleet(hangar);
-		Assert.Equal("100", slot.Ready_RewardSCLabel.text);
-		UICamera.Notify(slot.buttonAccept.gameObject, "OnClick", null);
-		GameRun.Frames(1);
-		Assert.True(fleet.IsShipExploring("ship_dps_001"));
-		Assert.True(hangar.FleetManagementCancelButtonGO.activeSelf);
+			// Send the current ship: the reward tier of its power (fleet_reward_001).
+			FleetExploreWidget slot = OpenFleet(hangar);
+			Assert.Equal("100", slot.Ready_RewardSCLabel.text);
+			UICamera.Notify(slot.buttonAccept.gameObject, "OnClick", null);
+			GameRun.Frames(1);
+			Assert.True(fleet.IsShipExploring("ship_dps_001"));
+			Assert.True(hangar.FleetManagementCancelButtonGO.activeSelf);
 
-		// Call it back from the hangar.
-		GameRun.Click(hangar.FleetManagementCancelButtonGO);
-		GameRun.Frames(0.5f);
-		UICamera.Notify(Object.FindObjectOfType<FleetCancelConfirmationPopup>().yesButton, "OnClick", null);
-		GameRun.Frames(1);
-		Assert.False(fleet.IsShipExploring("ship_dps_001"));
-		Assert.Equal(FleetManager.EExplorationState.READY, fleet.GetExplorationState(0));
+			// Call it back from the hangar.
+			GameRun.Click(hangar.FleetManagementCancelButtonGO);
+			GameRun.Frames(0.5f);
+			UICamera.Notify(Object.FindObjectOfType<FleetCancelConfirmationPopup>().yesButton, "OnClick", null);
+			GameRun.Frames(1);
+			Assert.False(fleet.IsShipExploring("ship_dps_001"));
+			Assert.Equal(FleetManager.EExplorationState.READY, fleet.GetExplorationState(0));
 
-		// Send it again; an hour later (the tier's duration) the loot is collected.
-		slot = OpenFleet(hangar);
-		UICamera.Notify(slot.buttonAccept.gameObject, "OnClick", null);
-		GameRun.Frames(1);
-		fleet.GetExplorationData(0).endTime = InstanceManager.RequestNetwork.GetServerTime();
-		GameRun.Frames(0.5f);
-		Assert.Equal(FleetManager.EExplorationState.COMPLETED, fleet.GetExplorationState(0));
-		slot = OpenFleet(hangar);
-		UICamera.Notify(slot.buttonCollect.gameObject, "OnClick", null);
-		GameRun.Frames(2);
-		Assert.Equal(1100, user.softCurrency);
-		Assert.Equal(1, user.R1);
-		Assert.Equal(FleetManager.EExplorationState.READY, fleet.GetExplorationState(0));
+			// Send it again; an hour later (the tier's duration) the loot is collected.
+			slot = OpenFleet(hangar);
+			UICamera.Notify(slot.buttonAccept.gameObject, "OnClick", null);
+			GameRun.Frames(1);
+			fleet.GetExplorationData(0).endTime = InstanceManager.RequestNetwork.GetServerTime();
+			GameRun.Frames(0.5f);
+			Assert.Equal(FleetManager.EExplorationState.COMPLETED, fleet.GetExplorationState(0));
+			slot = OpenFleet(hangar);
+			UICamera.Notify(slot.buttonCollect.gameObject, "OnClick", null);
+			GameRun.Frames(2);
+			Assert.Equal(1100, user.softCurrency);
+			Assert.Equal(1, user.R1);
+			Assert.Equal(FleetManager.EExplorationState.READY, fleet.GetExplorationState(0));
+
+			// The loot reached the server: the next start keeps it.
+			GameRun.StartInCity(_sameDevice: true);
+			Assert.Equal(1100, InstanceManager.MyUserData.softCurrency);
+			Assert.Equal(1, InstanceManager.MyUserData.R1);
+		});
 	}
 
 	// ---- helpers ----

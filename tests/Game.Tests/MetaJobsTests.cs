@@ -6,7 +6,6 @@ using System.IO;
 using System.Net;
 using System.Reflection;
 using System.Text;
-using SimpleJSON;
 using UnityEngine;
 using Xunit;
 
@@ -77,9 +76,8 @@ public class MetaJobsTests : IDisposable
 		GameRun.StartInCity();
 		AdsManager ads = InstanceManager.AdsManager;
 
-		// The server's config shows ads and AdColony's rewarded videos from the next load on. A won
-		// arena fight leaves an ad for the city; Chartboost has none, and the city goes on.
-		InstanceManager.Config.PopulateRewritableParamsFromServer(JSON.Parse("{\"showAdsEnabled\":\"true\",\"useAdColony\":\"true\"}"));
+		// The profile's config shows ads, and AdColony's rewarded videos. A won arena fight leaves an
+		// ad for the city; Chartboost has none, and the city goes on.
 		ads.RegisterEvent(AdsManager.AdEventReasons.PvPWin);
 		Reload();
 		Assert.True(GameRun.Until(() => log.ToString().Contains("WarnTaskIntroCityHasFinished"), 10));
@@ -121,26 +119,21 @@ public class MetaJobsTests : IDisposable
 	public void F10MetricsEventsGoToTheAnalyticsAndTheLoadingFunnelIsEncrypted()
 	{
 		GameRun.StartInCity();
-		Assert.Contains("[NetworkManager] POST http://127.0.0.1:8090/api/loading/step", log.ToString());
-		// Without keys (the debug config) the SDKs stay off.
-		Assert.DoesNotContain("[Flurry stand-in]", log.ToString());
+		// The profile's config gives the keys: the start starts the SDKs and a session.
+		string text = log.ToString();
+		Assert.Contains("[NetworkManager] POST http://127.0.0.1:8090/api/loading/step", text);
+		Assert.Contains("[Flurry stand-in] StartSession", text);
+		Assert.Contains("[Flurry stand-in] LogEvent 01_START_SESSION", text);
+		Assert.Contains("Session_nb=1", text);
+		Assert.Contains("[Omniata stand-in] TrackOm 01_START_SESSION", text);
+		Assert.Contains("[MAT stand-in] MeasureSession", text);
 
-		// The server's config gives the keys; the next load starts the SDKs and a session.
-		InstanceManager.Config.PopulateRewritableParamsFromServer(JSON.Parse(
-			"{\"flurryApiKey\":\"flurry-key\",\"omniataApiKey\":\"omniata-key\",\"mobileAppTracking\":{\"advertiserId\":\"1\",\"conversionKey\":\"k\"}}"));
 		using(HttpListener server = new HttpListener())
 		{
 			server.Prefixes.Add("http://127.0.0.1:8090/api/loading/");
 			server.Start();
 			IAsyncResult funnel = server.BeginGetContext(null, null);
 			Reload();
-
-			string text = log.ToString();
-			Assert.Contains("[Flurry stand-in] StartSession", text);
-			Assert.Contains("[Flurry stand-in] LogEvent 01_START_SESSION", text);
-			Assert.Contains("Session_nb=2", text);
-			Assert.Contains("[Omniata stand-in] TrackOm 01_START_SESSION", text);
-			Assert.Contains("[MAT stand-in] MeasureSession", text);
 
 			// The loading's end reaches the server encrypted (salt, IV and AES blocks, in base64).
 			Assert.True(funnel.AsyncWaitHandle.WaitOne(5000));

@@ -113,9 +113,7 @@ public class ShopJobsTests
 		UICamera.Notify(shop.closeButton, "OnClick", null);
 		GameRun.Frames(1);
 
-		// The starter pack, once the server's config offers it: its HUD button opens the offers.
-		InstanceManager.Config.PopulateRewritableParamsFromServer(SimpleJSON.JSON.Parse("{\"useStarterPack\":\"true\"}"));
-		GameRun.Frames(1);
+		// The starter pack, which the profile's config offers: its HUD button opens the offers.
 		StarterPackButton button = Object.FindObjectOfType<StarterPackButton>();
 		Click(button.gameObject);
 		PopupStarterPack offers = Object.FindObjectOfType<PopupStarterPack>();

@@ -156,7 +156,6 @@ public class ShopRulesTests
 		Assert.InRange(user.timeSinceStartPack, now - 1, now);
 
 		// The HUD button shows the time left of GetStarterPackDuration.
-		InstanceManager.Config.PopulateRewritableParamsFromServer(JSON.Parse("{\"useStarterPack\":\"true\"}"));
 		user.timeSinceStartPack = now - (duration - 3630);
 		GameRun.Frames(0.5f);
 		StarterPackButton button = Object.FindObjectOfType<StarterPackButton>();
