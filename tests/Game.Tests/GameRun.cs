@@ -68,7 +68,7 @@ public static class GameRun
 	/// </summary>
 	public static void StartInQuietCity(bool _sameDevice = false)
 	{
-		StartInCity(_sameDevice);
+		StartInCity(_sameDevice: _sameDevice);
 		Frames(3);
 		PlaySpeeches();
 	}
