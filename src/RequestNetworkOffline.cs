@@ -16,6 +16,8 @@ public class RequestNetworkOffline : RequestNetwork
 	private const string PROFILE_LAST_FREE_PACK		= "lastFreeRoomPack";
 	private const string PROFILE_DEVICE_SETTINGS	= "deviceSettings";
 	private const string PROFILE_LANGUAGE			= "language";
+	private const string PROFILE_REPORTED_LEAGUE	= "reportedLeague";
+	private const string PROFILE_SHOWN_LEADERBOARDS	= "shownLeaderboards";
 	private const string PACK_ELEMENTS_CATEGORY		= "roomPackElementDefinitions";
 	private const string STARTER_PACKS_CATEGORY		= "starterPacks";
 	private const string SEASONS_CATEGORY			= "seasons";
@@ -88,7 +90,7 @@ public class RequestNetworkOffline : RequestNetwork
 					AnswerGameAction(request);
 					break;
 				case EChannel.Leaderboard:
-					Answer(request, request.action == ACTION_LEAGUE_INFO ? GetLeagueInfo() : GetLeaderboard());
+					Answer(request, request.action == ACTION_LEAGUE_INFO ? GetLeagueInfo() : GetLeaderboard(request.action));
 					break;
 				case EChannel.Social:
 					Answer(request, GetSocialAnswer(request));
@@ -360,9 +362,10 @@ public class RequestNetworkOffline : RequestNetwork
 	}
 
 	/// <summary>
-	/// The leaderboard of the only player known offline: the local one, first.
+	/// The leaderboard of the only player known offline: the local one, first. "starting" is the
+	/// board the player was last shown (the profile keeps it), at first "current".
 	/// </summary>
-	private JSONNode GetLeaderboard()
+	private JSONNode GetLeaderboard(string _action)
 	{
 		JSONArray players = new JSONArray();
 		UserData userData = GetLoadedUserData();
@@ -371,10 +374,12 @@ public class RequestNetworkOffline : RequestNetwork
 			players.Add(GetLeaderboardEntry(userData));
 		}
 
+		JSONNode shown = GetProfile()[PROFILE_SHOWN_LEADERBOARDS][_action];
 		JSONClass reply = new JSONClass();
 		reply["current"] = players;
-		reply["starting"] = JSON.Parse(players.ToString());
+		reply["starting"] = JSON.Parse((shown != null ? shown : players).ToString());
 		reply["rank"] = players.Count > 0 ? "1" : "--";
+		GetProfile()[PROFILE_SHOWN_LEADERBOARDS][_action] = JSON.Parse(players.ToString());
 		return reply;
 	}
 
@@ -396,7 +401,8 @@ public class RequestNetworkOffline : RequestNetwork
 	/// <summary>
 	/// The season running now and the player's league in it: none before the first arena battle,
 	/// then the highest league whose minScore the ELO reaches, where the local player is the only
-	/// one ranked. Without seasons the leagues are under maintenance.
+	/// one ranked; "change" tells a league other than the one last reported (the profile keeps it).
+	/// Without seasons the leagues are under maintenance.
 	/// </summary>
 	private JSONNode GetLeagueInfo()
 	{
@@ -429,6 +435,13 @@ public class RequestNetworkOffline : RequestNetwork
 			reply["state"] = "YOU_NEED_TO_FIGHT_PVP";
 			return reply;
 		}
+
+		DefinitionNode reported = DefinitionsManager.Instance.GetDefinitionFromCategory(LeaguesManager.LEAGUES_CATEGORY, (string)GetProfile()[PROFILE_REPORTED_LEAGUE]);
+		if(reported != null && reported.sku != league.sku)
+		{
+			reply["change"] = reported.GetAsInt("minScore", 0) < league.GetAsInt("minScore", 0) ? "PROMOTED" : "DEVOTED";
+		}
+		GetProfile()[PROFILE_REPORTED_LEAGUE] = league.sku;
 
 		JSONClass me = GetLeaderboardEntry(userData);
 		me["position"] = "1";

@@ -47,14 +47,15 @@ public class GameServer
 	/// <summary>
 	/// _resourcesPath is the game's Resources folder; by default it is looked for from the program's
 	/// folder and from the current folder upwards. _assetsPath holds the files the game may download,
-	/// each as <version>/<path> (e.g. 2/rules/items.xml); none without it.
+	/// each as <version>/<path> (e.g. 2/rules/items.xml), whose rules the server reads too; none
+	/// without it.
 	/// </summary>
 	public GameServer(int _port = DEFAULT_PORT, string _resourcesPath = null, string _assetsPath = null)
 	{
 		port = _port;
 		resourcesPath = _resourcesPath ?? FindResources();
 		assetsPath = _assetsPath;
-		rules = new ServerRules(resourcesPath);
+		rules = new ServerRules(resourcesPath, assetsPath);
 	}
 
 	public int Port
@@ -691,7 +692,9 @@ public class GameServer
 
 	/// <summary>
 	/// {current, starting, rank}: the players the server knows, best ELO first; all of them
-	/// (global), those of a country (local) or the player and the given uids (friends).
+	/// (global), those of a country (local) or the player and the given uids (friends). starting is
+	/// the board the player was last shown (the profile keeps it, shownLeaderboards), at first
+	/// current.
 	/// </summary>
 	private JsonNode GetLeaderboard(Player _player, string _action, JsonObject _data)
 	{
@@ -724,9 +727,11 @@ public class GameServer
 		}
 
 		JsonObject reply = new JsonObject();
+		JsonObject shownBoards = Player.GetOrAddObject(_player.profile, "shownLeaderboards");
 		reply["current"] = current;
-		reply["starting"] = current.DeepClone();
+		reply["starting"] = (shownBoards[_action] ?? current).DeepClone();
 		reply["rank"] = rank;
+		shownBoards[_action] = current.DeepClone();
 		return reply;
 	}
 
@@ -782,9 +787,11 @@ public class GameServer
 	}
 
 	/// <summary>
-	/// {state, seasonSku, timeOver, leagueSku, score, position, ranking}: the season running now and
-	/// the player's league in it, none before the first arena battle (YOU_NEED_TO_FIGHT_PVP); the
-	/// ranking lists the players of that league, best ELO first. Without seasons, MAINTENANCE.
+	/// {state, seasonSku, timeOver, leagueSku, score, position, change, ranking}: the season running
+	/// now and the player's league in it, none before the first arena battle (YOU_NEED_TO_FIGHT_PVP);
+	/// change is PROMOTED or DEVOTED when that league is not the one last reported to the player,
+	/// which the profile keeps (reportedLeague); the ranking lists the players of that league, best
+	/// ELO first. Without seasons, MAINTENANCE.
 	/// </summary>
 	private JsonNode GetLeagueInfo(Player _player)
 	{
@@ -820,6 +827,12 @@ public class GameServer
 				}
 			}
 		}
+		ServerRules.Definition reported = rules.GetDefinition("leagues", Player.GetText(_player.profile, "reportedLeague"));
+		if(reported != null && reported != league)
+		{
+			reply["change"] = reported.GetInt("minScore", 0) < league.GetInt("minScore", 0) ? "PROMOTED" : "DEVOTED";
+		}
+		_player.profile["reportedLeague"] = league.Sku;
 		reply["state"] = "FIGHTING_IN_A_LEAGUE";
 		reply["leagueSku"] = league.Sku;
 		reply["score"] = _player.Elo.ToString(CultureInfo.InvariantCulture);

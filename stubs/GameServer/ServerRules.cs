@@ -1,6 +1,6 @@
 // Stand-in for the game server's copy of the game rules: it reads the game's own definition files,
 // Resources/rules/<category>.xml (<definitions> with one <definition sku=".." attr=".."/> each), by
-// path; nothing is copied.
+// path, or the newest copy the server serves for the game to download; nothing is copied.
 
 using System.Collections.Generic;
 using System.Globalization;
@@ -47,15 +47,22 @@ public class ServerRules
 	}
 
 	private string rulesPath;
+	private string assetsPath;
 	private Dictionary<string, List<Definition>> categories = new Dictionary<string, List<Definition>>();
 
-	public ServerRules(string _resourcesPath)
+	/// <summary>
+	/// _assetsPath is the folder of the files served to the game (<version>/rules/<category>.xml), or
+	/// null.
+	/// </summary>
+	public ServerRules(string _resourcesPath, string _assetsPath = null)
 	{
 		rulesPath = Path.Combine(_resourcesPath, "rules");
+		assetsPath = _assetsPath;
 	}
 
 	/// <summary>
-	/// The definitions of a category in file order; empty when the category has no file.
+	/// The definitions of a category in file order, from the highest version the assets folder
+	/// serves of its file, which the game downloads, or else the game's own; empty when it has none.
 	/// </summary>
 	public List<Definition> GetDefinitions(string _category)
 	{
@@ -64,6 +71,17 @@ public class ServerRules
 		{
 			definitions = new List<Definition>();
 			string file = Path.Combine(rulesPath, _category + ".xml");
+			int newest = 0;
+			foreach(string folder in assetsPath != null && Directory.Exists(assetsPath) ? Directory.GetDirectories(assetsPath) : new string[0])
+			{
+				int version;
+				string served = Path.Combine(folder, "rules", _category + ".xml");
+				if(int.TryParse(Path.GetFileName(folder), NumberStyles.Integer, CultureInfo.InvariantCulture, out version) && version > newest && File.Exists(served))
+				{
+					newest = version;
+					file = served;
+				}
+			}
 			if(File.Exists(file))
 			{
 				foreach(XElement element in XDocument.Load(file).Root.Elements("definition"))

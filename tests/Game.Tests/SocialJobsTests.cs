@@ -1,6 +1,7 @@
 extern alias server;
 
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using SimpleJSON;
 using UnityEngine;
@@ -9,7 +10,7 @@ using Xunit;
 /// <summary>
 /// Jobs F1-F6: rankings, leagues, daily missions, settings, profile and Facebook, local
 /// notifications, through the city's buttons and the popups' prefab files; offline, but for the
-/// rankings of the players the stand-in server knows.
+/// rankings of the players the stand-in server knows and the league changes it tells.
 /// </summary>
 public class SocialJobsTests
 {
@@ -22,9 +23,10 @@ public class SocialJobsTests
 			GameRun.StartInCity();
 			long friend = InstanceManager.RequestNetwork.i_uid;
 			gameServer.FindPlayer(friend).socialIds["facebook"] = "100000000000002";
-			// Another player, who is no friend.
+			// Another player, who is no friend, has lost an arena battle.
 			GameRun.StartInCity();
 			long other = InstanceManager.RequestNetwork.i_uid;
+			RetreatFromTheArena(ShownLeagues(OpenRankings()).fightButton.gameObject);
 
 			GameRun.StartInCity();
 			long me = InstanceManager.RequestNetwork.i_uid;
@@ -37,11 +39,12 @@ public class SocialJobsTests
 
 			UICamera.Notify(global.gameObject, "OnClick", null);
 			Assert.Equal("--", popup.leaderboardBody.rankValue.text);
-			Assert.True(GameRun.Until(() => popup.leaderboardBody.rankValue.text == "3", 2));
-			// Every row in the list's view shows, with its ship's icon.
-			Assert.Equal(new[] { friend, other, me }, Lines(popup).Select(l => l.uid).ToArray());
-			Assert.Equal("1000", Lines(popup)[2].eloLabel.text);
-			Assert.NotNull(Lines(popup)[2].shipIcon.mainTexture);
+			Assert.True(GameRun.Until(() => popup.leaderboardBody.rankValue.text == "2", 2));
+			// Every row in the list's view shows, with its ship's icon; none has moved yet.
+			Assert.Equal(new[] { friend, me, other }, Lines(popup).Select(l => l.uid).ToArray());
+			Assert.Equal("1000", Lines(popup)[1].eloLabel.text);
+			Assert.NotNull(Lines(popup)[1].shipIcon.mainTexture);
+			Assert.DoesNotContain(Lines(popup), l => l.positionsDelta.gameObject.activeSelf);
 			Click(region.gameObject);
 			Assert.True(GameRun.Until(() => answered.Contains("/api/leaderboard/local"), 2));
 			Assert.Equal(3, Lines(popup).Length);
@@ -58,6 +61,20 @@ public class SocialJobsTests
 			GameRun.Click(friends.facebookLoginBtn);
 			Assert.True(GameRun.Until(() => Lines(popup).Length == 2, 3));
 			Assert.Equal(new[] { friend, me }, Lines(popup).Select(l => l.uid).ToArray());
+
+			// The player loses an arena battle too and falls behind the other player: its row shows
+			// the place it has lost since the board it was last shown.
+			Click(popup.topPlayerTab);
+			Assert.True(GameRun.Until(() => popup.leaderboardBody.gameObject.activeSelf, 2));
+			popup = RetreatFromTheArena(popup.leaderboardBody.fightBtn.gameObject);
+			Click(popup.topPlayerTab);
+			Assert.True(GameRun.Until(() => popup.leaderboardBody.gameObject.activeSelf, 2));
+			UICamera.Notify(SubTab(popup, "globalTab").gameObject, "OnClick", null);
+			Assert.True(GameRun.Until(() => popup.leaderboardBody.rankValue.text == "3", 2));
+			RankingLineWidget mine = Lines(popup).Single(l => l.uid == me);
+			Assert.Equal("3.", mine.indexLabel.text);
+			Assert.True(mine.positionsDelta.gameObject.activeSelf);
+			Assert.Equal("-1", mine.positionsDelta.text);
 		});
 	}
 
@@ -72,23 +89,9 @@ public class SocialJobsTests
 		Assert.NotEqual(string.Empty, leagues.timeLeftLabel.text);
 
 		// Its fight button: offline, a match against the computer, from which the player retreats.
-		Click(leagues.fightButton.gameObject);
-		PvPFightManager fight = null;
-		Assert.True(GameRun.Until(() => (fight = Object.FindObjectOfType<PvPFightManager>()) != null && fight.state == PvPFightManager.EFightState.FIGHT, 20));
-		ExternalViewUI hud = fight.GetHud();
-		GameRun.Click(hud.retreatBtn);
-		GameRun.Frames(0.5f);
-		PopupMessage confirm = InstanceManager.PopupManager.GetLastPopup() as PopupMessage;
-		GameRun.Click(confirm.yesButton);
-		PopupPvPBattleResults results = null;
-		Assert.True(GameRun.Until(() => (results = Object.FindObjectOfType<PopupPvPBattleResults>()) != null, 10));
-		GameObject background = results.transform.Find("Background").gameObject;
-		Assert.True(GameRun.Until(() => results.IsClosed() || (GameRun.Click(background) && false), 10));
-
 		// Back in the city the arena opens again: the battle counts, the player joins the league of
 		// its score.
-		Assert.True(GameRun.Until(() => (popup = Object.FindObjectOfType<RankingsPopup>()) != null && Application.loadedLevelName == GameRun.City, 30));
-		leagues = ShownLeagues(popup);
+		leagues = ShownLeagues(RetreatFromTheArena(leagues.fightButton.gameObject));
 		Assert.True(leagues.joinPage.activeSelf);
 		Assert.Equal("Bronze league", leagues.joinLeagueWidget.leagueName.text);
 		Assert.Equal("1000", leagues.joinScoreLabel.text);
@@ -115,32 +118,40 @@ public class SocialJobsTests
 	[Fact]
 	public void ALeagueChangeShowsOnceAndAnAlmostOverLeagueWarnsInsteadOfFighting()
 	{
-		GameRun.StartInCity();
-		RankingsPopup popup = OpenRankings();
-		ShownLeagues(popup);
-		double timeOver = InstanceManager.RequestNetwork.GetServerTime() + 120;
-		InstanceManager.RequestNetwork.onLeaderboardResponse("/api/league/info", JSON.Parse(
-			"{\"state\":\"FIGHTING_IN_A_LEAGUE\",\"seasonSku\":\"season_001\",\"leagueSku\":\"league_gold\",\"score\":\"1510\"," +
-			"\"position\":\"9\",\"change\":\"PROMOTED\",\"timeOver\":\"" + (long)timeOver + "\",\"ranking\":[]}"));
+		// The server's leagues: silver from 970, so the ELO after a first lost arena battle (980) is
+		// silver's, after a second (960) bronze's.
+		GameRun.WithServer(delegate(server::GameServer gameServer)
+		{
+			GameRun.StartInCity();
+			PopupLeagues leagues = ShownLeagues(OpenRankings());
+			leagues = ShownLeagues(RetreatFromTheArena(leagues.fightButton.gameObject));
+			Assert.True(leagues.joinPage.activeSelf);
+			Assert.Equal("Silver league", leagues.joinLeagueWidget.leagueName.text);
+			Click(leagues.continueButton);
+			GameRun.Frames(0.2f);
+			Assert.True(leagues.rankingPage.activeSelf);
 
-		// The player, who had not fought yet, is first told its league; then the promotion shows.
-		Click(popup.topPlayerTab);
-		Click(popup.leaguesTab);
-		PopupLeagues leagues = ShownLeagues(popup);
-		Assert.True(leagues.joinPage.activeSelf);
-		Click(leagues.continueButton);
-		GameRun.Frames(0.2f);
-		Assert.True(leagues.promotionPage.activeSelf);
-		Assert.Equal("Promoted!", leagues.promotionTitleLabel.text);
-		Assert.Equal("Gold league", leagues.promotionLeagueWidget.leagueName.text);
-		Click(leagues.continueButton);
-		GameRun.Frames(0.2f);
-		Assert.True(leagues.rankingPage.activeSelf);
+			// The second battle takes the player down to bronze: the demotion shows, once.
+			leagues = ShownLeagues(RetreatFromTheArena(leagues.fightButton.gameObject));
+			Assert.True(leagues.promotionPage.activeSelf);
+			Assert.Equal("Demoted", leagues.promotionTitleLabel.text);
+			Assert.Equal("Bronze league", leagues.promotionLeagueWidget.leagueName.text);
+			Click(leagues.continueButton);
+			GameRun.Frames(0.2f);
+			Assert.True(leagues.rankingPage.activeSelf);
+			Assert.Equal("Bronze league", leagues.rankingLeagueWidget.leagueName.text);
+		}, ServedRules("leagues", "<definition sku=\"league_bronze\" tidName=\"TID_PVP_LEAGUE_BRONZE\" minScore=\"0\"/>" +
+			"<definition sku=\"league_silver\" tidName=\"TID_PVP_LEAGUE_SILVER\" minScore=\"970\"/>"));
 
-		Click(leagues.fightButton.gameObject);
-		PopupMessage warning = Opened<PopupMessage>();
-		Assert.Equal("The season is almost over", warning.title.text);
-		Assert.Null(Object.FindObjectOfType<ArenaVSPopup>());
+		// A season of four minutes is always almost over: the fight button warns instead.
+		GameRun.WithServer(delegate(server::GameServer gameServer)
+		{
+			GameRun.StartInCity();
+			Click(ShownLeagues(OpenRankings()).fightButton.gameObject);
+			PopupMessage warning = Opened<PopupMessage>();
+			Assert.Equal("The season is almost over", warning.title.text);
+			Assert.Null(Object.FindObjectOfType<ArenaVSPopup>());
+		}, ServedRules("seasons", "<definition sku=\"season_001\" tidName=\"TID_PVP_SEASON_001\" duration=\"240\"/>"));
 	}
 
 	[Fact]
@@ -417,6 +428,38 @@ public class SocialJobsTests
 			return city.arenaButton.gameObject.activeInHierarchy;
 		}, 10));
 		return city;
+	}
+
+	/// <summary>
+	/// From the fight button, an arena battle that the player leaves by retreat; after its results
+	/// the city opens the arena again.
+	/// </summary>
+	private static RankingsPopup RetreatFromTheArena(GameObject _fightButton)
+	{
+		Click(_fightButton);
+		PvPFightManager fight = null;
+		Assert.True(GameRun.Until(() => (fight = Object.FindObjectOfType<PvPFightManager>()) != null && fight.state == PvPFightManager.EFightState.FIGHT, 20));
+		GameRun.Click(fight.GetHud().retreatBtn);
+		GameRun.Frames(0.5f);
+		GameRun.Click(((PopupMessage)InstanceManager.PopupManager.GetLastPopup()).yesButton);
+		PopupPvPBattleResults results = null;
+		Assert.True(GameRun.Until(() => (results = Object.FindObjectOfType<PopupPvPBattleResults>()) != null, 10));
+		GameObject background = results.transform.Find("Background").gameObject;
+		Assert.True(GameRun.Until(() => results.IsClosed() || (GameRun.Click(background) && false), 10));
+		RankingsPopup popup = null;
+		Assert.True(GameRun.Until(() => (popup = Object.FindObjectOfType<RankingsPopup>()) != null && Application.loadedLevelName == GameRun.City, 30));
+		return popup;
+	}
+
+	/// <summary>
+	/// A folder for the stand-in server to serve, with version 2 of a category's rules.
+	/// </summary>
+	private static string ServedRules(string _category, string _definitions)
+	{
+		string assets = Path.Combine(Path.GetTempPath(), "GameTests", System.Guid.NewGuid().ToString("N"));
+		Directory.CreateDirectory(Path.Combine(assets, "2", "rules"));
+		File.WriteAllText(Path.Combine(assets, "2", "rules", _category + ".xml"), "<definitions>" + _definitions + "</definitions>");
+		return assets;
 	}
 
 	private static RankingsPopup OpenRankings()
