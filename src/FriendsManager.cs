@@ -176,8 +176,7 @@ public class FriendsManager
             }
 
             List<string> platfomList = friends[_platformKey];
-            // Ids are appended without a check, so two replies for one platform without a logout
-            // in between give duplicates.
+            platfomList.Clear();
             foreach (JSONNode node in platformNode.Childs)
             {
                 platfomList.Add(node.Value);

@@ -251,7 +251,7 @@ public class BattleJobsTests
 	/// <summary>
 	/// Fires the player's laser at the enemy's rooms, its laser first, until the fight ends.
 	/// </summary>
-	private static EndFight FightToTheEnd()
+	internal static EndFight FightToTheEnd()
 	{
 		EndFight end = null;
 		EventManager.Instance.AddEventListener(EventManager.EventName.EndFight, new GameRun.Listener(e => end = e as EndFight));
@@ -271,7 +271,7 @@ public class BattleJobsTests
 		return end;
 	}
 
-	private static PvPFightManager WaitForFight()
+	internal static PvPFightManager WaitForFight()
 	{
 		PvPFightManager fight = null;
 		Assert.True(GameRun.Until(() => (fight = Object.FindObjectOfType<PvPFightManager>()) != null && fight.state == PvPFightManager.EFightState.FIGHT, 20), "The fight did not start");
@@ -287,7 +287,7 @@ public class BattleJobsTests
 		return end;
 	}
 
-	private static T WaitForPopup<T>(float _seconds) where T : Popup
+	internal static T WaitForPopup<T>(float _seconds) where T : Popup
 	{
 		T popup = null;
 		Assert.True(GameRun.Until(() => (popup = Object.FindObjectsOfType<T>().FirstOrDefault(p => !p.IsClosed())) != null, _seconds), typeof(T).Name + " did not open");

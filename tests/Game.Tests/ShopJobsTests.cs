@@ -66,10 +66,18 @@ public class ShopJobsTests
 		Assert.Equal(2, user.inventoryData.GetAmount(InventoryData.EItemType.ROOM, "laser_001"));
 		Assert.Equal(2, user.inventoryData.GetAmount(InventoryData.EItemType.ROOM, "shield_001"));
 
-		// Touched (back), the box plays its opening: its animation's events burst it and show the
-		// pack's rooms.
-		Assert.NotNull(Object.FindObjectOfType<PopupOpenPack>());
+		// Untouched, the box shows its swipe hint: a finger that moves down across it.
+		PopupOpenPack pack = Object.FindObjectOfType<PopupOpenPack>();
+		TweenPosition hint = null;
+		Assert.True(GameRun.Until(() => (hint = pack.GetComponentInChildren<TweenPosition>()) != null, 4));
+		float top = hint.transform.localPosition.y;
+		GameRun.Frames(0.5f);
+		Assert.True(hint.transform.localPosition.y < top);
+
+		// Touched (back), the hint goes and the box plays its opening: its animation's events
+		// burst it and show the pack's rooms.
 		PressBack();
+		Assert.False(hint.gameObject.activeSelf);
 		Assert.True(GameRun.Until(() => Object.FindObjectOfType<PopupOpenPack>() == null, 2));
 		GameRun.Frames(0.5f);
 		PopupRewardsPack rewards = Object.FindObjectOfType<PopupRewardsPack>();

@@ -30,19 +30,15 @@ public class SocialJobsTests
 			long me = InstanceManager.RequestNetwork.i_uid;
 			RankingsPopup popup = OpenRankings();
 			List<string> answered = RecordLeaderboardReplies();
+			// The players tab opens on its global sub-tab, and asks for the global list.
 			Click(popup.topPlayerTab);
-			Assert.True(GameRun.Until(() => popup.leaderboardBody.gameObject.activeSelf, 2));
-			UIToggle global = SubTab(popup, "globalTab");
-			UIToggle region = SubTab(popup, "regionTab");
-
-			UICamera.Notify(global.gameObject, "OnClick", null);
-			Assert.Equal("--", popup.leaderboardBody.rankValue.text);
-			Assert.True(GameRun.Until(() => popup.leaderboardBody.rankValue.text == "3", 2));
+			Assert.True(GameRun.Until(() => popup.leaderboardBody.rankValue.text == "3", 5));
+			Assert.Contains(RequestNetwork.ACTION_LEADERBOARD_GLOBAL, answered);
 			// Every row in the list's view shows, with its ship's icon.
 			Assert.Equal(new[] { friend, other, me }, Lines(popup).Select(l => l.uid).ToArray());
 			Assert.Equal("1000", Lines(popup)[2].eloLabel.text);
 			Assert.NotNull(Lines(popup)[2].shipIcon.mainTexture);
-			Click(region.gameObject);
+			Click(SubTab(popup, "regionTab").gameObject);
 			Assert.True(GameRun.Until(() => answered.Contains("/api/leaderboard/local"), 2));
 			Assert.Equal(3, Lines(popup).Length);
 
@@ -58,6 +54,11 @@ public class SocialJobsTests
 			GameRun.Click(friends.facebookLoginBtn);
 			Assert.True(GameRun.Until(() => Lines(popup).Length == 2, 3));
 			Assert.Equal(new[] { friend, me }, Lines(popup).Select(l => l.uid).ToArray());
+			// The tab asked again, the friend who plays counts once.
+			Click(popup.topPlayerTab);
+			Click(popup.friendsTab);
+			Assert.True(GameRun.Until(() => Lines(popup).Length == 2, 3));
+			Assert.Equal(1, InstanceManager.FriendsManager.GetFriendsPlayingAmount());
 		});
 	}
 
@@ -297,15 +298,20 @@ public class SocialJobsTests
 
 		using(LogCapture log = new LogCapture())
 		{
-			InstanceManager.NewsFeedManager.ShareBattleNewsFeed("Raven", "3");
 			InstanceManager.PopupManager.OpenInviteFriendsPopup();
 			Click(Opened<PopupFriends>().inviteButton);
 			GameRun.Frames(0.2f);
-			Assert.Contains("ShareLink https://www.example.com/news \"Victory over a level 3 enemy!\" \"My Raven won the battle.\"", log.Text);
-			Assert.Contains("[Toast] Posted Successfully", log.Text);
 			Assert.Contains("AppRequest \"Invite your friends\": \"Join me in the sandstorm!\"", log.Text);
+			Assert.Null(Object.FindObjectsOfType<PopupFriends>().FirstOrDefault(p => !p.IsClosed()));
+
+			// After a won arena fight the plunder's Facebook button shares the victory, with the
+			// ship's name and the enemy's level. Recording is unsupported: no video is offered (F9).
+			PopupPlunder plunder = WinArenaFight();
+			Assert.False(GameRun.Click(plunder.everyplayButton));
+			Click(plunder.facebookButton);
+			Assert.Contains("ShareLink https://www.example.com/news \"Victory over a level 1 enemy!\" \"My Raven won the battle.\"", log.Text);
+			Assert.Contains("[Toast] Posted Successfully", log.Text);
 		}
-		Assert.Null(Object.FindObjectsOfType<PopupFriends>().FirstOrDefault(p => !p.IsClosed()));
 	}
 
 	[Fact]
@@ -417,6 +423,31 @@ public class SocialJobsTests
 			return city.arenaButton.gameObject.activeInHierarchy;
 		}, 10));
 		return city;
+	}
+
+	/// <summary>
+	/// From the city, arena fights against the computer, fought with the laser (BattleJobsTests)
+	/// until one is won (the critical shots fall at random), then the results and the plunder's
+	/// free box: the plunder, its share buttons shown.
+	/// </summary>
+	private static PopupPlunder WinArenaFight()
+	{
+		bool won = false;
+		for(int i = 0; i < 5 && !won; i++)
+		{
+			GameRun.ClickArenaFight();
+			BattleJobsTests.WaitForFight();
+			won = BattleJobsTests.FightToTheEnd().winner == InstanceManager.RequestNetwork.i_uid;
+			PopupPvPBattleResults results = BattleJobsTests.WaitForPopup<PopupPvPBattleResults>(10);
+			GameObject background = results.transform.Find("Background").gameObject;
+			Assert.True(GameRun.Until(() => results.IsClosed() || (GameRun.Click(background) && false), 10));
+			// Lost, the player is back in the city, where the arena opens again.
+			Assert.True(won || GameRun.Until(() => Application.loadedLevelName == GameRun.City && Object.FindObjectOfType<RankingsPopup>() != null, 30));
+		}
+		PopupPlunder plunder = Opened<PopupPlunder>();
+		Click(plunder.GetComponentInChildren<PlunderBox>().gameObject);
+		Assert.True(GameRun.Until(() => plunder.shareButtons.activeInHierarchy, 5));
+		return plunder;
 	}
 
 	private static RankingsPopup OpenRankings()
