@@ -32,20 +32,16 @@ public class SocialJobsTests
 			long me = InstanceManager.RequestNetwork.i_uid;
 			RankingsPopup popup = OpenRankings();
 			List<string> answered = RecordLeaderboardReplies();
+			// The players tab opens on its global sub-tab, and asks for the global list.
 			Click(popup.topPlayerTab);
-			Assert.True(GameRun.Until(() => popup.leaderboardBody.gameObject.activeSelf, 2));
-			UIToggle global = SubTab(popup, "globalTab");
-			UIToggle region = SubTab(popup, "regionTab");
-
-			UICamera.Notify(global.gameObject, "OnClick", null);
-			Assert.Equal("--", popup.leaderboardBody.rankValue.text);
-			Assert.True(GameRun.Until(() => popup.leaderboardBody.rankValue.text == "2", 2));
+			Assert.True(GameRun.Until(() => popup.leaderboardBody.rankValue.text == "2", 5));
+			Assert.Contains(RequestNetwork.ACTION_LEADERBOARD_GLOBAL, answered);
 			// Every row in the list's view shows, with its ship's icon; none has moved yet.
 			Assert.Equal(new[] { friend, me, other }, Lines(popup).Select(l => l.uid).ToArray());
 			Assert.Equal("1000", Lines(popup)[1].eloLabel.text);
 			Assert.NotNull(Lines(popup)[1].shipIcon.mainTexture);
 			Assert.DoesNotContain(Lines(popup), l => l.positionsDelta.gameObject.activeSelf);
-			Click(region.gameObject);
+			Click(SubTab(popup, "regionTab").gameObject);
 			Assert.True(GameRun.Until(() => answered.Contains("/api/leaderboard/local"), 2));
 			Assert.Equal(3, Lines(popup).Length);
 
@@ -61,6 +57,11 @@ public class SocialJobsTests
 			GameRun.Click(friends.facebookLoginBtn);
 			Assert.True(GameRun.Until(() => Lines(popup).Length == 2, 3));
 			Assert.Equal(new[] { friend, me }, Lines(popup).Select(l => l.uid).ToArray());
+			// The tab asked again, the friend who plays counts once.
+			Click(popup.topPlayerTab);
+			Click(popup.friendsTab);
+			Assert.True(GameRun.Until(() => Lines(popup).Length == 2, 3));
+			Assert.Equal(1, InstanceManager.FriendsManager.GetFriendsPlayingAmount());
 
 			// The player loses an arena battle too and falls behind the other player: its row shows
 			// the place it has lost since the board it was last shown.
@@ -69,7 +70,6 @@ public class SocialJobsTests
 			popup = RetreatFromTheArena(popup.leaderboardBody.fightBtn.gameObject);
 			Click(popup.topPlayerTab);
 			Assert.True(GameRun.Until(() => popup.leaderboardBody.gameObject.activeSelf, 2));
-			UICamera.Notify(SubTab(popup, "globalTab").gameObject, "OnClick", null);
 			Assert.True(GameRun.Until(() => popup.leaderboardBody.rankValue.text == "3", 2));
 			RankingLineWidget mine = Lines(popup).Single(l => l.uid == me);
 			Assert.Equal("3.", mine.indexLabel.text);
@@ -308,15 +308,20 @@ public class SocialJobsTests
 
 		using(LogCapture log = new LogCapture())
 		{
-			InstanceManager.NewsFeedManager.ShareBattleNewsFeed("Raven", "3");
 			InstanceManager.PopupManager.OpenInviteFriendsPopup();
 			Click(Opened<PopupFriends>().inviteButton);
 			GameRun.Frames(0.2f);
-			Assert.Contains("ShareLink https://www.example.com/news \"Victory over a level 3 enemy!\" \"My Raven won the battle.\"", log.Text);
-			Assert.Contains("[Toast] Posted Successfully", log.Text);
 			Assert.Contains("AppRequest \"Invite your friends\": \"Join me in the sandstorm!\"", log.Text);
+			Assert.Null(Object.FindObjectsOfType<PopupFriends>().FirstOrDefault(p => !p.IsClosed()));
+
+			// After a won arena fight the plunder's Facebook button shares the victory, with the
+			// ship's name and the enemy's level. Recording is unsupported: no video is offered (F9).
+			PopupPlunder plunder = WinArenaFight();
+			Assert.False(GameRun.Click(plunder.everyplayButton));
+			Click(plunder.facebookButton);
+			Assert.Contains("ShareLink https://www.example.com/news \"Victory over a level 1 enemy!\" \"My Raven won the battle.\"", log.Text);
+			Assert.Contains("[Toast] Posted Successfully", log.Text);
 		}
-		Assert.Null(Object.FindObjectsOfType<PopupFriends>().FirstOrDefault(p => !p.IsClosed()));
 	}
 
 	[Fact]
@@ -473,6 +478,31 @@ public class SocialJobsTests
 		Directory.CreateDirectory(Path.Combine(assets, "2", "rules"));
 		File.WriteAllText(Path.Combine(assets, "2", "rules", _category + ".xml"), "<definitions>" + _definitions + "</definitions>");
 		return assets;
+	}
+
+	/// <summary>
+	/// From the city, arena fights against the computer, fought with the laser (BattleJobsTests)
+	/// until one is won (the critical shots fall at random), then the results and the plunder's
+	/// free box: the plunder, its share buttons shown.
+	/// </summary>
+	private static PopupPlunder WinArenaFight()
+	{
+		bool won = false;
+		for(int i = 0; i < 5 && !won; i++)
+		{
+			GameRun.ClickArenaFight();
+			BattleJobsTests.WaitForFight();
+			won = BattleJobsTests.FightToTheEnd().winner == InstanceManager.RequestNetwork.i_uid;
+			PopupPvPBattleResults results = BattleJobsTests.WaitForPopup<PopupPvPBattleResults>(10);
+			GameObject background = results.transform.Find("Background").gameObject;
+			Assert.True(GameRun.Until(() => results.IsClosed() || (GameRun.Click(background) && false), 10));
+			// Lost, the player is back in the city, where the arena opens again.
+			Assert.True(won || GameRun.Until(() => Application.loadedLevelName == GameRun.City && Object.FindObjectOfType<RankingsPopup>() != null, 30));
+		}
+		PopupPlunder plunder = Opened<PopupPlunder>();
+		Click(plunder.GetComponentInChildren<PlunderBox>().gameObject);
+		Assert.True(GameRun.Until(() => plunder.shareButtons.activeInHierarchy, 5));
+		return plunder;
 	}
 
 	private static RankingsPopup OpenRankings()
