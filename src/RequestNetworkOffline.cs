@@ -471,31 +471,40 @@ public class RequestNetworkOffline : RequestNetwork
 	}
 
 	/// <summary>
-	/// The "seasons" definitions follow one another in file order, each lasting its duration
-	/// (seconds), over and over since 1970; _timeOver is the server time the current one ends.
+	/// The "seasons" definitions follow one another in file order (GetSeasonIndex); _timeOver is the
+	/// server time the current one ends.
 	/// </summary>
 	private DefinitionNode GetCurrentSeason(out double _timeOver)
 	{
 		List<DefinitionNode> seasons = new List<DefinitionNode>(DefinitionsManager.Instance.GetDefinitions(SEASONS_CATEGORY).Values);
+		int index = GetSeasonIndex(seasons.ConvertAll(season => season.GetAsLong("duration", 0)), GetServerTime(), out _timeOver);
+		return index >= 0 ? seasons[index] : null;
+	}
+
+	/// <summary>
+	/// Seasons of these durations (seconds) follow one another in that order, over and over since
+	/// 1970: the index of the one running at _now, or -1 without any; _timeOver is when it ends.
+	/// The stand-in server counts its seasons with it too.
+	/// </summary>
+	public static int GetSeasonIndex(List<long> _durations, double _now, out double _timeOver)
+	{
 		long cycle = 0;
-		foreach(DefinitionNode season in seasons)
+		foreach(long duration in _durations)
 		{
-			cycle += season.GetAsLong("duration", 0);
+			cycle += duration;
 		}
-		double now = GetServerTime();
-		double elapsed = cycle > 0 ? now % cycle : 0;
-		foreach(DefinitionNode season in seasons)
+		double elapsed = cycle > 0 ? _now % cycle : 0;
+		for(int i = 0; i < _durations.Count; i++)
 		{
-			long duration = season.GetAsLong("duration", 0);
-			if(elapsed < duration)
+			if(elapsed < _durations[i])
 			{
-				_timeOver = now - elapsed + duration;
-				return season;
+				_timeOver = _now - elapsed + _durations[i];
+				return i;
 			}
-			elapsed -= duration;
+			elapsed -= _durations[i];
 		}
 		_timeOver = 0;
-		return null;
+		return -1;
 	}
 
 	/// <summary>

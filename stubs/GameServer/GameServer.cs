@@ -841,31 +841,14 @@ public class GameServer
 	}
 
 	/// <summary>
-	/// The "seasons" definitions follow one another in file order, each lasting its duration
-	/// (seconds), over and over since 1970; _timeOver is the time the current one ends.
+	/// The "seasons" definitions follow one another in file order, as the game's offline answers
+	/// count them (RequestNetworkOffline.GetSeasonIndex); _timeOver is the time the current one ends.
 	/// </summary>
 	private ServerRules.Definition GetCurrentSeason(out double _timeOver)
 	{
 		List<ServerRules.Definition> seasons = rules.GetDefinitions("seasons");
-		long cycle = 0;
-		foreach(ServerRules.Definition season in seasons)
-		{
-			cycle += season.GetInt("duration", 0);
-		}
-		double now = Now();
-		double elapsed = cycle > 0 ? now % cycle : 0;
-		foreach(ServerRules.Definition season in seasons)
-		{
-			int duration = season.GetInt("duration", 0);
-			if(elapsed < duration)
-			{
-				_timeOver = now - elapsed + duration;
-				return season;
-			}
-			elapsed -= duration;
-		}
-		_timeOver = 0;
-		return null;
+		int index = RequestNetworkOffline.GetSeasonIndex(seasons.ConvertAll(season => (long)season.GetInt("duration", 0)), Now(), out _timeOver);
+		return index >= 0 ? seasons[index] : null;
 	}
 
 	/// <summary>
