@@ -53,13 +53,8 @@ namespace UnityEngine
 			List<string[]> fieldLines = new List<string[]>();
 			List<GameObject> order = new List<GameObject>();
 			order.Add(root);
-			int lineNumber = 0;
-			foreach (string raw in (text ?? "").Split('\n'))
+			foreach ((int lineNumber, string line) in ContentLines(text))
 			{
-				lineNumber++;
-				string line = raw.Trim();
-				if (line.Length == 0 || line.StartsWith("#") || line.StartsWith("//"))
-					continue;
 				int colon = line.IndexOf(':');
 				if (line.IndexOf('=') >= 0)
 				{
@@ -104,18 +99,26 @@ namespace UnityEngine
 		internal static void ApplyFields(string name, GameObject root, string text)
 		{
 			List<GameObject> order = Engine.Subtree(root);
-			int lineNumber = 0;
-			foreach (string raw in (text ?? "").Split('\n'))
+			foreach ((int lineNumber, string line) in ContentLines(text))
 			{
-				lineNumber++;
-				string line = raw.Trim();
-				if (line.Length == 0 || line.StartsWith("#") || line.StartsWith("//"))
-					continue;
 				string[] f = line.IndexOf('=') >= 0 ? FieldLine(name, line, lineNumber) : null;
 				if (f != null)
 					ApplyField(name, root, order, f[0], f[1], f[2], f[3], f[4]);
 				else
 					Debug.LogWarning("Prefab " + name + " line " + lineNumber + ": expected [path:] Component.field = value");
+			}
+		}
+
+		/// <summary>The trimmed lines of a prefab text with their numbers, blank and comment lines left out.</summary>
+		static IEnumerable<(int, string)> ContentLines(string text)
+		{
+			int lineNumber = 0;
+			foreach (string raw in (text ?? "").Split('\n'))
+			{
+				lineNumber++;
+				string line = raw.Trim();
+				if (line.Length > 0 && !line.StartsWith("#") && !line.StartsWith("//"))
+					yield return (lineNumber, line);
 			}
 		}
 
