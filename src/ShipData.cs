@@ -495,16 +495,24 @@ public class ShipData
 			}
 			if(currentHP >= maxHP)
 			{
-				currentHP = maxHP;
-				repairedFraction = 0;
-				currentState = EState.IDLE;
-				if(IsOwned())
-				{
-					NotificationsManager.Instance.ClearNotification(NotificationsManager.NOTIFICATION_TYPE_SHIP_REPAIR, sku);
-				}
+				SetRepaired();
 			}
 		}
 		lastRepairTime = now;
+	}
+
+	/// <summary>
+	/// The ship is whole: idle, and its repair notification goes.
+	/// </summary>
+	private void SetRepaired()
+	{
+		currentHP = maxHP;
+		repairedFraction = 0;
+		currentState = EState.IDLE;
+		if(IsOwned())
+		{
+			NotificationsManager.Instance.ClearNotification(NotificationsManager.NOTIFICATION_TYPE_SHIP_REPAIR, sku);
+		}
 	}
 
 	public void SetHP(int _hp)
@@ -529,14 +537,9 @@ public class ShipData
 
 		if(currentHP >= maxHP)
 		{
-			repairedFraction = 0;
-			currentState = EState.IDLE;
+			// Whole before the repair's time too (a speed-up).
+			SetRepaired();
 			lastRepairTime = GetServerTime();
-			// Whole before the repair's time too (a speed-up): its notification goes.
-			if(IsOwned())
-			{
-				NotificationsManager.Instance.ClearNotification(NotificationsManager.NOTIFICATION_TYPE_SHIP_REPAIR, sku);
-			}
 		}
 		else if(currentState == EState.IDLE)
 		{
