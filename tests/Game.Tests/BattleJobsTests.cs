@@ -164,16 +164,7 @@ public class BattleJobsTests
 			// A first arena battle, left by retreat, puts the player in a league: back in the city
 			// the arena shows the bronze league's ranking, and its fight button starts a match.
 			GameRun.ClickArenaFight();
-			ExternalViewUI hud = WaitForFight().GetHud();
-			GameRun.Click(hud.retreatBtn);
-			GameRun.Frames(0.5f);
-			PopupMessage confirm = InstanceManager.PopupManager.GetLastPopup() as PopupMessage;
-			GameRun.Click(confirm.yesButton);
-			PopupPvPBattleResults lost = WaitForPopup<PopupPvPBattleResults>(10);
-			GameObject tapped = lost.transform.Find("Background").gameObject;
-			Assert.True(GameRun.Until(() => lost.IsClosed() || (GameRun.Click(tapped) && false), 10));
-			RankingsPopup rankings = null;
-			Assert.True(GameRun.Until(() => (rankings = Object.FindObjectOfType<RankingsPopup>()) != null && Application.loadedLevelName == GameRun.City, 30));
+			RankingsPopup rankings = RetreatFromTheFight();
 			PopupLeagues leagues = null;
 			Assert.True(GameRun.Until(() => (leagues = rankings.leaguesBody.GetComponentInChildren<PopupLeagues>()) != null && leagues.rankingLeagueWidget.leagueName.text == "Bronze league", 10));
 			UICamera.Notify(leagues.fightButton.gameObject, "OnClick", null);
@@ -285,6 +276,23 @@ public class BattleJobsTests
 		EventManager.Instance.AddEventListener(EventManager.EventName.EndFight, listener);
 		Assert.True(GameRun.Until(() => end != null, _seconds), "The fight did not end");
 		return end;
+	}
+
+	/// <summary>
+	/// From an arena fight starting: the player retreats and confirms; after its results the city
+	/// opens the arena again.
+	/// </summary>
+	internal static RankingsPopup RetreatFromTheFight()
+	{
+		GameRun.Click(WaitForFight().GetHud().retreatBtn);
+		GameRun.Frames(0.5f);
+		GameRun.Click(((PopupMessage)InstanceManager.PopupManager.GetLastPopup()).yesButton);
+		PopupPvPBattleResults results = WaitForPopup<PopupPvPBattleResults>(10);
+		GameObject background = results.transform.Find("Background").gameObject;
+		Assert.True(GameRun.Until(() => results.IsClosed() || (GameRun.Click(background) && false), 10));
+		RankingsPopup rankings = null;
+		Assert.True(GameRun.Until(() => (rankings = Object.FindObjectOfType<RankingsPopup>()) != null && Application.loadedLevelName == GameRun.City, 30));
+		return rankings;
 	}
 
 	internal static T WaitForPopup<T>(float _seconds) where T : Popup

@@ -274,13 +274,7 @@ public class FlowJobsTests
 		// last leg, ends it with its reward.
 		TutorialTests.PlayUntil(() => UISceneController.Instance.TutorialArrowIsActive && demo.CurrentTutorialType == FlowManager.ETutorialType.TeachShop);
 		Assert.Equal(pc + 25, user.premiumCurrency);
-		GameRun.Click(Object.FindObjectOfType<TopUI>().shopBtn);
-		Assert.True(GameRun.Until(() => UISceneController.Instance.TutorialArrowIsActive && Object.FindObjectOfType<RoomShopButton>() != null, 5));
-		GameRun.Click(Object.FindObjectOfType<RoomShopButton>().gameObject);
-		GameRun.Frames(1);
-		GameRun.Click(Object.FindObjectOfType<PopInfoRoom>().sellButton.gameObject);
-		Assert.True(GameRun.Until(() => InstanceManager.PopupManager.GetShopOpened() == null, 5));
-		GameRun.Click(((PopupMessage)InstanceManager.PopupManager.GetLastPopup()).pcButton);
+		TutorialTests.BuyTheShopTutorialsRoom();
 		GameRun.Frames(1);
 		long sc = user.softCurrency;
 		TutorialTests.Sail("node_refinery");

@@ -455,18 +455,7 @@ public class SocialJobsTests
 	private static RankingsPopup RetreatFromTheArena(GameObject _fightButton)
 	{
 		Click(_fightButton);
-		PvPFightManager fight = null;
-		Assert.True(GameRun.Until(() => (fight = Object.FindObjectOfType<PvPFightManager>()) != null && fight.state == PvPFightManager.EFightState.FIGHT, 20));
-		GameRun.Click(fight.GetHud().retreatBtn);
-		GameRun.Frames(0.5f);
-		GameRun.Click(((PopupMessage)InstanceManager.PopupManager.GetLastPopup()).yesButton);
-		PopupPvPBattleResults results = null;
-		Assert.True(GameRun.Until(() => (results = Object.FindObjectOfType<PopupPvPBattleResults>()) != null, 10));
-		GameObject background = results.transform.Find("Background").gameObject;
-		Assert.True(GameRun.Until(() => results.IsClosed() || (GameRun.Click(background) && false), 10));
-		RankingsPopup popup = null;
-		Assert.True(GameRun.Until(() => (popup = Object.FindObjectOfType<RankingsPopup>()) != null && Application.loadedLevelName == GameRun.City, 30));
-		return popup;
+		return BattleJobsTests.RetreatFromTheFight();
 	}
 
 	/// <summary>

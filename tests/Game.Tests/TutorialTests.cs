@@ -238,14 +238,7 @@ public class TutorialTests
 		Assert.Equal("02.02_hangar", funnel.GetWaittingForStep());
 		PlayUntilTutorial(FlowManager.ETutorialType.TeachShop);
 		PlayUntil(() => UISceneController.Instance.TutorialArrowIsActive);
-		GameRun.Click(Object.FindObjectOfType<TopUI>().shopBtn);
-		GameRun.Frames(0.5f);
-		Assert.True(GameRun.Until(() => UISceneController.Instance.TutorialArrowIsActive, 3));
-		GameRun.Click(Object.FindObjectOfType<RoomShopButton>().gameObject);
-		GameRun.Frames(1);
-		GameRun.Click(Object.FindObjectOfType<PopInfoRoom>().sellButton.gameObject);
-		Assert.True(GameRun.Until(() => InstanceManager.PopupManager.GetShopOpened() == null, 5));
-		GameRun.Click(((PopupMessage)InstanceManager.PopupManager.GetLastPopup()).pcButton);
+		BuyTheShopTutorialsRoom();
 
 		PlayUntilTutorial(FlowManager.ETutorialType.EditShip);
 		PlayUntil(() => UISceneController.Instance.TutorialArrowIsActive);
@@ -356,6 +349,21 @@ public class TutorialTests
 			GameRun.Frames(0.5f);
 			return false;
 		}, 30));
+	}
+
+	/// <summary>
+	/// The shop tutorial from its arrow on the shop button: the shop, the room it points at, bought
+	/// with PC.
+	/// </summary>
+	internal static void BuyTheShopTutorialsRoom()
+	{
+		GameRun.Click(Object.FindObjectOfType<TopUI>().shopBtn);
+		Assert.True(GameRun.Until(() => UISceneController.Instance.TutorialArrowIsActive && Object.FindObjectOfType<RoomShopButton>() != null, 5));
+		GameRun.Click(Object.FindObjectOfType<RoomShopButton>().gameObject);
+		GameRun.Frames(1);
+		GameRun.Click(Object.FindObjectOfType<PopInfoRoom>().sellButton.gameObject);
+		Assert.True(GameRun.Until(() => InstanceManager.PopupManager.GetShopOpened() == null, 5));
+		GameRun.Click(((PopupMessage)InstanceManager.PopupManager.GetLastPopup()).pcButton);
 	}
 
 	/// <summary>Opens the map from the city or the tavern and sets sail for the node.</summary>
