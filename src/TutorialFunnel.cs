@@ -539,7 +539,7 @@ public class TutorialFunnel {
 	private string Calculate_HPPercent() {
 		// Both values come from the current ship at the moment the step matches, not when the
 		// event happened.
-		return ""+(InstanceManager.MyUserData.currentShip.currentHP/InstanceManager.MyUserData.currentShip.GetMaxHP());
+		return ""+((float)InstanceManager.MyUserData.currentShip.currentHP/(float)InstanceManager.MyUserData.currentShip.GetMaxHP());
 	}
 
 	private string Calculate_ShipRepaired() {

@@ -22,10 +22,10 @@ public static class GameRun
 	public static int FrameSleepMs = 0;
 
 	/// <summary>
-	/// Starts the game and runs it until the city scene is up; fails after a minute of game time.
-	/// The profile is a new player's: unless _newPlayer, each time it is loaded, before the city's
-	/// flow reads it, the player is made one past the start (PassTheStart). A new device unless
-	/// _sameDevice: then the last run's data folder (the device id) is kept.
+	/// Starts the game and runs it until the city scene is up; fails after a minute of game time and
+	/// of real time (Until). The profile is a new player's: unless _newPlayer, each time it is loaded,
+	/// before the city's flow reads it, the player is made one past the start (PassTheStart). A new
+	/// device unless _sameDevice: then the last run's data folder (the device id) is kept.
 	/// </summary>
 	public static void StartInCity(bool _newPlayer = false, bool _sameDevice = false)
 	{
@@ -219,27 +219,40 @@ public static class GameRun
 		InstanceManager.testSceneIsAllowed = true;
 	}
 
-	/// <summary>Runs frames of 1/30 s until the condition holds; false when the seconds run out first.</summary>
+	/// <summary>
+	/// Runs frames of 1/30 s until the condition holds; false when the seconds run out first. An answer
+	/// from another thread (a request's, the server's) can come late on a busy machine, so when the game's
+	/// seconds are out, frames go on at the host's pace until as many real seconds have passed.
+	/// </summary>
 	public static bool Until(Func<bool> done, float seconds)
 	{
-		for(float t = 0; t < seconds; t += Program.FrameTime)
+		System.Diagnostics.Stopwatch real = System.Diagnostics.Stopwatch.StartNew();
+		for(float t = 0; t < seconds || real.Elapsed.TotalSeconds < seconds; t += Program.FrameTime)
 		{
 			if(done())
 			{
 				return true;
 			}
-			Engine.RunFrame(Program.FrameTime);
-			if(FrameSleepMs > 0)
-			{
-				Thread.Sleep(FrameSleepMs);
-			}
+			Frame(t < seconds ? FrameSleepMs : (int)(Program.FrameTime * 1000));
 		}
 		return done();
 	}
 
 	public static void Frames(float seconds)
 	{
-		Until(() => false, seconds);
+		for(float t = 0; t < seconds; t += Program.FrameTime)
+		{
+			Frame(FrameSleepMs);
+		}
+	}
+
+	private static void Frame(int _sleepMs)
+	{
+		Engine.RunFrame(Program.FrameTime);
+		if(_sleepMs > 0)
+		{
+			Thread.Sleep(_sleepMs);
+		}
 	}
 
 	/// <summary>An event listener that hands each event to a callback.</summary>

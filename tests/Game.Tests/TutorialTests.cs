@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Linq;
 using UnityEngine;
 using Xunit;
@@ -5,10 +7,24 @@ using Object = UnityEngine.Object;
 
 /// <summary>
 /// Job E4: the hangar, shop and battle tutorials, each started where the game starts it, stepped
-/// through by the player and saved as played, with the tutorial funnel following.
+/// through by the player and saved as played, with the tutorial funnel following. The analytics
+/// stand-ins log the funnel's events, so the log is read here.
 /// </summary>
-public class TutorialTests
+public class TutorialTests : IDisposable
 {
+	private readonly TextWriter console = Console.Out;
+	private readonly StringWriter log = new StringWriter();
+
+	public TutorialTests()
+	{
+		Console.SetOut(log);
+	}
+
+	public void Dispose()
+	{
+		Console.SetOut(console);
+	}
+
 	[Fact]
 	public void E4TheEditShipTutorialLeadsToTheHangarTeachesToFitARoomAndIsSavedOnLeaving()
 	{
@@ -222,6 +238,9 @@ public class TutorialTests
 			}
 		}
 		Assert.Equal("01.09_click_plunder", funnel.GetWaittingForStep());
+		// The funnel's event of the won battle gives the ship's HP as a fraction of its most.
+		string won = log.ToString().Split('\n').Last(l => l.Contains("LogEvent SAND_TUTO") && l.Contains("Tuto_Step=01.08_win_battle1"));
+		Assert.Contains(" Hp_Percentage=" + (float)user.currentShip.currentHP / user.currentShip.GetMaxHP() + " ", won + " ");
 
 		// The funnel follows the player on: the plunder taken, the game loads the city the mission
 		// ends in (02.01_loading), whose flow teaches the shop, then the edit in the hangar

@@ -46,6 +46,7 @@ public class WorldJobsTests
 		Assert.True(sandstorm.transform.position == (nodes.Find("node_oasis").position + nodes.Find("node_scavengers").position) / 2f);
 		Assert.True(GameRun.Click(sandstorm.gameObject));
 		PopupItemPresentation presentation = Object.FindObjectOfType<PopupItemPresentation>();
+		Assert.Equal("Hazard: Sandstorm", presentation.titleLabel.text);
 		Assert.Equal("The sand wears down the rooms of both ships.", presentation.descriptionLabel.text);
 		Assert.Equal("icon_hazard_sandstorm", presentation.itemAnchor.GetComponentInChildren<WorldMapSignal>().icon.spriteName);
 		Assert.True(GameRun.Click(presentation.acceptButton));
