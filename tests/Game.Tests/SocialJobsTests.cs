@@ -387,30 +387,6 @@ public class SocialJobsTests
 	}
 
 	/// <summary>
-	/// The console output (the game's log) while it lives.
-	/// </summary>
-	private sealed class LogCapture : System.IDisposable
-	{
-		private readonly System.IO.TextWriter previous = System.Console.Out;
-		private readonly System.IO.StringWriter writer = new System.IO.StringWriter();
-
-		public LogCapture()
-		{
-			System.Console.SetOut(writer);
-		}
-
-		public string Text
-		{
-			get { return writer.ToString(); }
-		}
-
-		public void Dispose()
-		{
-			System.Console.SetOut(previous);
-		}
-	}
-
-	/// <summary>
 	/// The popup of the type once it is open (its open animation over).
 	/// </summary>
 	private static T Opened<T>() where T : Popup

@@ -1,5 +1,3 @@
-using System;
-using System.IO;
 using System.Linq;
 using UnityEngine;
 using Xunit;
@@ -7,24 +5,10 @@ using Object = UnityEngine.Object;
 
 /// <summary>
 /// Job E4: the hangar, shop and battle tutorials, each started where the game starts it, stepped
-/// through by the player and saved as played, with the tutorial funnel following. The analytics
-/// stand-ins log the funnel's events, so the log is read here.
+/// through by the player and saved as played, with the tutorial funnel following.
 /// </summary>
-public class TutorialTests : IDisposable
+public class TutorialTests
 {
-	private readonly TextWriter console = Console.Out;
-	private readonly StringWriter log = new StringWriter();
-
-	public TutorialTests()
-	{
-		Console.SetOut(log);
-	}
-
-	public void Dispose()
-	{
-		Console.SetOut(console);
-	}
-
 	[Fact]
 	public void E4TheEditShipTutorialLeadsToTheHangarTeachesToFitARoomAndIsSavedOnLeaving()
 	{
@@ -176,6 +160,8 @@ public class TutorialTests : IDisposable
 		UserData user;
 		TutorialFunnel funnel;
 		long me;
+		// The analytics stand-ins log the funnel's events.
+		using LogCapture log = new LogCapture();
 		// A critical hit can sink the enemy before the lesson's target is down (the shots fall at random):
 		// the funnel then waits at that step for good, and another new player plays the start again.
 		for(int attempt = 1; ; attempt++)
@@ -239,7 +225,7 @@ public class TutorialTests : IDisposable
 		}
 		Assert.Equal("01.09_click_plunder", funnel.GetWaittingForStep());
 		// The funnel's event of the won battle gives the ship's HP as a fraction of its most.
-		string won = log.ToString().Split('\n').Last(l => l.Contains("LogEvent SAND_TUTO") && l.Contains("Tuto_Step=01.08_win_battle1"));
+		string won = log.Text.Split('\n').Last(l => l.Contains("LogEvent SAND_TUTO") && l.Contains("Tuto_Step=01.08_win_battle1"));
 		Assert.Contains(" Hp_Percentage=" + (float)user.currentShip.currentHP / user.currentShip.GetMaxHP() + " ", won + " ");
 
 		// The funnel follows the player on: the plunder taken, the game loads the city the mission
