@@ -433,23 +433,14 @@ public class RequestNetworkOffline : RequestNetwork
 		reply["timeOver"] = ((long)timeOver).ToString(CultureInfo.InvariantCulture);
 
 		UserData userData = GetLoadedUserData();
-		DefinitionNode league = null;
-		if(userData != null && userData.totalWins + userData.totalLosses > 0)
-		{
-			foreach(DefinitionNode definition in DefinitionsManager.Instance.GetDefinitions(LeaguesManager.LEAGUES_CATEGORY).Values)
-			{
-				int minScore = definition.GetAsInt("minScore", 0);
-				if(minScore <= userData.elo && (league == null || minScore > league.GetAsInt("minScore", 0)))
-				{
-					league = definition;
-				}
-			}
-		}
-		if(league == null)
+		List<DefinitionNode> leagues = new List<DefinitionNode>(DefinitionsManager.Instance.GetDefinitions(LeaguesManager.LEAGUES_CATEGORY).Values);
+		int index = (userData != null && userData.totalWins + userData.totalLosses > 0) ? GetLeagueIndex(leagues.ConvertAll(definition => definition.GetAsInt("minScore", 0)), userData.elo) : -1;
+		if(index < 0)
 		{
 			reply["state"] = "YOU_NEED_TO_FIGHT_PVP";
 			return reply;
 		}
+		DefinitionNode league = leagues[index];
 
 		DefinitionNode reported = DefinitionsManager.Instance.GetDefinitionFromCategory(LeaguesManager.LEAGUES_CATEGORY, (string)GetProfile()[PROFILE_REPORTED_LEAGUE]);
 		if(reported != null && reported.sku != league.sku)
@@ -468,6 +459,23 @@ public class RequestNetworkOffline : RequestNetwork
 		reply["position"] = "1";
 		reply["ranking"] = ranking;
 		return reply;
+	}
+
+	/// <summary>
+	/// Of leagues with these minScores, the index of the highest one the ELO reaches, or -1. The
+	/// stand-in server places its players with it too.
+	/// </summary>
+	public static int GetLeagueIndex(List<int> _minScores, long _elo)
+	{
+		int index = -1;
+		for(int i = 0; i < _minScores.Count; i++)
+		{
+			if(_minScores[i] <= _elo && (index < 0 || _minScores[i] > _minScores[index]))
+			{
+				index = i;
+			}
+		}
+		return index;
 	}
 
 	/// <summary>

@@ -627,23 +627,11 @@ public class GameServer
 	private JsonNode GetAssetsLut()
 	{
 		JsonObject files = new JsonObject();
-		if(assetsPath != null && Directory.Exists(assetsPath))
+		foreach(KeyValuePair<int, string> folder in ServerRules.GetServedFolders(assetsPath))
 		{
-			foreach(string folder in Directory.GetDirectories(assetsPath))
+			foreach(string file in Directory.GetFiles(folder.Value, "*", SearchOption.AllDirectories))
 			{
-				int version;
-				if(!int.TryParse(Path.GetFileName(folder), NumberStyles.Integer, CultureInfo.InvariantCulture, out version))
-				{
-					continue;
-				}
-				foreach(string file in Directory.GetFiles(folder, "*", SearchOption.AllDirectories))
-				{
-					string path = Path.GetRelativePath(folder, file).Replace('\\', '/');
-					if(Player.ToLong(files[path]) < version)
-					{
-						files[path] = version;
-					}
-				}
+				files[Path.GetRelativePath(folder.Value, file).Replace('\\', '/')] = folder.Key;
 			}
 		}
 		JsonObject lut = new JsonObject();
@@ -852,23 +840,14 @@ public class GameServer
 	}
 
 	/// <summary>
-	/// The highest league whose minScore the player's ELO reaches; null before any arena battle.
+	/// The highest league whose minScore the player's ELO reaches (RequestNetworkOffline.GetLeagueIndex);
+	/// null before any arena battle.
 	/// </summary>
 	private ServerRules.Definition GetLeague(Player _player)
 	{
-		ServerRules.Definition league = null;
-		if(_player.GetLong("totalWins") + _player.GetLong("totalLosses") > 0)
-		{
-			foreach(ServerRules.Definition definition in rules.GetDefinitions("leagues"))
-			{
-				int minScore = definition.GetInt("minScore", 0);
-				if(minScore <= _player.Elo && (league == null || minScore > league.GetInt("minScore", 0)))
-				{
-					league = definition;
-				}
-			}
-		}
-		return league;
+		List<ServerRules.Definition> leagues = rules.GetDefinitions("leagues");
+		int index = (_player.GetLong("totalWins") + _player.GetLong("totalLosses") > 0) ? RequestNetworkOffline.GetLeagueIndex(leagues.ConvertAll(definition => definition.GetInt("minScore", 0)), _player.Elo) : -1;
+		return index >= 0 ? leagues[index] : null;
 	}
 
 	/// <summary>

@@ -61,6 +61,24 @@ public class ServerRules
 	}
 
 	/// <summary>
+	/// The folders of the files served to the game (<version>/<path>) by version, lowest first; none
+	/// without an assets folder.
+	/// </summary>
+	public static SortedDictionary<int, string> GetServedFolders(string _assetsPath)
+	{
+		SortedDictionary<int, string> folders = new SortedDictionary<int, string>();
+		foreach(string folder in _assetsPath != null && Directory.Exists(_assetsPath) ? Directory.GetDirectories(_assetsPath) : new string[0])
+		{
+			int version;
+			if(int.TryParse(Path.GetFileName(folder), NumberStyles.Integer, CultureInfo.InvariantCulture, out version) && version > 0)
+			{
+				folders[version] = folder;
+			}
+		}
+		return folders;
+	}
+
+	/// <summary>
 	/// The definitions of a category in file order, from the highest version the assets folder
 	/// serves of its file, which the game downloads, or else the game's own; empty when it has none.
 	/// </summary>
@@ -71,14 +89,11 @@ public class ServerRules
 		{
 			definitions = new List<Definition>();
 			string file = Path.Combine(rulesPath, _category + ".xml");
-			int newest = 0;
-			foreach(string folder in assetsPath != null && Directory.Exists(assetsPath) ? Directory.GetDirectories(assetsPath) : new string[0])
+			foreach(string folder in GetServedFolders(assetsPath).Values)
 			{
-				int version;
 				string served = Path.Combine(folder, "rules", _category + ".xml");
-				if(int.TryParse(Path.GetFileName(folder), NumberStyles.Integer, CultureInfo.InvariantCulture, out version) && version > newest && File.Exists(served))
+				if(File.Exists(served))
 				{
-					newest = version;
 					file = served;
 				}
 			}
