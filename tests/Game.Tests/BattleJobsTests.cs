@@ -287,12 +287,18 @@ public class BattleJobsTests
 		GameRun.Click(WaitForFight().GetHud().retreatBtn);
 		GameRun.Frames(0.5f);
 		GameRun.Click(((PopupMessage)InstanceManager.PopupManager.GetLastPopup()).yesButton);
-		PopupPvPBattleResults results = WaitForPopup<PopupPvPBattleResults>(10);
-		GameObject background = results.transform.Find("Background").gameObject;
-		Assert.True(GameRun.Until(() => results.IsClosed() || (GameRun.Click(background) && false), 10));
+		TapThroughTheResults();
 		RankingsPopup rankings = null;
 		Assert.True(GameRun.Until(() => (rankings = Object.FindObjectOfType<RankingsPopup>()) != null && Application.loadedLevelName == GameRun.City, 30));
 		return rankings;
+	}
+
+	/// <summary>The arena fight's results, tapped through until they close.</summary>
+	internal static void TapThroughTheResults()
+	{
+		PopupPvPBattleResults results = WaitForPopup<PopupPvPBattleResults>(10);
+		GameObject background = results.transform.Find("Background").gameObject;
+		Assert.True(GameRun.Until(() => results.IsClosed() || (GameRun.Click(background) && false), 10));
 	}
 
 	internal static T WaitForPopup<T>(float _seconds) where T : Popup

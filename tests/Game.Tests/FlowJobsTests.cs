@@ -175,11 +175,9 @@ public class FlowJobsTests
 
 		// The server serves newer files: version 2 of the items' rules and of the dps ship's icon
 		// (a 2x3 image), which the next start downloads.
-		string assets = Path.Combine(Path.GetTempPath(), "GameTests", Guid.NewGuid().ToString("N"));
+		string assets = SocialJobsTests.ServedRules("items", "<definition sku=\"it_new\"/>");
 		string items = "<definitions><definition sku=\"it_new\"/></definitions>";
 		string icon = ShipData.GetIconForShipType("dps");
-		Directory.CreateDirectory(Path.Combine(assets, "2", "rules"));
-		File.WriteAllText(Path.Combine(assets, "2", "rules", "items.xml"), items);
 		Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(assets, "2", "Android", icon)));
 		File.WriteAllBytes(Path.Combine(assets, "2", "Android", icon + ".png"), new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A,
 			0, 0, 0, 13, 0x49, 0x48, 0x44, 0x52, 0, 0, 0, 2, 0, 0, 0, 3 });
@@ -288,10 +286,7 @@ public class FlowJobsTests
 	public void A8TheDebugScenesAndTheProfilerRun()
 	{
 		GameRun.StartInQuietCity();
-		StringWriter log = new StringWriter();
-		TextWriter console = Console.Out;
-		Console.SetOut(log);
-		try
+		using(LogCapture log = new LogCapture())
 		{
 			LoadDebugScene("RoomsTest");
 			Assert.Equal("laser_001", Object.FindObjectOfType<RoomView>().model.roomData.sku);
@@ -306,7 +301,7 @@ public class FlowJobsTests
 			Assert.Same(popupTest.popup, InstanceManager.PopupManager.GetLastPopup());
 			popupTest.popup.Close();
 			GameRun.Frames(0.5f);
-			Assert.Contains("OnClosed", log.ToString());
+			Assert.Contains("OnClosed", log.Text);
 
 			LoadDebugScene("SpeechMissionSceneTest");
 			Object.FindObjectOfType<SpeechMissionSceneTest>().playTest = true;
@@ -317,7 +312,7 @@ public class FlowJobsTests
 
 			LoadDebugScene("SpeechBattleFeedbackSceneTest");
 			Object.FindObjectOfType<SpeechBattleFeedbackSceneTest>().playTest = true;
-			Assert.True(GameRun.Until(() => log.ToString().Contains("Sequence is Done"), 10));
+			Assert.True(GameRun.Until(() => log.Text.Contains("Sequence is Done"), 10));
 
 			Heard heard = new Heard();
 			EventManager.Instance.AddEventListener(EventManager.EventName.PrepareEncounter, heard);
@@ -349,7 +344,7 @@ public class FlowJobsTests
 			GameRun.Frames(0.5f);
 			Assert.Equal(corner + hud.panels[0].outMove, hud.panels[0].panel.transform.position);
 
-			Assert.DoesNotContain("Exception: ", log.ToString());
+			Assert.DoesNotContain("Exception: ", log.Text);
 
 			// The profiler tours the build's scenes, one a frame, and comes back to its own (PvPLoading,
 			// with no match set up, fails there as it would in the editor).
@@ -365,10 +360,6 @@ public class FlowJobsTests
 				return toured.Count > 2 && Application.loadedLevelName == "Profiler";
 			}, 5));
 			Assert.Equal(BuildSettings.scenes.Select(BuildSettings.GetSceneNameFromFullPath).Where(n => n != "Profiler").Prepend("Profiler").Append("Profiler"), toured);
-		}
-		finally
-		{
-			Console.SetOut(console);
 		}
 
 		// The profiler's catalogue (Resources/profiler) against the definitions, and its report.

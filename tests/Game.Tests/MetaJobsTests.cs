@@ -16,17 +16,11 @@ using Xunit;
 /// </summary>
 public class MetaJobsTests : IDisposable
 {
-	private readonly TextWriter console = Console.Out;
-	private readonly StringWriter log = new StringWriter();
-
-	public MetaJobsTests()
-	{
-		Console.SetOut(log);
-	}
+	private readonly LogCapture log = new LogCapture();
 
 	public void Dispose()
 	{
-		Console.SetOut(console);
+		log.Dispose();
 	}
 
 	[Fact]
@@ -80,14 +74,14 @@ public class MetaJobsTests : IDisposable
 		// ad for the city; Chartboost has none, and the city goes on.
 		ads.RegisterEvent(AdsManager.AdEventReasons.PvPWin);
 		Reload();
-		Assert.True(GameRun.Until(() => log.ToString().Contains("WarnTaskIntroCityHasFinished"), 10));
-		string text = log.ToString();
+		Assert.True(GameRun.Until(() => log.Text.Contains("WarnTaskIntroCityHasFinished"), 10));
+		string text = log.Text;
 		Assert.True(text.IndexOf("showInterstitial") < text.IndexOf("intertitial failed to be loaded"));
 		Assert.False(ads.NeedsToShowAd());
 
 		// The rewarded video is not available: no reward is asked for.
 		ads.PlayV4VCAd("ADCOLONY_ZONE_ID", true, true);
-		Assert.Contains("V4VC FAILED!", log.ToString());
+		Assert.Contains("V4VC FAILED!", log.Text);
 	}
 
 	[Fact]
@@ -101,7 +95,7 @@ public class MetaJobsTests : IDisposable
 		EventManager.Instance.DispatchEvent(EventManager.EventName.StartFight);
 		EventManager.Instance.DispatchEvent(EventManager.EventName.EndFight);
 		GameRun.Frames(5);
-		Assert.DoesNotContain("[Everyplay stand-in]", log.ToString());
+		Assert.DoesNotContain("[Everyplay stand-in]", log.Text);
 
 		// The share offer (as ExternalViewUI shows it): sharing shows nothing, closing tells the battle.
 		Popup closed = null;
@@ -110,7 +104,7 @@ public class MetaJobsTests : IDisposable
 		GameRun.Frames(1);
 		Assert.Equal("An epic battle! Share the video.", popup.text.text);
 		Click(popup.transform.Find("Share").gameObject);
-		Assert.DoesNotContain("ShowSharingModal", log.ToString());
+		Assert.DoesNotContain("ShowSharingModal", log.Text);
 		Click(popup.transform.Find("Close").gameObject);
 		Assert.Same(popup, closed);
 	}
@@ -120,7 +114,7 @@ public class MetaJobsTests : IDisposable
 	{
 		GameRun.StartInCity();
 		// The profile's config gives the keys: the start starts the SDKs and a session.
-		string text = log.ToString();
+		string text = log.Text;
 		Assert.Contains("[NetworkManager] POST http://127.0.0.1:8090/api/loading/step", text);
 		Assert.Contains("[Flurry stand-in] StartSession", text);
 		Assert.Contains("[Flurry stand-in] LogEvent 01_START_SESSION", text);

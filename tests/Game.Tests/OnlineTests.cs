@@ -1,7 +1,5 @@
 extern alias server;
 
-using System;
-using System.IO;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -15,41 +13,38 @@ public class OnlineTests
 	[Fact]
 	public void StartLogsInOnlineAndLoadsTheUniverseFromTheServer()
 	{
-		server::GameServer gameServer = new server::GameServer(GameRun.ServerPort());
-		gameServer.Start();
-		GameRun.FrameSleepMs = 5;
-		TextWriter console = Console.Out;
-		StringWriter log = new StringWriter();
-		Console.SetOut(log);
-		try
+		GameRun.WithServer(delegate(server::GameServer gameServer)
 		{
-			GameRun.StartInCity();
+			using(LogCapture log = new LogCapture())
+			{
+				GameRun.StartInCity();
 
-			RequestNetwork network = InstanceManager.RequestNetwork;
-			Assert.True(network.IsOnline());
-			server::Player player = gameServer.FindPlayer(network.i_uid);
-			Assert.NotNull(player);
+				RequestNetwork network = InstanceManager.RequestNetwork;
+				Assert.True(network.IsOnline());
+				server::Player player = gameServer.FindPlayer(network.i_uid);
+				Assert.NotNull(player);
 
-			UserData user = InstanceManager.MyUserData;
-			Assert.Equal("Captain", user.userName);
-			Assert.Equal("ship_dps_001", user.currentShip.sku);
-			// The login's config is the player's, as offline: Facebook (its app id) is on.
-			InstanceManager.FacebookManager.Login();
-			Assert.True(GameRun.Until(() => InstanceManager.FacebookManager.IsLoggedIn(), 2));
-			// The loading's seven funnel steps, login included, reach the server.
-			Assert.True(GameRun.Until(() => Regex.Matches(log.ToString(), "GameServer\\] api/loading/step 200").Count == 7, 2));
+				UserData user = InstanceManager.MyUserData;
+				Assert.Equal("Captain", user.userName);
+				Assert.Equal("ship_dps_001", user.currentShip.sku);
+				// The login's config is the player's, as offline: Facebook (its app id) is on.
+				InstanceManager.FacebookManager.Login();
+				Assert.True(GameRun.Until(() => InstanceManager.FacebookManager.IsLoggedIn(), 2));
+				// The loading's seven funnel steps, login included, reach the server.
+				Assert.True(GameRun.Until(() => Regex.Matches(log.Text, "GameServer\\] api/loading/step 200").Count == 7, 2));
 
-			// The language the player picks is kept with the player's data.
-			InstanceManager.SettingsManager.SetCurrentLanguage("lang_spanish");
-			InstanceManager.SettingsManager.NotifyCurrentLanguageToServer();
-			Assert.True(GameRun.Until(() => server::Player.GetText(player.profile, "language") == "es", 2));
-		}
-		finally
-		{
-			Console.SetOut(console);
-			InstanceManager.SettingsManager.SetCurrentLanguage("lang_english");
-			GameRun.FrameSleepMs = 0;
-			gameServer.Stop();
-		}
+				// The language the player picks is kept with the player's data.
+				try
+				{
+					InstanceManager.SettingsManager.SetCurrentLanguage("lang_spanish");
+					InstanceManager.SettingsManager.NotifyCurrentLanguageToServer();
+					Assert.True(GameRun.Until(() => server::Player.GetText(player.profile, "language") == "es", 2));
+				}
+				finally
+				{
+					InstanceManager.SettingsManager.SetCurrentLanguage("lang_english");
+				}
+			}
+		});
 	}
 }

@@ -437,7 +437,7 @@ public class SocialJobsTests
 	/// <summary>
 	/// A folder for the stand-in server to serve, with version 2 of a category's rules.
 	/// </summary>
-	private static string ServedRules(string _category, string _definitions)
+	internal static string ServedRules(string _category, string _definitions)
 	{
 		string assets = Path.Combine(Path.GetTempPath(), "GameTests", System.Guid.NewGuid().ToString("N"));
 		Directory.CreateDirectory(Path.Combine(assets, "2", "rules"));
@@ -458,9 +458,7 @@ public class SocialJobsTests
 			GameRun.ClickArenaFight();
 			BattleJobsTests.WaitForFight();
 			won = BattleJobsTests.FightToTheEnd().winner == InstanceManager.RequestNetwork.i_uid;
-			PopupPvPBattleResults results = BattleJobsTests.WaitForPopup<PopupPvPBattleResults>(10);
-			GameObject background = results.transform.Find("Background").gameObject;
-			Assert.True(GameRun.Until(() => results.IsClosed() || (GameRun.Click(background) && false), 10));
+			BattleJobsTests.TapThroughTheResults();
 			// Lost, the player is back in the city, where the arena opens again.
 			Assert.True(won || GameRun.Until(() => Application.loadedLevelName == GameRun.City && Object.FindObjectOfType<RankingsPopup>() != null, 30));
 		}
