@@ -75,8 +75,7 @@ public class CenterWidgets : MonoBehaviour {
 				case UIWidget.Pivot.BottomLeft:
 					// Pivots other than the center and left families leave the position unchanged
 					// and reuse the previous half-width.
-					posX += w.width;
-					halfWidth = 0;
+					halfWidth = w.width;
 					break;
 				}
 				
