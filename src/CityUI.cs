@@ -279,7 +279,7 @@ public class CityUI : UIMonoBehaviour {
 		
 		// The welcome banner stays for 2 seconds after the typewriter finishes, then hides. If the
 		// label has no TypewriterEffect, the count never starts and the banner stays visible.
-		if( cityNameLabel.gameObject.activeSelf && !cityNameStartCount) {
+		if( cityNameLabel != null && cityNameLabel.gameObject.activeSelf && !cityNameStartCount) {
 			if (cityNameTypeWritter != null && cityNameTypeWritter.IsOver()) {
 				cityNameStartCount = true;
 			}
