@@ -52,15 +52,18 @@ public class ComposedLine: MonoBehaviour
 		float m_lengthPerSection = length / sections.Count;
 		direction.Normalize ();
 
-		head.transform.localPosition = end;
+		if(head != null)
+		{
+			head.transform.localPosition = end;
 		
-		float angle =  Mathf.Rad2Deg * Mathf.Atan2( direction.y, direction.x);
-		Debug.Log("ANGLE -> " + angle);
-		Quaternion rotation = head.transform.localRotation;
-		Vector3 euler = rotation.eulerAngles;
-		euler.z = angle;
-		rotation.eulerAngles = euler;
-		head.transform.localRotation = rotation;
+			float angle =  Mathf.Rad2Deg * Mathf.Atan2( direction.y, direction.x);
+			Debug.Log("ANGLE -> " + angle);
+			Quaternion rotation = head.transform.localRotation;
+			Vector3 euler = rotation.eulerAngles;
+			euler.z = angle;
+			rotation.eulerAngles = euler;
+			head.transform.localRotation = rotation;
+		}
 
 		float originalOffset = offset;
 		for(int i=0; i< sections.Count; i++)
