@@ -32,6 +32,10 @@ public class ConfigDebug : Config
 
         // get data
         TextAsset asset = (TextAsset)(Resources.Load("debug_config", typeof(TextAsset)));
+        if (asset == null)
+        {
+            return;
+        }
 
         // parse values from file
         string[] lines = asset.text.Split('\n');

@@ -92,6 +92,9 @@ public class DataRulesTests
 			Assert.False(config.getDefinitionsFromAssetsLUT());
 			// A value that is not a bool falls back to true.
 			Assert.True(config.UsePersistenceInitialValuesOffline());
+			// Without the file every flag keeps its default.
+			File.Delete(Path.Combine(folder, "debug_config.txt"));
+			Assert.True(new ConfigDebug().getDefinitionsFromAssetsLUT());
 		}
 		finally
 		{
