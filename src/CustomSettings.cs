@@ -2,6 +2,7 @@ using UnityEngine;
 using System.Collections;
 using System.Collections.Generic;
 using SimpleJSON;
+using System.Globalization;
 
 /// <summary>
 /// Device graphics settings: starts from defaults, then applies server JSON on the next Update and
@@ -307,7 +308,7 @@ public class CustomSettings
             param = (string)config[SETTING_SCREEN_RESOLUTION];
             if (!string.IsNullOrEmpty(param))
             {
-                if(float.TryParse(param, out floatParam))
+                if(float.TryParse(param, NumberStyles.Float, CultureInfo.InvariantCulture, out floatParam))
                 {
                     resolutionFactor = floatParam;
                     resolutionX = (int)(originalResolutionX * resolutionFactor);
@@ -390,6 +391,7 @@ public class CustomSettings
                 fs.fastBloomShader = Shader.Find("Hidden/FastBloom");
             }
 
+            fs.enabled = true;
             ApplyBloomSettings(fs, currentLevel.bloomSettings);
         }
         else
@@ -410,6 +412,7 @@ public class CustomSettings
                 ts.tiltShiftShader = Shader.Find("Hidden/Dof/TiltShiftHdrLensBlur");
             }
 
+            ts.enabled = true;
             ApplyTiltShiftSettings(ts, currentLevel.tiltShiftSettings);
         }
         else
@@ -432,6 +435,7 @@ public class CustomSettings
                 dof.bokehShader = Shader.Find("Hidden/Dof/Bokeh34");
             }
 
+            dof.enabled = true;
             ApplyDoF(dof, currentLevel.dofSettings);
         }
         else

@@ -2,6 +2,7 @@ extern alias server;
 
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -130,15 +131,26 @@ public class FlowJobsTests
 			// What the server holds for the player from now on: the settings of its device, a Config
 			// parameter and a customizer, which its answers carry when the player comes back.
 			JsonObject profile = gameServer.FindPlayer(InstanceManager.RequestNetwork.i_uid).profile;
-			profile["deviceSettings"] = JsonNode.Parse("{\"FPS\":\"60\",\"antiAliasing\":\"4x\",\"sharing\":\"false\"}");
+			profile["deviceSettings"] = JsonNode.Parse("{\"FPS\":\"60\",\"antiAliasing\":\"4x\",\"sharing\":\"false\",\"screenResolutionFactor\":\"0.5\"}");
 			profile["config"]["showProfileButton"] = "false";
 			profile["customizer"] = JsonNode.Parse(
 				"{\"experiment\":{\"code\":\"7\",\"content\":{" +
 				"\"rules\":{\"ships\":{\"ship_dps_001\":{\"tidName\":\"TID_SHIP_CUSTOMIZED\"}}}," +
 				"\"popups\":{\"default\":{\"texts\":{\"title\":\"Welcome back\",\"message\":\"A gift\",\"button\":\"Take it\"}," +
 				"\"buttons\":{\"button\":{\"action\":\"reward\",\"param\":\"gift\"}},\"params\":{\"gift\":\"pc:10\"}}}}}}");
-			GameRun.StartInCity(false, true);
+			// On a device whose language writes decimals with a comma.
+			CultureInfo culture = CultureInfo.CurrentCulture;
+			CultureInfo.CurrentCulture = new CultureInfo("es-ES");
+			try
+			{
+				GameRun.StartInCity(false, true);
+			}
+			finally
+			{
+				CultureInfo.CurrentCulture = culture;
+			}
 			Assert.Equal(60, Application.targetFrameRate);
+			Assert.Equal(640, Screen.width);
 			Assert.Equal(4, InstanceManager.CustomSettings.AntialiasingFactor);
 			Assert.False(InstanceManager.CustomSettings.SharingEnabled);
 			Assert.False(Object.FindObjectOfType<TopUI>().profileButton.activeSelf);
