@@ -274,9 +274,9 @@ public class CustomizationScroll : MonoBehaviour
 
 		Vector3 tempPos = Vector3.zero;
 		int oldPage = currentPage;
-		// Forcing sets currentPage to a value other than its old one, so the layout is redone as
-		// if the page had changed. The old page is restored at the end.
-		if(forced) {
+		// Forcing with no page set yet lays the boxes out for page 0. The old page is restored at
+		// the end.
+		if(forced && currentPage < 0) {
 			currentPage = 0;
 			if(oldPage == currentPage)
 			{
@@ -292,17 +292,7 @@ public class CustomizationScroll : MonoBehaviour
 			pageIndex = 0;
 		}
 		int indexToStart = itemsPerPage * pageIndex;
-		int indexToFinish = indexToStart + itemsPerPage;
-		
-		if(indexToFinish > itemsCountToDraw)
-		{
-			int numPagesToDraw = Mathf.CeilToInt((float)itemsCountToDraw / (float)itemsPerPage);
-			if(numPagesToDraw == 0)
-			{
-				numPagesToDraw = 1;
-			}
-			indexToFinish = itemsPerPage * numPagesToDraw;
-		}
+		int indexToFinish = indexToStart + itemsCountToDraw;
 		
 		int i = indexToStart;
 		for(; i < indexToFinish && i < definitionsList.Count; ++i)
@@ -322,9 +312,9 @@ public class CustomizationScroll : MonoBehaviour
 		}
 
 		// Hides boxes beyond the end of the list, which happens on the last pages.
-		for(; i < itemBoxes.Length; ++i)
+		for(; i - indexToStart < itemBoxes.Length; ++i)
 		{
-			itemBoxes[i].gameObject.SetActive(false);
+			itemBoxes[i - indexToStart].gameObject.SetActive(false);
 		}
 		currentPage = oldPage;
 	}
@@ -402,10 +392,10 @@ public class CustomizationScroll : MonoBehaviour
 
 		selectedBox = null;
 
-		// The division is integer division before the floor. indexOnPage is the index modulo the
-		// three-page box count and is used directly as an index into itemBoxes.
+		// The division is integer division before the floor. indexOnPage is the index relative to
+		// the start of the box window, one page before the selected page, and indexes itemBoxes.
 		int pageToSelect = Mathf.FloorToInt((float)(indexOfSelected/itemsPerPage));
-		int indexOnPage = indexOfSelected % (itemsPerPage * 3);
+		int indexOnPage = indexOfSelected - itemsPerPage * Mathf.Max(pageToSelect - 1, 0);
 		SetPage(pageToSelect);
 
 		OnSelectBox(itemBoxes[indexOnPage].gameObject);
