@@ -321,8 +321,8 @@ public class CustomizationUI : MonoBehaviour, EventListener
 
 	string CheckPieceCanBeAssigned(string pieceSku, string originalPieceSku, int partIndex)
 	{
-		// With no original part, the slot is cleared and stays empty, whatever was previewed.
-		if(string.IsNullOrEmpty(originalPieceSku))
+		// With no original part, the slot is cleared and stays empty unless the previewed piece can be kept.
+		if(string.IsNullOrEmpty(originalPieceSku) && !CanKeepPiece(pieceSku))
 		{
 			shipView.RemovePartAt(partIndex);
 			return originalPieceSku;
@@ -363,6 +363,16 @@ public class CustomizationUI : MonoBehaviour, EventListener
 		return skuToAssign;
 	}
 
+	bool CanKeepPiece(string sku)
+	{
+		if(string.IsNullOrEmpty(sku))
+			return false;
+		DefinitionNode piece = DefinitionsManager.Instance.GetDefinitionFromCategory("ship_parts", sku);
+		return piece != null
+			&& InstanceManager.MyUserData.inventoryData.GetManagerFromType(InventoryData.EItemType.TUNING).GetAmount(sku) > 0
+			&& piece.GetAsInt("tierRequirement", 0) <= shipData.level;
+	}
+
 	public void SetShip(ShipData ship, ShipView view)
 	{
 		shipData = ship;
@@ -386,6 +396,12 @@ public class CustomizationUI : MonoBehaviour, EventListener
 	public void SetSkin(string sku)
 	{
 		skinSku = sku;
+
+		if(loadSkinProcess != null)
+		{
+			StopCoroutine(loadSkinProcess);
+			loadSkinProcess = null;
+		}
 
 		if(!string.IsNullOrEmpty(sku))
 		{
