@@ -352,9 +352,12 @@ public class DailyMissionWidget : MonoBehaviour
             }
 
             // play the fly currencies
-            DailyMissionDef missionDef = Rules.GetDailyMissionDef(mission.sku);
+            DailyMissionDef missionDef = mission != null ? Rules.GetDailyMissionDef(mission.sku) : null;
 
-            UISceneController.Instance.PlayCurrencies(missionDef.rewardCurrency, missionDef.rewardAmount, rewardAmount.transform.position, true, null, 6);
+            if (missionDef != null)
+            {
+                UISceneController.Instance.PlayCurrencies(missionDef.rewardCurrency, missionDef.rewardAmount, rewardAmount.transform.position, true, null, 6);
+            }
         }
     }
     #endregion

@@ -283,7 +283,8 @@ public class DailyMissionsController
 
 		// create and perform a transaction
 		DailyMissionDef dailyMissionDef = Rules.GetDailyMissionDef(sku);
-		// Throws if the sku has no definition, since dailyMissionDef is not null-checked.
+		if(dailyMissionDef == null)
+			return;
 		string rawRewards = dailyMissionDef.rawReward;
 
 		Transaction transaction = Transaction.GetTransactionTemp();
