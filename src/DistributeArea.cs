@@ -30,6 +30,16 @@ public class DistributeArea : MonoBehaviour {
 		}
 	}
 
+	private int CountActiveChildren(){
+		int count = 0;
+		for(int i = 0; i < transform.childCount; i++){
+			if (transform.GetChild(i).gameObject.activeSelf){
+				count++;
+			}
+		}
+		return count;
+	}
+
 	/// <summary>
 	/// Spreads active children evenly across size, with equal gaps at both ends.
 	/// </summary>
@@ -58,8 +68,8 @@ public class DistributeArea : MonoBehaviour {
 		// Calculate how big is the empty area
 		int emptySize = size - totalWidth;
 
-		// Divide the empty area in (childCount + 1) parts. Is +1 because we want equal space at left and right
-		int emptySpace = emptySize/(childCount + 1);
+		// Divide the empty area in (active children + 1) parts. Is +1 because we want equal space at left and right
+		int emptySpace = emptySize/(CountActiveChildren() + 1);
 
 		// Set the position of each child
 		Transform childTransform;
@@ -86,8 +96,8 @@ public class DistributeArea : MonoBehaviour {
 	private void DistributeVertical(){
 		
 		if(size == 0){
-			// Unlike the horizontal case, this uses raw screen pixels rather than UI units.
-			size = Screen.height;
+			// Height in UI units is the root's active height, as in the horizontal case.
+			size = FindObjectOfType<UIRoot>().activeHeight;
 		}
 		
 		int childCount = transform.childCount;
@@ -104,8 +114,8 @@ public class DistributeArea : MonoBehaviour {
 		// Calculate how big is the empty area
 		int emptySize = size - totalWidth;
 		
-		// Divide the empty area in (childCount + 1) parts. Is +1 because we want equal space at top and bottom
-		int emptySpace = emptySize/(childCount + 1);
+		// Divide the empty area in (active children + 1) parts. Is +1 because we want equal space at top and bottom
+		int emptySpace = emptySize/(CountActiveChildren() + 1);
 		
 		// Set the position of each child
 		Transform childTransform;

@@ -149,6 +149,9 @@ public class ShopJobsTests
 		PopupBuySC buySC = Object.FindObjectOfType<PopupBuySC>();
 		Assert.Equal("4", buySC.m_buyButtonLabel.text);
 		Assert.Equal("400", buySC.m_packSCAmount.text);
+		// The hidden resource groups leave the coins' group in the middle of the row.
+		Assert.False(buySC.m_packR1Group.activeSelf);
+		Assert.Equal(0f, buySC.m_packSCGroup.transform.localPosition.x, 1f);
 		Click(buySC.transform.FindChild("Buy").gameObject);
 		Confirm();
 		Assert.NotNull(user.GetAvailableShipByType("tank"));
