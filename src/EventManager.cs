@@ -308,8 +308,8 @@ public class EventManager : MonoBehaviour
 	}
 	
 	/// <summary>
-	/// The count is read before the loop, so listeners added during dispatch are not called this
-	/// time; a removal during dispatch shifts the list and can skip a listener or go past the end.
+	/// The listeners are copied before the loop, so listeners added during dispatch are not called
+	/// this time, and a listener removed during dispatch is not called once it is removed.
 	/// </summary>
 	public void DispatchEvent(CustomEvent ev)
 	{
@@ -317,11 +317,13 @@ public class EventManager : MonoBehaviour
 		if (listenersMap.ContainsKey(evType))
 		{
 			int len = 0;
-			List<EventListener> listeners = listenersMap[evType];
+			List<EventListener> registered = listenersMap[evType];
+			List<EventListener> listeners = new List<EventListener>(registered);
 			len = listeners.Count;
 			for (int i = 0; i < len; i++)
 			{
-				listeners[i].OnCustomEvent(evType, ev);
+				if (registered.Contains(listeners[i]))
+					listeners[i].OnCustomEvent(evType, ev);
 			}
 			
 			// One-shot listeners are removed only after all listeners ran, and only for types that
