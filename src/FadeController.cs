@@ -96,6 +96,7 @@ public class FadeController : MonoBehaviour
         CurrentFadeType = EFadeType.In;
         ShowFadeSprite(false);
         tweenAlpha = TweenAlpha.Begin(fadeSprite, _duration, 0f);
+        tweenAlpha.onFinished.Clear();
         // One-shot, so the handler is removed after it fires. This matters because the tween
         // component on the sprite is reused by later fades.
         EventDelegate.Add(tweenAlpha.onFinished, delegate {
@@ -108,12 +109,13 @@ public class FadeController : MonoBehaviour
         // The cover is hidden before the callback runs, so the callback sees the scene uncovered.
         HideFadeSprite();
 
-        if (onTransitionFinished != null) {
-            onTransitionFinished();
-            onTransitionFinished = null;
-        }
-
+        EventDelegate.Callback callback = onTransitionFinished;
+        onTransitionFinished = null;
         ResetFade();
+
+        if (callback != null) {
+            callback();
+        }
     }
 
     /// <summary>
@@ -130,6 +132,7 @@ public class FadeController : MonoBehaviour
         tweenAlpha = TweenAlpha.Begin(fadeSprite, _duration,_maxAlpha);
         // Forces the fade-out to start from transparent instead of the sprite's current alpha.
         tweenAlpha.from = 0f;
+        tweenAlpha.onFinished.Clear();
         EventDelegate.Add(tweenAlpha.onFinished, delegate {
             OnFadeOutDone();
         }, true);
@@ -140,12 +143,13 @@ public class FadeController : MonoBehaviour
     /// </summary>
     private void OnFadeOutDone()
     {
-        if (onTransitionFinished != null) {
-            onTransitionFinished();
-            onTransitionFinished = null;
-        }
-
+        EventDelegate.Callback callback = onTransitionFinished;
+        onTransitionFinished = null;
         ResetFade();
+
+        if (callback != null) {
+            callback();
+        }
     }
 
     /// <summary>
