@@ -116,11 +116,12 @@ public class FlareMissile : FightPoolObject
 		
 		if (explosionPrefab != null)
 		{
-			// Pooled explosions are not positioned here; only the instantiated one is placed at
-			// the flare.
+			// Both pooled and instantiated explosions are placed at the flare.
 			if (fightPool != null)
 			{
 				GameObject explostionObject = fightPool.Get(explosionPrefab);
+				explostionObject.transform.position = transform.position;
+				explostionObject.transform.rotation = transform.rotation;
 				PoolableParticle poolableEplosion = explostionObject.GetComponent<PoolableParticle>();
 				if(poolableEplosion != null) poolableEplosion.PoolStart();
 			}
