@@ -145,6 +145,8 @@ public class FriendsBody : RankingsPopupTabBody , EventListener
         if(UnityEngine.Social.localUser.authenticated && gameCenterOptions.activeSelf)
         {
             gameCenterOptions.SetActive(false);
+            gamecenterMessage.SetActive(false);
+            rankingsPopup.roomsScrollPanelBack.SetActive(true);
             friendOptions.SetActive(InstanceManager.Config.UseFacebookPlatform());
             RequestFriends();                
         }

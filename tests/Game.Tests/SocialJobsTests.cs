@@ -54,6 +54,9 @@ public class SocialJobsTests
 			GameRun.Click(friends.gameCenterLoginBtn);
 			Assert.True(GameRun.Until(() => answered.Contains("/api/leaderboard/friends"), 2));
 			Assert.Equal(new[] { me }, Lines(popup).Select(l => l.uid).ToArray());
+			// The signed-in list shows in place of the sign-in message.
+			Assert.True(popup.roomsScrollPanelBack.activeSelf);
+			Assert.False(friends.gamecenterMessage.activeSelf);
 			GameRun.Click(friends.facebookLoginBtn);
 			Assert.True(GameRun.Until(() => Lines(popup).Length == 2, 3));
 			Assert.Equal(new[] { friend, me }, Lines(popup).Select(l => l.uid).ToArray());
