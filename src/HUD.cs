@@ -205,6 +205,7 @@ public class HUD : MonoBehaviour {
 		SCanonTargeting st = getCanon(canon);
 		
 		st.canon = canon;
+		st.objetive = null;
 		
 		st.target_1.SetActive(true);
 		st.target_2.SetActive(false);
