@@ -178,7 +178,9 @@ public class LackOfResourcesController
 		if( !acceptConversion &&
 		    onProcessDone != null )
 		{
-			onProcessDone.Invoke( transaction, false );
+			OnProcessDone callback = onProcessDone;
+			onProcessDone = null;
+			callback.Invoke( transaction, false );
 		}
 
 		// Restore UI cameras
