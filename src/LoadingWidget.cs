@@ -48,7 +48,7 @@ public class LoadingWidget: MonoBehaviour
 		if (circle != null)
 		{
 			// Uses unscaled time so the spin does not depend on Time.timeScale.
-			rotation.z += rotationSpeed*Time.unscaledDeltaTime;
+			rotation.z = rotationSpeed*Time.unscaledDeltaTime;
 			circle.transform.Rotate(rotation);
 		}
 	}
