@@ -45,10 +45,14 @@ public class MapControl : MonoBehaviour {
 			}
 
 		} else {
-			// When nothing is hit, take the point as far along the ray as the camera is high (20
-			// units for a camera at y 20), then flatten it to y 0.
-			groundPos = ray.GetPoint(Camera.main.transform.position.y);
-			groundPos.y = 0;
+			// When nothing is hit, take the point where the ray crosses the ground plane at y 0.
+			Plane groundPlane = new Plane(Vector3.up, Vector3.zero);
+			float enter;
+			if (groundPlane.Raycast(ray, out enter))
+			{
+				groundPos = ray.GetPoint(enter);
+				groundPos.y = 0;
+			}
 		}
 
 	}

@@ -126,6 +126,36 @@ namespace UnityEngine
 		public Collider collider { get; set; }
 	}
 
+	public struct Plane
+	{
+		Vector3 planeNormal;
+		float planeDistance;
+
+		public Plane(Vector3 inNormal, Vector3 inPoint)
+		{
+			planeNormal = inNormal.normalized;
+			planeDistance = -Along(inPoint, planeNormal);
+		}
+
+		/// <summary>How far along the ray it crosses the plane; false when the ray runs beside or away from it.</summary>
+		public bool Raycast(Ray ray, out float enter)
+		{
+			float along = Along(ray.rayDirection, planeNormal);
+			if (along == 0f)
+			{
+				enter = 0f;
+				return false;
+			}
+			enter = -(Along(ray.rayOrigin, planeNormal) + planeDistance) / along;
+			return enter > 0f;
+		}
+
+		static float Along(Vector3 a, Vector3 b)
+		{
+			return a.x * b.x + a.y * b.y + a.z * b.z;
+		}
+	}
+
 	/// <summary>
 	/// No physics world: a ray hits the nearest box (Collider.bounds) of an enabled collider on a
 	/// live object of the mask's layers.
