@@ -605,10 +605,10 @@ namespace Metrics {
 						}
 						break;						
 					case Param.Ship_Power:
-						if(InstanceManager.MyUserData != null)
+						if(InstanceManager.MyUserData != null && InstanceManager.MyUserData.currentShip != null)
 						{
-							// currentShip is used here without a null check, unlike Ship_Tier
-							// above; Ship_Power stays an empty string when there is no user data.
+							// currentShip is checked as for Ship_Tier above; Ship_Power stays an
+							// empty string when there is no user data or no current ship.
 							int power = InstanceManager.MyUserData.currentShip.GetShipPower();
 							empty = power.ToString();
 						}
