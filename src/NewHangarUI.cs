@@ -2416,9 +2416,9 @@ public class NewHangarUI : UIMonoBehaviour
 
     private void FleetManagement_Update()
     {
-		if(InstanceManager.Config.UseFleetManagement ())
+		if(InstanceManager.Config.UseFleetManagement () && shipSlotSelected >= 0 && shipSlotSelected < shipSlots.Count)
 		{
-			// Indexes shipSlots with shipSlotSelected directly, so it assumes a valid selection;
+			// Indexes shipSlots with shipSlotSelected directly, so it runs only with a valid selection;
 			// SetSlotIndexFromSelectedShip leaves it at -1 when the current ship is not in any
 			// slot.
 			bool shipIsExploring = InstanceManager.FleetManager.IsShipExploring (shipSlots [shipSlotSelected].ship.sku);
