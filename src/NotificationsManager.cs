@@ -48,6 +48,10 @@ public sealed class NotificationsManager : MonoBehaviour
 	/// </summary>
 	private NotificationsManager() 
 	{
+	}
+
+	private void Awake()
+	{
 		m_remoteNotificationsToken = PlayerPrefs.GetString(KEY_NOTIFICATIONS_TOKEN, string.Empty);
 		if(debug)
 		{
