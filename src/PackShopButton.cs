@@ -26,6 +26,7 @@ public class PackShopButton : MonoBehaviour
 	public GameObject exclamationMark;
 
 	private DefinitionNode definition;
+	private GameObject boxObj;
 	/// <summary>
 	/// Seconds since the last free room pack, counting up each frame while checkTimer is set.
 	/// </summary>
@@ -121,7 +122,9 @@ public class PackShopButton : MonoBehaviour
 		if(loadedObj != null)
 		{
 			// The prefab replaces the placeholder texture, scaled to match one side of it.
+			if(boxObj != null) Destroy(boxObj);
 			GameObject newObj = NGUITools.AddChild(boxTexture.transform.parent.gameObject, loadedObj);
+			boxObj = newObj;
 			Rect containerSize = MyUtils.GetContainerRect(newObj, false);
 
 			float diffWidth = containerSize.width - boxTexture.width;
@@ -234,7 +237,7 @@ public class PackShopButton : MonoBehaviour
 			if(freeRoomTimer >= RulesManager.Instance.GetFreeRoomPackTime())
 			{
 				// SetInfo runs again and sees the time has passed, so it loads the free pack and
-				// stops the timer. Each call adds another prefab under the texture's parent.
+				// stops the timer. Each call replaces the prefab under the texture's parent.
 				SetInfo(RulesManager.Instance.GetFreePack());
 			}
 			else
