@@ -140,8 +140,8 @@ public class ArenaVSPopup : Popup, EventListener
 					string FbIdString = InstanceManager.PvPFlowManager.enemyPlayerConfig.facebookId;
 					player2.SetPlayerInfo(eData.name, FbIdString);
 					player2.SetShipInfo(eData.ship);
-					// Rooms come from the enemy ship's room list, not the whole ship.
-					player2.LoadRooms(eData.ship.rooms, false);
+					// An enemy without a ship gets no rooms.
+					player2.LoadRooms(eData.ship, false);
 				}
 
 				player2.StopRandom();

@@ -81,9 +81,11 @@ public class PlayerInfoView : MonoBehaviour {
 		if (_ship != null && _ship.shipDefinition != null) {
 			ship.Tid = _ship.shipDefinition.Get("tidName");
 		}
+		if (_ship == null) {
+			return;
+		}
 		level.Tid = "TID_HANGAR_SHIP_LEVEL";
-		// Reads _ship.level without a null check, so a null ship fails here even though the line
-		// above checks it.
+		// Only reached with a ship, so _ship.level can be read here.
 		level.SetUParamText(0, _ship.level.ToString (), true);
 
 		string path = RulesManager.Instance.GetShipIconTexturePath(_ship.shipDefinition);
@@ -103,10 +105,12 @@ public class PlayerInfoView : MonoBehaviour {
 	}
 
 	/// <summary>
-	/// Clears the tracked list but does not destroy earlier buttons, so a second call leaves the
-	/// old ones in the grids.
+	/// Destroys earlier buttons and clears the tracked list before adding the new ones.
 	/// </summary>
 	public void LoadRooms (List<RoomData> _rooms, bool _differenciateGrid) {
+		foreach (GameObject _old in rooms) {
+			NGUITools.Destroy(_old);
+		}
 		rooms.Clear();
 		if (_rooms != null) {
 			foreach (var _room in _rooms) {

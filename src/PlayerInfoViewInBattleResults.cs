@@ -258,6 +258,9 @@ public class PlayerInfoViewInBattleResults : PlayerInfoView {
 	}
 
 	public void LoadRoomsAligned (List<RoomData> _rooms, bool _leftAligned = true) {
+		foreach (GameObject _old in rooms) {
+			NGUITools.Destroy(_old);
+		}
 		rooms.Clear();
 		emptyRoomsAmount = 0;
 		if (_rooms != null) {
