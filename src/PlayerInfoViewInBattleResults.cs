@@ -191,14 +191,20 @@ public class PlayerInfoViewInBattleResults : PlayerInfoView {
 			}
 
 			if (scoreAmount != 0 && showScore) {
-				scoreIcon.enabled = true;
-				score.enabled = true;
+				if (scoreIcon != null) {
+					scoreIcon.enabled = true;
+				}
+				if (score != null) {
+					score.enabled = true;
+				}
 				yield return new WaitForSeconds(time);
 			}
 
 			// Score only counts up for gains; a loss or zero keeps the diff hidden.
-			scoreDiff.enabled = false;
-			if (scoreDiffAmount > 0 && showScore) {
+			if (scoreDiff != null) {
+				scoreDiff.enabled = false;
+			}
+			if (scoreDiffAmount > 0 && showScore && score != null && scoreDiff != null) {
 				// Counts from the old score to the new over one second; score 120 with diff 20
 				// starts at 100 and reaches 120.
 				long _scoreAmountBefore = scoreAmount - scoreDiffAmount;
