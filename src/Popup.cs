@@ -90,7 +90,11 @@ public class Popup : MonoBehaviour
     public virtual void OnDestroy()
     {
         if (!closed)
+        {
+            if (enabled && UISceneController.Instance != null)
+                UISceneController.Instance.SetSceneTouchControllerIsEnabled(touchControllerEnabled);
             OnCloseAnimationDone();
+        }
     }
 
     public void SetCreationMode(ECreationMode _value)
@@ -110,6 +114,13 @@ public class Popup : MonoBehaviour
     public virtual void Open()
     {
         executeOpenAnimation = true;
+
+        // Start only runs once, so a popup opened again after closing blocks the touch controller here.
+        if (closed)
+        {
+            BlockTouchController();
+            closed = false;
+        }
 
         // This shit is here fo one reason, all popups start with localScale of Vector3.one, and are constructed in Builder, this is shit r got to change, because popups are ''heavy'' to construct.
         // THis doesn't affect hidden popups because as they are open they set to true.
