@@ -125,7 +125,7 @@ public class PopupPvPBattleResults : Popup {
 			}
 			else
 			{
-				time = 0f;
+				time = float.Epsilon;
 			}
 			break;
 		case EState.End:
