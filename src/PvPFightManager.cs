@@ -171,7 +171,7 @@ public class PvPFightManager : SceneManager
 
     public void EnablePlayer2AI(bool _enable = true)
     {
-        this.aiPlayer1.enabled = _enable;
+        this.aiPlayer2.enabled = _enable;
     }
 	
     /// <summary>
