@@ -349,7 +349,7 @@ public class PvPFlowManager : MonoBehaviour, EventListener
 					if(seekingTime <= 0)
 					{
 						// la primera vez que expira el timepo de busqueda en el servidor
-						if ( !isFakePvP )
+						if ( !isFakePvP && !extendedSearch )
 						{
 							RealTimeNetwork.Instance.SendSearchMessage();
 
