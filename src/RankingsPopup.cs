@@ -436,7 +436,7 @@ public class RankingsPopup : Popup, PopupTabsContainer
 					}
 				}
 			}
-			else
+			if(players.Count == leaderboardCount)
 			{
 				players.Add(currentUserJSON);
 			}
