@@ -49,6 +49,7 @@ public class RealTimeNetwork : MonoBehaviour
     public OnRecieve onRecieve;
     public OnRecieveMessage onRecieveMessage;
     public Thread readingThread;
+    private volatile bool readFailed;
 
     public object recieveMutex = new object();
     public object closeMutex = new object();
@@ -93,6 +94,13 @@ public class RealTimeNetwork : MonoBehaviour
 
     void Update()
     {
+        // A read that failed on the reading thread is told here, on the main thread.
+        if (readFailed)
+        {
+            readFailed = false;
+            PvPFlowManager.DebugAction_TrackError(PvPFlowManager.PvPNetError.SOCKED_CLOSED);
+            EventManager.Instance.DispatchEvent(EventManager.EventName.RealTimeNetFailure);
+        }
         if (IsConnected())
         {
             if (Time.realtimeSinceStartup - lastOperationTime > 10 /* seconds */)
@@ -110,6 +118,11 @@ public class RealTimeNetwork : MonoBehaviour
         {
             Host = server;
             Port = port;
+            lock (closeMutex)
+            {
+                protoSize.Clear();
+                incomingData.Clear();
+            }
             mySocket = new TcpClient(Host, Port);
             theStream = mySocket.GetStream();
             socketReady = true;
@@ -247,7 +260,16 @@ public class RealTimeNetwork : MonoBehaviour
     {
         while (true)
         {
-            ReadSocket();
+            try
+            {
+                ReadSocket();
+            }
+            catch (Exception e)
+            {
+                Debug.Log("Socket read error: " + e);
+                Disconnect();
+                readFailed = true;
+            }
             Thread.Sleep(1);
         }
     }
