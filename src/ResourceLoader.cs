@@ -88,8 +88,11 @@ public class ResourceLoader {
         }
         Debug.Log("downloaded assetsLUT from server: " + json);
 
-        // ParseAssetsLUT reads json.m_Dict with no null check, so an unparsable response throws
-        // here.
+        // An unparsable response ends the update with an error before the LUT is read.
+        if (json == null) {
+            EndDownload(true, EDownloadErrorType.REQUEST_FAILED);
+            return;
+        }
         assetsLUT = ParseAssetsLUT(json);
     
         // Busca los files con versiones anteriores a las del server
@@ -365,8 +368,11 @@ public class ResourceLoader {
                         } 
 
                         errorMsg = null;
-                        // A null result from UnZip writes nothing but still ends the retries as if
-                        // it had succeeded.
+                        // A null result from UnZip counts as a failed try, so the next try fetches
+                        // the plain file.
+                        if(toSave == null) {
+                            throw new Exception("UnZip failed");
+                        }
                         if(toSave != null) {
                             if(toSave.Length <= PlatformUtils.Instance.getFreeDataSpaceAvailable()) {
                                 File.WriteAllBytes(path, toSave);
