@@ -40,6 +40,7 @@ public class RoomShopButton : MonoBehaviour {
 	private Vector2 iconTextureSize;		// Original size for iconTexture.
 	private Vector2 roomIconSize;			// Original size for roomIcon.
 	private Vector2 iconSpriteSize;		// Original size for iconSprite.
+	private Vector2 amountIconSize;		// Original size for amountIcon.
 	private Vector2 iconTextureRoomSize;	// Original size for iconTextureRoom.
 	public Transform arrowAnchor;			// The 3D transform that the anchor arrow will be anchored to.
 	public GameObject amountContainer;		// Container for the amount and the icon.
@@ -273,9 +274,11 @@ public class RoomShopButton : MonoBehaviour {
 			// Fill icon.
 			iconTexture.gameObject.SetActive(true);
 			iconTexture.color = Color.white;
-			// The ship icon size is read here on every call, not in Awake, and is then used as the
-			// target box for scaling.
-			iconTextureSize = new Vector2(iconTexture.width, iconTexture.height);
+			// The ship icon size is read here on the first call only, and is then used as the
+			// fixed target box for scaling.
+			if (iconTextureSize == Vector2.zero) {
+				iconTextureSize = new Vector2(iconTexture.width, iconTexture.height);
+			}
 			LoadTexture("Textures/ShipIcons/" + def.Get("iconName"), iconTexture);
 
 			// Optimize image scale.
@@ -391,6 +394,7 @@ public class RoomShopButton : MonoBehaviour {
 		// If we have the TID for this button, write the name and adjust the buy button.
 		if (roomName != null) {
 			if (!string.IsNullOrEmpty(iconName)) {
+				roomName.gameObject.SetActive(true);
 				roomName.SetText(Localization.Get(iconName));
 			}
 			else {
@@ -498,8 +502,10 @@ public class RoomShopButton : MonoBehaviour {
 				amountContainer.SetActive(true);
 				amountLabel.SetText(useAction);
 
-				// Fix icon size.
-				Vector2 amountIconSize = new Vector2(amountIcon.width, amountIcon.height);
+				// Fix icon size. The size is read on the first call only, as the fixed target box.
+				if (amountIconSize == Vector2.zero) {
+					amountIconSize = new Vector2(amountIcon.width, amountIcon.height);
+				}
 				amountIcon.spriteName = def.Get("type") == "soft_currency" ? "icon_coins" : "icon_currency";
 				amountIcon.MakePixelPerfect();
 
