@@ -508,7 +508,7 @@ public class RoomsInventoryView : MonoBehaviour, EventListener
 		}
 		
 		// Hide unnecessary buttons
-		for(int i = maxIndex ; i < buttons.Count ; ++i)
+		for(int i = maxIndex - minIndex ; i < buttons.Count ; ++i)
 		{
 			buttons[i].gameObject.SetActive(false);
 		}
