@@ -8,6 +8,7 @@ using System.Collections.Generic;
 public class ShipInfoPanel : MonoBehaviour, EventListener {
 	private ShipData currentShip;
 	private DefinitionNode maxShipLevel;
+	private bool comparing;
 
 	/// <summary>
 	/// Darker tint for an empty room or drone slot, while ELECTRIC_BLUE_FILLED colours a slot the
@@ -145,7 +146,7 @@ public class ShipInfoPanel : MonoBehaviour, EventListener {
 		if(currentShip != null) {
 			// While repairing, HP changes every frame, so it refreshes each frame. Otherwise it
 			// refreshes only once, when the state changes.
-			if(currentShip.CurrentState == ShipData.EState.REPAIRING || lastState != currentShip.CurrentState) {
+			if(!comparing && (currentShip.CurrentState == ShipData.EState.REPAIRING || lastState != currentShip.CurrentState)) {
 				UpdateHealthBar();
 			}
 
@@ -213,9 +214,9 @@ public class ShipInfoPanel : MonoBehaviour, EventListener {
 
 			case EventManager.EventName.HangarUpgradeShip: {
 				HangarUpgradeShip hus = ev as HangarUpgradeShip;
-				// Throws if an upgrade arrives before any ship has been shown, because currentShip
-				// is still null.
-				if(currentShip.sid == hus.upgrade.sid) {
+				// An upgrade that arrives before any ship has been shown is ignored, because
+				// currentShip is still null.
+				if(currentShip != null && currentShip.sid == hus.upgrade.sid) {
 					//Si la actualización es sobre el barco que estamos visualizando actualizamos la información
 					SetShipInfo(hus.upgrade);
 				}
@@ -241,10 +242,11 @@ public class ShipInfoPanel : MonoBehaviour, EventListener {
 
 	public void SetShipInfo(ShipData ship) {
 		currentShip = ship;
+		comparing = false;
 		if(currentShip != null) {
 
 			// The top level of this ship type sets how many room and drone slots are visible.
-			// UpdateNumRooms and UpdateNumDrones depend on it having been set here first.
+			// UpdateNumRooms and UpdateNumDrones depend on it having been set first.
 			maxShipLevel = DefinitionsManager.Instance.GetMaxLevelByType("ships", currentShip.shipDefinition.Get("type"));
 
 			nameLabel.Tid = ship.shipDefinition.Get("tidName");
@@ -383,6 +385,8 @@ public class ShipInfoPanel : MonoBehaviour, EventListener {
 
 	public void SetCompareShips(ShipData current, ShipData upgrade) {
 		currentShip = current;
+		comparing = true;
+		maxShipLevel = DefinitionsManager.Instance.GetMaxLevelByType("ships", current.shipDefinition.Get("type"));
 		if(levelLabel != null) {
 			levelLabel.Tid = "TID_HANGAR_SHIP_LEVEL";
 			levelLabel.SetUParamText(0, current.shipDefinition.Get("levelId"),true);
