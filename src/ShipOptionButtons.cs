@@ -289,6 +289,7 @@ public class ShipOptionButtons : MonoBehaviour, EventListener {
 	}
     
     public void SetShipOptions(ShipData ship) {
+            if(ship == null) return;
             if(!ship.IsOwned()) {
                 editBtn.SetActive(false);
                 upgradeBtn.SetActive(false);
