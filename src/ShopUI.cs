@@ -800,11 +800,11 @@ public class ShopUI : Popup
             }       
         }
         int boxesCount = itemBoxes.Count;
-        // The loop starts at the item count but indexes by i - pageMultiplier. It hides the boxes
+        // The loop starts at the first box past the filled range. It hides the boxes
         // left over when the three-page window is not full.
-        for (int i = totalItemsToShow; i < boxesCount; i++)
+        for (int i = Mathf.Max(0, totalItemsToShow - pageMultiplier); i < boxesCount; i++)
         {
-            itemBoxes[i - pageMultiplier].SetActive(false);            
+            itemBoxes[i].SetActive(false);            
         }
     }
 
