@@ -39,6 +39,7 @@ public class UISceneController : MonoBehaviour, EventListener
 
 	private Transform popupsParentTransform;
 	private float popupsParentOrigZ;
+	private bool popupsParentOrigZSaved;
 	private EventDelegate.Callback onPopupsCurtainBottomFadeFinished;
 	private GameObject popupsCurtainsParent;
 	
@@ -590,9 +591,13 @@ public class UISceneController : MonoBehaviour, EventListener
                 if (speechPlayerMission != null && IsASpeechMissionBeingPlayed() && popupsParentTransform != null)
                 {
                     Vector3 tmpvector3 = popupsParentTransform.localPosition;
-                    // Only the latest Z is saved. A second popup opened during the same speech
-                    // overwrites it with the already moved value.
-                    popupsParentOrigZ = tmpvector3.z;
+                    // Only the Z from before the first popup is saved. A second popup opened
+                    // during the same speech keeps that value.
+                    if(!popupsParentOrigZSaved)
+                    {
+                        popupsParentOrigZ = tmpvector3.z;
+                        popupsParentOrigZSaved = true;
+                    }
 
                     // Popups are pushed 10 below the speech's minimum Z, so opening one during a
                     // speech does not shift the speech text or character. PopupClosed restores the
@@ -629,6 +634,7 @@ public class UISceneController : MonoBehaviour, EventListener
                     Vector3 tmpvector = popupsParentTransform.localPosition;
                     tmpvector.z = popupsParentOrigZ;
                     popupsParentTransform.localPosition = tmpvector;
+                    popupsParentOrigZSaved = false;
                 }
 			}
 			break;

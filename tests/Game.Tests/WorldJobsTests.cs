@@ -127,6 +127,21 @@ public class WorldJobsTests
 		Choose("Back");
 		WaitForText("Captain, the scavengers are calling for help.");
 
+		// Popups opened over the speech sink below it, and come back up when the last one closes.
+		Transform popups = UISceneController.Instance.popupsParent.transform;
+		float depth = popups.localPosition.z;
+		GameRun.Click(Object.FindObjectOfType<TopUI>().settingsBtn);
+		GameRun.Frames(0.5f);
+		GameRun.Click(InstanceManager.PopupManager.GetLastPopup().transform.Find("root/creditsButton").gameObject);
+		GameRun.Frames(0.5f);
+		Assert.Equal(2, InstanceManager.PopupManager.GetPopupsCount());
+		Assert.True(popups.localPosition.z < depth);
+		InstanceManager.PopupManager.GetLastPopup().Close();
+		GameRun.Frames(0.5f);
+		InstanceManager.PopupManager.GetLastPopup().Close();
+		GameRun.Frames(0.5f);
+		Assert.Equal(depth, popups.localPosition.z);
+
 		// Not now: the mission stays offered and the city's flow goes on.
 		Choose("Not now");
 		Assert.True(GameRun.Until(() => !UISceneController.Instance.IsASpeechMissionBeingPlayed() && !UISceneController.Instance.IsThereFlowTasksPending(), 10));
