@@ -147,7 +147,7 @@ public class PopupPvPBattleResults : Popup {
 			if (promoted) {
 				player1.SetPromoted();
 			} else if (demoted) {
-				player1.SetPromoted();
+				player1.SetDemoted();
 			}
 			player1.SetRankPosition(_rank);
 		}
