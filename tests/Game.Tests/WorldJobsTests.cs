@@ -279,7 +279,7 @@ public class WorldJobsTests
 		float sinceTap = 0f;
 		return GameRun.Until(delegate()
 		{
-			sinceTap += 1f / 30f;
+			sinceTap += Program.FrameTime;
 			if(sinceTap >= tapEvery)
 			{
 				sinceTap = 0f;
