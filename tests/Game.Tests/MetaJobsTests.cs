@@ -115,7 +115,7 @@ public class MetaJobsTests : IDisposable
 		GameRun.StartInCity();
 		// The profile's config gives the keys: the start starts the SDKs and a session.
 		string text = log.Text;
-		Assert.Contains("[NetworkManager] POST http://127.0.0.1:8090/api/loading/step", text);
+		Assert.Contains("[NetworkManager] POST http://127.0.0.1:" + GameRun.ServerPort() + "/api/loading/step", text);
 		Assert.Contains("[Flurry stand-in] StartSession", text);
 		Assert.Contains("[Flurry stand-in] LogEvent 01_START_SESSION", text);
 		Assert.Contains("Session_nb=1", text);
@@ -124,7 +124,7 @@ public class MetaJobsTests : IDisposable
 
 		using(HttpListener server = new HttpListener())
 		{
-			server.Prefixes.Add("http://127.0.0.1:8090/api/loading/");
+			server.Prefixes.Add("http://127.0.0.1:" + GameRun.ServerPort() + "/api/loading/");
 			server.Start();
 			IAsyncResult funnel = server.BeginGetContext(null, null);
 			Reload();
