@@ -506,7 +506,7 @@ public class PvPFightManager : SceneManager
                     }
                     // The energy tutorial sits on its INIT step during the countdown and moves on
                     // only once fighting begins.
-                    if (tutorialType!=ETutorialType.None && currentTutorialStep==(int)TUTORIAL_ENERGY_AND_SHOOT_INIT)
+                    if (tutorialType!=ETutorialType.None && currentTutorialStep==TUTORIAL_ENERGY_AND_SHOOT_INIT)
                     {
                         AdvanceTutorialStep();
                     }
@@ -675,13 +675,13 @@ public class PvPFightManager : SceneManager
                                 RoomView roomSelected = roomActivatedEvent.target.GetComponent<RoomView>();
                                 if (roomSelected!=null)
                                 {
-                                    if (currentTutorialStep == (int)TUTORIAL_ENERGY_AND_SHOOT_WAIT_FOR_CLICK_ON_TARGET ||
-                                        currentTutorialStep == (int)TUTORIAL_ENERGY_AND_SHOOT_TEACH_TARGET_LOCKED)
+                                    if (currentTutorialStep == TUTORIAL_ENERGY_AND_SHOOT_WAIT_FOR_CLICK_ON_TARGET ||
+                                        currentTutorialStep == TUTORIAL_ENERGY_AND_SHOOT_TEACH_TARGET_LOCKED)
                                     {
                                         SetTutorialTargetAtRoom(roomSelected.model);
-                                        if (currentTutorialStep == (int)TUTORIAL_ENERGY_AND_SHOOT_WAIT_FOR_CLICK_ON_TARGET)
+                                        if (currentTutorialStep == TUTORIAL_ENERGY_AND_SHOOT_WAIT_FOR_CLICK_ON_TARGET)
                                         {
-                                            SetTutorialStep((int)TUTORIAL_ENERGY_AND_SHOOT_TEACH_TARGET_LOCKED);
+                                            SetTutorialStep(TUTORIAL_ENERGY_AND_SHOOT_TEACH_TARGET_LOCKED);
                                         }
                                     }
                                 }
@@ -691,9 +691,9 @@ public class PvPFightManager : SceneManager
                         case ETutorialType.Laser:
                             if (roomActivatedEvent.target != null )
                             {
-                                if (currentTutorialStep == (int)TUTORIAL_LASER_WAIT_FOR_CLICK_ON_TARGET )
+                                if (currentTutorialStep == TUTORIAL_LASER_WAIT_FOR_CLICK_ON_TARGET )
                                 {
-                                    SetTutorialStep((int)TUTORIAL_LASER_FINISH);
+                                    SetTutorialStep(TUTORIAL_LASER_FINISH);
                                 }
                             }
                             break;
@@ -702,37 +702,37 @@ public class PvPFightManager : SceneManager
                             // Any activation before the special-room wait step jumps straight to
                             // that step. Only a special room activated during PRESENT completes
                             // the tutorial.
-                            if (currentTutorialStep < (int)TUTORIAL_SPECIAL_ROOM_WAIT_FOR_SPECIAL_ROOM )
+                            if (currentTutorialStep < TUTORIAL_SPECIAL_ROOM_WAIT_FOR_SPECIAL_ROOM )
                             {
-                                SetTutorialStep((int)TUTORIAL_SPECIAL_ROOM_WAIT_FOR_SPECIAL_ROOM);
+                                SetTutorialStep(TUTORIAL_SPECIAL_ROOM_WAIT_FOR_SPECIAL_ROOM);
                             }
-                            else if (currentTutorialStep == (int)TUTORIAL_SPECIAL_ROOM_PRESENT_SPECIAL_ROOM && roomActivatedEvent.room.model.IsSpecial() == true)
+                            else if (currentTutorialStep == TUTORIAL_SPECIAL_ROOM_PRESENT_SPECIAL_ROOM && roomActivatedEvent.room.model.IsSpecial() == true)
                             {
                                 SetTutorialActivatedRoomModel(roomActivatedEvent.room.model);
-                                SetTutorialStep((int) TUTORIAL_SPECIAL_ROOM_CONGRATS);
+                                SetTutorialStep(TUTORIAL_SPECIAL_ROOM_CONGRATS);
                             }
                             break;
 						case ETutorialType.RandomSpecialRoom:
 							if (roomActivatedEvent.room.model.IsSpecial () == true)
 							{
-								SetTutorialStep ((int)TUTORIAL_RANDOM_SPECIAL_ROOM_WAIT_FOR_SHUFFLING);								
-							} else if (currentTutorialStep == (int)TUTORIAL_ENERGY_AND_SHOOT_INIT + 1)
+								SetTutorialStep (TUTORIAL_RANDOM_SPECIAL_ROOM_WAIT_FOR_SHUFFLING);								
+							} else if (currentTutorialStep == TUTORIAL_ENERGY_AND_SHOOT_INIT + 1)
 							{
-								SetTutorialStep ((int)TUTORIAL_RANDOM_SPECIAL_ROOM_WAIT_FOR_SPECIAL_ROOM);
+								SetTutorialStep (TUTORIAL_RANDOM_SPECIAL_ROOM_WAIT_FOR_SPECIAL_ROOM);
 							}
 							break;
 
                         case ETutorialType.SpecialStrike:
 							// SpecialStrike INIT + 1 is the EXPLAIN step. Using the special room
 							// there finishes the tutorial.
-							if (roomActivatedEvent.room.model.IsSpecial() == true && currentTutorialStep==(int)TUTORIAL_SPECIAL_STRIKE_INIT+1)
+							if (roomActivatedEvent.room.model.IsSpecial() == true && currentTutorialStep==TUTORIAL_SPECIAL_STRIKE_INIT+1)
 							{
-								SetTutorialStep((int)TUTORIAL_SPECIAL_STRIKE_FINISH);
+								SetTutorialStep(TUTORIAL_SPECIAL_STRIKE_FINISH);
 							}
 							break;
 
                         case ETutorialType.Piercing:
-                            if (currentTutorialStep == (int) TUTORIAL_PIERCING_WAIT_FOR_SHOOT_WITH_PEARCING)
+                            if (currentTutorialStep == TUTORIAL_PIERCING_WAIT_FOR_SHOOT_WITH_PEARCING)
                             {
                                 // The piercing praise is shown once per tutorial run. The flag is
                                 // reset in the INIT step.
@@ -753,7 +753,7 @@ public class PvPFightManager : SceneManager
                                     // advances to waiting for all shields to be destroyed.
                                     if (roomSelected != null && roomSelected.model.roomData.name == "shield")
                                     {
-                                        SetTutorialStep( (int) TUTORIAL_PIERCING_WAITING_FOR_SHIELD_DESTROYED );
+                                        SetTutorialStep( TUTORIAL_PIERCING_WAITING_FOR_SHIELD_DESTROYED );
                                     }
                                 }
                             }
@@ -783,17 +783,17 @@ public class PvPFightManager : SceneManager
                         // back from target selection to room selection.
                         if (roomSelectedEvent.room == null)
                         {
-                            if (currentTutorialStep == (int)TUTORIAL_ENERGY_AND_SHOOT_WAIT_FOR_CLICK_ON_TARGET ||
-                                currentTutorialStep == (int)TUTORIAL_ENERGY_AND_SHOOT_TEACH_TARGET_LOCKED)
+                            if (currentTutorialStep == TUTORIAL_ENERGY_AND_SHOOT_WAIT_FOR_CLICK_ON_TARGET ||
+                                currentTutorialStep == TUTORIAL_ENERGY_AND_SHOOT_TEACH_TARGET_LOCKED)
                             {
-                                SetTutorialStep((int)TUTORIAL_ENERGY_AND_SHOOT_WAIT_FOR_CLICK_ON_ROOM);
+                                SetTutorialStep(TUTORIAL_ENERGY_AND_SHOOT_WAIT_FOR_CLICK_ON_ROOM);
                             }
                         }
                         else
                         {
-                            if (currentTutorialStep == (int)TUTORIAL_ENERGY_AND_SHOOT_WAIT_FOR_CLICK_ON_ROOM)
+                            if (currentTutorialStep == TUTORIAL_ENERGY_AND_SHOOT_WAIT_FOR_CLICK_ON_ROOM)
                             {
-                                SetTutorialStep((int)TUTORIAL_ENERGY_AND_SHOOT_WAIT_FOR_CLICK_ON_TARGET);
+                                SetTutorialStep(TUTORIAL_ENERGY_AND_SHOOT_WAIT_FOR_CLICK_ON_TARGET);
                             }
                         }
 
@@ -802,23 +802,23 @@ public class PvPFightManager : SceneManager
                     case ETutorialType.Laser:
                         if (roomSelectedEvent.room == null)
                         {
-                            if (currentTutorialStep == (int)TUTORIAL_LASER_WAIT_FOR_CLICK_ON_TARGET)
+                            if (currentTutorialStep == TUTORIAL_LASER_WAIT_FOR_CLICK_ON_TARGET)
                             {
-                                SetTutorialStep((int)TUTORIAL_LASER_CHOOSE_ROOM);
+                                SetTutorialStep(TUTORIAL_LASER_CHOOSE_ROOM);
                             }
                         }
                         else
                         {
                             // Any selection before WAIT_FOR_CLICK_ON_ROOM adopts the picked room
                             // as the tutorial room and waits for its energy.
-                            if (currentTutorialStep < (int)TUTORIAL_LASER_WAIT_FOR_CLICK_ON_ROOM)
+                            if (currentTutorialStep < TUTORIAL_LASER_WAIT_FOR_CLICK_ON_ROOM)
                             {
                                 tutorialTargetRoomModel = roomSelectedEvent.room.model;
-                                SetTutorialStep((int)TUTORIAL_LASER_WAIT_FOR_ENERGY);
+                                SetTutorialStep(TUTORIAL_LASER_WAIT_FOR_ENERGY);
                             }
-                            else if (currentTutorialStep == (int)TUTORIAL_LASER_WAIT_FOR_CLICK_ON_ROOM)
+                            else if (currentTutorialStep == TUTORIAL_LASER_WAIT_FOR_CLICK_ON_ROOM)
                             {
-                                SetTutorialStep((int)TUTORIAL_LASER_WAIT_FOR_CLICK_ON_TARGET);
+                                SetTutorialStep(TUTORIAL_LASER_WAIT_FOR_CLICK_ON_TARGET);
                             }
                         }
                         break;
@@ -826,21 +826,21 @@ public class PvPFightManager : SceneManager
                     case ETutorialType.SpecialRoom:
                         if (roomSelectedEvent.room == null)
                         {
-                            if (currentTutorialStep == (int)TUTORIAL_SPECIAL_ROOM_WAIT_FOR_CLICK_ON_TARGET)
+                            if (currentTutorialStep == TUTORIAL_SPECIAL_ROOM_WAIT_FOR_CLICK_ON_TARGET)
                             {
-                                SetTutorialStep((int)TUTORIAL_SPECIAL_ROOM_CHOOSE_ROOM);
+                                SetTutorialStep(TUTORIAL_SPECIAL_ROOM_CHOOSE_ROOM);
                             }
                         }
                         else
                         {
-                            if (currentTutorialStep < (int)TUTORIAL_SPECIAL_ROOM_WAIT_FOR_CLICK_ON_ROOM)
+                            if (currentTutorialStep < TUTORIAL_SPECIAL_ROOM_WAIT_FOR_CLICK_ON_ROOM)
                             {
                                 tutorialTargetRoomModel = roomSelectedEvent.room.model;
-                                SetTutorialStep((int)TUTORIAL_SPECIAL_ROOM_WAIT_FOR_ENERGY);
+                                SetTutorialStep(TUTORIAL_SPECIAL_ROOM_WAIT_FOR_ENERGY);
                             }
-                            else if (currentTutorialStep == (int)TUTORIAL_SPECIAL_ROOM_WAIT_FOR_CLICK_ON_ROOM)
+                            else if (currentTutorialStep == TUTORIAL_SPECIAL_ROOM_WAIT_FOR_CLICK_ON_ROOM)
                             {
-                                SetTutorialStep((int)TUTORIAL_SPECIAL_ROOM_WAIT_FOR_CLICK_ON_TARGET);
+                                SetTutorialStep(TUTORIAL_SPECIAL_ROOM_WAIT_FOR_CLICK_ON_TARGET);
                             }
                         }
                         break;
@@ -853,18 +853,18 @@ public class PvPFightManager : SceneManager
                         {
                             int roomIndex = this.hud.GetRoomButtonByHudIndex(this.tutorialRoomToPointToHudIndex).room.roomId;
                             int selectedRoomIndex = roomSelectedEvent.room != null ? roomSelectedEvent.room.model.roomId : -1;
-                            if (currentTutorialStep == (int)TUTORIAL_PIERCING_WAIT_FOR_CLICK_ON_ROOM )
+                            if (currentTutorialStep == TUTORIAL_PIERCING_WAIT_FOR_CLICK_ON_ROOM )
                             {
                                 if (selectedRoomIndex == roomIndex)
                                 {
-                                    SetTutorialStep((int)TUTORIAL_PIERCING_WAIT_FOR_SHOOT_WITH_PEARCING);
+                                    SetTutorialStep(TUTORIAL_PIERCING_WAIT_FOR_SHOOT_WITH_PEARCING);
                                 }
                             }
-                            else if (currentTutorialStep == (int)TUTORIAL_PIERCING_WAIT_FOR_SHOOT_WITH_PEARCING )
+                            else if (currentTutorialStep == TUTORIAL_PIERCING_WAIT_FOR_SHOOT_WITH_PEARCING )
                             {
                                 if (selectedRoomIndex != roomIndex)
                                 {
-                                    SetTutorialStep((int) TUTORIAL_PIERCING_WAIT_FOR_CLICK_ON_ROOM);
+                                    SetTutorialStep(TUTORIAL_PIERCING_WAIT_FOR_CLICK_ON_ROOM);
                                 }
                             }
                         }
@@ -1466,29 +1466,29 @@ public class PvPFightManager : SceneManager
         switch (tutorialType)
         {
             case ETutorialType.EnergyAndShoot:
-                this.SetTutorialStep( (int) TUTORIAL_ENERGY_AND_SHOOT_CONGRATS );
+                this.SetTutorialStep( TUTORIAL_ENERGY_AND_SHOOT_CONGRATS );
                 break;
 
             case ETutorialType.Laser:
-                this.SetTutorialStep ( (int) TUTORIAL_LASER_FINISH );
+                this.SetTutorialStep ( TUTORIAL_LASER_FINISH );
                 break;
 
             case ETutorialType.SpecialRoom:
-                this.SetTutorialStep ( (int) TUTORIAL_SPECIAL_ROOM_FINISH );
+                this.SetTutorialStep ( TUTORIAL_SPECIAL_ROOM_FINISH );
                 break;
 
             case ETutorialType.RandomSpecialRoom:
-                this.SetTutorialStep((int) TUTORIAL_RANDOM_SPECIAL_ROOM_FINISH);
+                this.SetTutorialStep(TUTORIAL_RANDOM_SPECIAL_ROOM_FINISH);
                 break;
 
 			case ETutorialType.SpecialStrike:
-				this.SetTutorialStep((int) TUTORIAL_SPECIAL_STRIKE_FINISH);
+				this.SetTutorialStep(TUTORIAL_SPECIAL_STRIKE_FINISH);
 				break;
 
             case ETutorialType.Piercing:
-                if (currentTutorialStep != (int)TUTORIAL_PIERCING_FINISH)
+                if (currentTutorialStep != TUTORIAL_PIERCING_FINISH)
                 {
-                    this.SetTutorialStep((int)TUTORIAL_PIERCING_FINISH);
+                    this.SetTutorialStep(TUTORIAL_PIERCING_FINISH);
                 }
                 break;
         }
