@@ -573,21 +573,21 @@ public class ContextHUD : MonoBehaviour, EventListener
 				if(activateRoom.target != null)
 				{
 					bool isMyWeapon = false;
-					RoomView roomOne = activateRoom.target.GetComponentInChildren<RoomView>() as RoomView;
+					RoomView roomOne = activateRoom.target.GetComponentInChildren<RoomView>();
 					if(roomOne != null)
 					{
 						isMyWeapon = roomOne == room;
 					}
 					else
 					{
-						DroneView drone = activateRoom.target.GetComponentInChildren<DroneView>() as DroneView;
+						DroneView drone = activateRoom.target.GetComponentInChildren<DroneView>();
 						if(drone != null)
 						{
 							isMyWeapon = drone == this.drone;
 						}
 						else
 						{
-							ShipView shipView = activateRoom.target.GetComponentInChildren<ShipView>() as ShipView;
+							ShipView shipView = activateRoom.target.GetComponentInChildren<ShipView>();
 							if(shipView != null)
 							{
 								isMyWeapon = shipView == this.shipView;
@@ -862,12 +862,12 @@ public class ContextHUD : MonoBehaviour, EventListener
 		List<TweenAlpha> tweens = new List<TweenAlpha>();
 		
 		// Only alpha tweens are collected; scale tweens on targetTransform keep running.
-		tweens.AddRange(innerTarget.gameObject.GetComponents<TweenAlpha>() as TweenAlpha[]);
-		tweens.AddRange(outTarget.gameObject.GetComponents<TweenAlpha>() as TweenAlpha[]);
+		tweens.AddRange(innerTarget.gameObject.GetComponents<TweenAlpha>());
+		tweens.AddRange(outTarget.gameObject.GetComponents<TweenAlpha>());
 		if(roomIcon != null)
-			tweens.AddRange(roomIcon.GetComponents<TweenAlpha>() as TweenAlpha[]);
-		tweens.AddRange(targetTransform.GetComponents<TweenAlpha>() as TweenAlpha[]);
-		tweens.AddRange(healthBar.gameObject.GetComponents<TweenAlpha>() as TweenAlpha[]);
+			tweens.AddRange(roomIcon.GetComponents<TweenAlpha>());
+		tweens.AddRange(targetTransform.GetComponents<TweenAlpha>());
+		tweens.AddRange(healthBar.gameObject.GetComponents<TweenAlpha>());
 		
 		foreach(UITweener ta in tweens)
 		{
