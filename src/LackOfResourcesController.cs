@@ -35,7 +35,7 @@ public class LackOfResourcesController
 		{
 			if( _transaction.GetConversionSoftCurrency() > 0 )
 			{
-				InstanceManager.MetricsManager.NotifyNotEnoughtResources( false, -( _transaction.GetOriginalSoftCurrency() ), (long)_transaction.GetConversionSoftCurrency(), spentCurrency, itemSkuBough );
+				InstanceManager.MetricsManager.NotifyNotEnoughtResources( false, -( _transaction.GetOriginalSoftCurrency() ), _transaction.GetConversionSoftCurrency(), spentCurrency, itemSkuBough );
 			}
 
 			transaction = _transaction;
