@@ -187,7 +187,7 @@ public class InstanceManager : MonoBehaviour
 				instance.metricsManager = new MetricsManager();
 
 				// RequestNetwork
-				(NetworkManager.SharedInstance as NetworkManager).enabled	= true;		
+				NetworkManager.SharedInstance.enabled	= true;		
 				instance.CreateRequestNetwork(true);
 
 				instance.metricsManager.LoadingFunnel(MetricsManager.ELoadingFunnelStep.START, false);
