@@ -533,7 +533,7 @@ public class ShipModel : BaseModel
 		// Rooms
 		for (int i = 0; i < rooms.Count; i++)
 		{
-			RoomModel actualRoom = rooms[i] as RoomModel;
+			RoomModel actualRoom = rooms[i];
 			actualRoom.UpdateTime(time, deltas);
 			// Subroom updates
 			switch(actualRoom.roomData.type)
