@@ -569,7 +569,7 @@ public class PopupFactory
     {
     	GameObject l_prefab = GetPopupPrefab(popupName);
 
-		return GetPopup(l_prefab) as Popup;
+		return GetPopup(l_prefab);
     }
 
     public Popup GetWaitingPopup()
