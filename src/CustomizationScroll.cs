@@ -304,7 +304,7 @@ public class CustomizationScroll : MonoBehaviour
 			// a page.
 			int boxPage = (int)((float)i/(float)itemsPerPage);
 			int pageOffsetX = (int)(boxPage * (panelWidth + pageSeparation));
-			int boxIndex = i - ((int)boxPage * itemsPerPage);
+			int boxIndex = i - (boxPage * itemsPerPage);
 			tempPos.x = boxIndex * (itemBoxesOffsetX) + pageOffsetX + XInit;
 			tempPos.y = 0;
 			itemBox.transform.localPosition = tempPos;
