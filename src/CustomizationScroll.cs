@@ -403,8 +403,7 @@ public class CustomizationScroll : MonoBehaviour
 
 	public GameObject CreateDotObject()
 	{
-		GameObject go = NGUITools.AddChild(dotsRoot, dotPrefab);
-		return go;
+		return NGUITools.AddChild(dotsRoot, dotPrefab);
 	}
 
 	public void OnStartDrag()

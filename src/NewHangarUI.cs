@@ -166,8 +166,7 @@ public class NewHangarUI : UIMonoBehaviour
 
     private GameObject CreateDotObject()
     {
-        GameObject dot = NGUITools.AddChild(shipDotsRoot, shipDotPrefab);
-        return dot;
+        return NGUITools.AddChild(shipDotsRoot, shipDotPrefab);
     }
 
 	protected override void ExtendedStart ()

@@ -207,9 +207,7 @@ public class RoomsInventoryView : MonoBehaviour, EventListener
 
 	GameObject CreateDotObject()
 	{
-		GameObject go = NGUITools.AddChild(dotsRoot, dotPrefab);
-		
-		return go;
+		return NGUITools.AddChild(dotsRoot, dotPrefab);
 	}
 
 	public void SetEditShipUIRef(EditShipUI edit)

@@ -247,8 +247,7 @@ public class ShopUI : Popup
     #region Paging
     private GameObject CreateDotObject()
     {
-        GameObject go = NGUITools.AddChild(dotsRoot, dotPrefab);
-        return go;
+        return NGUITools.AddChild(dotsRoot, dotPrefab);
     }
 
     private void RefreshDots()
