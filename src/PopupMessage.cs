@@ -136,8 +136,7 @@ public class PopupMessage : Popup
 
         if (iconTr != null)
         {
-            UISprite icon = iconTr.GetComponent<UISprite>();
-            return icon;
+            return iconTr.GetComponent<UISprite>();
         }
         return null;
     }
