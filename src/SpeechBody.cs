@@ -45,8 +45,7 @@ public abstract class SpeechBody
 
 	public GameObject GetBodyPrefab()
 	{
-		GameObject prefab =  GetBodyViewPrefab(prefabSku);
-		return prefab;
+		return GetBodyViewPrefab(prefabSku);
 	}
 
 	protected void SetPrefabSku(string _value)
