@@ -714,7 +714,6 @@ public class PopupFactory
     public FleetCancelConfirmationPopup GetPopupFleetCancelConfirmation()
     {
         GameObject l_prefab = GetPopupPrefab("FleetCancelConfirmationPopup");
-        FleetCancelConfirmationPopup _confirmPopup = GetPopup(l_prefab) as FleetCancelConfirmationPopup;
-        return _confirmPopup;
+        return GetPopup(l_prefab) as FleetCancelConfirmationPopup;
     }
 }
