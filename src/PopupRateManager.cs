@@ -37,9 +37,7 @@ public sealed class PopupRateManager
         double currentServerTime = InstanceManager.RequestNetwork.GetServerTime();
         float lastTimeAcceptAnswer = PlayerPrefs.GetFloat(KEY_RATE_GAME_TIMER, 0);
         double elapsedTime = currentServerTime - lastTimeAcceptAnswer;
-        bool result = elapsedTime >= twentyFourHoursInSeconds;
-
-        return result;
+        return elapsedTime >= twentyFourHoursInSeconds;
     }
 
     public bool NeedsToShowPopup()
