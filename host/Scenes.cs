@@ -272,7 +272,7 @@ public static class Scenes
 				GameObject prefab = Resources.Load(roots[i]) as GameObject;
 				if(prefab != null && roots[i + 1] != null)
 				{
-					Engine.ApplyPrefabLines((GameObject)Object.Instantiate(prefab), roots[i + 1]);
+					Engine.ApplyPrefabLines(Object.Instantiate(prefab), roots[i + 1]);
 				}
 				else if(prefab != null)
 				{
