@@ -9,7 +9,7 @@ public static class NGUITools
 	/// Instantiates the prefab under the parent, at local zero with unit scale, on the parent's layer.
 	public static GameObject AddChild(GameObject parent, GameObject prefab)
 	{
-		GameObject go = Object.Instantiate(prefab) as GameObject;
+		GameObject go = Object.Instantiate(prefab);
 		if(go != null && parent != null)
 		{
 			Attach(parent, go);
