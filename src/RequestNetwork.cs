@@ -824,7 +824,7 @@ public abstract class RequestNetwork : MonoBehaviour
 	public void DebugMemoryMonitor(JSONClass _report)
 	{
 		Request request = NewRequest(ACTION_DEBUG_MEMORY);
-		request.data["report"] = _report != null ? (JSONNode)_report : new JSONClass();
+		request.data["report"] = _report != null ? _report : new JSONClass();
 		Send(request);
 	}
 
