@@ -472,8 +472,6 @@ public class RoomsInventoryView : MonoBehaviour, EventListener
 				// NAME QUANTITY
 				go.SetNameQuantity((int)userInventory.GetAmount(InventoryData.EItemType.ROOM, roomData.sku));
 
-				////////////
-				// Ticket #16719: Gráfica de Salas en Localización Hangar
 				InstanceManager.MyUserData.inventoryData.exclamationMark.RegisterSkuWithExclamationMarkGO(go.exclamationMark, roomData.sku);
 
 				// The exclamation mark is cleared only for rooms on the page that is actually
@@ -497,8 +495,6 @@ public class RoomsInventoryView : MonoBehaviour, EventListener
 				}
 				go.SetViewMode(RoomButton.EButtonViewMode.EDIT_EMPTY, true);
 
-				////////////
-				// Ticket #16719: Gráfica de Salas en Localización Hangar
 				InstanceManager.MyUserData.inventoryData.exclamationMark.UnRegisterSkuWithExclamationMarkGO(go.exclamationMark);
 			}
 
