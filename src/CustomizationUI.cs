@@ -335,10 +335,7 @@ public class CustomizationUI : MonoBehaviour, EventListener
 			DefinitionNode piece = DefinitionsManager.Instance.GetDefinitionFromCategory("ship_parts", pieceSku);
 			if(piece != null)
 			{	
-				int tierRequirement = piece.GetAsInt("tierRequirement", 0);
-				
-				if(InstanceManager.MyUserData.inventoryData.GetManagerFromType(InventoryData.EItemType.TUNING).GetAmount(pieceSku) > 0 
-				   && tierRequirement <= shipData.level)
+				if(CanKeepPiece(pieceSku))
 				{
 					skuToAssign = pieceSku;
 					needsProfileUpdate = true;
@@ -363,6 +360,9 @@ public class CustomizationUI : MonoBehaviour, EventListener
 		return skuToAssign;
 	}
 
+	/// <summary>
+	/// An existing piece the player owns and the ship's level allows.
+	/// </summary>
 	bool CanKeepPiece(string sku)
 	{
 		if(string.IsNullOrEmpty(sku))
