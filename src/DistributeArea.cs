@@ -30,16 +30,6 @@ public class DistributeArea : MonoBehaviour {
 		}
 	}
 
-	private int CountActiveChildren(){
-		int count = 0;
-		for(int i = 0; i < transform.childCount; i++){
-			if (transform.GetChild(i).gameObject.activeSelf){
-				count++;
-			}
-		}
-		return count;
-	}
-
 	/// <summary>
 	/// Spreads active children evenly across size, with equal gaps at both ends.
 	/// </summary>
@@ -57,11 +47,13 @@ public class DistributeArea : MonoBehaviour {
 
 		// Check how many do we have to distribute
 		int totalWidth = 0;
+		int activeChildren = 0;
 		Rect rect;
 		for(int i =0; i < childCount; i++){
 			if (transform.GetChild(i).gameObject.activeSelf){
 				rect = MyUtils.GetContainerRect(transform.GetChild(i).gameObject, useLocalPosition);
 				totalWidth += Mathf.CeilToInt(rect.width);
+				activeChildren++;
 			}
 		}
 
@@ -69,7 +61,7 @@ public class DistributeArea : MonoBehaviour {
 		int emptySize = size - totalWidth;
 
 		// Divide the empty area in (active children + 1) parts. Is +1 because we want equal space at left and right
-		int emptySpace = emptySize/(CountActiveChildren() + 1);
+		int emptySpace = emptySize/(activeChildren + 1);
 
 		// Set the position of each child
 		Transform childTransform;
@@ -103,11 +95,13 @@ public class DistributeArea : MonoBehaviour {
 		int childCount = transform.childCount;
 
 		int totalWidth = 0;
+		int activeChildren = 0;
 		Rect rect;
 		for(int i =0; i < childCount; i++){
 			if (transform.GetChild(i).gameObject.activeSelf){
 				rect = MyUtils.GetContainerRect(transform.GetChild(i).gameObject, false);
 				totalWidth += Mathf.CeilToInt(rect.height);
+				activeChildren++;
 			}
 		}
 		
@@ -115,7 +109,7 @@ public class DistributeArea : MonoBehaviour {
 		int emptySize = size - totalWidth;
 		
 		// Divide the empty area in (active children + 1) parts. Is +1 because we want equal space at top and bottom
-		int emptySpace = emptySize/(CountActiveChildren() + 1);
+		int emptySpace = emptySize/(activeChildren + 1);
 		
 		// Set the position of each child
 		Transform childTransform;
