@@ -81,6 +81,12 @@ public class RoomShopButton : MonoBehaviour {
 		if (iconBox != null) {
 			iconSpriteSize = new Vector2 (iconBox.width, iconBox.height);
 		}
+		if (iconTexture != null) {
+			iconTextureSize = new Vector2 (iconTexture.width, iconTexture.height);
+		}
+		if (amountIcon != null) {
+			amountIconSize = new Vector2 (amountIcon.width, amountIcon.height);
+		}
 
 		// Save original back color.
 		if (background != null) {
@@ -274,11 +280,6 @@ public class RoomShopButton : MonoBehaviour {
 			// Fill icon.
 			iconTexture.gameObject.SetActive(true);
 			iconTexture.color = Color.white;
-			// The ship icon size is read here on the first call only, and is then used as the
-			// fixed target box for scaling.
-			if (iconTextureSize == Vector2.zero) {
-				iconTextureSize = new Vector2(iconTexture.width, iconTexture.height);
-			}
 			LoadTexture("Textures/ShipIcons/" + def.Get("iconName"), iconTexture);
 
 			// Optimize image scale.
@@ -502,10 +503,7 @@ public class RoomShopButton : MonoBehaviour {
 				amountContainer.SetActive(true);
 				amountLabel.SetText(useAction);
 
-				// Fix icon size. The size is read on the first call only, as the fixed target box.
-				if (amountIconSize == Vector2.zero) {
-					amountIconSize = new Vector2(amountIcon.width, amountIcon.height);
-				}
+				// Fix icon size.
 				amountIcon.spriteName = def.Get("type") == "soft_currency" ? "icon_coins" : "icon_currency";
 				amountIcon.MakePixelPerfect();
 
