@@ -210,18 +210,19 @@ public class BattleJobsTests
 		// special room left unused gets the crew's advice.
 		ShipControl control = Object.FindObjectOfType<ShipControl>();
 		RoomButton shield = Object.FindObjectsOfType<RoomButton>().Single(b => b.room != null && b.room.roomData.sku == "shield_001");
-		SpeechView advice = null;
+		// The advice is read as soon as it shows whole: a tap of the player's may end it at once.
+		string said = null;
 		Assert.True(GameRun.Until(delegate()
 		{
 			if(control.savedRoom == null)
 			{
 				UICamera.Notify(shield.gameObject, "OnClick", null);
 			}
-			advice = UISceneController.Instance.speechPlayerBattleFeedback.GetComponentInChildren<SpeechView>();
-			return advice != null;
+			SpeechView advice = UISceneController.Instance.speechPlayerBattleFeedback.GetComponentInChildren<SpeechView>();
+			said = (advice == null || advice.IsTalking()) ? null : advice.textLabel.text;
+			return !string.IsNullOrEmpty(said);
 		}, 90));
-		GameRun.Frames(1);
-		Assert.Equal("The special room is loaded, captain. Use it!", advice.textLabel.text);
+		Assert.Equal("The special room is loaded, captain. Use it!", said);
 
 		// Then the player does nothing and loses.
 		EndFight end = WaitForEnd(120);
