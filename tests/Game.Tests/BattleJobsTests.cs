@@ -211,18 +211,14 @@ public class BattleJobsTests
 		ShipControl control = Object.FindObjectOfType<ShipControl>();
 		RoomButton shield = Object.FindObjectsOfType<RoomButton>().Single(b => b.room != null && b.room.roomData.sku == "shield_001");
 		// The advice is read as soon as it shows whole: a tap of the player's may end it at once.
-		string said = null;
 		Assert.True(GameRun.Until(delegate()
 		{
 			if(control.savedRoom == null)
 			{
 				UICamera.Notify(shield.gameObject, "OnClick", null);
 			}
-			SpeechView advice = UISceneController.Instance.speechPlayerBattleFeedback.GetComponentInChildren<SpeechView>();
-			said = (advice == null || advice.IsTalking()) ? null : advice.textLabel.text;
-			return !string.IsNullOrEmpty(said);
-		}, 90));
-		Assert.Equal("The special room is loaded, captain. Use it!", said);
+			return TutorialTests.FeedbackIs("The special room is loaded, captain. Use it!");
+		}, 90), "No advice");
 
 		// Then the player does nothing and loses.
 		EndFight end = WaitForEnd(120);
