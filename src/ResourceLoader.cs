@@ -368,11 +368,6 @@ public class ResourceLoader {
                         } 
 
                         errorMsg = null;
-                        // A null result from UnZip counts as a failed try, so the next try fetches
-                        // the plain file.
-                        if(toSave == null) {
-                            throw new Exception("UnZip failed");
-                        }
                         if(toSave != null) {
                             if(toSave.Length <= PlatformUtils.Instance.getFreeDataSpaceAvailable()) {
                                 File.WriteAllBytes(path, toSave);
@@ -386,6 +381,10 @@ public class ResourceLoader {
                                 // stops the remaining files.
                                 break;
                             }
+                        } else {
+                            // A null result from UnZip counts as a failed try, so the next try
+                            // fetches the plain file.
+                            throw new Exception("UnZip failed");
                         }
                         
                         break; // No more attemps necessary
