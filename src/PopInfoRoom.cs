@@ -446,7 +446,7 @@ public class PopInfoRoom : Popup
 			}
 		}
 		
-		if (roomData.category == RoomData.ERoomCategory.ATTACK)
+		if (roomData.category == RoomData.ERoomCategory.ATTACK || roomData.category == RoomData.ERoomCategory.DEFENSE)
 		{
 			if (roomData.definition.GetAsBool("blockable", false))
 			{

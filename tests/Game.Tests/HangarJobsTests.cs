@@ -200,6 +200,10 @@ public class HangarJobsTests
 		// Unbolt the shield of the inventory: its unboltR1 (the last copy asks first).
 		Tab(edit.roomInventory.defenseTab);
 		RoomButton shield = edit.roomInventory.GetRoomButtons().First(b => b.gameObject.activeInHierarchy && b.data.sku == "shield_001");
+		// (its info, a defense room's, turns the extras' line prefab off again)
+		Shortcut(shield, "Info");
+		Assert.False(Object.FindObjectOfType<PopInfoRoom>().extraIconsPrefab.activeSelf);
+		ClosePopups();
 		Shortcut(shield, "Recycle");
 		Confirm();
 		PopupMessage unbolted = (PopupMessage)InstanceManager.PopupManager.GetLastPopup();
