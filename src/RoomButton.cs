@@ -93,6 +93,7 @@ public class RoomButton : MonoBehaviour, EventListener
     private GameObject roomIcon;
     private UIWidget[] roomIconWidgets;
     private Transform roomIconTransform;
+    private float roomIconScale = 1f;
 
     private Transform IconTransform
     {
@@ -342,7 +343,7 @@ public class RoomButton : MonoBehaviour, EventListener
                 IconTransform.localScale = new Vector3(size, size, 1);
                 if(roomIcon != null)
                 {
-                    RoomIconTransform.localScale = new Vector3(size, size, 1);
+                    RoomIconTransform.localScale = new Vector3(size, size, 1) * roomIconScale;
                 }
                 // The icon fades as it shrinks. SetIconColor picks this alpha up while Refill
                 // feedback is active and the room is not dying.
@@ -804,6 +805,7 @@ public class RoomButton : MonoBehaviour, EventListener
                 scale = icon.height/h;
             }
             go.transform.localScale = Vector3.one * scale;
+            roomIconScale = scale;
             // Places the prefab's widgets at the icon's depth so they draw in its layer.
             MyUtils.AddDepth(go, icon.depth, true);
             i = null;
@@ -817,11 +819,11 @@ public class RoomButton : MonoBehaviour, EventListener
             // colour are still used as the reference.
             icon.enabled = false;
         }
-        // Resets any scale left over from a Refill pulse.
+        // Resets any scale left over from a Refill pulse; the room icon keeps its fitted scale.
         IconTransform.localScale = Vector3.one * 1f;
         if(roomIcon != null)
         {
-            RoomIconTransform.localScale = Vector3.one * 1f;
+            RoomIconTransform.localScale = Vector3.one * roomIconScale;
         }
         if (healthBar != null)
         {
@@ -2029,7 +2031,7 @@ public class RoomButton : MonoBehaviour, EventListener
                         IconTransform.localScale = Vector3.one;
                         if(roomIcon != null)
                         {
-                            RoomIconTransform.localScale = Vector3.one;
+                            RoomIconTransform.localScale = Vector3.one * roomIconScale;
                         }
                     }
                     break;
