@@ -62,7 +62,10 @@ public class CityCamera : MonoBehaviour, EventListener {
 
         defaultFov = GetComponent<Camera>().fieldOfView;
         futureFov = defaultFov;
-        lastShipFov = defaultFov;
+        if (lastShipFov == 0)
+        {
+            lastShipFov = defaultFov;
+        }
 	}
 
     void OnDestroy()
