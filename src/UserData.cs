@@ -353,10 +353,10 @@ public class UserData {
 			aux = new ShipData();
 			aux.LoadDataFromDefinition(shipNode, true);
 
+			AddShip(aux);
+
 			//just override the sid for now
 			aux.sid = sid;
-
-			AddShip(aux);
 		}
 
 		return aux;
@@ -366,8 +366,8 @@ public class UserData {
 	 * adds a ship to the user, assigning it a new sid id
 	 */
 	public void AddShip(ShipData ship) {
-		// The sid passed to AddShip(string, int) is overwritten here, so every ship gets max
-		// existing sid + 1. With sids 1, 2 and 5 the new ship gets 6; with no ships it gets 1.
+		// Every ship gets max existing sid + 1 (AddShip(string, int) then sets its given sid). With
+		// sids 1, 2 and 5 the new ship gets 6; with no ships it gets 1.
 		ship.sid = GetNextShipSid();
 		availableShips.Add(ship); 
 	}
